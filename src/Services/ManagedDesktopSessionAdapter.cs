@@ -1,4 +1,3 @@
-using DalraVio.Protocol;
 using DalraVio.Session;
 using System;
 using System.Collections.Generic;

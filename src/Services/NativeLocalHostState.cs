@@ -1,5 +1,4 @@
 using System;
-using DalraVio.Protocol;
 
 namespace DalraVio.Client.Wpf.Services
 {

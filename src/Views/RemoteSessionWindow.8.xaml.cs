@@ -10,7 +10,6 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 using DalraVio.Client.Wpf.Services;
 using DalraVio.Client.Wpf.ViewModels;
-using DalraVio.Protocol;
 using DalraVio.Session;
 
 namespace DalraVio.Client.Wpf.Views;

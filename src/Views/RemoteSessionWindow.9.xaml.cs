@@ -16,7 +16,6 @@ using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using DalraVio.Client.Wpf.Services;
 using DalraVio.Client.Wpf.ViewModels;
-using DalraVio.Protocol;
 
 namespace DalraVio.Client.Wpf.Views
 {

@@ -13,7 +13,6 @@ using System.Windows.Input;
 using System.Windows.Interop;
 using DalraVio.Client.Wpf.Services;
 using DalraVio.Client.Wpf.ViewModels;
-using DalraVio.Protocol;
 using ManagedApplication = System.Windows.Application;
 using WpfMessageBox = System.Windows.MessageBox;
 using WpfPoint = System.Windows.Point;

@@ -19,7 +19,6 @@ using DalraVio.Client.Wpf.Services;
 using DalraVio.Client.Wpf.ViewModels;
 using DalraVio.Client.Wpf.Views;
 using DalraVio.Session;
-using DalraVio.Protocol;
 using DalraVio.Settings;
 using Point = System.Windows.Point;
 
