@@ -139,10 +139,10 @@ namespace DalraVio.Client.Wpf.Services
             };
             AddModifier(packet, (modifiers & 0x1) != 0,
                 Hbb.ControlKey.Alt, Hbb.ControlKey.Ralt);
-            AddModifier(packet, (modifiers & 0x2) != 0,
-                Hbb.ControlKey.Control, Hbb.ControlKey.Rcontrol);
             AddModifier(packet, (modifiers & 0x4) != 0,
                 Hbb.ControlKey.Shift, Hbb.ControlKey.Rshift);
+            AddModifier(packet, (modifiers & 0x2) != 0,
+                Hbb.ControlKey.Control, Hbb.ControlKey.Rcontrol);
             AddModifier(packet, (modifiers & 0x8) != 0,
                 Hbb.ControlKey.Meta, Hbb.ControlKey.Rwin);
             return Convert.ToBase64String(packet.ToByteArray());
