@@ -64,7 +64,7 @@ namespace DalraVio.Client.Wpf.Infrastructure
             }
         }
 
-        private static string Literal(string json, string key)
+        private static string? Literal(string json, string key)
         {
             int start = FindValue(json, key);
             if (start < 0 || json[start] == '"' || json[start] == '{' || json[start] == '[') return null;

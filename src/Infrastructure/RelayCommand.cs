@@ -10,11 +10,11 @@ namespace DalraVio.Client.Wpf.Infrastructure
     internal sealed class RelayCommand : ICommand
     {
         private readonly Action<object> _execute;
-        private readonly Func<object, bool> _canExecute;
+        private readonly Func<object, bool>? _canExecute;
 
         public RelayCommand(Action execute) : this(execute, null) { }
 
-        public RelayCommand(Action execute, Func<bool> canExecute)
+        public RelayCommand(Action execute, Func<bool>? canExecute)
             : this(_ => execute(), canExecute == null ? null : new Func<object, bool>(_ => canExecute()))
         {
             if (execute == null) throw new ArgumentNullException(nameof(execute));
@@ -22,7 +22,7 @@ namespace DalraVio.Client.Wpf.Infrastructure
 
         public RelayCommand(Action<object> execute) : this(execute, null) { }
 
-        public RelayCommand(Action<object> execute, Func<object, bool> canExecute)
+        public RelayCommand(Action<object> execute, Func<object, bool>? canExecute)
         {
             _execute = execute ?? throw new ArgumentNullException(nameof(execute));
             _canExecute = canExecute;
