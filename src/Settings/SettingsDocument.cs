@@ -40,7 +40,10 @@ namespace DalraVio.Settings
             object parsed;
             try
             {
-                parsed = Json().DeserializeObject(new UTF8Encoding(false, true).GetString(bytes));
+                string text = new UTF8Encoding(false, true).GetString(bytes).Trim();
+                // The serializer accepts an object cut off before its closing brace, so a truncated file is refused here.
+                if (!text.EndsWith("}", StringComparison.Ordinal)) throw new ArgumentException("the document is truncated");
+                parsed = Json().DeserializeObject(text);
             }
             catch (Exception ex) when (ex is ArgumentException || ex is InvalidOperationException)
             {
