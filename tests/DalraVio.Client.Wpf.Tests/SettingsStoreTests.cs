@@ -121,6 +121,24 @@ public class SettingsStoreTests : IDisposable
     }
 
     [Fact]
+    public async Task Host_policy_follows_the_stored_approval_and_temporary_password_options()
+    {
+        ManagedRuntimeProfile profile = await ManagedRuntimeProfile.OpenAsync();
+        await profile.SetOptionAsync(SettingsSchema.Connection, "approve-mode", "click");
+        await profile.SetOptionAsync(SettingsSchema.Connection, "temporary-password-length", "8");
+        await profile.SetOptionAsync(SettingsSchema.Connection, "allow-numeric-one-time-password", "Y");
+        await profile.SetOptionAsync(SettingsSchema.Connection, "verification-method", "use-permanent-password");
+        await profile.EnsureHostPasswordMaterialAsync();
+        using (ManagedHostPolicy policy = ManagedHostPolicy.Create(profile))
+        {
+            Assert.Equal(HostApprovalMode.Click, policy.Approval);
+            // No permanent password is set, so the temporary one stays on despite the method.
+            Assert.Matches("^[0-9]{8}$", policy.Credentials.TemporaryPassword);
+        }
+        await profile.StopAsync();
+    }
+
+    [Fact]
     public async Task Allowed_peer_list_admits_listed_ids_and_refuses_others()
     {
         ManagedRuntimeProfile profile = await ManagedRuntimeProfile.OpenAsync();
@@ -174,7 +192,9 @@ public class SettingsStoreTests : IDisposable
         Assert.Equal("{\"options\":", File.ReadAllText(quarantined));
         await profile.SetOptionAsync(SettingsSchema.Local, "first-run-id", id);
         await profile.StopAsync();
-        Assert.True((await ManagedRuntimeProfile.OpenAsync()).IsFirstRunIdentity);
+        profile = await ManagedRuntimeProfile.OpenAsync();
+        Assert.True(profile.IsFirstRunIdentity);
+        await profile.StopAsync();
 
         File.WriteAllText(StoreFile("identity.json"), "not json");
         await Assert.ThrowsAsync<InvalidDataException>(ManagedRuntimeProfile.OpenAsync);
