@@ -1,0 +1,105 @@
+using System;
+using System.Runtime.InteropServices;
+using System.Windows;
+using System.Windows.Interop;
+using System.Windows.Media;
+using Microsoft.Win32;
+
+namespace DalraVio.Client.Wpf.Services
+{
+    /// <summary>
+    /// Light or dark palette shared by every window: one resource dictionary, merged into each
+    /// attached window, whose brushes are swapped in place so DynamicResource users follow a change.
+    /// The choice is the local option "wpf-appearance" ("dark" or "light"); anything else follows Windows.
+    /// </summary>
+    internal static class ClientThemeService
+    {
+        private const string PreferenceOptionKey = "wpf-appearance";
+        private static readonly ResourceDictionary Palette = new ResourceDictionary();
+        private static IClientSettingsFacade? _settings;
+
+        internal static event EventHandler? Changed;
+
+        internal static bool IsDark { get; private set; }
+
+        internal static void Start()
+        {
+            Apply(SystemPrefersDark());
+        }
+
+        internal static void BindSettings(IClientSettingsFacade settings)
+        {
+            _settings = settings;
+            var mode = settings?.GetLocalOption(PreferenceOptionKey);
+            Apply(mode == "dark" || mode != "light" && SystemPrefersDark());
+        }
+
+        internal static void SetPreference(string mode, bool persist)
+        {
+            if (persist)
+                _settings?.SetLocalOption(PreferenceOptionKey, mode);
+            Apply(string.Equals(mode, "dark", StringComparison.OrdinalIgnoreCase));
+        }
+
+        internal static void Attach(Window window)
+        {
+            if (!window.Resources.MergedDictionaries.Contains(Palette))
+                window.Resources.MergedDictionaries.Add(Palette);
+            window.SetResourceReference(Window.BackgroundProperty, "WindowBackgroundBrush");
+            window.SetResourceReference(Window.ForegroundProperty, "WindowForegroundBrush");
+        }
+
+        /// <summary>Asks Windows 11 for rounded corners on a borderless window; older Windows ignores it.</summary>
+        internal static void ApplyRoundedFrame(Window window)
+        {
+            var handle = new WindowInteropHelper(window).Handle;
+            if (handle == IntPtr.Zero)
+                return;
+            var preference = 2; // DWMWCP_ROUND
+            try
+            {
+                DwmSetWindowAttribute(handle, 33, ref preference, sizeof(int)); // DWMWA_WINDOW_CORNER_PREFERENCE
+            }
+            catch (Exception error) when (error is DllNotFoundException || error is EntryPointNotFoundException)
+            {
+            }
+        }
+
+        private static void Apply(bool dark)
+        {
+            var changed = dark != IsDark || Palette.Count == 0;
+            IsDark = dark;
+            Set("WindowBackgroundBrush", dark ? "#202124" : "#F7F8FA");
+            Set("WindowForegroundBrush", dark ? "#E8EAED" : "#1F2328");
+            Set("FillSecondaryBrush", dark ? "#2D2F33" : "#ECEEF2");
+            Set("AccentBrush", "#2F6FED");
+            Set("AccentPressedBrush", "#1F4FB8");
+            Set("OverlayFrostBrush", dark ? "#CC202124" : "#CCF7F8FA");
+            if (changed)
+                Changed?.Invoke(null, EventArgs.Empty);
+        }
+
+        private static void Set(string key, string color)
+        {
+            var brush = new SolidColorBrush((Color)ColorConverter.ConvertFromString(color));
+            brush.Freeze();
+            Palette[key] = brush;
+        }
+
+        private static bool SystemPrefersDark()
+        {
+            try
+            {
+                using (var key = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Themes\Personalize"))
+                    return key?.GetValue("AppsUseLightTheme") is int light && light == 0;
+            }
+            catch (Exception error) when (error is System.Security.SecurityException || error is UnauthorizedAccessException)
+            {
+                return false;
+            }
+        }
+
+        [DllImport("dwmapi.dll")]
+        private static extern int DwmSetWindowAttribute(IntPtr window, int attribute, ref int value, int size);
+    }
+}
