@@ -5,6 +5,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Forms;
 using System.Windows.Media;
+using DalraVio.Authentication;
 using DalraVio.Client.Wpf.Services;
 
 namespace DalraVio.Client.Wpf.Views

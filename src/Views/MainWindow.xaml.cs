@@ -1,0 +1,91 @@
+using System;
+using System.ComponentModel;
+using System.Windows;
+using DalraVio.Authentication;
+using DalraVio.Client.Wpf.Infrastructure;
+using DalraVio.Client.Wpf.Models;
+using DalraVio.Client.Wpf.Services;
+using DalraVio.Client.Wpf.ViewModels;
+
+namespace DalraVio.Client.Wpf.Views
+{
+    /// <summary>
+    /// The main window over MainWindowViewModel. Closing hides it to the tray unless the
+    /// "wpf-close-to-tray" option is "N" or the app is exiting; then closing exits the app.
+    /// </summary>
+    public partial class MainWindow : Window
+    {
+        private const string CloseToTrayOptionKey = "wpf-close-to-tray";
+        private readonly bool _noUi;
+        private readonly MainWindowViewModel _viewModel;
+
+        internal MainWindow(bool noUi, ILocalHostState localHostState, IMainWindowBridge mainWindowBridge)
+        {
+            InitializeComponent();
+            ClientThemeService.Attach(this);
+            _noUi = noUi;
+            _viewModel = new MainWindowViewModel(!noUi, localHostState, mainWindowBridge);
+            DataContext = _viewModel;
+            SettingsPanel.OpenPermanentPasswordEditor += (_, _) => PermanentPasswordButton_Click(this, new RoutedEventArgs());
+            SettingsPanel.OpenWhitelistEditor += (_, _) => EditWhitelist();
+            SettingsPanel.IdRelaySettingsButton.Click += (_, _) => new IdRelaySettingsWindow { Owner = this }.ShowDialog();
+        }
+
+        internal void ShowFromTray()
+        {
+            if (_noUi)
+                return;
+            Show();
+            if (WindowState == WindowState.Minimized)
+                WindowState = WindowState.Normal;
+            WindowForeground.Activate(this);
+        }
+
+        internal void HideToTray() => Hide();
+
+        protected override void OnClosing(CancelEventArgs e)
+        {
+            base.OnClosing(e);
+            var app = Application.Current as App;
+            if (app is null || app.IsExitRequested)
+                return;
+            e.Cancel = true;
+            if (string.Equals(_viewModel.GetOption(CloseToTrayOptionKey), "N", StringComparison.OrdinalIgnoreCase))
+                app.RequestExit();
+            else
+                HideToTray();
+        }
+
+        private void PermanentPasswordButton_Click(object sender, RoutedEventArgs e)
+        {
+            var prompt = new PasswordPromptWindow { Owner = this };
+            if (prompt.ShowDialog() == true && !_viewModel.SetPermanentPassword(prompt.Password))
+                MessageBox.Show(this, "Не удалось сохранить постоянный пароль.", "DalraVio", MessageBoxButton.OK, MessageBoxImage.Warning);
+        }
+
+        private void EditWhitelist()
+        {
+            var prompt = new TextPromptWindow("Доверенные устройства", "ID устройств, которым разрешено подключаться (через запятую). Пусто: всем.", _viewModel.GetOption("whitelist")) { Owner = this };
+            if (prompt.ShowDialog() != true)
+                return;
+            _viewModel.SetOption("whitelist", string.Join(",", TrustedPeerIds.Parse(prompt.Value)));
+            SettingsPanel.RefreshWhitelistCaption();
+        }
+
+        private void AddContactButton_Click(object sender, RoutedEventArgs e)
+        {
+            var prompt = new TextPromptWindow("Новый контакт", "ID устройства", string.Empty) { Owner = this };
+            if (prompt.ShowDialog() == true && !_viewModel.AddAddressBookPeer(prompt.Value, string.Empty))
+                MessageBox.Show(this, "Не удалось добавить контакт.", "DalraVio", MessageBoxButton.OK, MessageBoxImage.Warning);
+        }
+
+        private void RenamePeerButton_Click(object sender, RoutedEventArgs e)
+        {
+            if ((sender as FrameworkElement)?.DataContext is not PeerSessionModel peer)
+                return;
+            var prompt = new TextPromptWindow("Имя устройства", "Имя для " + PeerSessionModel.FormatPeerId(peer.Id), peer.Alias) { Owner = this };
+            if (prompt.ShowDialog() == true)
+                _viewModel.SetPeerAlias(peer, prompt.Value);
+        }
+    }
+}
