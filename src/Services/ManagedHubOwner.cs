@@ -59,7 +59,7 @@ namespace DalraVio.Client.Wpf.Services
                 try
                 {
                     PeerConnectOptions route =
-                        ManagedOutgoingRoute.Create(profile, profile.LocalId);
+                        ManagedOutgoingRoute.Create(profile, profile.LocalId, false);
                     route.StageTrace = line => WpfClientLog.Info("WPF connection-stage " + line);
                     RegisterPk request = profile.CreateRegistration();
                     WpfClientLog.Info("Managed hub registration sending. id=" + request.Id
