@@ -7,7 +7,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Google.Protobuf;
 using Org.BouncyCastle.Crypto;
-using Org.BouncyCastle.Crypto.Modes;
 using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Math.EC.Rfc7748;
 using Org.BouncyCastle.Security;
@@ -100,7 +99,7 @@ namespace DalraVio.Session
         {
             byte[] nonce = new byte[12];
             for (int i = 0; i < 8; i++) nonce[4 + i] = (byte)(counter >> (8 * i));
-            var cipher = new ChaCha20Poly1305();
+            var cipher = new Org.BouncyCastle.Crypto.Modes.ChaCha20Poly1305();
             cipher.Init(encrypt, new AeadParameters(new KeyParameter(key), 128, nonce));
             byte[] output = new byte[cipher.GetOutputSize(input.Length)];
             try { cipher.DoFinal(output, cipher.ProcessBytes(input, 0, input.Length, output, 0)); }
