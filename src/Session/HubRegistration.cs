@@ -88,7 +88,8 @@ namespace DalraVio.Session
         public void Dispose() => hub.Dispose();
     }
 
-    internal sealed class HubRegistrationRejectedException : Exception
+    /// <summary>The hub refused the registration. An I/O failure, so the hub owner retries it like one once it stops replacing the ID.</summary>
+    internal sealed class HubRegistrationRejectedException : IOException
     {
         internal HubRegistrationRejectedException(RegisterPkResponse.Types.Result result)
             : base("The hub refused the registration: " + result + ".")

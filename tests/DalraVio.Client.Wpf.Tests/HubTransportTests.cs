@@ -81,11 +81,13 @@ public class HubTransportTests : IClassFixture<HubHostFixture>
     public HubTransportTests(HubHostFixture host) => this.host = host;
 
     [Fact]
-    public async Task Host_registers_with_a_fresh_id_when_its_first_run_id_is_taken_and_shows_online()
+    public async Task Host_registers_with_a_fresh_id_when_its_first_run_id_is_taken_keeps_the_hub_name_and_shows_online()
     {
         Assert.True(host.Owner.IsConnected);
         Assert.NotEqual(host.TakenId, host.Profile.LocalId);
         Assert.False(host.Profile.IsFirstRunIdentity);
+        for (int i = 0; i < 100 && host.Profile.GetOption(SettingsSchema.Connection, "hub-display-name") != host.Hub.Name; i++) await Task.Delay(50);
+        Assert.Equal(host.Hub.Name, host.Profile.GetOption(SettingsSchema.Connection, "hub-display-name"));
 
         IReadOnlyDictionary<string, bool> online = await ManagedPeerOnlineQuery.QueryAsync(
             "127.0.0.1:" + host.Hub.Port, "100000001", new[] { host.Profile.LocalId, "999999999" }, CancellationToken.None);
