@@ -96,11 +96,12 @@ public class HubTransportTests : IClassFixture<HubHostFixture>
     }
 
     [Theory]
-    [InlineData(false, "Direct")]
-    [InlineData(true, "Relay")]
-    public async Task Controller_reaches_the_host_and_bytes_cross_the_encrypted_link_both_ways(bool forceRelay, string route)
+    [InlineData(false, 5000, "Direct")]
+    [InlineData(true, 5000, "Relay")]
+    [InlineData(false, 0, "Relay")] // no direct link within the punch timeout: falls back to the relay
+    public async Task Controller_reaches_the_host_and_bytes_cross_the_encrypted_link_both_ways(bool forceRelay, int punchMs, string route)
     {
-        PeerConnectOptions options = ManagedOutgoingRoute.Create(host.Profile, host.Profile.LocalId, forceRelay);
+        PeerConnectOptions options = ManagedOutgoingRoute.Create(host.Profile, host.Profile.LocalId, forceRelay, TimeSpan.FromMilliseconds(punchMs));
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(20));
         using (PeerConnection link = await PeerConnector.ConnectAsync(options, timeout.Token))
         {
