@@ -49,16 +49,23 @@ namespace DalraVio.Client.Wpf.Services
             window.SetResourceReference(Window.ForegroundProperty, "WindowForegroundBrush");
         }
 
-        /// <summary>Asks Windows 11 for rounded corners on a borderless window; older Windows ignores it.</summary>
+        /// <summary>
+        /// Rounds a borderless window: Windows 11 rounds it through DWM; older Windows, which refuses
+        /// that attribute, gets a rounded window region fitted to the current size (so callers apply
+        /// it again when the size changes).
+        /// </summary>
         internal static void ApplyRoundedFrame(Window window)
         {
             var handle = new WindowInteropHelper(window).Handle;
             if (handle == IntPtr.Zero)
                 return;
-            var preference = 2; // DWMWCP_ROUND
+            var round = 2; // DWMWCP_ROUND
             try
             {
-                DwmSetWindowAttribute(handle, 33, ref preference, sizeof(int)); // DWMWA_WINDOW_CORNER_PREFERENCE
+                if (DwmSetWindowAttribute(handle, 33, ref round, sizeof(int)) == 0) // DWMWA_WINDOW_CORNER_PREFERENCE
+                    return;
+                if (GetWindowRect(handle, out var bounds))
+                    SetWindowRgn(handle, CreateRoundRectRgn(0, 0, bounds.Right - bounds.Left + 1, bounds.Bottom - bounds.Top + 1, 16, 16), true);
             }
             catch (Exception error) when (error is DllNotFoundException || error is EntryPointNotFoundException)
             {
@@ -101,5 +108,16 @@ namespace DalraVio.Client.Wpf.Services
 
         [DllImport("dwmapi.dll")]
         private static extern int DwmSetWindowAttribute(IntPtr window, int attribute, ref int value, int size);
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct Rect
+        {
+            public int Left, Top, Right, Bottom;
+        }
+
+        [DllImport("user32.dll")] [return: MarshalAs(UnmanagedType.Bool)] private static extern bool GetWindowRect(IntPtr window, out Rect bounds);
+        // The system owns the region once it is set, so it is not deleted here.
+        [DllImport("user32.dll")] private static extern int SetWindowRgn(IntPtr window, IntPtr region, [MarshalAs(UnmanagedType.Bool)] bool redraw);
+        [DllImport("gdi32.dll")] private static extern IntPtr CreateRoundRectRgn(int left, int top, int right, int bottom, int widthEllipse, int heightEllipse);
     }
 }

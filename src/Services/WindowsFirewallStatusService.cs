@@ -18,6 +18,7 @@ namespace DalraVio.Client.Wpf.Services
         internal const string RuleName = "DalraVio";
         private static readonly TimeSpan CacheLifetime = TimeSpan.FromMinutes(1);
         private static readonly object Gate = new object();
+        private static readonly object RepairGate = new object();
         private static bool _portsOpen;
         private static DateTime _checkedUtc = DateTime.MinValue;
         private static int _refreshing;
@@ -40,6 +41,13 @@ namespace DalraVio.Client.Wpf.Services
         /// an elevated copy of the program started with --repair-firewall.
         /// </summary>
         internal static bool TryEnsureCurrentProcessPortsOpen()
+        {
+            // One repair at a time, so the startup preflight and a session's repair never prompt twice.
+            lock (RepairGate)
+                return EnsureOpen();
+        }
+
+        private static bool EnsureOpen()
         {
             if (Refresh())
                 return true;

@@ -1,0 +1,64 @@
+using System.Collections.Generic;
+using System.Web.Script.Serialization;
+using DalraVio.Client.Wpf.Models;
+using DalraVio.Client.Wpf.Services;
+using Xunit;
+
+namespace DalraVio.Client.Wpf.Tests;
+
+public class StartServicesTests
+{
+    [Fact]
+    public void Autostart_runs_the_main_instance_in_the_tray_while_helper_starts_run_beside_it()
+    {
+        string runValue = StartupRegistrationService.RunValue(@"C:\Program Files\DalraVio\DalraVio.exe", true);
+        Assert.Equal("\"C:\\Program Files\\DalraVio\\DalraVio.exe\" --tray -logs", runValue);
+        Assert.True(MainInstanceCommandService.TakesMainInstance(new[] { "--tray", "-logs" }));
+        Assert.True(MainInstanceCommandService.TakesMainInstance(new[] { "--connect" }));
+        Assert.False(MainInstanceCommandService.TakesMainInstance(new[] { "--connect", "123456789", "--relay" }));
+        Assert.False(MainInstanceCommandService.TakesMainInstance(new[] { "--apply-update", "a.msi", "DalraVio.exe", "42", "r" }));
+        Assert.False(MainInstanceCommandService.TakesMainInstance(new[] { "--repair-firewall" }));
+    }
+
+    [Fact]
+    public void Peer_lists_keep_the_latest_recent_first_and_give_back_a_saved_contact_password()
+    {
+        var settings = new MemorySettings();
+        var peers = new ManagedPeerLists(settings);
+        for (int i = 0; i < 32; i++)
+            peers.RecordRecent("1000000" + i.ToString("00"));
+        peers.RecordRecent("100 000 005");
+        Assert.True(peers.SetFavorite("100000005", true));
+        Assert.True(peers.AddAddressBook(new PeerSessionModel { Id = "777 888 999", Alias = "Office", Password = "s3cret", Tags = new[] { "work" } }));
+
+        var recent = Read(peers.RecentJson());
+        Assert.Equal(30, recent.Length);
+        Assert.Equal("100000005", recent[0]["id"]);
+        Assert.Equal(true, recent[0]["is_favorite"]);
+        var book = Read(peers.AddressBookJson());
+        Assert.Equal("s3cret", book[0]["password"]);
+        Assert.Equal("Office", peers.AddressBookAlias("777888999"));
+        Assert.DoesNotContain("s3cret", settings.Local[ManagedPeerLists.AddressBookOptionKey]);
+        Assert.True(peers.RemoveAddressBook("777888999"));
+        Assert.Empty(Read(peers.AddressBookJson()));
+    }
+
+    private static Dictionary<string, object>[] Read(string json) => new JavaScriptSerializer().Deserialize<Dictionary<string, object>[]>(json);
+
+    private sealed class MemorySettings : IClientSettingsFacade
+    {
+        internal readonly Dictionary<string, string> Local = new Dictionary<string, string>();
+        public void Initialize() { }
+        public string GetOption(string key) => "";
+        public void SetOption(string key, string value) { }
+        public string GetLocalOption(string key) => Local.TryGetValue(key, out var value) ? value : "";
+        public void SetLocalOption(string key, string value) => Local[key] = value;
+        public string GetUserDefaultOption(string key) => "";
+        public void SetUserDefaultOption(string key, string value) { }
+        public string GetVideoSaveDirectory() => "";
+        public void UpdateTemporaryPassword() { }
+        public bool HasPermanentPassword() => false;
+        public bool IsPermanentPasswordEnabled() => false;
+        public bool SetPermanentPasswordEnabled(bool enabled) => false;
+    }
+}
