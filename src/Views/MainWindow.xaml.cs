@@ -16,6 +16,7 @@ namespace DalraVio.Client.Wpf.Views
     public partial class MainWindow : Window
     {
         private const string CloseToTrayOptionKey = "wpf-close-to-tray";
+        private const double PeerRowHeight = 56;
         private readonly bool _noUi;
         private readonly MainWindowViewModel _viewModel;
 
@@ -55,6 +56,12 @@ namespace DalraVio.Client.Wpf.Views
             else
                 HideToTray();
         }
+
+        private void HistoryButton_Click(object sender, RoutedEventArgs e) => _viewModel.ToggleConnectionHistory();
+
+        /// <summary>The home page lists as many peers as fit in the list.</summary>
+        private void PeerList_SizeChanged(object sender, SizeChangedEventArgs e)
+            => _viewModel.SetHomePeerVisibleCount((int)(e.NewSize.Height / PeerRowHeight));
 
         private void PermanentPasswordButton_Click(object sender, RoutedEventArgs e)
         {
