@@ -1560,7 +1560,7 @@ namespace DalraVio.Client.Wpf.Services
                 id,
                 source,
                 destination,
-                includeRoot: !isRemote,
+                upload: !isRemote,
                 includeHidden,
                 fileNum,
                 restored);

@@ -68,6 +68,12 @@ namespace DalraVio.Client.Wpf.Services
             [PreserveSig] int CopyAllItems(IMFAttributes destination);
         }
 
+        /// <summary>Only the IMFAttributes members are called; its own methods follow CopyAllItems in the vtable.</summary>
+        [ComImport, Guid("44AE0FA8-EA31-4109-8D2E-4CAE4997C555"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+        private interface IMFMediaType : IMFAttributes
+        {
+        }
+
         [ComImport, Guid("045FA593-8799-42B8-BC8D-8968C6453507"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
         private interface IMFMediaBuffer
         {

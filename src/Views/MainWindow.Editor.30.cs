@@ -524,7 +524,7 @@ namespace DalraVio.Client.Wpf.Views
             FocusRemoteImageIfActive();
         }
 
-        private static void FillWindowToCurrentMonitor(Window host)
+        internal static void FillWindowToCurrentMonitor(Window host)
         {
             if (host == null)
             {
@@ -1094,13 +1094,19 @@ namespace DalraVio.Client.Wpf.Views
             }
             var encoding =
                 new ViewerKeyReceipts.Encoding(1, scanCode, null, layoutId, false);
+            // Control (bit 2 of the viewer modifier mask) rides on both packets, so the remote
+            // sees Ctrl+V.
+            const int ControlModifier = 2;
             keys.Send(
                 RemotePasteKeyCode,
                 true,
-                encoding);
+                encoding,
+                ControlModifier);
             keys.Send(
                 RemotePasteKeyCode,
-                false);
+                false,
+                null,
+                ControlModifier);
         }
 
         private bool ShouldKeepLocalNotice()

@@ -11,8 +11,8 @@ namespace DalraVio.Client.Wpf.Views
             ClientThemeService.Attach(this);
             Session = session;
             SessionHost.Content = session;
-            // Binds with owned:false, so this window only hosts the session.
-            session.BindHost(this,owned:false);
+            // Binds with hostSelectsSession:false, so this window only hosts the session.
+            session.BindHost(this,hostSelectsSession:false);
             // Uses "DalraVio" when the session title is blank.
             Title = string.IsNullOrWhiteSpace(session.SessionTitle) ? "DalraVio" : session.SessionTitle;
         }

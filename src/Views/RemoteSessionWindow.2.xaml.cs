@@ -138,7 +138,7 @@ public partial class RemoteSessionWindow : UserControl
         UpdateProtocolBadge();
         if (_forceRelay)
         {
-            UpdateTransportModeBadge(isDirect: false, relayServer: null, relayName: null);
+            UpdateTransportModeBadge(false);
         }
         else
         {
@@ -469,7 +469,7 @@ public partial class RemoteSessionWindow : UserControl
         // side is not left with stuck input. This must happen before the session is disposed
         // below.
         ReleaseViewerMouse("window-closed");
-        ReleaseViewerKeys("window-closed", tolerateTransportError: false);
+        ReleaseViewerKeys("window-closed", modifiersOnly: false);
         RetireViewerKeys();
         // The flag is set after input release, so later calls return early. It also makes
         // RequestHostClose skip a second cleanup.
@@ -491,7 +491,7 @@ public partial class RemoteSessionWindow : UserControl
         if (_session is not null)
         {
             ReleaseAutoRemoteInputBlock();
-            StopExternalVideoEngine("session window closed", waitForStop: false, clearPanel: true);
+            StopExternalVideoEngine("session window closed", activateRustFallback: false);
             // The external video engine is stopped without waiting, so closing never blocks the UI
             // thread on it.
             _session.Dispose();

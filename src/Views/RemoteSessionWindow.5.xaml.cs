@@ -63,7 +63,7 @@ namespace DalraVio.Client.Wpf.Views
                 _bridge.SetExternalVideoEngineState(
                     sessionId,
                     enabled: false,
-                    rustPaused: !activateRustFallback);
+                    healthy: !activateRustFallback);
                 _bridge.UnregisterExternalVideoDecoder(sessionId);
             }
 
@@ -88,7 +88,7 @@ namespace DalraVio.Client.Wpf.Views
                         "error",
                         "Видеосеанс остановлен",
                         reason,
-                        canClose: false);
+                        retry: false);
                 }
             }
         }
@@ -334,7 +334,7 @@ namespace DalraVio.Client.Wpf.Views
                 // Remember the fallback so the next Connect on this device opens on relay.
                 WpfSessionHost.RememberRecentRelayFallback(_viewModel.RemoteId, _sessionMode);
                 // Allow one new automatic control attempt on the recovered session.
-                ResetAutoRemoteInputBlockTracking("initial-relay-fallback", suppressAutoBlockInput: true);
+                ResetAutoRemoteInputBlockTracking("initial-relay-fallback", suppressRetry: true);
                 // Every timing baseline restarts from the reconnect, so stall and signal-loss
                 // checks do not fire at once on the new route.
                 _sessionStartedUtc = now;
@@ -345,14 +345,14 @@ namespace DalraVio.Client.Wpf.Views
                 _signalLossReconnectWaitUntilUtc = now.AddSeconds(3);
                 _restoreInputAfterReconnectProgress = true;
                 _lastTransportDirect = false;
-                UpdateTransportModeBadge(isDirect: false, quality: null, estimatedLatencyMs: null);
+                UpdateTransportModeBadge(false);
                 // Never show the relay notice on top of the pre-stream password form.
                 if (SessionPasswordCard.Visibility != Visibility.Visible)
                     ShowDialog(
                         "connecting",
                         OutgoingConnectWaitTitle,
                         "Прямой путь не ответил, подключение через релей...",
-                        canClose: false);
+                        retry: false);
                 WpfClientLog.Info(
                     "WPF initial relay fallback reconnect requested. delayMs="
                     + GetInitialRelayFallbackDelayMilliseconds().ToString()
@@ -404,7 +404,7 @@ namespace DalraVio.Client.Wpf.Views
                 }
 
                 CheckVideoStall();
-                PublishLocalQualityStatus(forcePublish: false);
+                PublishLocalQualityStatus(force: false);
                 RetryForcedRemoteInputUnblock(DateTime.UtcNow);
             }
             catch (Exception exception)
@@ -448,9 +448,9 @@ namespace DalraVio.Client.Wpf.Views
                 // The hard cap wins over local activity, so a block held too long is released even
                 // while input continues.
                 if (HasAutoRemoteInputBlockHardCapElapsed(now))
-                    ReleaseAutoRemoteInputBlock(forceControlPermission: true);
+                    ReleaseAutoRemoteInputBlock(force: true);
                 else if (!localInputAlive && CanReleaseAutoRemoteInputBlock)
-                    ReleaseAutoRemoteInputBlock(forceControlPermission: false);
+                    ReleaseAutoRemoteInputBlock(force: false);
 
                 // The idle timer stops only once no block is queued, active, pending or set;
                 // otherwise a later tick still has to release it.
@@ -937,7 +937,7 @@ namespace DalraVio.Client.Wpf.Views
 
             // Clear the normal automatic lease; if an automatic input gate was
             // outstanding, keep a short forced unblock as a safety net.
-            ResetAutoRemoteInputBlockTracking("signal-loss-overlay", suppressAutoBlockInput: true);
+            ResetAutoRemoteInputBlockTracking("signal-loss-overlay", suppressRetry: true);
             // The forced unblock lasts 8 seconds and only applies when an automatic block may
             // still hold the remote input.
             if (hadOutgoingAutoInputGate)

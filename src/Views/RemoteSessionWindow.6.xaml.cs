@@ -55,7 +55,7 @@ namespace DalraVio.Client.Wpf.Views
                     _lastFrameReceivedUtc == DateTime.MinValue
                     ? 0
                     : (now - _lastFrameReceivedUtc).TotalSeconds;
-                ShowSignalLossOverlay(now, signalLossAgeSeconds, beginFastRecovery: true);
+                ShowSignalLossOverlay(now, signalLossAgeSeconds, allowFastHardRestart: true);
                 _restoreInputAfterSignalLossFrame = true;
                 _restoreInputAfterReconnectProgress = true;
                 _signalLossFastHardRestartAllowed = true;
@@ -219,7 +219,7 @@ namespace DalraVio.Client.Wpf.Views
             if (!screenshotNotice)
             {
                 ReleaseViewerMouse("local-dialog");
-                ReleaseViewerKeys("local-dialog", releaseMouse: false);
+                ReleaseViewerKeys("local-dialog", modifiersOnly: false);
             }
             // The type and retry flag are saved here because the OK and Cancel handlers dispatch
             // on them. Any branch below that rewrites the type has to update _currentDialogType
@@ -959,12 +959,11 @@ namespace DalraVio.Client.Wpf.Views
             // treated as stale. Input is released before dispose so no keys stay held on the host.
             Interlocked.Increment(ref _sessionEventGeneration);
             ReleaseViewerMouse("elevation-close");
-            ReleaseViewerKeys("elevation-close", releaseMouse: false);
+            ReleaseViewerKeys("elevation-close", modifiersOnly: false);
             RetireViewerKeys();
             StopExternalVideoEngine(
                 "host elevation close-success",
-                releaseRenderer: false,
-                allowFallback: false);
+                activateRustFallback: false);
             _session.Dispose();
             _session = null;
             _hasConnectionType = false;

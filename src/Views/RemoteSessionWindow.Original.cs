@@ -79,7 +79,7 @@ namespace DalraVio.Client.Wpf.Views {
                 return;
             }
 
-            string sessionId = _session.Id;
+            ulong sessionId = _session.Id;
 
             // A host-side elevation prompt can freeze the remote process after it sees the input-block
             // request. Once the prompt is accepted, the first restore pass is premature; another local
@@ -90,7 +90,7 @@ namespace DalraVio.Client.Wpf.Views {
                     // The callback runs after the delay. It bails out if the window closed or the
                     // session was replaced in the meantime, by comparing against the id captured
                     // before the delay.
-                    if (_session == null || !string.Equals(_session.Id, sessionId, StringComparison.Ordinal) || _sessionWindowClosed) {
+                    if (_session == null || _session.Id != sessionId || _sessionWindowClosed) {
                         return;
                     }
 

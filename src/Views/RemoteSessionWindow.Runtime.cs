@@ -196,7 +196,7 @@ namespace DalraVio.Client.Wpf.Views
                 : current == "balanced"
                     ? "best"
                     : "low";
-            SetImageQuality(nextProfile, sendToPeer: true);
+            SetImageQuality(nextProfile, save: true);
             FocusRemoteImageIfActive();
         }
 
@@ -210,7 +210,7 @@ namespace DalraVio.Client.Wpf.Views
             var next = GetNextAvailableCodec(effectivePreference);
             if (!string.IsNullOrEmpty(next))
             {
-                SetCodecPreference(next, sendToPeer: true);
+                SetCodecPreference(next, save: true);
             }
             FocusRemoteImageIfActive();
         }
@@ -259,7 +259,7 @@ namespace DalraVio.Client.Wpf.Views
                 : GetPreviousAvailableCodec(effectivePreference);
             if (!string.IsNullOrEmpty(next))
             {
-                SetCodecPreference(next, sendToPeer: true);
+                SetCodecPreference(next, save: true);
             }
         }
 
@@ -268,7 +268,7 @@ namespace DalraVio.Client.Wpf.Views
             RoutedEventArgs e)
         {
             var next = GetNextCycleValue(ViewStyleCycle, _viewModel.ViewStyle);
-            SetViewStyle(next, sendToPeer: true);
+            SetViewStyle(next, save: true);
             FocusRemoteImageIfActive();
         }
 

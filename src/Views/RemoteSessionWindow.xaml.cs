@@ -31,12 +31,32 @@ namespace DalraVio.Client.Wpf.Views
         /// </summary>
         private const int RequiredSessionContractVersion = 97;
 
-        internal bool ShowActivated { get; set; }
+        /// <summary>Codec order of the toolbar codec wheel and the codec cycle.</summary>
+        private static readonly string[] CodecCycle = { "vp8", "vp9", "av1", "h264", "h265" };
+
+        private static readonly string[] ViewStyleCycle = { "shrink", "stretch" };
+
+        /// <summary>Common Windows display modes offered when the peer lists none (width, height).</summary>
+        private static readonly int[,] WindowsResolutionFallbacks =
+        {
+            { 1024, 768 }, { 1280, 720 }, { 1280, 800 }, { 1280, 1024 }, { 1366, 768 }, { 1440, 900 },
+            { 1600, 900 }, { 1680, 1050 }, { 1920, 1080 }, { 1920, 1200 }, { 2560, 1440 }, { 3840, 2160 },
+        };
+
+        /// <summary>Capture refreshes after a UAC prompt, all inside its 3 s recovery window.</summary>
+        private static readonly int[] UacElevationCaptureRefreshDelaysMilliseconds = { 300, 1000, 2500 };
+
+        /// <summary>A failed Direct route under the portable service is retried automatically.</summary>
+        private const bool PortableServiceAutomaticDirectRetryEnabled = true;
 
         /// <summary>
-        /// This stays null until a retirement task is assigned, so callers must check for null
-        /// before awaiting it.
+        /// Remote input is not blocked automatically while the portable service runs: its start and
+        /// reconnects already suppress the automatic block.
         /// </summary>
+        private const bool AutomaticBlockInputAfterPortableServiceEnabled = false;
+
+        internal bool ShowActivated { get; set; }
+
         internal Task ManagedRetirement => _managedRetirement;
 
         internal event EventHandler HostCloseRequested;
@@ -51,7 +71,6 @@ namespace DalraVio.Client.Wpf.Views
         /// factory.
         /// </summary>
         private Func<bool, CancellationToken, TimeSpan?, Task<ManagedDesktopWindowConfiguration>> _managedDesktopFactory;
-        private Task _managedRetirement;
         /// <summary>Relay-override сессии, выбранный до создания окна; null — в окне действует обычное решение.</summary>
         private bool? _managedForceRelay;
         private int _clipboardErrorPosted;
@@ -447,180 +466,26 @@ namespace DalraVio.Client.Wpf.Views
 
         private bool _suppressResolutionSliderChange;
 
-        internal Grid LegacySessionControls;
-        internal Button LockScreenButton;
-        internal Button TransferFileButton;
-        internal Button SwitchSidesButton;
-        internal Button ChatButton;
-        internal Button VoiceCallButton;
-        internal TextBlock QualityStatusTextBlock;
-        internal ComboBox ViewStyleCombo;
-        internal ComboBox ImageQualityCombo;
-        internal ComboBox KeyboardModeCombo;
-        internal ComboBoxItem KeyboardLegacyItem;
-        internal ComboBoxItem KeyboardMapItem;
-        internal ComboBoxItem KeyboardTranslateItem;
-        internal Button DisplaySettingsButton;
-        internal MenuItem ViewStyleShrinkMenuItem;
-        internal MenuItem ViewStyleStretchMenuItem;
-        internal MenuItem ImageQualityBestMenuItem;
-        internal MenuItem ImageQualityBalancedMenuItem;
-        internal MenuItem ImageQualityLowMenuItem;
-        internal MenuItem ImageQualityCustomMenuItem;
-        internal MenuItem CodecPreferenceMenuItem;
-        internal MenuItem CodecVp8MenuItem;
-        internal MenuItem CodecVp9MenuItem;
-        internal MenuItem CodecAv1MenuItem;
-        internal MenuItem CodecH264MenuItem;
-        internal MenuItem CodecH265MenuItem;
-        internal Button KeyboardSettingsButton;
-        internal MenuItem KeyboardLegacyMenuItem;
-        internal MenuItem KeyboardMapMenuItem;
-        internal MenuItem KeyboardTranslateMenuItem;
-        internal Button SessionMenuButton;
-        internal MenuItem RequestElevationMenuItem;
-        internal MenuItem SendClipboardTextMenuItem;
-        internal MenuItem ViewOnlyMenuItem;
-        internal MenuItem ShowRemoteCursorMenuItem;
-        internal MenuItem FollowRemoteCursorMenuItem;
-        internal MenuItem FollowRemoteWindowMenuItem;
-        internal MenuItem MuteMenuItem;
-        internal MenuItem DisableClipboardMenuItem;
-        internal MenuItem FileCopyPasteMenuItem;
-        internal MenuItem LockAfterSessionMenuItem;
-        internal MenuItem NewRdpMenuItem;
-        internal MenuItem BlockInputMenuItem;
-        internal MenuItem QualityMonitorMenuItem;
-        internal MenuItem RequestVoiceCallMenuItem;
-        internal Border HeaderChromeBorder;
-        internal TextBlock SessionCaptionTextBlock;
-        internal Border TransportModeBorder;
-        internal TextBlock TransportModeTextBlock;
-        internal TextBlock StatusTextBlock;
-        internal Button QualityStatsToggleButton;
-        internal System.Windows.Shapes.Path QualityChevronPath;
-        internal RotateTransform QualityChevronRotate;
-        internal StackPanel WindowButtonsPanel;
-        internal Button MaximizeHostButton;
-        internal Popup ResolutionPopup;
-        internal Border ResolutionPopupBorder;
-        internal TextBlock ResolutionPopupValueTextBlock;
-        internal Slider ResolutionSlider;
-        internal Canvas ResolutionTickCanvas;
-        internal Button ResolutionApplyButton;
-        internal Grid VideoRoot;
-        internal Image RemoteImage;
-        internal Canvas RemoteCursorOverlay;
-        internal Image RemoteCursorImage;
-        internal Canvas MarkerOverlay;
-        internal Canvas ToolbarLayer;
-        internal Canvas ToolbarSnapGuide;
-        internal System.Windows.Shapes.Rectangle ToolbarSnapLine;
-        internal Button ToolbarPullTab;
-        internal System.Windows.Shapes.Path ToolbarPullChevron;
-        internal Border SessionToolbarBorder;
-        internal Border SessionToolbarBackdropClip;
-        internal FrostBackdrop SessionToolbarFrost;
-        internal Border SessionToolbarContentBorder;
-        internal StackPanel SessionToolbarItems;
-        internal Button ToolbarGrip;
-        internal Button MonitorButton;
-        internal Border MonitorBadgeChrome;
-        internal TextBlock MonitorIndexTextBlock;
-        internal StackPanel MonitorChipPanel;
-        internal Grid CodecWheelHost;
-        internal Button ProtocolBadgeBorder;
-        internal TextBlock ProtocolBadgeTextBlock;
-        internal Popup CodecWheelPopup;
-        internal ContentControl CodecPrevIcon;
-        internal ContentControl CodecCenterIcon;
-        internal ContentControl CodecNextIcon;
-        internal Button QualityCycleButton;
-        internal System.Windows.Shapes.Path QualityBar1;
-        internal System.Windows.Shapes.Path QualityBar2;
-        internal System.Windows.Shapes.Path QualityBar3;
-        internal Button ResolutionModeButton;
-        internal System.Windows.Shapes.Path ResolutionModeIconPath;
-        internal TextBlock ResolutionModeTextBlock;
-        internal Button FullscreenButton;
-        internal System.Windows.Shapes.Path FullscreenIconPath;
-        internal Button DisconnectButton;
-        internal Button ElevationButton;
-        internal Image ElevationShieldImage;
-        internal Image ElevationShieldElevatedImage;
-        internal TextBlock ElevationLabelTextBlock;
-        internal Button CommandLineButton;
-        internal Button FileManagerButton;
-        internal Button ScreenshotButton;
-        internal Button RecordingButton;
-        internal Image RecordingIdleIcon;
-        internal Border RecordingStopMark;
-        internal Button ResolutionChangeButton;
-        internal Button AudioToggleButton;
-        internal System.Windows.Shapes.Path AudioMutedSlashPath;
-        internal Button RemoteCursorToggleButton;
-        internal System.Windows.Shapes.Path RemoteCursorMutedSlashPath;
-        internal Button MarkerButton;
-        internal Image MarkerIdleIcon;
-        internal Image MarkerActiveIcon;
-        internal Border ElevationNoticeCard;
-        internal Border SignalLossOverlay;
-        internal TextBlock SignalLossTextBlock;
-        internal StackPanel PlaceholderPanel;
-        internal Border RecordingStartedToast;
-        internal TextBlock RecordingStartedPathTextBlock;
-        internal Border ChatPanel;
-        internal TextBox ChatInput;
-        internal ListBox ChatList;
-        internal Border TransferPanel;
-        internal TextBlock TransferTitleTextBlock;
-        internal TextBlock TransferDetailsTextBlock;
-        internal TextBlock TransferPathTextBlock;
-        internal ProgressBar TransferProgressBar;
-        internal TextBlock TransferProgressTextBlock;
-        internal Button TransferPauseButton;
-        internal Button TransferCancelButton;
-        internal Border DialogOverlay;
-        internal FrostBackdrop DialogFrost;
-        internal StackPanel DialogBodyPanel;
-        internal Grid DialogHeaderGrid;
-        internal Border DialogIconHost;
-        internal Viewbox DialogIconProgress;
-        internal Viewbox DialogIconLogin;
-        internal Viewbox DialogIconUac;
-        internal Viewbox DialogIconSuccess;
-        internal Viewbox DialogIconScreenshot;
-        internal Viewbox DialogIconError;
-        internal Viewbox DialogIconOffline;
-        internal Viewbox DialogIconLock;
-        internal TextBlock DialogTitleText;
-        internal TextBlock DialogSubtitleText;
-        internal Border DialogBodyCard;
-        internal Border DialogProgress;
-        internal Border DialogProgressFill;
-        internal TranslateTransform DialogProgressTransform;
-        internal TextBlock DialogTextBlock;
-        internal StackPanel PasswordPanel;
-        internal PasswordBox PasswordInput;
-        internal CheckBox RememberPasswordCheck;
-        internal StackPanel TwoFactorPanel;
-        internal TextBox TwoFactorInput;
-        internal CheckBox TrustDeviceCheck;
-        internal StackPanel OsLoginPanel;
-        internal TextBox OsUsernameInput;
-        internal PasswordBox OsPasswordInput;
-        internal TextBlock DialogInlineError;
-        internal StackPanel DialogButtonsPanel;
-        internal Button DialogCancelButton;
-        internal Button DialogOkButton;
-        internal Border SessionPasswordCard;
-        internal TextBlock SessionPasswordTarget;
-        internal Border SessionPasswordBorder;
-        internal PasswordBox SessionPasswordInput;
-        internal TextBlock SessionPasswordHint;
-        internal TextBlock SessionPasswordError;
-        internal CheckBox RememberSessionPasswordCheck;
-        internal Border FooterChromeBorder;
+        /// <summary>Queues work from any thread at the priority DispatcherTimer ticks use.</summary>
+        private void RunInTimerPriority(Action action)
+        {
+            if (Dispatcher.HasShutdownStarted)
+            {
+                return;
+            }
+
+            Dispatcher.BeginInvoke(DispatcherPriority.Background, action);
+        }
+
+        /// <summary>Shows the connection state as the caption's tooltip and logs it.</summary>
+        private void SetConnectionStatus(string status)
+        {
+            WpfClientLog.Info("WPF viewer connection status: " + (status ?? string.Empty));
+            if (SessionCaptionTextBlock != null)
+            {
+                SessionCaptionTextBlock.ToolTip = status;
+            }
+        }
 
         [DllImport("user32.dll", EntryPoint = "GetKeyboardLayoutName", CharSet = CharSet.Unicode)]
         private static extern bool GetKeyboardLayoutName(StringBuilder pwszKLID);

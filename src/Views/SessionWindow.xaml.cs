@@ -130,7 +130,7 @@ namespace DalraVio.Client.Wpf.Views
                 HideDialog();
                 DisableAutoRemoteInputBlockForRecoveredSession("portable-service-running");
                 SuppressAutomaticBlockInput("portable-service-running", 3);
-                RestoreViewerControlState("portable-service-running", restoreKeyboard: true, restoreHostCursor: true);
+                RestoreViewerControlState("portable-service-running", suppressAutoBlockInput: true, releaseRemoteInput: true);
                 QueueDelayedViewerControlRestore("portable-service-running", 900, true, true);
             }
             if (_portableServiceRunning && !wasRunning && _session != null && HasVideoSurface)
@@ -593,8 +593,8 @@ namespace DalraVio.Client.Wpf.Views
             ResetAutoRemoteInputBlockTracking("portable-service-direct-retry", true);
             SuppressAutomaticBlockInput("portable-service-direct-retry", 3);
             RestoreViewerControlState("portable-service-direct-retry-before-reconnect",
-                restoreKeyboard: true,
-                restoreHostCursor: true);
+                suppressAutoBlockInput: true,
+                releaseRemoteInput: true);
             // The reconnect runs only if the bridge accepted the preparation.
             bool accepted = prepared && ReconnectViewer(false);
             if (!accepted)
@@ -602,8 +602,8 @@ namespace DalraVio.Client.Wpf.Views
                 // When refused, input is restored now and again after 900 ms. When accepted, the
                 // host cursor is restored at 1.2 s and 6 s while the new route comes up.
                 RestoreViewerControlState("portable-service-direct-retry-not-accepted",
-                    restoreKeyboard: true,
-                    restoreHostCursor: true);
+                    suppressAutoBlockInput: true,
+                    releaseRemoteInput: true);
                 QueueDelayedViewerControlRestore("portable-service-direct-retry-not-accepted", 900, true, true);
             }
             else
