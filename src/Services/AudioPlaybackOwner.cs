@@ -19,11 +19,10 @@ namespace DalraVio.Client.Wpf.Services
         private readonly int generation;
         private readonly object gate = new object();
         private uint round;
-        private int channels;
         private bool enabled = true, permitted = true, disposed;
-        private IAudioPacketDecoder decoder;
-        private IAudioPlaybackSink sink;
-        private float[] samples;
+        private IAudioPacketDecoder? decoder;
+        private IAudioPlaybackSink? sink;
+        private float[] samples = new float[0];
 
         internal AudioPlaybackOwner(int sessionGeneration)
         {
@@ -58,7 +57,6 @@ namespace DalraVio.Client.Wpf.Services
                                 && int.TryParse(parts[2], NumberStyles.None, CultureInfo.InvariantCulture, out var count) && count is 1 or 2)
                             {
                                 CloseOutput();
-                                channels = count;
                                 samples = new float[MaxFrameSamples * count];
                                 decoder = new OpusPacketDecoder(rate, count);
                                 sink = new WaveOutSink(rate, count);
@@ -69,7 +67,7 @@ namespace DalraVio.Client.Wpf.Services
                                 && TryRound(parts[0], out var packetRound) && packetRound == round)
                             {
                                 var frames = decoder.Decode(Convert.FromBase64String(parts[1]), samples);
-                                if (frames > 0) sink.Write(samples, 0, frames);
+                                if (frames > 0) sink!.Write(samples, 0, frames);
                             }
                             break;
                     }

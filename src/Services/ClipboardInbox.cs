@@ -18,14 +18,14 @@ namespace DalraVio.Client.Wpf.Services
         private sealed class Item
         {
             internal uint Round;
-            internal string Packet;
-            internal Func<bool> StillCurrent;
-            internal Func<uint, string, int> Apply;
-            internal Action<string> Fail;
+            internal string Packet = string.Empty;
+            internal Func<bool>? StillCurrent;
+            internal Func<uint, string, int> Apply = null!;
+            internal Action<string>? Fail;
         }
 
         private readonly object gate = new object();
-        private Item pending;
+        private Item? pending;
         private bool draining;
 
         /// <summary>
@@ -33,7 +33,7 @@ namespace DalraVio.Client.Wpf.Services
         /// failed writes are reported through fail; stillCurrent is asked again right before the
         /// write, and a stale packet is dropped silently.
         /// </summary>
-        internal bool Submit(string payload, Func<bool> stillCurrent, Func<uint, string, int> apply, Action<string> fail)
+        internal bool Submit(string payload, Func<bool>? stillCurrent, Func<uint, string, int> apply, Action<string>? fail)
         {
             if (payload == null || payload.Length > MaximumPayloadChars) return false;
             var colon = payload.IndexOf(':');
@@ -58,7 +58,7 @@ namespace DalraVio.Client.Wpf.Services
         {
             while (true)
             {
-                Item item;
+                Item? item;
                 lock (gate)
                 {
                     item = pending;

@@ -30,7 +30,7 @@ namespace DalraVio.Client.Wpf.Services
                 value = node.Value.Value;
                 return true;
             }
-            value = null;
+            value = null!;
             return false;
         }
 

@@ -7,7 +7,7 @@ namespace DalraVio.Client.Wpf.Services
     internal static class ManagedClipboardReader
     {
         /// <summary>Returns null for empty text, which has nothing to send.</summary>
-        internal static MultiClipboards FromUnicodeText(string text)
+        internal static MultiClipboards? FromUnicodeText(string? text)
         {
             if (string.IsNullOrEmpty(text)) return null;
             return new MultiClipboards { Clipboards = { new Clipboard { Format = ClipboardFormat.Text, Content = ByteString.CopyFromUtf8(text) } } };

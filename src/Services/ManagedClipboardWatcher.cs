@@ -22,8 +22,8 @@ namespace DalraVio.Client.Wpf.Services
         private readonly object gate = new object();
         private readonly HwndSource window;
         private uint ownSequence;
-        private MultiClipboards lastText;
-        private Cliprdr lastFiles;
+        private MultiClipboards? lastText;
+        private Cliprdr? lastFiles;
         private bool disposed;
 
         internal ManagedClipboardWatcher(Func<bool> enabled, Action<MultiClipboards> send, Action<Cliprdr> sendFiles)
@@ -41,7 +41,7 @@ namespace DalraVio.Client.Wpf.Services
         /// An empty packet marks the current clipboard as this program's own write (a remote
         /// update just applied); a non-empty one is content about to be sent.
         /// </summary>
-        internal void RememberLocalWrite(MultiClipboards packet)
+        internal void RememberLocalWrite(MultiClipboards? packet)
         {
             lock (gate)
             {
@@ -50,7 +50,7 @@ namespace DalraVio.Client.Wpf.Services
             }
         }
 
-        internal void RememberLocalWrite(Cliprdr files)
+        internal void RememberLocalWrite(Cliprdr? files)
         {
             lock (gate) lastFiles = files?.Clone();
         }

@@ -18,7 +18,7 @@ namespace DalraVio.Client.Wpf.Services
     /// </summary>
     internal static class ManagedClipboardWriter
     {
-        internal static int ApplyNormalized(string normalized, bool textOnly, Func<bool> stillCurrent)
+        internal static int ApplyNormalized(string? normalized, bool textOnly, Func<bool>? stillCurrent)
         {
             MultiClipboards packet;
             try
@@ -30,8 +30,8 @@ namespace DalraVio.Client.Wpf.Services
                 WpfClientLog.Info("WPF remote clipboard packet is malformed: " + ex.Message);
                 return -1;
             }
-            string text = null;
-            byte[] png = null;
+            string? text = null;
+            byte[]? png = null;
             foreach (var item in packet.Clipboards)
             {
                 if (item.Format == ClipboardFormat.Text && text == null) text = item.Content.ToStringUtf8();
@@ -45,7 +45,7 @@ namespace DalraVio.Client.Wpf.Services
                 : (int)dispatcher.Invoke(new Func<int>(() => Write(text, png, stillCurrent)), DispatcherPriority.Send);
         }
 
-        private static int Write(string text, byte[] png, Func<bool> stillCurrent)
+        private static int Write(string? text, byte[]? png, Func<bool>? stillCurrent)
         {
             if (stillCurrent != null && !stillCurrent()) return 0;
             var data = new DataObject();
