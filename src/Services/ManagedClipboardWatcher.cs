@@ -45,7 +45,14 @@ namespace DalraVio.Client.Wpf.Services
         {
             lock (gate)
             {
-                if (packet == null || packet.Clipboards.Count == 0) ownSequence = GetClipboardSequenceNumber();
+                if (packet == null || packet.Clipboards.Count == 0)
+                {
+                    // The clipboard now holds the peer's content, so a later copy of what was last
+                    // sent must go out again.
+                    ownSequence = GetClipboardSequenceNumber();
+                    lastText = null;
+                    lastFiles = null;
+                }
                 else lastText = packet.Clone();
             }
         }
