@@ -24,10 +24,12 @@ internal static class Program
                 MainInstanceCommandService.RequestShowMainWindow();
             return 0;
         }
-        return new App().Run();
+        var exitCode = new App().Run();
+        ReleaseMainInstance();
+        return exitCode;
     }
 
-    /// <summary>Lets an elevated --take-host start, waiting on the mutex, become the main instance.</summary>
+    /// <summary>Releases the main instance at exit, or early so that an elevated --take-host start waiting on it takes over.</summary>
     internal static void ReleaseMainInstance()
     {
         var mutex = Interlocked.Exchange(ref _mainInstance, null);
