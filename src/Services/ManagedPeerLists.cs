@@ -21,10 +21,12 @@ namespace DalraVio.Client.Wpf.Services
         internal const string FavoriteOptionKey = "wpf-favorite-peers";
         internal const string AddressBookOptionKey = "wpf-address-book";
         private const int MaxRecent = 30;
+        private static readonly TimeSpan DiscoveredLifetime = TimeSpan.FromSeconds(30);
         private static readonly JavaScriptSerializer Json = new JavaScriptSerializer();
         private readonly IClientSettingsFacade _settings;
         private readonly object _gate = new object();
         private readonly ConcurrentDictionary<string, Entry> _discovered = new ConcurrentDictionary<string, Entry>(StringComparer.OrdinalIgnoreCase);
+        private readonly ConcurrentDictionary<string, DateTime> _discoveredSeen = new ConcurrentDictionary<string, DateTime>(StringComparer.OrdinalIgnoreCase);
         private readonly ConcurrentDictionary<string, bool> _online = new ConcurrentDictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
 
         internal ManagedPeerLists(IClientSettingsFacade settings)
@@ -35,7 +37,14 @@ namespace DalraVio.Client.Wpf.Services
         internal string RecentJson() => ToJson(Load(RecentOptionKey), includePassword: false);
         internal string FavoriteJson() => ToJson(Load(FavoriteOptionKey), includePassword: false);
         internal string AddressBookJson() => ToJson(Load(AddressBookOptionKey), includePassword: true);
-        internal string DiscoveredJson() => ToJson(_discovered.Values.OrderBy(peer => peer.Id, StringComparer.OrdinalIgnoreCase).ToList(), includePassword: false);
+
+        /// <summary>The LAN peers that answered a discovery ping in the last 30 seconds.</summary>
+        internal string DiscoveredJson()
+        {
+            var since = DateTime.UtcNow - DiscoveredLifetime;
+            return ToJson(_discovered.Values.Where(peer => _discoveredSeen.TryGetValue(peer.Id, out var seen) && seen >= since)
+                .OrderBy(peer => peer.Id, StringComparer.OrdinalIgnoreCase).ToList(), includePassword: false);
+        }
 
         /// <summary>Moves the peer to the front of the recent list, which keeps the 30 latest.</summary>
         internal void RecordRecent(string id)
@@ -118,8 +127,9 @@ namespace DalraVio.Client.Wpf.Services
         internal void AddDiscovered(string id, string username, string hostname, string platform)
         {
             id = PeerSessionModel.CompactPeerId(id);
-            if (id.Length != 0)
-                _discovered[id] = new Entry { Id = id, Username = username ?? string.Empty, Hostname = hostname ?? string.Empty, Platform = platform ?? string.Empty };
+            if (id.Length == 0) return;
+            _discovered[id] = new Entry { Id = id, Username = username ?? string.Empty, Hostname = hostname ?? string.Empty, Platform = platform ?? string.Empty };
+            _discoveredSeen[id] = DateTime.UtcNow;
         }
 
         internal void SetOnline(IReadOnlyDictionary<string, bool> states)
