@@ -134,6 +134,8 @@ namespace DalraVio.Session
         private static async Task<SocketTransport> AcceptAsync(TcpListener listener, byte[] own, byte[] peer, string session,
             TimeSpan wait, CancellationToken token)
         {
+            // A zero punch timeout waits for no direct link at all.
+            if (wait <= TimeSpan.Zero) return null;
             using (var window = CancellationTokenSource.CreateLinkedTokenSource(token))
             using (window.Token.Register(listener.Stop))
             {
