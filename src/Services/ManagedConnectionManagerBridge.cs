@@ -96,9 +96,8 @@ namespace DalraVio.Client.Wpf.Services
             if (login == null) return;
             HostPermission permissions = connection.Permissions;
             bool authorized = connection.AuthenticationState == HostAuthenticationState.Authorized;
-            // "authorized" is always an empty string here; the authorization state travels in
-            // host_authorized and password_authorized.
-            Emit("add-connection", new { id = connection.Id, peer_id = login.MyId ?? "", name = login.MyName ?? "", authorized = "", file_transfer = login.FileTransfer != null, view_camera = login.ViewCamera != null, terminal = login.Terminal != null, tunnel = login.PortForward == null ? "" : login.PortForward.Host, rdp = false, restart = false, recording = false, keyboard = Has(permissions, HostPermission.Keyboard), clipboard = Has(permissions, HostPermission.Clipboard), audio = Has(permissions, HostPermission.Audio), file = Has(permissions, HostPermission.File), restart_permission = Has(permissions, HostPermission.Restart), recording_permission = Has(permissions, HostPermission.Recording), block_input = Has(permissions, HostPermission.BlockInput), host_authorized = authorized, password_authorized = authorized && connection.AuthorizedByPassword, route = connection.Route ?? "", relay = connection.RelayAddress ?? "" });
+            // The keys are the ones ConnectionManagerWindow.UpsertConnection reads.
+            Emit("add-connection", new { id = connection.Id, peer_id = login.MyId ?? "", name = login.MyName ?? "", authorized, is_file_transfer = login.FileTransfer != null, is_view_camera = login.ViewCamera != null, is_terminal = login.Terminal != null, port_forward = login.PortForward == null ? "" : login.PortForward.Host, rdp = false, restart = Has(permissions, HostPermission.Restart), recording = Has(permissions, HostPermission.Recording), keyboard = Has(permissions, HostPermission.Keyboard), clipboard = Has(permissions, HostPermission.Clipboard), audio = Has(permissions, HostPermission.Audio), file = Has(permissions, HostPermission.File), block_input = Has(permissions, HostPermission.BlockInput), authorized_by_password = authorized && connection.AuthorizedByPassword, route = connection.Route ?? "", relay_server = connection.RelayAddress ?? "" });
         }
         private void Emit(string name, object value)
         {

@@ -121,14 +121,14 @@ namespace DalraVio.Client.Wpf.Services
                 lock (gate)
                 {
                     // Precedence is stopping, then a recorded hub failure, then hub connectivity;
-                    // a released hub (null) reads as Connecting, not Online.
+                    // a released hub (null) reads as Starting, not Connected.
                     return stopping
                         ? LocalHostNetworkState.Stopped
                         : lastFailure != null
                             ? LocalHostNetworkState.Failed
                             : hub != null && hub.IsConnected
-                                ? LocalHostNetworkState.Online
-                                : LocalHostNetworkState.Connecting;
+                                ? LocalHostNetworkState.Connected
+                                : LocalHostNetworkState.Starting;
                 }
             }
         }
@@ -358,7 +358,7 @@ namespace DalraVio.Client.Wpf.Services
             lock (gate)
             {
                 currentHub = hub;
-                // Clearing the field makes NetworkState report Connecting and keeps StopAsync from
+                // Clearing the field makes NetworkState report Starting and keeps StopAsync from
                 // disposing the same hub twice.
                 hub = null;
             }

@@ -34,7 +34,7 @@ namespace DalraVio.Client.Wpf.Services
         }
 
         [ComImport, Guid("2CD2D921-C447-44A7-A13C-4ADABFC247E3"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-        private interface IMFAttributes
+        internal interface IMFAttributes
         {
             [PreserveSig] int GetItem(ref Guid key, IntPtr value);
             [PreserveSig] int GetItemType(ref Guid key, out int type);
@@ -69,7 +69,7 @@ namespace DalraVio.Client.Wpf.Services
         }
 
         [ComImport, Guid("045FA593-8799-42B8-BC8D-8968C6453507"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-        private interface IMFMediaBuffer
+        internal interface IMFMediaBuffer
         {
             [PreserveSig] int Lock(out IntPtr data, out int maximumLength, out int currentLength);
             [PreserveSig] int Unlock();
@@ -79,7 +79,7 @@ namespace DalraVio.Client.Wpf.Services
         }
 
         [ComImport, Guid("C40A00F2-B93A-4D80-AE8C-5A1C634F58E4"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-        private interface IMFSample : IMFAttributes
+        internal interface IMFSample : IMFAttributes
         {
             [PreserveSig] int GetSampleFlags(out int flags);
             [PreserveSig] int SetSampleFlags(int flags);
@@ -284,7 +284,7 @@ namespace DalraVio.Client.Wpf.Services
             if (started) { MFShutdown(); started = false; }
         }
 
-        private static void Throw(int hresult, string operation)
+        internal static void Throw(int hresult, string operation)
         {
             // Only negative HRESULTs are failures; positive success codes pass through.
             if (hresult < 0)
@@ -292,17 +292,17 @@ namespace DalraVio.Client.Wpf.Services
                     Marshal.GetExceptionForHR(hresult));
         }
 
-        private static void Release(object value)
+        internal static void Release(object value)
         {
             // Drops every runtime reference to the COM object at once. Null and non-COM values are
             // ignored.
             if (value != null && Marshal.IsComObject(value)) Marshal.FinalReleaseComObject(value);
         }
 
-        [DllImport("mfplat.dll", ExactSpelling = true)] private static extern int MFStartup(int version, int flags);
-        [DllImport("mfplat.dll", ExactSpelling = true)] private static extern int MFShutdown();
+        [DllImport("mfplat.dll", ExactSpelling = true)] internal static extern int MFStartup(int version, int flags);
+        [DllImport("mfplat.dll", ExactSpelling = true)] internal static extern int MFShutdown();
         [DllImport("mfplat.dll", ExactSpelling = true)] private static extern int MFCreateAttributes(out IMFAttributes attributes, int initialSize);
-        [DllImport("mfplat.dll", ExactSpelling = true)] private static extern int MFCreateMediaType(out IMFMediaType mediaType);
+        [DllImport("mfplat.dll", ExactSpelling = true)] internal static extern int MFCreateMediaType(out IMFMediaType mediaType);
         [DllImport("mf.dll", ExactSpelling = true)] private static extern int MFEnumDeviceSources(IMFAttributes attributes,
             out IntPtr devices, out int count);
         [DllImport("mfreadwrite.dll", ExactSpelling = true)] private static extern int MFCreateSourceReaderFromMediaSource(

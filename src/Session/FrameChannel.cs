@@ -27,8 +27,12 @@ namespace DalraVio.Session
 
         internal FrameChannel(Stream stream) { this.stream = stream; }
 
+        /// <summary>A value both ends of a secured link share and no one else knows (what the host signs).</summary>
+        internal byte[] Binding { get; private set; }
+
         internal void Secure(byte[] secret, bool initiator)
         {
+            Binding = LinkKeys.Hash(secret, new byte[] { 3 });
             sendKey = LinkKeys.Hash(secret, new[] { (byte)(initiator ? 1 : 2) });
             receiveKey = LinkKeys.Hash(secret, new[] { (byte)(initiator ? 2 : 1) });
         }

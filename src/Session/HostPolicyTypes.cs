@@ -27,8 +27,9 @@ namespace DalraVio.Session
     {
         private const string Letters = "abcdefghijkmnpqrstuvwxyz23456789";
         private readonly string salt;
-        private readonly bool useTemporary, usePermanent;
-        private readonly byte[] permanentDigest;
+        private readonly bool useTemporary;
+        private bool usePermanent;
+        private byte[] permanentDigest;
         private readonly int temporaryLength;
         private readonly bool numeric;
 
@@ -61,6 +62,50 @@ namespace DalraVio.Session
             TemporaryPassword = new string(password);
         }
 
-        public void Dispose() => Array.Clear(permanentDigest, 0, permanentDigest.Length);
+        internal string Salt => salt;
+
+        internal bool PermanentEnabled { get { lock (this) return usePermanent && permanentDigest.Length == 32; } }
+
+        internal bool HasPermanentMaterial { get { lock (this) return permanentDigest.Length == 32; } }
+
+        /// <summary>Takes a copy of the new SaltPassword digest; the old one is wiped.</summary>
+        internal void ReplacePermanentPassword(byte[] sha256)
+        {
+            lock (this)
+            {
+                Array.Clear(permanentDigest, 0, permanentDigest.Length);
+                permanentDigest = (byte[])sha256.Clone();
+            }
+        }
+
+        internal void SetPermanentEnabled(bool enabled) { lock (this) usePermanent = enabled; }
+
+        /// <summary>
+        /// True when <paramref name="answer"/> is SHA-256(SaltPassword(password, salt) + challenge) for the
+        /// temporary or the enabled permanent password.
+        /// </summary>
+        internal bool Matches(byte[] answer, string challenge)
+        {
+            if (answer == null || answer.Length != 32) return false;
+            byte[] nonce = System.Text.Encoding.UTF8.GetBytes(challenge);
+            bool match = false;
+            lock (this)
+            {
+                string temporary = useTemporary ? TemporaryPassword : null;
+                if (!string.IsNullOrEmpty(temporary)) match |= Same(LoginCredentials.SaltPassword(temporary, salt), answer, nonce);
+                if (usePermanent && permanentDigest.Length == 32) match |= Same(permanentDigest, answer, nonce);
+            }
+            return match;
+        }
+
+        private static bool Same(byte[] digest, byte[] answer, byte[] nonce)
+        {
+            byte[] expected = LinkKeys.Hash(digest, nonce);
+            int difference = 0;
+            for (int i = 0; i < 32; i++) difference |= expected[i] ^ answer[i];
+            return difference == 0;
+        }
+
+        public void Dispose() { lock (this) Array.Clear(permanentDigest, 0, permanentDigest.Length); }
     }
 }

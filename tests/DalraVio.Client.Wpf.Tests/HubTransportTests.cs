@@ -27,8 +27,7 @@ namespace DalraVio.Client.Wpf.Tests;
 /// </summary>
 public sealed class HubHostFixture : IAsyncLifetime
 {
-    private readonly string home = Path.Combine(Path.GetTempPath(), "dalravio-hub-" + Guid.NewGuid().ToString("N"));
-    private readonly string?[] saved = { Environment.GetEnvironmentVariable("XDG_DATA_HOME"), Environment.GetEnvironmentVariable("XDG_CONFIG_HOME") };
+    private TestHome home = null!;
     internal HubServer Hub = null!;
     internal ManagedRuntimeProfile Profile = null!;
     internal ManagedHubOwner Owner = null!;
@@ -37,13 +36,11 @@ public sealed class HubHostFixture : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(home, "data"));
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, "config"));
-        Hub = HubServer.Start(IPAddress.Loopback, 0);
+        home = new TestHome();
+        Hub = home.Hub;
         Profile = await ManagedRuntimeProfile.OpenAsync();
         TakenId = Profile.LocalId;
-        await Profile.SetOptionAsync(SettingsSchema.Connection, "custom-rendezvous-server", "127.0.0.1:" + Hub.Port);
-        await Profile.SetOptionAsync(SettingsSchema.Connection, "key", Hub.PublicKey);
+        await home.UseHubAsync(Profile);
         var other = new RegisterPk { Id = TakenId, Uuid = ByteString.CopyFromUtf8("another device"), Pk = ByteString.CopyFrom(new byte[32]) };
         (await HubRegistration.ConnectAsync(Route(Hub.PublicKey), other, CancellationToken.None)).Dispose();
         Owner = new ManagedHubOwner(Profile, Accept);
@@ -67,10 +64,7 @@ public sealed class HubHostFixture : IAsyncLifetime
     {
         await Owner.StopAsync();
         await Profile.StopAsync();
-        Hub.Dispose();
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", saved[0]);
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", saved[1]);
-        Directory.Delete(home, true);
+        home.Dispose();
     }
 }
 

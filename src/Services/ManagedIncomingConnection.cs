@@ -1,0 +1,106 @@
+using System;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.Threading;
+using System.Threading.Tasks;
+using DalraVio.Session;
+using Hbb;
+
+namespace DalraVio.Client.Wpf.Services
+{
+    /// <summary>One incoming session as the connection manager and the desktop host see it.</summary>
+    internal sealed class ManagedIncomingConnection : IDisposable
+    {
+        private readonly CancellationTokenSource linked;
+        private volatile bool videoDeferred;
+
+        internal ManagedIncomingConnection(HostSession host, CancellationTokenSource linked, HostPermission permissions,
+            ManagedRuntimeProfile runtime, string route, string relayAddress)
+        {
+            Host = host ?? throw new ArgumentNullException(nameof(host));
+            this.linked = linked ?? throw new ArgumentNullException(nameof(linked));
+            Lifetime = linked.Token;
+            Runtime = runtime;
+            Route = route;
+            RelayAddress = relayAddress;
+        }
+
+        internal int Id { get; set; }
+        internal HostSession Host { get; }
+        internal ManagedRuntimeProfile Runtime { get; }
+        /// <summary>Ends when the session closes.</summary>
+        internal CancellationToken Lifetime { get; }
+        internal string Route { get; }
+        internal string RelayAddress { get; }
+        internal LoginRequest Login { get; private set; }
+        internal HostPermission Permissions => Host.Permissions;
+        internal HostAuthenticationState AuthenticationState { get; private set; }
+        internal bool AuthorizedByPassword { get; private set; }
+        /// <summary>Desktop video is held back while an elevated process takes over.</summary>
+        internal bool DesktopVideoDeferred => videoDeferred;
+
+        internal void UpdateAuthentication(HostAuthenticationResult result, LoginRequest login)
+        {
+            Login = login;
+            AuthenticationState = result.State;
+            AuthorizedByPassword = result.ByPassword;
+        }
+
+        internal Task ApproveAsync() => Host.ApproveAsync(Lifetime);
+
+        internal void Close()
+        {
+            try { linked.Cancel(); }
+            catch (ObjectDisposedException) { }
+        }
+
+        internal void DeferDesktopVideoForElevation() => videoDeferred = true;
+
+        internal void ResumeDeferredDesktopVideo() => videoDeferred = false;
+
+        /// <summary>
+        /// Starts this program elevated with --take-host so it takes the host role over; false when already elevated or
+        /// the user declined the UAC prompt. <paramref name="silent"/> is kept for the callers (they pass false).
+        /// </summary>
+        internal Task<bool> RequestLocalElevationAsync(bool silent, CancellationToken token) => Task.Run(() =>
+        {
+            if (WindowsElevation.IsElevated()) return false;
+            try
+            {
+                using (Process.Start(new ProcessStartInfo(Process.GetCurrentProcess().MainModule.FileName, "--take-host")
+                { UseShellExecute = true, Verb = "runas" }))
+                    return true;
+            }
+            catch (Win32Exception error)
+            {
+                WpfClientLog.Info("Elevated take-host start declined: " + error.Message);
+                return false;
+            }
+        }, token);
+
+        internal Task SendChatAsync(string text)
+            => Host.SendAsync(new Message { Misc = new Misc { ChatMessage = new ChatMessage { Text = text } } }, HostPermission.None, Lifetime);
+
+        /// <summary>Switches a permission and tells the controller about those it shows.</summary>
+        internal Task SetPermissionAsync(HostPermission permission, bool enabled)
+        {
+            Host.SetPermission(permission, enabled);
+            PermissionInfo.Types.Permission shown;
+            switch (permission)
+            {
+                case HostPermission.Keyboard: shown = PermissionInfo.Types.Permission.Keyboard; break;
+                case HostPermission.Clipboard: shown = PermissionInfo.Types.Permission.Clipboard; break;
+                case HostPermission.Audio: shown = PermissionInfo.Types.Permission.Audio; break;
+                case HostPermission.File: shown = PermissionInfo.Types.Permission.File; break;
+                case HostPermission.Recording: shown = PermissionInfo.Types.Permission.Recording; break;
+                case HostPermission.BlockInput: shown = PermissionInfo.Types.Permission.BlockInput; break;
+                default: return Task.CompletedTask;
+            }
+            if (AuthenticationState != HostAuthenticationState.Authorized) return Task.CompletedTask;
+            return Host.SendAsync(new Message { Misc = new Misc { PermissionInfo = new PermissionInfo { Permission = shown, Enabled = enabled } } },
+                HostPermission.None, Lifetime);
+        }
+
+        public void Dispose() => Close();
+    }
+}

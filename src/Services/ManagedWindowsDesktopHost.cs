@@ -1,0 +1,297 @@
+using System;
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Threading;
+using System.Threading.Tasks;
+using DalraVio.Session;
+using Google.Protobuf;
+using Hbb;
+
+namespace DalraVio.Client.Wpf.Services
+{
+    /// <summary>
+    /// What this Windows desktop offers incoming sessions: H.264 video of the primary monitor (or the camera), cursor,
+    /// keyboard and mouse, clipboard text, files, terminal, screenshots and the marker pen, each behind its permission.
+    /// </summary>
+    internal sealed class ManagedWindowsDesktopHost
+    {
+        private const int FramesPerSecond = 15;
+        private static readonly bool OnWindows = Environment.OSVersion.Platform == PlatformID.Win32NT;
+        private readonly Func<IPAddress, bool> admitAddress;
+        private readonly Func<HostTrustedDevice, CancellationToken, Task> saveTrustedDevice;
+        private readonly Action<Exception> failure;
+        private readonly ConcurrentDictionary<ManagedIncomingConnection, Served> served = new ConcurrentDictionary<ManagedIncomingConnection, Served>();
+
+        internal ManagedWindowsDesktopHost(Func<IPAddress, bool> admitAddress, Func<HostTrustedDevice, CancellationToken, Task> saveTrustedDevice,
+            Action<Exception> failure)
+        {
+            this.admitAddress = admitAddress ?? throw new ArgumentNullException(nameof(admitAddress));
+            this.saveTrustedDevice = saveTrustedDevice ?? throw new ArgumentNullException(nameof(saveTrustedDevice));
+            this.failure = failure ?? throw new ArgumentNullException(nameof(failure));
+        }
+
+        /// <summary>Loads the H.264 encoder in the background so the session taken over after elevation starts its video sooner.</summary>
+        internal static void PrewarmEncoderFromReconnectGrant()
+        {
+            if (!OnWindows) return;
+            Task.Run(() =>
+            {
+                try { new HostVideoEncoder(64, 64, FramesPerSecond).Dispose(); }
+                catch (Exception error) { WpfClientLog.Info("H.264 encoder prewarm failed: " + error.Message); }
+            });
+        }
+
+        internal ManagedHostRuntimeConfiguration CreateConfiguration() => new ManagedHostRuntimeConfiguration
+        {
+            AdmitAddress = admitAddress,
+            ValidateLogin = (login, token) => Task.FromResult(IncomingPeerIdPolicy.Allows(login.MyId) ? "" : "Connection not allowed"),
+            Activate = (login, token) => Task.FromResult(Describe()),
+            SaveTrustedDevice = saveTrustedDevice,
+            Receive = ReceiveAsync,
+            AuthenticationChanged = AuthenticationChangedAsync,
+            Failure = failure
+        };
+
+        private static PeerInfo Describe()
+        {
+            var info = new PeerInfo
+            {
+                Username = Environment.UserName, Hostname = Environment.MachineName, Platform = "Windows",
+                Version = ClientProductInfo.Version, Encoding = new SupportedEncoding { H264 = true }
+            };
+            foreach (HostDisplay display in HostDisplay.Enumerate())
+                info.Displays.Add(new DisplayInfo
+                {
+                    X = display.X, Y = display.Y, Width = display.Width, Height = display.Height, Name = display.Name, Online = true,
+                    OriginalResolution = new Resolution { Width = display.Width, Height = display.Height }, Scale = 1
+                });
+            return info;
+        }
+
+        private Task AuthenticationChangedAsync(ManagedIncomingConnection connection, HostAuthenticationResult result, LoginRequest login)
+        {
+            if (result.State != HostAuthenticationState.Authorized || served.ContainsKey(connection)) return Task.CompletedTask;
+            var session = new Served(connection);
+            if (!served.TryAdd(connection, session)) { session.Dispose(); return Task.CompletedTask; }
+            connection.Lifetime.Register(() => { if (served.TryRemove(connection, out Served ended)) ended.Dispose(); });
+            WpfClientLog.Info("Incoming session " + connection.Id + " admitted; gpu " + HostGpuInfo.Current);
+            bool desktop = login.FileTransfer == null && login.PortForward == null && login.Terminal == null;
+            if (OnWindows && desktop) session.Video = Task.Run(() => StreamAsync(connection, session, login.ViewCamera != null));
+            return Task.CompletedTask;
+        }
+
+        private static bool Allowed(HostApplicationPacket packet, HostPermission permission)
+        {
+            try { packet.DemandCurrent(permission); return true; }
+            catch (UnauthorizedAccessException) { return false; }
+        }
+
+        private async Task ReceiveAsync(ManagedIncomingConnection connection, HostApplicationPacket packet)
+        {
+            if (!served.TryGetValue(connection, out Served session)) return;
+            Message message = packet.Message;
+            CancellationToken token = connection.Lifetime;
+            switch (message.UnionCase)
+            {
+                case Message.UnionOneofCase.FileAction:
+                case Message.UnionOneofCase.FileResponse:
+                    if (Allowed(packet, HostPermission.File)) await session.Files.HandleAsync(message, token).ConfigureAwait(false);
+                    else if (message.FileAction != null)
+                        await connection.Host.SendAsync(new Message
+                        {
+                            FileResponse = new FileResponse { Error = new FileTransferError { Error = "No permission of file transfer" } }
+                        }, HostPermission.None, token).ConfigureAwait(false);
+                    break;
+                case Message.UnionOneofCase.MouseEvent:
+                    if (Allowed(packet, HostPermission.Keyboard)) HostInput.Mouse(message.MouseEvent);
+                    break;
+                case Message.UnionOneofCase.KeyEvent:
+                    if (Allowed(packet, HostPermission.Keyboard)) HostInput.Key(message.KeyEvent);
+                    break;
+                case Message.UnionOneofCase.Clipboard:
+                    if (Allowed(packet, HostPermission.Clipboard) && message.Clipboard.Format == ClipboardFormat.Text)
+                        HostInput.SetClipboardText(message.Clipboard.Content.ToStringUtf8());
+                    break;
+                case Message.UnionOneofCase.TerminalAction:
+                    if (Allowed(packet, HostPermission.Terminal)) await session.TerminalAsync(message.TerminalAction).ConfigureAwait(false);
+                    break;
+                case Message.UnionOneofCase.ScreenshotRequest:
+                    await connection.Host.SendAsync(new Message { ScreenshotResponse = HostScreenshot.Build(message.ScreenshotRequest) },
+                        HostPermission.None, token).ConfigureAwait(false);
+                    break;
+                case Message.UnionOneofCase.Misc:
+                    Misc misc = message.Misc;
+                    if (misc.RefreshVideo) session.KeyFrameWanted = true;
+                    else if (misc.AeroMarkerEvent != null && OnWindows) session.ApplyMarker(misc.AeroMarkerEvent);
+                    else if (misc.RestartRemoteDevice && Allowed(packet, HostPermission.Restart) && OnWindows)
+                        Process.Start(new ProcessStartInfo("shutdown.exe", "/r /t 0") { UseShellExecute = false, CreateNoWindow = true })?.Dispose();
+                    else if (misc.ElevationRequest != null) await connection.RequestLocalElevationAsync(false, token).ConfigureAwait(false);
+                    break;
+            }
+        }
+
+        /// <summary>Captures, encodes and sends frames until the session ends; a deferred session sends none.</summary>
+        private static async Task StreamAsync(ManagedIncomingConnection connection, Served session, bool camera)
+        {
+            CancellationToken token = connection.Lifetime;
+            HostVideoEncoder encoder = null;
+            ManagedWindowsCameraSource source = null;
+            var clock = Stopwatch.StartNew();
+            try
+            {
+                if (camera) source = ManagedWindowsCameraSource.OpenFirst();
+                while (true)
+                {
+                    await Task.Delay(1000 / FramesPerSecond, token).ConfigureAwait(false);
+                    if (connection.DesktopVideoDeferred) continue;
+                    byte[] pixels;
+                    int width, height;
+                    if (camera)
+                    {
+                        pixels = source.ReadFrame();
+                        width = source.Width;
+                        height = source.Height;
+                    }
+                    else
+                    {
+                        HostDisplay display = HostDisplay.Enumerate().FirstOrDefault();
+                        if (display == null || !HostDesktopStill.TryCopy(display, out pixels, out width, out height)) continue;
+                        session.SetMarkerBounds(display.X, display.Y, width, height);
+                        HostInput.CursorPosition(out int x, out int y);
+                        session.Cursor.Observe(new HostCaptureObservation { PointerX = x, PointerY = y });
+                    }
+                    if (encoder == null || encoder.Width != (width & ~1) || encoder.Height != (height & ~1) || session.KeyFrameWanted)
+                    {
+                        session.KeyFrameWanted = false;
+                        encoder?.Dispose();
+                        encoder = new HostVideoEncoder(width & ~1, height & ~1, FramesPerSecond);
+                    }
+                    EncodedVideoFrames frames = encoder.Encode(pixels, width * 4, clock.ElapsedMilliseconds);
+                    if (frames.Frames.Count != 0)
+                        await connection.Host.SendAsync(new Message { VideoFrame = new VideoFrame { H264S = frames } },
+                            camera ? HostPermission.Camera : HostPermission.None, token).ConfigureAwait(false);
+                }
+            }
+            catch (Exception error) when (error is OperationCanceledException || error is ObjectDisposedException) { }
+            catch (Exception error) { WpfClientLog.Error("Incoming session video stopped.", error); }
+            finally
+            {
+                encoder?.Dispose();
+                source?.Dispose();
+            }
+        }
+
+        /// <summary>The helpers one admitted session uses; disposed when the session ends.</summary>
+        private sealed class Served : IDisposable
+        {
+            private readonly ManagedIncomingConnection connection;
+            private readonly IncomingSessionWakeLockService wakeLock;
+            private readonly ConcurrentDictionary<int, Process> terminals = new ConcurrentDictionary<int, Process>();
+
+            internal Served(ManagedIncomingConnection connection)
+            {
+                this.connection = connection;
+                Files = new HostIncomingFileOwner((message, token) => connection.Host.SendAsync(message, HostPermission.File, token));
+                Cursor = new HostCursorPublisher(connection.Host, () => true);
+                wakeLock = IncomingSessionWakeLockService.AcquireIfEnabled(connection.Runtime);
+            }
+
+            internal HostIncomingFileOwner Files { get; }
+            internal HostCursorPublisher Cursor { get; }
+            /// <summary>Typed object so that sessions without a desktop (and tests without WPF) never load the overlay type.</summary>
+            private object marker;
+            private HostMarkerOverlay Pen => (HostMarkerOverlay)(marker ?? (marker = new HostMarkerOverlay()));
+            internal void ApplyMarker(AeroMarkerEvent pen) => Pen.Apply(pen);
+            internal void SetMarkerBounds(int x, int y, int width, int height) => Pen.SetCaptureBounds(x, y, width, height);
+            internal Task Video { get; set; }
+            internal volatile bool KeyFrameWanted;
+
+            /// <summary>A terminal is the platform's command interpreter with redirected streams.</summary>
+            internal async Task TerminalAsync(TerminalAction action)
+            {
+                switch (action.UnionCase)
+                {
+                    case TerminalAction.UnionOneofCase.Open:
+                        int id = action.Open.TerminalId;
+                        var opened = new TerminalOpened { TerminalId = id };
+                        try
+                        {
+                            var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("ComSpec") ?? (OnWindows ? "cmd.exe" : "/bin/sh"))
+                            {
+                                UseShellExecute = false, CreateNoWindow = true, RedirectStandardInput = true,
+                                RedirectStandardOutput = true, RedirectStandardError = true,
+                                WorkingDirectory = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile)
+                            };
+                            Process process = Process.Start(start);
+                            terminals[id] = process;
+                            opened.Success = true;
+                            opened.Pid = (uint)process.Id;
+                            await SendTerminalAsync(new TerminalResponse { Opened = opened }).ConfigureAwait(false);
+                            Task output = PumpAsync(id, process.StandardOutput.BaseStream), errors = PumpAsync(id, process.StandardError.BaseStream);
+                            _ = Task.Run(async () =>
+                            {
+                                await Task.WhenAll(output, errors).ConfigureAwait(false);
+                                process.WaitForExit();
+                                if (terminals.TryRemove(id, out _))
+                                    await SendTerminalAsync(new TerminalResponse { Closed = new TerminalClosed { TerminalId = id, ExitCode = process.ExitCode } }).ConfigureAwait(false);
+                                process.Dispose();
+                            });
+                        }
+                        catch (Exception error) when (error is System.ComponentModel.Win32Exception || error is InvalidOperationException)
+                        {
+                            opened.Message = error.Message;
+                            await SendTerminalAsync(new TerminalResponse { Opened = opened }).ConfigureAwait(false);
+                        }
+                        break;
+                    case TerminalAction.UnionOneofCase.Data:
+                        if (terminals.TryGetValue(action.Data.TerminalId, out Process input))
+                        {
+                            Stream stdin = input.StandardInput.BaseStream;
+                            action.Data.Data.WriteTo(stdin);
+                            await stdin.FlushAsync().ConfigureAwait(false);
+                        }
+                        break;
+                    case TerminalAction.UnionOneofCase.Close:
+                        if (terminals.TryGetValue(action.Close.TerminalId, out Process closing)) Stop(closing);
+                        break;
+                }
+            }
+
+            private async Task PumpAsync(int id, Stream stream)
+            {
+                byte[] buffer = new byte[16384];
+                try
+                {
+                    int read;
+                    while ((read = await stream.ReadAsync(buffer, 0, buffer.Length).ConfigureAwait(false)) > 0)
+                        await SendTerminalAsync(new TerminalResponse
+                        {
+                            Data = new TerminalData { TerminalId = id, Data = ByteString.CopyFrom(buffer, 0, read) }
+                        }).ConfigureAwait(false);
+                }
+                catch (Exception error) when (error is IOException || error is ObjectDisposedException || error is OperationCanceledException
+                    || error is UnauthorizedAccessException || error is InvalidOperationException) { }
+            }
+
+            private Task SendTerminalAsync(TerminalResponse response)
+                => connection.Host.SendAsync(new Message { TerminalResponse = response }, HostPermission.Terminal, connection.Lifetime);
+
+            private static void Stop(Process process)
+            {
+                try { if (!process.HasExited) process.Kill(); }
+                catch (Exception error) when (error is InvalidOperationException || error is System.ComponentModel.Win32Exception) { }
+            }
+
+            public void Dispose()
+            {
+                foreach (Process process in terminals.Values) Stop(process);
+                Files.Dispose();
+                (marker as IDisposable)?.Dispose();
+                wakeLock.Dispose();
+            }
+        }
+    }
+}

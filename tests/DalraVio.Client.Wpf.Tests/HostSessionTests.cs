@@ -1,0 +1,202 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using DalraVio.Client.Wpf.Infrastructure;
+using DalraVio.Client.Wpf.Services;
+using DalraVio.Session;
+using DalraVio.Settings;
+using Google.Protobuf;
+using Hbb;
+using Org.BouncyCastle.Math.EC.Rfc8032;
+using Xunit;
+
+namespace DalraVio.Client.Wpf.Tests;
+
+/// <summary>The host runtime started as App starts it (approve-mode "both"), registered with the hub stand-in.</summary>
+public sealed class HostRuntimeFixture : IAsyncLifetime
+{
+    private TestHome home = null!;
+    internal ManagedHostRuntimeOwner Runtime = null!;
+    internal readonly ConcurrentQueue<KeyValuePair<string, string>> Events = new ConcurrentQueue<KeyValuePair<string, string>>();
+
+    public async Task InitializeAsync()
+    {
+        home = new TestHome();
+        ManagedRuntimeProfile profile = await ManagedRuntimeProfile.OpenAsync();
+        await home.UseHubAsync(profile);
+        await profile.SetOptionAsync(SettingsSchema.Connection, "approve-mode", "both");
+        await profile.StopAsync();
+        Runtime = await ManagedHostRuntimeOwner.StartAsync(
+            new ManagedWindowsDesktopHost(address => address != null, (_, token) => Task.CompletedTask, error => { }).CreateConfiguration());
+        Runtime.ConnectionManager.Start((name, json) => Events.Enqueue(new KeyValuePair<string, string>(name, json)));
+        for (int i = 0; i < 200 && Runtime.NetworkState != LocalHostNetworkState.Connected; i++) await Task.Delay(50);
+    }
+
+    internal string Folder => home.Folder;
+
+    /// <summary>Opens a controller link, checks the host's identity proof and returns the login challenge.</summary>
+    internal async Task<(PeerConnection link, Hash hash)> ConnectAsync(CancellationToken token)
+    {
+        var route = new PeerConnectOptions
+        {
+            Hub = "127.0.0.1:" + home.Hub.Port, HubKey = home.Hub.PublicKey, LocalId = "100000001", PeerId = Runtime.LocalId, ForceRelay = true
+        };
+        PeerConnection link = await PeerConnector.ConnectAsync(route, token);
+        Hash hash = (await NextAsync(link, m => m.Hash != null, token)).Hash;
+        byte[] signed = HostSession.SignedText(link.Transport.Frames.Binding, hash.Challenge);
+        Assert.True(Ed25519.Verify(hash.Signature.ToByteArray(), 0, link.PeerPublicKey, 0, signed, 0, signed.Length));
+        return (link, hash);
+    }
+
+    internal static Task LoginAsync(PeerConnection link, Hash hash, string? password, CancellationToken token)
+    {
+        var login = new LoginRequest { MyId = "100000001", MyName = "operator" };
+        if (password != null)
+            login.Password = ByteString.CopyFrom(LinkKeys.Hash(LoginCredentials.SaltPassword(password, hash.Salt), Encoding.UTF8.GetBytes(hash.Challenge)));
+        return link.Transport.Frames.SendAsync(new Message { LoginRequest = login }, token);
+    }
+
+    internal static async Task<Message> NextAsync(PeerConnection link, Func<Message, bool> wanted, CancellationToken token)
+    {
+        while (true)
+        {
+            Message message = await link.Transport.Frames.ReceiveAsync(Message.Parser, token) ?? throw new EndOfStreamException();
+            if (wanted(message)) return message;
+        }
+    }
+
+    /// <summary>The latest connection-manager event named <paramref name="name"/> that matches, waited for up to 10 s.</summary>
+    internal async Task<string> EventAsync(string name, Func<string, bool> matches)
+    {
+        for (int i = 0; i < 200; i++)
+        {
+            string? found = Events.Where(e => e.Key == name && matches(e.Value)).Select(e => e.Value).LastOrDefault();
+            if (found != null) return found;
+            await Task.Delay(50);
+        }
+        throw new TimeoutException("No " + name + " event.");
+    }
+
+    public async Task DisposeAsync()
+    {
+        await Runtime.StopAsync();
+        home.Dispose();
+    }
+}
+
+public class HostSessionTests : IClassFixture<HostRuntimeFixture>
+{
+    private readonly HostRuntimeFixture host;
+
+    public HostSessionTests(HostRuntimeFixture host) => this.host = host;
+
+    private static bool Login(Message m) => m.LoginResponse != null;
+
+    [Fact]
+    public async Task The_right_password_gives_peer_info_after_a_wrong_one_is_refused_and_files_cross_both_ways()
+    {
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+        var (link, hash) = await host.ConnectAsync(timeout.Token);
+        using (link)
+        {
+            await HostRuntimeFixture.LoginAsync(link, hash, "wrong", timeout.Token);
+            Assert.Equal("Wrong Password", (await HostRuntimeFixture.NextAsync(link, Login, timeout.Token)).LoginResponse.Error);
+            await HostRuntimeFixture.LoginAsync(link, hash, host.Runtime.TemporaryPassword, timeout.Token);
+            Assert.Equal("Windows", (await HostRuntimeFixture.NextAsync(link, Login, timeout.Token)).LoginResponse.PeerInfo.Platform);
+
+            string folder = Path.Combine(host.Folder, "shared");
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "present.txt"), "here");
+            await link.Transport.Frames.SendAsync(new Message { FileAction = new FileAction { ReadDir = new ReadDir { Path = folder } } }, timeout.Token);
+            FileDirectory listing = (await HostRuntimeFixture.NextAsync(link, m => m.FileResponse?.Dir != null, timeout.Token)).FileResponse.Dir;
+            Assert.Equal(new[] { "present.txt" }, listing.Entries.Select(e => e.Name));
+
+            var receive = new FileTransferReceiveRequest { Id = 7, Path = Path.Combine(folder, "upload") };
+            receive.Files.Add(new FileEntry { Name = "sub/sent.txt", Size = 5, EntryType = FileType.File });
+            await link.Transport.Frames.SendAsync(new Message { FileAction = new FileAction { Receive = receive } }, timeout.Token);
+            await link.Transport.Frames.SendAsync(new Message { FileResponse = new FileResponse { Digest = new FileTransferDigest { Id = 7, FileSize = 5, LastModified = 1700000000 } } }, timeout.Token);
+            FileTransferSendConfirmRequest confirm = (await HostRuntimeFixture.NextAsync(link, m => m.FileAction?.SendConfirm != null, timeout.Token)).FileAction.SendConfirm;
+            Assert.Equal(0u, confirm.OffsetBlk);
+            foreach (string part in new[] { "hello", "" })
+                await link.Transport.Frames.SendAsync(new Message { FileResponse = new FileResponse { Block = new FileTransferBlock { Id = 7, Data = ByteString.CopyFromUtf8(part) } } }, timeout.Token);
+            await link.Transport.Frames.SendAsync(new Message { FileResponse = new FileResponse { Done = new FileTransferDone { Id = 7, FileNum = 1 } } }, timeout.Token);
+            string sent = Path.Combine(folder, "upload", "sub", "sent.txt");
+            for (int i = 0; i < 100 && !(File.Exists(sent) && File.GetLastWriteTimeUtc(sent).Year == 2023); i++) await Task.Delay(50);
+            Assert.Equal("hello", File.ReadAllText(sent));
+        }
+    }
+
+    [Fact]
+    public async Task A_login_without_password_waits_for_the_click_and_a_rejected_peer_is_closed()
+    {
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+        var (approved, hash) = await host.ConnectAsync(timeout.Token);
+        int id;
+        using (approved)
+        {
+            await HostRuntimeFixture.LoginAsync(approved, hash, null, timeout.Token);
+            string pending = await host.EventAsync("add-connection", json => !JsonValueReader.GetBool(json, "authorized"));
+            Task<Message> answer = HostRuntimeFixture.NextAsync(approved, Login, timeout.Token);
+            await Task.Delay(300);
+            Assert.False(answer.IsCompleted);
+            id = JsonValueReader.GetInt(pending, "id");
+            Assert.True(host.Runtime.ConnectionManager.Authorize(id));
+            Assert.NotNull((await answer).LoginResponse.PeerInfo);
+            await host.EventAsync("add-connection", json => JsonValueReader.GetInt(json, "id") == id && JsonValueReader.GetBool(json, "authorized"));
+
+            // Chat reaches the connection manager; a packet whose permission is switched off is refused.
+            await approved.Transport.Frames.SendAsync(new Message { Misc = new Misc { ChatMessage = new ChatMessage { Text = "hello host" } } }, timeout.Token);
+            await host.EventAsync("new-message", json => JsonValueReader.GetString(json, "text") == "hello host");
+            Assert.True(host.Runtime.ConnectionManager.SwitchPermission(id, "file", false));
+            PermissionInfo shown = (await HostRuntimeFixture.NextAsync(approved, m => m.Misc?.PermissionInfo != null, timeout.Token)).Misc.PermissionInfo;
+            Assert.Equal((PermissionInfo.Types.Permission.File, false), (shown.Permission, shown.Enabled));
+            await approved.Transport.Frames.SendAsync(new Message { FileAction = new FileAction { ReadDir = new ReadDir { Path = host.Folder } } }, timeout.Token);
+            Assert.NotNull((await HostRuntimeFixture.NextAsync(approved, m => m.FileResponse != null, timeout.Token)).FileResponse.Error);
+        }
+
+        var (rejected, second) = await host.ConnectAsync(timeout.Token);
+        using (rejected)
+        {
+            await HostRuntimeFixture.LoginAsync(rejected, second, null, timeout.Token);
+            string pending = await host.EventAsync("add-connection", json => JsonValueReader.GetInt(json, "id") > id);
+            Assert.True(host.Runtime.ConnectionManager.Remove(JsonValueReader.GetInt(pending, "id")), pending);
+            await Assert.ThrowsAnyAsync<Exception>(() => HostRuntimeFixture.NextAsync(rejected, m => false, timeout.Token));
+            Assert.False(timeout.IsCancellationRequested);
+        }
+    }
+}
+
+public class HostAttemptLimitTests : IClassFixture<HostRuntimeFixture>
+{
+    private readonly HostRuntimeFixture host;
+
+    public HostAttemptLimitTests(HostRuntimeFixture host) => this.host = host;
+
+    [Fact]
+    public async Task Repeated_wrong_passwords_block_the_address_even_for_the_right_password()
+    {
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+        for (int attempt = 0; attempt < 5; attempt++)
+        {
+            var (link, hash) = await host.ConnectAsync(timeout.Token);
+            using (link)
+            {
+                await HostRuntimeFixture.LoginAsync(link, hash, "wrong" + attempt, timeout.Token);
+                Assert.Equal("Wrong Password", (await HostRuntimeFixture.NextAsync(link, m => m.LoginResponse != null, timeout.Token)).LoginResponse.Error);
+            }
+        }
+        var (blocked, challenge) = await host.ConnectAsync(timeout.Token);
+        using (blocked)
+        {
+            await HostRuntimeFixture.LoginAsync(blocked, challenge, host.Runtime.TemporaryPassword, timeout.Token);
+            LoginResponse refused = (await HostRuntimeFixture.NextAsync(blocked, m => m.LoginResponse != null, timeout.Token)).LoginResponse;
+            Assert.Null(refused.PeerInfo);
+            Assert.Equal("Too many wrong password attempts", refused.Error);
+        }
+    }
+}
