@@ -200,3 +200,37 @@ public class HostAttemptLimitTests : IClassFixture<HostRuntimeFixture>
         }
     }
 }
+
+public class HostRuntimeServiceTests : IClassFixture<HostRuntimeFixture>
+{
+    private readonly HostRuntimeFixture host;
+
+    public HostRuntimeServiceTests(HostRuntimeFixture host) => this.host = host;
+
+    [Fact]
+    public async Task Lan_discovery_answers_a_ping_with_the_host_id()
+    {
+        using var client = new System.Net.Sockets.UdpClient(System.Net.Sockets.AddressFamily.InterNetwork);
+        byte[] ping = new RendezvousMessage { PeerDiscovery = new PeerDiscovery { Cmd = "ping" } }.ToByteArray();
+        await client.SendAsync(ping, ping.Length, new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, ManagedLanDiscoveryOwner.Port));
+        var reply = client.ReceiveAsync();
+        Assert.Same(reply, await Task.WhenAny(reply, Task.Delay(5000)));
+        PeerDiscovery pong = RendezvousMessage.Parser.ParseFrom(reply.Result.Buffer).PeerDiscovery;
+        Assert.Equal(("pong", host.Runtime.LocalId), (pong.Cmd, pong.Id));
+    }
+
+    [Fact]
+    public void Keep_awake_option_holds_the_display_lock_until_it_is_turned_off()
+    {
+        IClientSettingsFacade settings = host.Runtime.ClientSettings;
+        settings.SetOption(RunningWakeLockService.OptionKey, "Y");
+        RunningWakeLockService.Refresh(settings);
+        Assert.True(DisplayWakeLock.IsHeld);
+        Assert.True(RunningWakeLockService.TryReapply());
+
+        settings.SetOption(RunningWakeLockService.OptionKey, "N");
+        RunningWakeLockService.Refresh(settings);
+        // Only an open incoming session may still hold it.
+        Assert.Equal(IncomingSessionWakeLockService.HasActive, DisplayWakeLock.IsHeld);
+    }
+}
