@@ -1017,7 +1017,7 @@ namespace DalraVio.Client.Wpf.Services
                 packet.Display <= int.MaxValue && packet.Reserved == 0 &&
                 (packet.Flags & ~SupportedMask) == 0 &&
                 packet.Length != UIntPtr.Zero &&
-                packet.Length.ToUInt64() <= MaximumEncodedPacketBytes &&
+                (ulong)packet.Length <= MaximumEncodedPacketBytes &&
                 packet.Data != IntPtr.Zero;
         }
 

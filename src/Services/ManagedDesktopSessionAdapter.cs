@@ -261,7 +261,7 @@ namespace DalraVio.Client.Wpf.Services
                 }
             }, total);
         }
-        internal bool SendGuarded(Hbb.Message value, ulong expectedEpoch, Func<bool> current, Action<bool> completed)
+        internal bool SendGuarded(Hbb.Message value, ulong expectedEpoch, Func<bool> current, Action<bool> completed = null)
         {
             if (value == null || expectedEpoch == 0 ||
                 value.CalculateSize() > 33554416)

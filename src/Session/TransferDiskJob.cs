@@ -82,7 +82,8 @@ namespace DalraVio.Session
 
         internal void SetManifest(RepeatedField<FileEntry> files) { lock (gate) manifest = files.Select(file => file.Clone()).ToList(); }
 
-        private string Target(int number)
+        /// <summary>Where file <paramref name="number"/> of the manifest lives on this side.</summary>
+        internal string Target(int number)
         {
             if (number < 0 || number >= manifest.Count) throw new InvalidDataException("No such file in the job.");
             string name = manifest[number].Name;
