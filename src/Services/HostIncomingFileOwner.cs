@@ -157,7 +157,7 @@ namespace DalraVio.Client.Wpf.Services
         /// The host reads the tree here; registering the job hands it to PumpAsync, which then
         /// streams digests and blocks on its own.
         /// </summary>
-        private Task StartSendAsync(Hbb.FileTransferSendRequest request, CancellationToken token)
+        private async Task StartSendAsync(Hbb.FileTransferSendRequest request, CancellationToken token)
         {
             // The count is read without the lock, so two concurrent starts can both pass at 127
             // jobs.
@@ -171,13 +171,13 @@ namespace DalraVio.Client.Wpf.Services
             };
             // A controlled host is the file sender: it owns the selected tree.
             job.Disk.Collect(request.IncludeHidden);
-            // Collect must finish before the job is added, or the pump could read from a tree that
-            // is still being listed.
+            // Collect must finish, and the manifest reach the peer, before the job is added: the pump
+            // would otherwise read a tree still being listed or send a digest ahead of the manifest.
             job.ManifestReceived = true;
-            lock (gate) jobs[request.Id] = job;
             var directory = new Hbb.FileDirectory { Id = request.Id, Path = path };
             foreach (var entry in job.Disk.Entries) directory.Entries.Add(entry.Clone());
-            return send(new Hbb.Message { FileResponse = new Hbb.FileResponse { Dir = directory } }, token);
+            await send(new Hbb.Message { FileResponse = new Hbb.FileResponse { Dir = directory } }, token).ConfigureAwait(false);
+            lock (gate) jobs[request.Id] = job;
         }
 
         private Task StartReceiveAsync(Hbb.FileTransferReceiveRequest request, CancellationToken token)

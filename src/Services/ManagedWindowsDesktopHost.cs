@@ -4,17 +4,19 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using DalraVio.Session;
 using Google.Protobuf;
 using Hbb;
+using Microsoft.Win32;
 
 namespace DalraVio.Client.Wpf.Services
 {
     /// <summary>
     /// What this Windows desktop offers incoming sessions: H.264 video of the primary monitor (or the camera), cursor,
-    /// keyboard and mouse, clipboard text, files, terminal, screenshots and the marker pen, each behind its permission.
+    /// keyboard and mouse, clipboard text, files, terminal, the RDP tunnel, screenshots and the marker pen, each behind its permission.
     /// </summary>
     internal sealed class ManagedWindowsDesktopHost
     {
@@ -80,7 +82,14 @@ namespace DalraVio.Client.Wpf.Services
             WpfClientLog.Info("Incoming session " + connection.Id + " admitted; gpu " + HostGpuInfo.Current);
             bool desktop = login.FileTransfer == null && login.PortForward == null && login.Terminal == null;
             if (OnWindows && desktop) session.Video = Task.Run(() => StreamAsync(connection, session, login.ViewCamera != null));
-            return Task.CompletedTask;
+            return login.PortForward == null ? Task.CompletedTask : session.OpenTunnelAsync(login.PortForward);
+        }
+
+        /// <summary>The port this machine's Remote Desktop listens on, as Windows keeps it (3389 unless changed there).</summary>
+        internal static int RdpPort()
+        {
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\Terminal Server\WinStations\RDP-Tcp"))
+                return key?.GetValue("PortNumber") is int port && port > 0 && port < 65536 ? port : 3389;
         }
 
         private static bool Allowed(HostApplicationPacket packet, HostPermission permission)
@@ -117,6 +126,9 @@ namespace DalraVio.Client.Wpf.Services
                     break;
                 case Message.UnionOneofCase.TerminalAction:
                     if (Allowed(packet, HostPermission.Terminal)) await session.TerminalAsync(message.TerminalAction).ConfigureAwait(false);
+                    break;
+                case Message.UnionOneofCase.TunnelData:
+                    if (Allowed(packet, HostPermission.Tunnel)) await session.WriteTunnelAsync(message.TunnelData, token).ConfigureAwait(false);
                     break;
                 case Message.UnionOneofCase.ScreenshotRequest:
                     await connection.Host.SendAsync(new Message { ScreenshotResponse = HostScreenshot.Build(message.ScreenshotRequest) },
@@ -208,6 +220,41 @@ namespace DalraVio.Client.Wpf.Services
             internal void SetMarkerBounds(int x, int y, int width, int height) => Pen.SetCaptureBounds(x, y, width, height);
             internal Task Video { get; set; }
             internal volatile bool KeyFrameWanted;
+            private TcpClient tunnel;
+
+            /// <summary>A port-forward session reaches this machine's RDP port on loopback; the link closes with the socket.</summary>
+            internal async Task OpenTunnelAsync(PortForward forward)
+            {
+                try
+                {
+                    if (!string.Equals(forward.Host, "RDP", StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException("Only RDP is forwarded.");
+                    tunnel = new TcpClient { NoDelay = true };
+                    await tunnel.ConnectAsync(IPAddress.Loopback, RdpPort()).ConfigureAwait(false);
+                }
+                catch (Exception error) when (error is SocketException || error is InvalidOperationException)
+                {
+                    WpfClientLog.Info("Incoming tunnel refused: " + error.Message);
+                    connection.Close();
+                    return;
+                }
+                _ = Task.Run(async () =>
+                {
+                    byte[] buffer = new byte[65536];
+                    try
+                    {
+                        int read;
+                        while ((read = await tunnel.GetStream().ReadAsync(buffer, 0, buffer.Length, connection.Lifetime).ConfigureAwait(false)) > 0)
+                            await connection.Host.SendAsync(new Message { TunnelData = ByteString.CopyFrom(buffer, 0, read) }, HostPermission.Tunnel,
+                                connection.Lifetime).ConfigureAwait(false);
+                    }
+                    catch (Exception error) when (error is IOException || error is ObjectDisposedException || error is OperationCanceledException
+                        || error is UnauthorizedAccessException || error is InvalidOperationException) { }
+                    connection.Close();
+                });
+            }
+
+            internal Task WriteTunnelAsync(ByteString data, CancellationToken token)
+                => tunnel?.Connected == true ? tunnel.GetStream().WriteAsync(data.ToByteArray(), 0, data.Length, token) : Task.CompletedTask;
 
             /// <summary>A terminal is the platform's command interpreter with redirected streams.</summary>
             internal async Task TerminalAsync(TerminalAction action)
@@ -288,6 +335,7 @@ namespace DalraVio.Client.Wpf.Services
             public void Dispose()
             {
                 foreach (Process process in terminals.Values) Stop(process);
+                tunnel?.Dispose();
                 Files.Dispose();
                 (marker as IDisposable)?.Dispose();
                 wakeLock.Dispose();

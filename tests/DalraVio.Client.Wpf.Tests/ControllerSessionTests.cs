@@ -1,0 +1,158 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using DalraVio.Client.Wpf.Infrastructure;
+using DalraVio.Client.Wpf.Services;
+using DalraVio.Session;
+using Microsoft.Win32;
+using Xunit;
+
+namespace DalraVio.Client.Wpf.Tests;
+
+/// <summary>The controller side against the program's own host runtime, through the adapters the session bridge drives.</summary>
+public class ControllerSessionTests : IClassFixture<HostRuntimeFixture>
+{
+    private readonly HostRuntimeFixture host;
+
+    public ControllerSessionTests(HostRuntimeFixture host) => this.host = host;
+
+    /// <summary>Adapter events as (name, json); <see cref="WaitAsync"/> returns the first unseen match.</summary>
+    private sealed class Events
+    {
+        private readonly ConcurrentQueue<KeyValuePair<string, string>> all = new ConcurrentQueue<KeyValuePair<string, string>>();
+        private readonly HashSet<KeyValuePair<string, string>> seen = new HashSet<KeyValuePair<string, string>>();
+        internal void Add(string name, string json) => all.Enqueue(new KeyValuePair<string, string>(name, json));
+
+        internal async Task<string> WaitAsync(string name, Func<string, bool>? matches = null)
+        {
+            for (int i = 0; i < 300; i++)
+            {
+                foreach (var entry in all)
+                    if (entry.Key == name && (matches == null || matches(entry.Value)) && seen.Add(entry)) return entry.Value;
+                await Task.Delay(50);
+            }
+            throw new TimeoutException("No " + name + " event; had " + string.Join(", ", all.Select(e => e.Key + e.Value)));
+        }
+    }
+
+    private static async Task<T> Within<T>(Task<T> task)
+    {
+        if (await Task.WhenAny(task, Task.Delay(15000)) != task) throw new TimeoutException();
+        return await task;
+    }
+
+    [Fact]
+    public async Task Files_go_up_and_down_and_a_stopped_download_resumes_from_its_saved_job()
+    {
+        string root = Path.Combine(host.Folder, "files"), remote = Path.Combine(root, "remote"), local = Path.Combine(root, "local");
+        Directory.CreateDirectory(remote);
+        Directory.CreateDirectory(Path.Combine(local, "down"));
+        File.WriteAllText(Path.Combine(remote, "a.txt"), "alpha");
+        File.WriteAllText(Path.Combine(remote, "b.txt"), "bravo");
+        File.WriteAllText(Path.Combine(local, "up.txt"), "upload");
+        string oldB = Path.Combine(local, "down", "b.txt"), localA = Path.Combine(local, "down", "a.txt");
+        File.WriteAllText(oldB, "old");
+
+        var saved = new TaskCompletionSource<TransferResumeInfo[]>();
+        var events = new Events();
+        ManagedFileSessionConfiguration configuration = await ManagedOutgoingFileFactory.CreateAsync(host.Runtime.LocalId, host.Runtime.TemporaryPassword, true);
+        configuration.SaveJobs = jobs => { saved.TrySetResult(jobs); return Task.CompletedTask; };
+        int download;
+        using (var files = new ManagedFileSessionAdapter(configuration, events.Add))
+        {
+            files.Start();
+            await events.WaitAsync("connected");
+            int upload = files.NextJobId();
+            Assert.True(files.StartTransfer(upload, 0, Path.Combine(local, "up.txt"), Path.Combine(remote, "sent", "up.txt"), 0, false, false, false));
+            await events.WaitAsync("job-done", json => JsonValueReader.GetInt(json, "id") == upload);
+            Assert.Equal("upload", await ReadWhenClosedAsync(Path.Combine(remote, "sent", "up.txt")));
+
+            download = files.NextJobId();
+            Assert.True(files.StartTransfer(download, 0, remote, Path.Combine(local, "down"), 0, false, true, false));
+            string confirm = await events.WaitAsync("override-file-confirm", json => JsonValueReader.GetInt(json, "id") == download);
+            Assert.EndsWith("b.txt", JsonValueReader.GetString(confirm, "read_path"));
+        }
+        TransferResumeInfo job = Assert.Single(await Within(saved.Task));
+        Assert.Equal(remote, job.RemotePath);
+        Assert.False(job.Upload);
+        File.Delete(localA);
+
+        ManagedFileSessionConfiguration again = await ManagedOutgoingFileFactory.CreateAsync(host.Runtime.LocalId, host.Runtime.TemporaryPassword, true);
+        again.SaveJobs = _ => Task.CompletedTask;
+        again.RestoredJobs = new[] { job };
+        using (var files = new ManagedFileSessionAdapter(again, events.Add))
+        {
+            files.Start();
+            await events.WaitAsync("load-last-job");
+            int id = files.NextJobId();
+            Assert.True(files.StartTransfer(id, 0, job.RemotePath, job.LocalPath, job.FileNumber, false, true, true));
+            Assert.True(files.Resume(id));
+            string confirm = await events.WaitAsync("override-file-confirm", json => JsonValueReader.GetInt(json, "id") == id);
+            Assert.Equal(job.FileNumber, JsonValueReader.GetInt(confirm, "file_num"));
+            Assert.True(files.Confirm(id, job.FileNumber, true, false));
+            await events.WaitAsync("job-done", json => JsonValueReader.GetInt(json, "id") == id);
+        }
+        Assert.Equal("bravo", File.ReadAllText(oldB));
+        // a.txt comes again only when it follows b.txt in the host's listing: the resumed job starts at b.txt.
+        string listing = await events.WaitAsync("folder-files", json => JsonValueReader.GetInt(json, "id") == download);
+        Assert.Equal(listing.IndexOf("\"a.txt\"", StringComparison.Ordinal) > listing.IndexOf("\"b.txt\"", StringComparison.Ordinal), File.Exists(localA));
+    }
+
+    [Fact]
+    public async Task The_rdp_tunnel_carries_bytes_both_ways_to_the_hosts_rdp_port()
+    {
+        const string keyPath = @"SYSTEM\CurrentControlSet\Control\Terminal Server\WinStations\RDP-Tcp";
+        var rdp = new TcpListener(IPAddress.Loopback, 0);
+        rdp.Start();
+        bool existed = Registry.LocalMachine.OpenSubKey(keyPath) != null;
+        using (RegistryKey key = Registry.LocalMachine.CreateSubKey(keyPath)) key.SetValue("PortNumber", ((IPEndPoint)rdp.LocalEndpoint).Port, RegistryValueKind.DWord);
+        var owner = new ManagedRdpTunnelOwner(host.Runtime.LocalId, host.Runtime.TemporaryPassword, true);
+        try
+        {
+            await owner.StartAsync();
+            using var client = new TcpClient();
+            await client.ConnectAsync(IPAddress.Loopback, owner.LocalPort);
+            await client.GetStream().WriteAsync(Encoding.ASCII.GetBytes("ping"), 0, 4);
+            using TcpClient server = await Within(rdp.AcceptTcpClientAsync());
+            Assert.Equal("ping", await ReadAsync(server.GetStream(), 4));
+            await server.GetStream().WriteAsync(Encoding.ASCII.GetBytes("pong"), 0, 4);
+            Assert.Equal("pong", await ReadAsync(client.GetStream(), 4));
+        }
+        finally
+        {
+            await owner.StopAsync();
+            rdp.Stop();
+            if (existed) using (RegistryKey key = Registry.LocalMachine.CreateSubKey(keyPath)) key.DeleteValue("PortNumber", false);
+            else Registry.LocalMachine.DeleteSubKeyTree(keyPath, false);
+        }
+    }
+
+    /// <summary>The host writes an upload after the controller's last block: waits until the file is there and closed.</summary>
+    private static async Task<string> ReadWhenClosedAsync(string path)
+    {
+        for (int i = 0; ; i++)
+        {
+            try { return File.ReadAllText(path); }
+            catch (IOException) when (i < 100) { await Task.Delay(50); }
+        }
+    }
+
+    private static async Task<string> ReadAsync(Stream stream, int count)
+    {
+        byte[] buffer = new byte[count];
+        for (int done = 0; done < count;)
+        {
+            int read = await Within(stream.ReadAsync(buffer, done, count - done));
+            if (read == 0) throw new EndOfStreamException();
+            done += read;
+        }
+        return Encoding.ASCII.GetString(buffer);
+    }
+}
