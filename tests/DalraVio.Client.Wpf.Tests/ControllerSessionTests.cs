@@ -11,6 +11,7 @@ using System.Threading.Tasks;
 using DalraVio.Client.Wpf.Infrastructure;
 using DalraVio.Client.Wpf.Services;
 using DalraVio.Session;
+using Hbb;
 using Microsoft.Win32;
 using Xunit;
 
@@ -46,6 +47,41 @@ public class ControllerSessionTests : IClassFixture<HostRuntimeFixture>
     {
         if (await Task.WhenAny(task, Task.Delay(15000)) != task) throw new TimeoutException();
         return await task;
+    }
+
+    [Fact]
+    public async Task A_terminal_session_reports_a_wrong_password_then_logs_in_chats_both_ways_and_runs_the_hosts_shell()
+    {
+        var factory = new ManagedOutgoingDesktopFactory(host.Runtime.LocalId, "wrong", "terminal");
+        ManagedDesktopWindowConfiguration configuration = await factory.CreateAsync(false, CancellationToken.None, TimeSpan.Zero);
+        using IDisposable lease = configuration.RuntimeLifetime;
+        var output = new StringBuilder();
+        var opened = new TaskCompletionSource<TerminalOpened>();
+        configuration.Transport.ReceiveOther = (message, _) =>
+        {
+            TerminalResponse? response = message.TerminalResponse;
+            if (response?.Opened != null) opened.TrySetResult(response.Opened);
+            if (response?.Data != null) lock (output) output.Append(response.Data.Data.ToStringUtf8());
+            return Task.CompletedTask;
+        };
+        var events = new Events();
+        using var desktop = new ManagedDesktopSessionAdapter(configuration.Transport, events.Add);
+        desktop.Start();
+        Assert.Equal("Wrong Password", JsonValueReader.GetString(await events.WaitAsync("msgbox", json => JsonValueReader.GetString(json, "type") == "re-input-password"), "text"));
+        Assert.True(desktop.Login("", "", host.Runtime.TemporaryPassword, false));
+        await events.WaitAsync("connected");
+        string admitted = await host.EventAsync("add-connection", json => JsonValueReader.GetBool(json, "is_terminal") && JsonValueReader.GetBool(json, "authorized"));
+
+        Assert.True(desktop.Send(new Message { Misc = ManagedViewerPackets.Misc(SessionMessageBuilder.Chat("hello host")) }, desktop.InputEpoch));
+        await host.EventAsync("new-message", json => JsonValueReader.GetString(json, "text") == "hello host");
+        Assert.True(host.Runtime.ConnectionManager.SendChat(JsonValueReader.GetInt(admitted, "id"), "hello operator"));
+        await events.WaitAsync("message", json => JsonValueReader.GetString(json, "text") == "hello operator");
+
+        Assert.True(desktop.Send(new Message { TerminalAction = ManagedViewerPackets.Terminal(TerminalPacketBuilder.Open(1, 24, 80)) }, desktop.InputEpoch));
+        Assert.True((await Within(opened.Task)).Success);
+        Assert.True(desktop.Send(new Message { TerminalAction = ManagedViewerPackets.Terminal(TerminalPacketBuilder.Input(1, "echo dalravio-$((6*7))\n")) }, desktop.InputEpoch));
+        for (int i = 0; i < 200 && !output.ToString().Contains("dalravio-42"); i++) await Task.Delay(50);
+        Assert.Contains("dalravio-42", output.ToString());
     }
 
     [Fact]
