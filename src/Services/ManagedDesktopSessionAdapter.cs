@@ -451,19 +451,19 @@ namespace DalraVio.Client.Wpf.Services
                     FileEmit("folder-files", DirectoryPayload(value.Id, value.Path, value.Files, value.Upload, value.Upload));
                     break;
                 case TransferEventKind.Progress:
-                    FileEmit("job-progress", new { id = value.Id, num = value.FileNumber, speed = 0d, finishedSize = value.FinishedSize });
+                    FileEmit("job-progress", new { id = value.Id, fileNum = value.FileNumber, speed = 0d, finishedSize = value.FinishedSize });
                     break;
                 case TransferEventKind.Confirmation:
-                    FileEmit("override-file-confirm", new { id = value.Id, num = value.FileNumber, to = value.Path, read = value.Upload, identical = value.Identical });
+                    FileEmit("override-file-confirm", new { id = value.Id, fileNum = value.FileNumber, to = value.Path, isUpload = value.Upload, isIdentical = value.Identical });
                     break;
                 case TransferEventKind.Done:
-                    FileEmit("job-done", new { id = value.Id, num = value.FileNumber });
+                    FileEmit("job-done", new { id = value.Id, fileNum = value.FileNumber });
                     break;
                 case TransferEventKind.Error:
-                    FileEmit("job-error", new { id = value.Id, num = value.FileNumber, error = value.Error });
+                    FileEmit("job-error", new { id = value.Id, fileNum = value.FileNumber, error = value.Error });
                     break;
                 case TransferEventKind.Cancelled:
-                    FileEmit("job-error", new { id = value.Id, num = value.FileNumber, error = "Отменено" });
+                    FileEmit("job-error", new { id = value.Id, fileNum = value.FileNumber, error = "Отменено" });
                     break;
             }
         }
@@ -483,11 +483,11 @@ namespace DalraVio.Client.Wpf.Services
             {
                 id,
                 path,
-                local,
-                summaryOnly = countOnly,
+                isLocal = local,
+                onlyCount = countOnly,
                 num = files.Length,
                 totalSize = total,
-                fileEntries = countOnly ? null : files.Select(file => new { name = file.Name, entry_type = (int)file.EntryType, is_hidden = file.IsHidden, size = file.Size, modified_time = file.ModifiedTime }).ToArray()
+                entries = countOnly ? null : files.Select(file => new { name = file.Name, entry_type = (int)file.EntryType, is_hidden = file.IsHidden, size = file.Size, modified_time = file.ModifiedTime }).ToArray()
             };
         }
         private async Task Receive(Hbb.Message message)
@@ -501,8 +501,8 @@ namespace DalraVio.Client.Wpf.Services
             {
                 var response = message.FileResponse;
                 if (response.Dir != null) FileEmit("folder-files", DirectoryPayload(response.Dir.Id, response.Dir.Path, response.Dir.Entries.ToArray(), false, false));
-                else if (response.Done != null) FileEmit("job-done", new { id = response.Done.Id, num = response.Done.FileNum });
-                else if (response.Error != null) FileEmit("job-error", new { id = response.Error.Id, num = response.Error.FileNum, error = response.Error.Error });
+                else if (response.Done != null) FileEmit("job-done", new { id = response.Done.Id, fileNum = response.Done.FileNum });
+                else if (response.Error != null) FileEmit("job-error", new { id = response.Error.Id, fileNum = response.Error.FileNum, error = response.Error.Error });
                 else if (response.EmptyDirs != null) FileEmit("empty-dirs", new { path = response.EmptyDirs.Path, entries = response.EmptyDirs.EmptyDirs.Select(item => item.Path).ToArray() });
                 return;
             }

@@ -164,12 +164,11 @@ namespace DalraVio.Client.Wpf.Services
                         TransferResumeInfo job = restored[i];
                         Emit("load-last-job", new
                         {
-                            id = i + 1,
-                            fileNum = i + 1,
+                            count = i + 1,
+                            fileNum = job.FileNumber,
                             path = job.Upload ? job.LocalPath : job.RemotePath,
                             to = job.Upload ? job.RemotePath : job.LocalPath,
-                            type = job.FileNumber,
-                            includeHidden = job.IncludeHidden,
+                            showHidden = job.IncludeHidden,
                             isRemote = !job.Upload,
                             isDir = false,
                         });
@@ -192,9 +191,9 @@ namespace DalraVio.Client.Wpf.Services
                 if (response.Dir != null)
                     Directory(response.Dir.Id, response.Dir.Path, response.Dir.Entries.ToArray(), false, false);
                 else if (response.Done != null)
-                    Emit("job-done", new { id = response.Done.Id, file_num = response.Done.FileNum });
+                    Emit("job-done", new { id = response.Done.Id, fileNum = response.Done.FileNum });
                 else if (response.Error != null)
-                    Emit("job-error", new { id = response.Error.Id, file_num = response.Error.FileNum, err = response.Error.Error });
+                    Emit("job-error", new { id = response.Error.Id, fileNum = response.Error.FileNum, error = response.Error.Error });
                 else if (response.EmptyDirs != null)
                     Emit("empty-dirs", new { path = response.EmptyDirs.Path, readEmptyDirsDone = response.EmptyDirs.EmptyDirs.Select(d => d.Path).ToArray() });
             }
@@ -228,19 +227,19 @@ namespace DalraVio.Client.Wpf.Services
                     Directory(value.Id, value.Path, value.Files, value.Upload, value.Upload);
                     break;
                 case TransferEventKind.Progress:
-                    Emit("job-progress", new { id = value.Id, file_num = value.FileNumber, speed = old.Speed, finished_size = value.FinishedSize });
+                    Emit("job-progress", new { id = value.Id, fileNum = value.FileNumber, speed = old.Speed, finishedSize = value.FinishedSize });
                     break;
                 case TransferEventKind.Confirmation:
-                    Emit("override-file-confirm", new { id = value.Id, file_num = value.FileNumber, read_path = value.Path, is_upload = value.Upload, is_identical = value.Identical });
+                    Emit("override-file-confirm", new { id = value.Id, fileNum = value.FileNumber, to = value.Path, isUpload = value.Upload, isIdentical = value.Identical });
                     break;
                 case TransferEventKind.Done:
-                    Emit("job-done", new { id = value.Id, file_num = value.FileNumber });
+                    Emit("job-done", new { id = value.Id, fileNum = value.FileNumber });
                     break;
                 case TransferEventKind.Error:
-                    Emit("job-error", new { id = value.Id, file_num = value.FileNumber, err = value.Error });
+                    Emit("job-error", new { id = value.Id, fileNum = value.FileNumber, error = value.Error });
                     break;
                 case TransferEventKind.Cancelled:
-                    Emit("job-error", new { id = value.Id, file_num = value.FileNumber, err = "Отменено" });
+                    Emit("job-error", new { id = value.Id, fileNum = value.FileNumber, error = "Отменено" });
                     break;
             }
             // Progress state is dropped on any final event, so a reused id starts timing again.
@@ -266,9 +265,9 @@ namespace DalraVio.Client.Wpf.Services
                 {
                     name = file.Name,
                     type = (int)file.EntryType,
-                    isHidden = file.IsHidden,
+                    is_hidden = file.IsHidden,
                     size = file.Size,
-                    modifiedTime = file.ModifiedTime,
+                    modified_time = file.ModifiedTime,
                 }).ToArray(),
             });
         }
@@ -411,7 +410,7 @@ namespace DalraVio.Client.Wpf.Services
                 {
                     // An id other than 0 reports the failure as a job error, and 0 reports it as a
                     // message box.
-                    if (command.Id != 0) Emit("job-error", new { id = command.Id, file_num = -1, err = e.Message });
+                    if (command.Id != 0) Emit("job-error", new { id = command.Id, fileNum = -1, error = e.Message });
                     else Emit("msgbox", new { type = "error", title = "Ошибка операции", text = e.Message, link = false });
                 }
             }

@@ -113,7 +113,7 @@ public class ControllerSessionTests : IClassFixture<HostRuntimeFixture>
             download = files.NextJobId();
             Assert.True(files.StartTransfer(download, 0, remote, Path.Combine(local, "down"), 0, false, true, false));
             string confirm = await events.WaitAsync("override-file-confirm", json => JsonValueReader.GetInt(json, "id") == download);
-            Assert.EndsWith("b.txt", JsonValueReader.GetString(confirm, "read_path"));
+            Assert.EndsWith("b.txt", JsonValueReader.GetString(confirm, "to"));
         }
         TransferResumeInfo job = Assert.Single(await Within(saved.Task));
         Assert.Equal(remote, job.RemotePath);
@@ -126,12 +126,14 @@ public class ControllerSessionTests : IClassFixture<HostRuntimeFixture>
         using (var files = new ManagedFileSessionAdapter(again, events.Add))
         {
             files.Start();
-            await events.WaitAsync("load-last-job");
+            // The file window restores the job from this event (FileTransferViewModel.LoadLastJob).
+            string last = await events.WaitAsync("load-last-job");
             int id = files.NextJobId();
-            Assert.True(files.StartTransfer(id, 0, job.RemotePath, job.LocalPath, job.FileNumber, false, true, true));
+            Assert.True(files.StartTransfer(id, 0, JsonValueReader.GetString(last, "path"), JsonValueReader.GetString(last, "to"),
+                JsonValueReader.GetInt(last, "fileNum"), false, JsonValueReader.GetBool(last, "isRemote"), true));
             Assert.True(files.Resume(id));
             string confirm = await events.WaitAsync("override-file-confirm", json => JsonValueReader.GetInt(json, "id") == id);
-            Assert.Equal(job.FileNumber, JsonValueReader.GetInt(confirm, "file_num"));
+            Assert.Equal(job.FileNumber, JsonValueReader.GetInt(confirm, "fileNum"));
             Assert.True(files.Confirm(id, job.FileNumber, true, false));
             await events.WaitAsync("job-done", json => JsonValueReader.GetInt(json, "id") == id);
         }
