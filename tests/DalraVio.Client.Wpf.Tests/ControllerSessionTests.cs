@@ -72,6 +72,7 @@ public class ControllerSessionTests : IClassFixture<HostRuntimeFixture>
         await events.WaitAsync("connected");
         string admitted = await host.EventAsync("add-connection", json => JsonValueReader.GetBool(json, "is_terminal") && JsonValueReader.GetBool(json, "authorized"));
 
+        Assert.False(desktop.Send(new Message { Misc = ManagedViewerPackets.Misc(SessionMessageBuilder.Chat("stale")) }, desktop.InputEpoch + 1));
         Assert.True(desktop.Send(new Message { Misc = ManagedViewerPackets.Misc(SessionMessageBuilder.Chat("hello host")) }, desktop.InputEpoch));
         await host.EventAsync("new-message", json => JsonValueReader.GetString(json, "text") == "hello host");
         Assert.True(host.Runtime.ConnectionManager.SendChat(JsonValueReader.GetInt(admitted, "id"), "hello operator"));
@@ -82,6 +83,22 @@ public class ControllerSessionTests : IClassFixture<HostRuntimeFixture>
         Assert.True(desktop.Send(new Message { TerminalAction = ManagedViewerPackets.Terminal(TerminalPacketBuilder.Input(1, "echo dalravio-$((6*7))\n")) }, desktop.InputEpoch));
         for (int i = 0; i < 200 && !output.ToString().Contains("dalravio-42"); i++) await Task.Delay(50);
         Assert.Contains("dalravio-42", output.ToString());
+    }
+
+    [Fact]
+    public async Task A_host_that_cannot_prove_the_identity_the_hub_vouches_for_is_dropped_before_login()
+    {
+        using var lease = await Within(ManagedRuntimeLease.AcquireAsync());
+        PeerConnectOptions route = ManagedOutgoingRoute.Create(lease.Profile, host.Runtime.LocalId, true);
+        using PeerConnection link = await Within(PeerConnector.ConnectAsync(route, CancellationToken.None));
+        byte[] otherKey = new byte[32];
+        Org.BouncyCastle.Math.EC.Rfc8032.Ed25519.GeneratePublicKey(new byte[32], 0, otherKey, 0);
+        var impostor = new PeerConnection(link.Transport, link.Route, "", "", otherKey);
+        using var session = new ClientSession(impostor, new LoginRequest { MyId = lease.Profile.LocalId });
+        var seen = new List<Message>();
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(15));
+        await Assert.ThrowsAsync<InvalidDataException>(() => session.RunAsync(m => { seen.Add(m); return Task.CompletedTask; }, timeout.Token));
+        Assert.Empty(seen);
     }
 
     [Fact]
