@@ -483,9 +483,9 @@ namespace DalraVio.Client.Wpf.Services
             {
                 id,
                 path,
-                isLocal = local,
-                onlyCount = countOnly,
-                num = files.Length,
+                is_local = local,
+                only_count = countOnly,
+                num_entries = files.Length,
                 totalSize = total,
                 entries = countOnly ? null : files.Select(file => new { name = file.Name, entry_type = (int)file.EntryType, is_hidden = file.IsHidden, size = file.Size, modified_time = file.ModifiedTime }).ToArray()
             };

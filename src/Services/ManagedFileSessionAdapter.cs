@@ -257,14 +257,14 @@ namespace DalraVio.Client.Wpf.Services
             {
                 id,
                 path,
-                isLocal = local,
-                onlyCount = countOnly,
-                fileCount = files.Length,
+                is_local = local,
+                only_count = countOnly,
+                num_entries = files.Length,
                 totalSize = size,
                 entries = countOnly ? null : files.Select(file => new
                 {
                     name = file.Name,
-                    type = (int)file.EntryType,
+                    entry_type = (int)file.EntryType,
                     is_hidden = file.IsHidden,
                     size = file.Size,
                     modified_time = file.ModifiedTime,

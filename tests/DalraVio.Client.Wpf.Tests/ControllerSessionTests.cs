@@ -161,6 +161,42 @@ public class ControllerSessionTests : IClassFixture<HostRuntimeFixture>
     }
 
     [Fact]
+    public async Task A_remote_folder_is_deleted_recursively_as_the_file_window_drives_it()
+    {
+        string doomed = Path.Combine(host.Folder, "doomed");
+        Directory.CreateDirectory(Path.Combine(doomed, "inner"));
+        File.WriteAllText(Path.Combine(doomed, "a.txt"), "a");
+        File.WriteAllText(Path.Combine(doomed, "inner", "b.txt"), "b");
+        ManagedFileSessionConfiguration configuration = await ManagedOutgoingFileFactory.CreateAsync(host.Runtime.LocalId, host.Runtime.TemporaryPassword, true);
+        configuration.SaveJobs = _ => Task.CompletedTask;
+        var finished = new TaskCompletionSource<string>();
+        RemoteDirectoryDeletion? deletes = null;
+        ManagedFileSessionAdapter? files = null;
+        var events = new Events();
+        // Wired as FileTransferViewModel wires its remote deletion engine and its session events.
+        using (files = new ManagedFileSessionAdapter(configuration, (name, json) =>
+        {
+            if (name == "folder-files" && deletes!.HandleListing(JsonValueReader.GetInt(json, "id"), json)) return;
+            if ((name == "job-done" || name == "job-error") && deletes!.HandleStatus(JsonValueReader.GetInt(json, "id"),
+                JsonValueReader.GetInt(json, "fileNum", -1), name == "job-error" ? JsonValueReader.GetString(json, "error") : null)) return;
+            events.Add(name, json);
+        }))
+        {
+            deletes = new RemoteDirectoryDeletion(files.NextJobId,
+                (id, path) => files.SendAction(RemoteFileActionBuilder.ReadAllFiles(id, path, true)),
+                (id, path, number) => files.SendAction(RemoteFileActionBuilder.RemoveFile(id, path, number)),
+                (id, path) => files.SendAction(RemoteFileActionBuilder.RemoveDirectory(id, path)),
+                (id, progress, status, terminal) => { if (terminal) finished.TrySetResult(status); },
+                () => Environment.TickCount);
+            files.Start();
+            await events.WaitAsync("connected");
+            Assert.True(deletes.Start(files.NextJobId(), doomed));
+            await Within(finished.Task);
+        }
+        Assert.False(Directory.Exists(doomed));
+    }
+
+    [Fact]
     public async Task The_rdp_tunnel_carries_bytes_both_ways_to_the_hosts_rdp_port()
     {
         const string keyPath = @"SYSTEM\CurrentControlSet\Control\Terminal Server\WinStations\RDP-Tcp";
