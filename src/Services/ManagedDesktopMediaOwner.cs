@@ -301,7 +301,7 @@ namespace DalraVio.Client.Wpf.Services
                 this.Json("screenshot-packet", new
                 {
                     sid = response.Sid,
-                    msg = valid ? response.Msg : "Screenshot response exceeds its limit.",
+                    message = valid ? response.Msg : "Screenshot response exceeds its limit.",
                     data = valid && response.Msg.Length == 0 ? Convert.ToBase64String(response.Data.ToByteArray()) : ""
                 });
                 return true;

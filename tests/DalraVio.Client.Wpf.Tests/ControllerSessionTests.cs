@@ -225,6 +225,71 @@ public class ControllerSessionTests : IClassFixture<HostRuntimeFixture>
         }
     }
 
+    /// <summary>
+    /// A logged-in desktop link as ManagedDesktopWindowSession holds it (adapter, media, controls). The window session itself
+    /// cannot run here: its media owner's Receive and its clipboard watcher need WPF.
+    /// </summary>
+    private async Task<(ManagedDesktopSessionAdapter link, ManagedDesktopControls controls, Events events)> DesktopAsync(ManagedOutgoingDesktopFactory factory)
+    {
+        ManagedDesktopWindowConfiguration configuration = await factory.CreateAsync(true, CancellationToken.None);
+        var events = new Events();
+        var link = new ManagedDesktopSessionAdapter(configuration.Transport, events.Add);
+        var controls = new ManagedDesktopControls(link, new ManagedDesktopMediaOwner(link, events.Add), configuration.Preferences,
+            configuration.Decoding, configuration.SaveDisplay, configuration.FileClipboardEnabled);
+        _ = link.Completion.ContinueWith(_ => configuration.RuntimeLifetime.Dispose());
+        link.Start();
+        await events.WaitAsync("connected");
+        return (link, controls, events);
+    }
+
+    [Fact]
+    public async Task Display_changes_in_a_desktop_session_are_saved_for_the_peer_and_open_the_next_session()
+    {
+        var factory = new ManagedOutgoingDesktopFactory(host.Runtime.LocalId, host.Runtime.TemporaryPassword);
+        var (link, controls, _) = await DesktopAsync(factory);
+        using (link)
+        {
+            Assert.False(controls.SaveImageQuality("grainy"));
+            Assert.True(controls.SaveImageQuality("low"));
+            Assert.True(controls.Toggle("show-remote-cursor"));
+            Assert.Equal("low", controls.ImageQuality);
+            OptionMessage? opening = null;
+            for (int i = 0; i < 100 && opening?.ShowRemoteCursor != OptionMessage.Types.BoolOption.Yes; i++)
+            {
+                await Task.Delay(50);
+                ManagedDesktopWindowConfiguration next = await factory.CreateAsync(true, CancellationToken.None);
+                using (next.RuntimeLifetime) opening = ManagedDesktopControls.InitialOptions(next.Preferences, next.Decoding, false);
+            }
+            Assert.Equal((ImageQuality.Low, OptionMessage.Types.BoolOption.Yes), (opening!.ImageQuality, opening.ShowRemoteCursor));
+        }
+    }
+
+    [Fact]
+    public async Task Files_inside_a_desktop_session_list_a_host_folder_as_the_file_window_reads_it_and_one_goes_up()
+    {
+        string remote = Path.Combine(host.Folder, "desk-files"), local = Path.Combine(host.Folder, "desk-up.txt");
+        Directory.CreateDirectory(remote);
+        File.WriteAllText(Path.Combine(remote, "there.txt"), "there");
+        File.WriteAllText(local, "up");
+        var (link, _, _) = await DesktopAsync(new ManagedOutgoingDesktopFactory(host.Runtime.LocalId, host.Runtime.TemporaryPassword));
+        using (link)
+        {
+            var files = new Events();
+            link.AttachFileUi(files.Add);
+            Assert.True(link.SendFilePacket(RemoteFileActionBuilder.ReadDirectory(remote, false)));
+            string listing = await files.WaitAsync("folder-files");
+            Assert.Equal((0, remote, false, false), (JsonValueReader.GetInt(listing, "id", -1), JsonValueReader.GetString(listing, "path"),
+                JsonValueReader.GetBool(listing, "is_local"), JsonValueReader.GetBool(listing, "only_count")));
+            Assert.Equal(new[] { "there.txt" }, JsonValueReader.EnumerateObjects(JsonValueReader.GetArray(listing, "entries")).Select(e => JsonValueReader.GetString(e, "name")));
+
+            // As DalraVioSessionBridge.SendFiles routes an upload (isRemote false) on a desktop session.
+            int id = link.NextFileJobId();
+            Assert.True(link.StartDesktopTransfer(id, local, Path.Combine(remote, "up.txt"), true, false, 0, false));
+            await files.WaitAsync("job-done", json => JsonValueReader.GetInt(json, "id") == id);
+            Assert.Equal("up", await ReadWhenClosedAsync(Path.Combine(remote, "up.txt")));
+        }
+    }
+
     /// <summary>The host writes an upload after the controller's last block: waits until the file is there and closed.</summary>
     private static async Task<string> ReadWhenClosedAsync(string path)
     {

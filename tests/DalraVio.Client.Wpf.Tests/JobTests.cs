@@ -1,0 +1,113 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Web.Script.Serialization;
+using DalraVio.Client.Wpf.Services;
+using Google.Protobuf;
+using Hbb;
+using Xunit;
+
+namespace DalraVio.Client.Wpf.Tests;
+
+/// <summary>Viewer jobs whose rules run without a peer: voice admission, the annotation pen, screenshots, copied files, the update route.</summary>
+public class JobTests
+{
+    [Fact]
+    public void Voice_audio_passes_only_for_the_accepted_call_after_its_format_and_while_fresh()
+    {
+        long now = 0;
+        var gate = new ManagedVoiceGate(() => now);
+        gate.Reset(3);
+        ulong token = gate.Request();
+        Assert.Equal(0, gate.Admit(3, token, 48000, 2, new byte[0], 0, out _)); // the peer has not accepted yet
+        Assert.False(gate.Accept(2, token));
+        Assert.True(gate.Accept(3, token));
+        Assert.Equal(-2, gate.Admit(3, token, 0, 0, new byte[4], 4, out _)); // audio before its format
+        Assert.Equal(-2, gate.Admit(3, token, 44100, 2, new byte[0], 0, out _));
+        Assert.Equal(1, gate.Admit(3, token, 48000, 2, new byte[0], 0, out var format));
+        Assert.Equal((48000u, 2u), (format.Message.Misc.AudioFormat.SampleRate, format.Message.Misc.AudioFormat.Channels));
+        Assert.Equal(1, gate.Admit(3, token, 0, 0, new byte[] { 1, 2, 3, 4, 5 }, 4, out var frame));
+        Assert.Equal(4, frame.Message.AudioFrame.Data.Length);
+
+        now = 201;
+        Assert.False(frame.Current());
+        Assert.True(format.Current());
+        Assert.False(gate.Stop(token + 1));
+        gate.Request(); // a new request ends the call in progress
+        Assert.False(format.Current());
+        Assert.Equal(0, gate.Admit(3, token, 0, 0, new byte[4], 4, out _));
+    }
+
+    [Fact]
+    public void Pen_strokes_become_marker_packets_the_viewer_sends_and_broken_ones_are_refused()
+    {
+        AeroMarkerEvent pen = ManagedViewerPackets.Misc(SessionMessageBuilder.Marker(7, 0.25f, 0.5f, 0xFFFF0000, 3f, 1))!.AeroMarkerEvent;
+        Assert.Equal((7ul, 0.25f, 0.5f, 0xFFFF0000u, 3f, (AeroMarkerAction)1), (pen.StrokeId, pen.X, pen.Y, pen.Argb, pen.Width, pen.Action));
+        Assert.Null(SessionMessageBuilder.Marker(7, float.NaN, 0, 0, 1, 1));
+        Assert.Null(SessionMessageBuilder.Marker(7, 0, 0, 0, 1, 4));
+    }
+
+    /// <summary>The "screenshot-packet" event as ManagedDesktopMediaOwner.Receive emits it (that method needs WPF, so it cannot run here).</summary>
+    private static string Event(ScreenshotResponse response) => new JavaScriptSerializer().Serialize(new
+    {
+        sid = response.Sid, message = response.Msg, data = response.Msg.Length == 0 ? Convert.ToBase64String(response.Data.ToByteArray()) : ""
+    });
+
+    [Fact]
+    public void A_screenshot_the_host_refuses_shows_its_reason_and_a_returned_png_is_saved()
+    {
+        using var owner = new ScreenshotOwner(1);
+        // The request as the session sends it; this host has no Windows desktop, so it refuses.
+        ScreenshotResponse refusal = HostScreenshot.Build(ManagedViewerPackets.Screenshot(owner.Begin(0))!);
+        Assert.True(owner.Accept(1, Event(refusal), out _, out string? reason));
+        Assert.Equal(refusal.Msg, reason);
+        Assert.Null(owner.Take());
+
+        string sid = ManagedViewerPackets.Screenshot(owner.Begin(0))!.Sid;
+        byte[] png = ScreenshotPng.EncodeBgra(new byte[16], 2, 2);
+        Assert.False(owner.Accept(2, Event(new ScreenshotResponse { Sid = sid, Data = ByteString.CopyFrom(png) }), out _, out _));
+        Assert.True(owner.Accept(1, Event(new ScreenshotResponse { Sid = sid, Data = ByteString.CopyFrom(png) }), out _, out string? error));
+        Assert.Null(error);
+        string path = Path.Combine(Path.GetTempPath(), "dalravio-shot-" + sid + ".png");
+        ScreenshotOwner.SaveSnapshot(path, owner.Take());
+        Assert.Equal(png, File.ReadAllBytes(path));
+        File.Delete(path);
+
+        sid = ManagedViewerPackets.Screenshot(owner.Begin(0))!.Sid;
+        Assert.True(owner.Accept(1, Event(new ScreenshotResponse { Sid = sid, Data = ByteString.CopyFrom(png, 0, png.Length - 1) }), out _, out string? broken));
+        Assert.NotNull(broken);
+        Assert.Null(owner.Take());
+    }
+
+    [Fact]
+    public void Copied_files_are_offered_to_the_peer_and_its_size_and_range_requests_are_answered_from_them()
+    {
+        string file = Path.Combine(Path.GetTempPath(), "dalravio-clip-" + Guid.NewGuid().ToString("N") + ".txt");
+        File.WriteAllText(file, "0123456789");
+        try
+        {
+            var offered = new List<ManagedFileClipboard.StreamEntry>
+            {
+                new ManagedFileClipboard.StreamEntry { Path = Path.GetTempPath(), Name = "folder", Directory = true },
+                new ManagedFileClipboard.StreamEntry { Path = file, Name = "folder/digits.txt", Size = 10 },
+            };
+            CliprdrFiles offer = ManagedFileClipboard.CreateFilesOffer(offered).Files;
+            Assert.Equal(new[] { "folder\\", "folder\\digits.txt" }, offer.Files.Select(f => f.Name));
+
+            CliprdrFileContentsResponse size = ManagedFileClipboard.AnswerContents(new CliprdrFileContentsRequest { StreamId = 5, ListIndex = 1, DwFlags = 1 }).FileContentsResponse;
+            Assert.Equal((5, ManagedFileClipboard.ContentsOk, 10ul), (size.StreamId, size.MsgFlags, BitConverter.ToUInt64(size.RequestedData.ToByteArray(), 0)));
+            CliprdrFileContentsResponse range = ManagedFileClipboard.AnswerContents(new CliprdrFileContentsRequest { ListIndex = 1, DwFlags = 2, NPositionLow = 7, CbRequested = 8 }).FileContentsResponse;
+            Assert.Equal("789", range.RequestedData.ToStringUtf8());
+            Assert.Equal(ManagedFileClipboard.ContentsFail, ManagedFileClipboard.AnswerContents(new CliprdrFileContentsRequest { ListIndex = 2, DwFlags = 2 }).FileContentsResponse.MsgFlags);
+        }
+        finally { File.Delete(file); }
+    }
+
+    [Fact]
+    public void Only_the_apply_update_argument_starts_the_update_helper()
+    {
+        Assert.True(DalraVioUpdateService.IsApplyUpdateRoute(new[] { "--apply-update", "a.msi", "DalraVio.exe", "42", "r" }));
+        Assert.False(DalraVioUpdateService.IsApplyUpdateRoute(new[] { "--connect", "123456789" }));
+    }
+}
