@@ -301,7 +301,7 @@ namespace DalraVio.Client.Wpf.Services
                 this.Json("screenshot-packet", new
                 {
                     sid = response.Sid,
-                    msg = valid ? response.Msg : "Screenshot response exceeds its limit.",
+                    message = valid ? response.Msg : "Screenshot response exceeds its limit.",
                     data = valid && response.Msg.Length == 0 ? Convert.ToBase64String(response.Data.ToByteArray()) : ""
                 });
                 return true;
@@ -367,9 +367,9 @@ namespace DalraVio.Client.Wpf.Services
                     if (back.UnionCase == BackNotification.UnionOneofCase.BlockInputState)
                     {
                         if (back.BlockInputState == BackNotification.Types.BlockInputState.BlkOnSucceeded)
-                            this.Json("block-input", new { state = true });
+                            this.Json("block-input", new { on = true });
                         else if (back.BlockInputState == BackNotification.Types.BlockInputState.BlkOffSucceeded)
-                            this.Json("block-input", new { state = false });
+                            this.Json("block-input", new { on = false });
                         else if (back.BlockInputState == BackNotification.Types.BlockInputState.BlkOnFailed ||
                                  back.BlockInputState == BackNotification.Types.BlockInputState.BlkOffFailed)
                         {
@@ -384,7 +384,7 @@ namespace DalraVio.Client.Wpf.Services
                             // A failed block leaves input unblocked, so the UI state is reset to
                             // false.
                             if (enable)
-                                this.Json("block-input", new { state = false });
+                                this.Json("block-input", new { on = false });
                         }
                     }
                     else
@@ -419,7 +419,7 @@ namespace DalraVio.Client.Wpf.Services
                     throw new InvalidDataException("Terminal metadata exceeds its limit.");
                 this.Json("terminal-response", new
                 {
-                    action = "opened",
+                    type = "opened",
                     terminal_id = opened.TerminalId,
                     success = opened.Success,
                     message = opened.Message,
@@ -434,11 +434,11 @@ namespace DalraVio.Client.Wpf.Services
                 // The limit is 4 MiB plus 128 KiB; a larger chunk is reported as a truncated error
                 // and its data is not sent.
                 if (data.Data.Length > 4325376)
-                    this.Json("terminal-response", new { action = "error", terminal_id = data.TerminalId, message = "Terminal output packet is too large.", truncated = true });
+                    this.Json("terminal-response", new { type = "error", terminal_id = data.TerminalId, message = "Terminal output packet is too large.", truncated = true });
                 else
                     this.Json("terminal-response", new
                     {
-                        action = "data",
+                        type = "data",
                         terminal_id = data.TerminalId,
                         data = Convert.ToBase64String(data.Data.ToByteArray()),
                         compressed = data.Compressed
@@ -447,14 +447,14 @@ namespace DalraVio.Client.Wpf.Services
             else if (response.Closed != null)
                 this.Json("terminal-response", new
                 {
-                    action = "closed",
+                    type = "closed",
                     terminal_id = response.Closed.TerminalId,
                     exit_code = response.Closed.ExitCode
                 });
             else if (response.Error != null)
                 this.Json("terminal-response", new
                 {
-                    action = "error",
+                    type = "error",
                     terminal_id = response.Error.TerminalId,
                     message = response.Error.Message
                 });

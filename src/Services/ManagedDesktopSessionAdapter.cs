@@ -95,8 +95,8 @@ namespace DalraVio.Client.Wpf.Services
                         {
                             secured = true,
                             direct = transport.Route == "Direct" || transport.Route == "Local",
-                            route = transport.Route,
-                            relayAddress = transport.RelayAddress,
+                            streamType = transport.Route,
+                            relayServer = transport.RelayAddress,
                             relayName = transport.RelayName
                         });
                     // The command loop starts only after session is set, because Queue refuses
@@ -585,8 +585,8 @@ namespace DalraVio.Client.Wpf.Services
                         var display = peer.Displays[peer.CurrentDisplay];
                         Emit("display", new { x = display.X, y = display.Y, width = display.Width, height = display.Height, cursorEmbedded = display.CursorEmbedded, scale = display.Scale });
                     }
-                    Emit("platform-additions", new { platform_additions = peer.PlatformAdditions });
-                    Emit("recording-ready", new { enabled = false, can_be_enabled = session.IsPermissionEnabled(Hbb.PermissionInfo.Types.Permission.Recording) });
+                    Emit("platform-additions", new { data = peer.PlatformAdditions });
+                    Emit("recording-ready", new { auto_start = false, permission = session.IsPermissionEnabled(Hbb.PermissionInfo.Types.Permission.Recording) });
                     await configuration.ReceiveOther(message, lifetime.Token).ConfigureAwait(false);
                 }
                 return;
@@ -617,7 +617,7 @@ namespace DalraVio.Client.Wpf.Services
                     data.Colors.Length == 0 ||
                     data.Colors.Length > 16908288)
                     throw new InvalidDataException("Invalid cursor bounds.");
-                Emit("cursor-data", new { id = data.Id.ToString(CultureInfo.InvariantCulture), hotx = data.Hotx, hoty = data.Hoty, width = data.Width, height = data.Height, colors = Convert.ToBase64String(data.Colors.ToByteArray()) });
+                Emit("cursor-data", new { id = data.Id.ToString(CultureInfo.InvariantCulture), hotx = data.Hotx, hoty = data.Hoty, width = data.Width, height = data.Height, rgbaZstd = Convert.ToBase64String(data.Colors.ToByteArray()) });
                 return;
             }
             if (message.UnionCase == Hbb.Message.UnionOneofCase.CursorId)
@@ -632,7 +632,7 @@ namespace DalraVio.Client.Wpf.Services
             {
                 var permission = message.Misc.PermissionInfo;
                 var name = permission.Permission == Hbb.PermissionInfo.Types.Permission.BlockInput ? "block_input" : permission.Permission.ToString().ToLowerInvariant();
-                Emit("permission", new { name, enabled = permission.Enabled });
+                Emit("permission", new { name, value = permission.Enabled });
             }
             else
             {

@@ -121,8 +121,11 @@ namespace DalraVio.Client.Wpf.Services
                     if (Allowed(packet, HostPermission.Keyboard)) HostInput.Key(message.KeyEvent);
                     break;
                 case Message.UnionOneofCase.Clipboard:
-                    if (Allowed(packet, HostPermission.Clipboard) && message.Clipboard.Format == ClipboardFormat.Text)
-                        HostInput.SetClipboardText(message.Clipboard.Content.ToStringUtf8());
+                case Message.UnionOneofCase.MultiClipboards:
+                    // The viewer sends its clipboard as MultiClipboards; the text entry is applied.
+                    Clipboard text = message.Clipboard ?? message.MultiClipboards.Clipboards.FirstOrDefault(item => item.Format == ClipboardFormat.Text);
+                    if (Allowed(packet, HostPermission.Clipboard) && text?.Format == ClipboardFormat.Text)
+                        HostInput.SetClipboardText(text.Content.ToStringUtf8());
                     break;
                 case Message.UnionOneofCase.TerminalAction:
                     if (Allowed(packet, HostPermission.Terminal)) await session.TerminalAsync(message.TerminalAction).ConfigureAwait(false);
