@@ -73,16 +73,19 @@ namespace DalraVio.Client.Wpf.Services
             return info;
         }
 
-        private Task AuthenticationChangedAsync(ManagedIncomingConnection connection, HostAuthenticationResult result, LoginRequest login)
+        private async Task AuthenticationChangedAsync(ManagedIncomingConnection connection, HostAuthenticationResult result, LoginRequest login)
         {
-            if (result.State != HostAuthenticationState.Authorized || served.ContainsKey(connection)) return Task.CompletedTask;
+            if (result.State != HostAuthenticationState.Authorized || served.ContainsKey(connection)) return;
             var session = new Served(connection);
-            if (!served.TryAdd(connection, session)) { session.Dispose(); return Task.CompletedTask; }
+            if (!served.TryAdd(connection, session)) { session.Dispose(); return; }
             connection.Lifetime.Register(() => { if (served.TryRemove(connection, out Served ended)) ended.Dispose(); });
             WpfClientLog.Info("Incoming session " + connection.Id + " admitted; gpu " + HostGpuInfo.Current);
             bool desktop = login.FileTransfer == null && login.PortForward == null && login.Terminal == null;
             if (OnWindows && desktop) session.Video = Task.Run(() => StreamAsync(connection, session, login.ViewCamera != null));
-            return login.PortForward == null ? Task.CompletedTask : session.OpenTunnelAsync(login.PortForward);
+            // The controller holds a permission on until told otherwise, so the ones off at admission are told now.
+            foreach (HostPermission off in new[] { HostPermission.Keyboard, HostPermission.Clipboard, HostPermission.Audio, HostPermission.File, HostPermission.Recording, HostPermission.BlockInput })
+                if ((connection.Permissions & off) == 0) await connection.SetPermissionAsync(off, false).ConfigureAwait(false);
+            if (login.PortForward != null) await session.OpenTunnelAsync(login.PortForward).ConfigureAwait(false);
         }
 
         /// <summary>The port this machine's Remote Desktop listens on, as Windows keeps it (3389 unless changed there).</summary>
@@ -109,10 +112,16 @@ namespace DalraVio.Client.Wpf.Services
                 case Message.UnionOneofCase.FileResponse:
                     if (Allowed(packet, HostPermission.File)) await session.Files.HandleAsync(message, token).ConfigureAwait(false);
                     else if (message.FileAction != null)
+                    {
+                        // The refusal carries the action's job id, so the controller ends that job.
+                        FileAction action = message.FileAction;
+                        int id = action.Send?.Id ?? action.Receive?.Id ?? action.AllFiles?.Id ?? action.RemoveFile?.Id ?? action.RemoveDir?.Id
+                            ?? action.Create?.Id ?? action.Rename?.Id ?? 0;
                         await connection.Host.SendAsync(new Message
                         {
-                            FileResponse = new FileResponse { Error = new FileTransferError { Error = "No permission of file transfer" } }
+                            FileResponse = new FileResponse { Error = new FileTransferError { Id = id, Error = "No permission of file transfer" } }
                         }, HostPermission.None, token).ConfigureAwait(false);
+                    }
                     break;
                 case Message.UnionOneofCase.MouseEvent:
                     if (Allowed(packet, HostPermission.Keyboard)) HostInput.Mouse(message.MouseEvent);

@@ -19,7 +19,8 @@ namespace DalraVio.Session
     /// </summary>
     internal sealed class FrameChannel : IDisposable
     {
-        private const int MaximumFrame = 16 << 20;
+        /// <summary>32 MiB: the largest message the session adapters send (33554416 bytes) plus the 16-byte tag.</summary>
+        private const int MaximumFrame = 32 << 20;
         private readonly Stream stream;
         private readonly SemaphoreSlim sending = new SemaphoreSlim(1, 1);
         private byte[] sendKey, receiveKey;
