@@ -148,7 +148,8 @@ namespace DalraVio.Client.Wpf.Services
                     break;
                 case Message.UnionOneofCase.Misc:
                     Misc misc = message.Misc;
-                    if (misc.RefreshVideo) session.KeyFrameWanted = true;
+                    // The viewer asks with RefreshVideoDisplay whenever the peer has more than one display, and on decoder errors.
+                    if (misc.RefreshVideo || misc.UnionCase == Misc.UnionOneofCase.RefreshVideoDisplay) session.KeyFrameWanted = true;
                     else if (misc.AeroMarkerEvent != null && OnWindows) session.ApplyMarker(misc.AeroMarkerEvent);
                     else if (misc.RestartRemoteDevice && Allowed(packet, HostPermission.Restart) && OnWindows)
                         Process.Start(new ProcessStartInfo("shutdown.exe", "/r /t 0") { UseShellExecute = false, CreateNoWindow = true })?.Dispose();
