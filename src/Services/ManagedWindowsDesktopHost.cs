@@ -73,16 +73,19 @@ namespace DalraVio.Client.Wpf.Services
             return info;
         }
 
-        private Task AuthenticationChangedAsync(ManagedIncomingConnection connection, HostAuthenticationResult result, LoginRequest login)
+        private async Task AuthenticationChangedAsync(ManagedIncomingConnection connection, HostAuthenticationResult result, LoginRequest login)
         {
-            if (result.State != HostAuthenticationState.Authorized || served.ContainsKey(connection)) return Task.CompletedTask;
+            if (result.State != HostAuthenticationState.Authorized || served.ContainsKey(connection)) return;
             var session = new Served(connection);
-            if (!served.TryAdd(connection, session)) { session.Dispose(); return Task.CompletedTask; }
+            if (!served.TryAdd(connection, session)) { session.Dispose(); return; }
             connection.Lifetime.Register(() => { if (served.TryRemove(connection, out Served ended)) ended.Dispose(); });
             WpfClientLog.Info("Incoming session " + connection.Id + " admitted; gpu " + HostGpuInfo.Current);
             bool desktop = login.FileTransfer == null && login.PortForward == null && login.Terminal == null;
             if (OnWindows && desktop) session.Video = Task.Run(() => StreamAsync(connection, session, login.ViewCamera != null));
-            return login.PortForward == null ? Task.CompletedTask : session.OpenTunnelAsync(login.PortForward);
+            // The controller holds a permission on until told otherwise, so the ones off at admission are told now.
+            foreach (HostPermission off in new[] { HostPermission.Keyboard, HostPermission.Clipboard, HostPermission.Audio, HostPermission.File, HostPermission.Recording, HostPermission.BlockInput })
+                if ((connection.Permissions & off) == 0) await connection.SetPermissionAsync(off, false).ConfigureAwait(false);
+            if (login.PortForward != null) await session.OpenTunnelAsync(login.PortForward).ConfigureAwait(false);
         }
 
         /// <summary>The port this machine's Remote Desktop listens on, as Windows keeps it (3389 unless changed there).</summary>
@@ -109,10 +112,16 @@ namespace DalraVio.Client.Wpf.Services
                 case Message.UnionOneofCase.FileResponse:
                     if (Allowed(packet, HostPermission.File)) await session.Files.HandleAsync(message, token).ConfigureAwait(false);
                     else if (message.FileAction != null)
+                    {
+                        // The refusal carries the action's job id, so the controller ends that job.
+                        FileAction action = message.FileAction;
+                        int id = action.Send?.Id ?? action.Receive?.Id ?? action.AllFiles?.Id ?? action.RemoveFile?.Id ?? action.RemoveDir?.Id
+                            ?? action.Create?.Id ?? action.Rename?.Id ?? 0;
                         await connection.Host.SendAsync(new Message
                         {
-                            FileResponse = new FileResponse { Error = new FileTransferError { Error = "No permission of file transfer" } }
+                            FileResponse = new FileResponse { Error = new FileTransferError { Id = id, Error = "No permission of file transfer" } }
                         }, HostPermission.None, token).ConfigureAwait(false);
+                    }
                     break;
                 case Message.UnionOneofCase.MouseEvent:
                     if (Allowed(packet, HostPermission.Keyboard)) HostInput.Mouse(message.MouseEvent);
@@ -121,8 +130,11 @@ namespace DalraVio.Client.Wpf.Services
                     if (Allowed(packet, HostPermission.Keyboard)) HostInput.Key(message.KeyEvent);
                     break;
                 case Message.UnionOneofCase.Clipboard:
-                    if (Allowed(packet, HostPermission.Clipboard) && message.Clipboard.Format == ClipboardFormat.Text)
-                        HostInput.SetClipboardText(message.Clipboard.Content.ToStringUtf8());
+                case Message.UnionOneofCase.MultiClipboards:
+                    // The viewer sends its clipboard as MultiClipboards; the text entry is applied.
+                    Clipboard text = message.Clipboard ?? message.MultiClipboards.Clipboards.FirstOrDefault(item => item.Format == ClipboardFormat.Text);
+                    if (Allowed(packet, HostPermission.Clipboard) && text?.Format == ClipboardFormat.Text)
+                        HostInput.SetClipboardText(text.Content.ToStringUtf8());
                     break;
                 case Message.UnionOneofCase.TerminalAction:
                     if (Allowed(packet, HostPermission.Terminal)) await session.TerminalAsync(message.TerminalAction).ConfigureAwait(false);
@@ -136,7 +148,8 @@ namespace DalraVio.Client.Wpf.Services
                     break;
                 case Message.UnionOneofCase.Misc:
                     Misc misc = message.Misc;
-                    if (misc.RefreshVideo) session.KeyFrameWanted = true;
+                    // The viewer asks with RefreshVideoDisplay whenever the peer has more than one display, and on decoder errors.
+                    if (misc.RefreshVideo || misc.UnionCase == Misc.UnionOneofCase.RefreshVideoDisplay) session.KeyFrameWanted = true;
                     else if (misc.AeroMarkerEvent != null && OnWindows) session.ApplyMarker(misc.AeroMarkerEvent);
                     else if (misc.RestartRemoteDevice && Allowed(packet, HostPermission.Restart) && OnWindows)
                         Process.Start(new ProcessStartInfo("shutdown.exe", "/r /t 0") { UseShellExecute = false, CreateNoWindow = true })?.Dispose();
