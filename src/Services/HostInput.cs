@@ -1,10 +1,12 @@
 using System;
+using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
 using System.Threading;
+using System.Threading.Tasks;
 
 namespace DalraVio.Client.Wpf.Services
 {
-    /// <summary>Replays the viewer's mouse and keyboard with SendInput, and sets the clipboard text.</summary>
+    /// <summary>Replays the viewer's mouse and keyboard with SendInput, blocks local input, and sets and reads the clipboard text.</summary>
     internal static class HostInput
     {
         private const int InputMouse = 0, InputKeyboard = 1;
@@ -94,6 +96,55 @@ namespace DalraVio.Client.Wpf.Services
             thread.Join(2000);
         }
 
+        /// <summary>The clipboard text, or null when it holds none or cannot be opened.</summary>
+        internal static string ClipboardText()
+        {
+            string text = null;
+            var thread = new Thread(() =>
+            {
+                try { if (System.Windows.Forms.Clipboard.ContainsText()) text = System.Windows.Forms.Clipboard.GetText(); }
+                catch (ExternalException error) { WpfClientLog.Info("Host clipboard text not read: " + error.Message); }
+            });
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            thread.Join(2000);
+            return text;
+        }
+
+        /// <summary>Changes whenever any program writes the clipboard.</summary>
+        internal static uint ClipboardSequence() => GetClipboardSequenceNumber();
+
+        /// <summary>
+        /// Runs <paramref name="input"/> on the one input thread: BlockInput holds for the thread that called it, and while it holds
+        /// only that thread's SendInput reaches applications.
+        /// </summary>
+        internal static void Post(Action input)
+        {
+            lock (Queue)
+                if (worker == null)
+                {
+                    worker = new Thread(() =>
+                    {
+                        foreach (Action next in Queue.GetConsumingEnumerable())
+                            try { next(); }
+                            catch (Exception error) { WpfClientLog.Error("Host input failed.", error); }
+                    }) { IsBackground = true, Name = "Host input" };
+                    worker.Start();
+                }
+            Queue.Add(input);
+        }
+
+        /// <summary>Blocks or unblocks the local keyboard and mouse; false when Windows refuses (it needs elevation).</summary>
+        internal static Task<bool> BlockAsync(bool on)
+        {
+            var done = new TaskCompletionSource<bool>();
+            Post(() => done.TrySetResult(BlockInput(on)));
+            return done.Task;
+        }
+
+        private static readonly BlockingCollection<Action> Queue = new BlockingCollection<Action>();
+        private static Thread worker;
+
         internal static void CursorPosition(out int x, out int y)
         {
             GetCursorPos(out Point point);
@@ -129,5 +180,7 @@ namespace DalraVio.Client.Wpf.Services
         [DllImport("user32.dll")] private static extern bool GetCursorPos(out Point point);
         [DllImport("user32.dll")] private static extern short VkKeyScan(char c);
         [DllImport("user32.dll")] private static extern bool LockWorkStation();
+        [DllImport("user32.dll")] private static extern bool BlockInput(bool block);
+        [DllImport("user32.dll")] private static extern uint GetClipboardSequenceNumber();
     }
 }

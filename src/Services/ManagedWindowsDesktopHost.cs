@@ -64,12 +64,15 @@ namespace DalraVio.Client.Wpf.Services
                 Username = Environment.UserName, Hostname = Environment.MachineName, Platform = "Windows",
                 Version = ClientProductInfo.Version, Encoding = new SupportedEncoding { H264 = true }
             };
-            foreach (HostDisplay display in HostDisplay.Enumerate())
+            HostDisplay[] displays = HostDisplay.Enumerate();
+            foreach (HostDisplay display in displays)
                 info.Displays.Add(new DisplayInfo
                 {
                     X = display.X, Y = display.Y, Width = display.Width, Height = display.Height, Name = display.Name, Online = true,
-                    OriginalResolution = new Resolution { Width = display.Width, Height = display.Height }, Scale = 1
+                    OriginalResolution = display.Registered(), Scale = 1
                 });
+            // Sessions start on the primary monitor (display 0); its sizes are the ones the viewer offers first.
+            if (displays.Length != 0) info.Resolutions = new SupportedResolutions { Resolutions = { displays[0].Modes() } };
             return info;
         }
 
@@ -82,6 +85,7 @@ namespace DalraVio.Client.Wpf.Services
             WpfClientLog.Info("Incoming session " + connection.Id + " admitted; gpu " + HostGpuInfo.Current);
             bool desktop = login.FileTransfer == null && login.PortForward == null && login.Terminal == null;
             if (OnWindows && desktop) session.Video = Task.Run(() => StreamAsync(connection, session, login.ViewCamera != null));
+            if (OnWindows && desktop && login.ViewCamera == null) _ = Task.Run(() => ShareClipboardAsync(connection, session));
             // The controller holds a permission on until told otherwise, so the ones off at admission are told now.
             foreach (HostPermission off in new[] { HostPermission.Keyboard, HostPermission.Clipboard, HostPermission.Audio, HostPermission.File, HostPermission.Recording, HostPermission.BlockInput })
                 if ((connection.Permissions & off) == 0) await connection.SetPermissionAsync(off, false).ConfigureAwait(false);
@@ -111,30 +115,27 @@ namespace DalraVio.Client.Wpf.Services
                 case Message.UnionOneofCase.FileAction:
                 case Message.UnionOneofCase.FileResponse:
                     if (Allowed(packet, HostPermission.File)) await session.Files.HandleAsync(message, token).ConfigureAwait(false);
-                    else if (message.FileAction != null)
+                    else
                     {
-                        // The refusal carries the action's job id, so the controller ends that job.
-                        FileAction action = message.FileAction;
-                        int id = action.Send?.Id ?? action.Receive?.Id ?? action.AllFiles?.Id ?? action.RemoveFile?.Id ?? action.RemoveDir?.Id
-                            ?? action.Create?.Id ?? action.Rename?.Id ?? 0;
-                        await connection.Host.SendAsync(new Message
-                        {
-                            FileResponse = new FileResponse { Error = new FileTransferError { Id = id, Error = "No permission of file transfer" } }
-                        }, HostPermission.None, token).ConfigureAwait(false);
+                        // The refusal carries the packet's job id, so the controller ends that job; the host's side of it ends too.
+                        int id = FileJobId(message);
+                        await RefuseFileAsync(connection, id, token).ConfigureAwait(false);
+                        await session.Files.HandleAsync(new Message { FileAction = new FileAction { Cancel = new FileTransferCancel { Id = id } } }, token)
+                            .ConfigureAwait(false);
                     }
                     break;
                 case Message.UnionOneofCase.MouseEvent:
-                    if (Allowed(packet, HostPermission.Keyboard)) HostInput.Mouse(message.MouseEvent);
+                    if (Allowed(packet, HostPermission.Keyboard)) HostInput.Post(() => HostInput.Mouse(message.MouseEvent));
                     break;
                 case Message.UnionOneofCase.KeyEvent:
-                    if (Allowed(packet, HostPermission.Keyboard)) HostInput.Key(message.KeyEvent);
+                    if (Allowed(packet, HostPermission.Keyboard)) HostInput.Post(() => HostInput.Key(message.KeyEvent));
                     break;
                 case Message.UnionOneofCase.Clipboard:
                 case Message.UnionOneofCase.MultiClipboards:
                     // The viewer sends its clipboard as MultiClipboards; the text entry is applied.
                     Clipboard text = message.Clipboard ?? message.MultiClipboards.Clipboards.FirstOrDefault(item => item.Format == ClipboardFormat.Text);
                     if (Allowed(packet, HostPermission.Clipboard) && text?.Format == ClipboardFormat.Text)
-                        HostInput.SetClipboardText(text.Content.ToStringUtf8());
+                        HostInput.SetClipboardText(session.ClipboardText = text.Content.ToStringUtf8());
                     break;
                 case Message.UnionOneofCase.TerminalAction:
                     if (Allowed(packet, HostPermission.Terminal)) await session.TerminalAsync(message.TerminalAction).ConfigureAwait(false);
@@ -154,8 +155,80 @@ namespace DalraVio.Client.Wpf.Services
                     else if (misc.RestartRemoteDevice && Allowed(packet, HostPermission.Restart) && OnWindows)
                         Process.Start(new ProcessStartInfo("shutdown.exe", "/r /t 0") { UseShellExecute = false, CreateNoWindow = true })?.Dispose();
                     else if (misc.ElevationRequest != null) await connection.RequestLocalElevationAsync(false, token).ConfigureAwait(false);
+                    else if (misc.SwitchDisplay != null) await session.ShowDisplayAsync(misc.SwitchDisplay.Display, token).ConfigureAwait(false);
+                    else if (misc.ChangeResolution != null || misc.ChangeDisplayResolution?.Resolution != null)
+                    {
+                        int index = misc.ChangeDisplayResolution?.Display ?? session.Display;
+                        Resolution size = misc.ChangeResolution ?? misc.ChangeDisplayResolution.Resolution;
+                        HostDisplay target = HostDisplay.Enumerate().ElementAtOrDefault(index);
+                        if (target != null && Allowed(packet, HostPermission.Keyboard))
+                        {
+                            if (target.TryResize(size.Width, size.Height)) session.Resized = true;
+                            else WpfClientLog.Info("Display " + index + " refused " + size.Width + "x" + size.Height + ".");
+                        }
+                        await session.ShowDisplayAsync(index, token).ConfigureAwait(false);
+                    }
+                    else if (misc.Option != null && misc.Option.BlockInput != OptionMessage.Types.BoolOption.NotSet)
+                    {
+                        bool on = misc.Option.BlockInput == OptionMessage.Types.BoolOption.Yes;
+                        bool done = Allowed(packet, HostPermission.BlockInput) && OnWindows && await HostInput.BlockAsync(on).ConfigureAwait(false);
+                        if (done) session.InputBlocked = on;
+                        await connection.Host.SendAsync(new Message
+                        {
+                            Misc = new Misc
+                            {
+                                BackNotification = new BackNotification
+                                {
+                                    BlockInputState = on ? (done ? BackNotification.Types.BlockInputState.BlkOnSucceeded : BackNotification.Types.BlockInputState.BlkOnFailed)
+                                        : done ? BackNotification.Types.BlockInputState.BlkOffSucceeded : BackNotification.Types.BlockInputState.BlkOffFailed,
+                                    Details = done ? "" : Allowed(packet, HostPermission.BlockInput) ? "Windows refused (the host may need elevation)." : "No permission of block input"
+                                }
+                            }
+                        }, HostPermission.None, token).ConfigureAwait(false);
+                    }
                     break;
             }
+        }
+
+        /// <summary>The job a file packet belongs to (0 for a plain directory read).</summary>
+        private static int FileJobId(Message message)
+        {
+            FileAction action = message.FileAction;
+            FileResponse response = message.FileResponse;
+            return action?.Send?.Id ?? action?.Receive?.Id ?? action?.AllFiles?.Id ?? action?.RemoveFile?.Id ?? action?.RemoveDir?.Id
+                ?? action?.Create?.Id ?? action?.Rename?.Id ?? action?.SendConfirm?.Id ?? action?.Cancel?.Id ?? response?.Dir?.Id
+                ?? response?.Digest?.Id ?? response?.Block?.Id ?? response?.Done?.Id ?? response?.Error?.Id ?? 0;
+        }
+
+        private static Task RefuseFileAsync(ManagedIncomingConnection connection, int id, CancellationToken token)
+            => connection.Host.SendAsync(new Message
+            {
+                FileResponse = new FileResponse { Error = new FileTransferError { Id = id, Error = "No permission of file transfer" } }
+            }, HostPermission.None, token);
+
+        /// <summary>Sends the host's clipboard text whenever another program changes it, while the Clipboard permission is on.</summary>
+        private static async Task ShareClipboardAsync(ManagedIncomingConnection connection, Served session)
+        {
+            uint seen = HostInput.ClipboardSequence();
+            try
+            {
+                while (true)
+                {
+                    await Task.Delay(500, connection.Lifetime).ConfigureAwait(false);
+                    uint now = HostInput.ClipboardSequence();
+                    if (now == seen || (connection.Permissions & HostPermission.Clipboard) == 0) continue;
+                    seen = now;
+                    string text = HostInput.ClipboardText();
+                    // The viewer's own text, just applied here, is not sent back.
+                    if (text == null || text == session.ClipboardText) continue;
+                    session.ClipboardText = text;
+                    var clipboards = new MultiClipboards();
+                    clipboards.Clipboards.Add(new Clipboard { Format = ClipboardFormat.Text, Content = ByteString.CopyFromUtf8(text) });
+                    try { await connection.Host.SendAsync(new Message { MultiClipboards = clipboards }, HostPermission.Clipboard, connection.Lifetime).ConfigureAwait(false); }
+                    catch (UnauthorizedAccessException) { }
+                }
+            }
+            catch (Exception error) when (error is OperationCanceledException || error is ObjectDisposedException || error is InvalidOperationException) { }
         }
 
         /// <summary>Captures, encodes and sends frames until the session ends; a deferred session sends none.</summary>
@@ -182,7 +255,8 @@ namespace DalraVio.Client.Wpf.Services
                     }
                     else
                     {
-                        HostDisplay display = HostDisplay.Enumerate().FirstOrDefault();
+                        HostDisplay[] displays = HostDisplay.Enumerate();
+                        HostDisplay display = displays.ElementAtOrDefault(session.Display) ?? displays.FirstOrDefault();
                         if (display == null || !HostDesktopStill.TryCopy(display, out pixels, out width, out height)) continue;
                         session.SetMarkerBounds(display.X, display.Y, width, height);
                         HostInput.CursorPosition(out int x, out int y);
@@ -196,7 +270,7 @@ namespace DalraVio.Client.Wpf.Services
                     }
                     EncodedVideoFrames frames = encoder.Encode(pixels, width * 4, clock.ElapsedMilliseconds);
                     if (frames.Frames.Count != 0)
-                        await connection.Host.SendAsync(new Message { VideoFrame = new VideoFrame { H264S = frames } },
+                        await connection.Host.SendAsync(new Message { VideoFrame = new VideoFrame { H264S = frames, Display = camera ? 0 : session.Display } },
                             camera ? HostPermission.Camera : HostPermission.None, token).ConfigureAwait(false);
                 }
             }
@@ -219,7 +293,16 @@ namespace DalraVio.Client.Wpf.Services
             internal Served(ManagedIncomingConnection connection)
             {
                 this.connection = connection;
-                Files = new HostIncomingFileOwner((message, token) => connection.Host.SendAsync(message, HostPermission.File, token));
+                Files = new HostIncomingFileOwner(async (message, token) =>
+                {
+                    // A send refused mid-job tells the controller which job ends; the file owner then drops it.
+                    try { await connection.Host.SendAsync(message, HostPermission.File, token).ConfigureAwait(false); }
+                    catch (UnauthorizedAccessException)
+                    {
+                        await RefuseFileAsync(connection, FileJobId(message), token).ConfigureAwait(false);
+                        throw;
+                    }
+                });
                 Cursor = new HostCursorPublisher(connection.Host, () => true);
                 wakeLock = IncomingSessionWakeLockService.AcquireIfEnabled(connection.Runtime);
             }
@@ -233,6 +316,33 @@ namespace DalraVio.Client.Wpf.Services
             internal void SetMarkerBounds(int x, int y, int width, int height) => Pen.SetCaptureBounds(x, y, width, height);
             internal Task Video { get; set; }
             internal volatile bool KeyFrameWanted;
+            /// <summary>The index in <see cref="HostDisplay.Enumerate"/> of the monitor shown; 0 (primary) until the viewer switches.</summary>
+            internal volatile int Display;
+            internal volatile bool InputBlocked, Resized;
+            /// <summary>The clipboard text last sent or applied, so neither side's text comes back to it.</summary>
+            internal volatile string ClipboardText;
+
+            /// <summary>
+            /// Shows the requested monitor and tells the viewer its geometry; a monitor the host lacks is answered with the number it
+            /// has and sizes of -1, which the viewer reads as its catalog's length.
+            /// </summary>
+            internal Task ShowDisplayAsync(int requested, CancellationToken token)
+            {
+                HostDisplay[] displays = HostDisplay.Enumerate();
+                var shown = new SwitchDisplay { Display = displays.Length, Width = -1, Height = -1 };
+                if (requested >= 0 && requested < displays.Length)
+                {
+                    HostDisplay display = displays[requested];
+                    shown = new SwitchDisplay
+                    {
+                        Display = requested, X = display.X, Y = display.Y, Width = display.Width, Height = display.Height,
+                        OriginalResolution = display.Registered(), Resolutions = new SupportedResolutions { Resolutions = { display.Modes() } }
+                    };
+                    Display = requested;
+                    KeyFrameWanted = true;
+                }
+                return connection.Host.SendAsync(new Message { Misc = new Misc { SwitchDisplay = shown } }, HostPermission.None, token);
+            }
             private TcpClient tunnel;
 
             /// <summary>A port-forward session reaches this machine's RDP port on loopback; the link closes with the socket.</summary>
@@ -348,6 +458,8 @@ namespace DalraVio.Client.Wpf.Services
             public void Dispose()
             {
                 foreach (Process process in terminals.Values) Stop(process);
+                if (InputBlocked) HostInput.BlockAsync(false);
+                if (Resized) HostDisplay.RestoreSizes();
                 tunnel?.Dispose();
                 Files.Dispose();
                 (marker as IDisposable)?.Dispose();

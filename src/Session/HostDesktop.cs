@@ -47,7 +47,53 @@ namespace DalraVio.Session
             return found.ToArray();
         }
 
+        /// <summary>The sizes the monitor's driver offers, distinct, in the driver's order.</summary>
+        internal List<Hbb.Resolution> Modes()
+        {
+            var modes = new List<Hbb.Resolution>();
+            var mode = new DevMode { Size = (short)Marshal.SizeOf(typeof(DevMode)) };
+            for (int i = 0; EnumDisplaySettings(Name, i, ref mode); i++)
+                if (!modes.Exists(m => m.Width == mode.PelsWidth && m.Height == mode.PelsHeight))
+                    modes.Add(new Hbb.Resolution { Width = mode.PelsWidth, Height = mode.PelsHeight });
+            return modes;
+        }
+
+        /// <summary>The size kept in the registry, which a dynamic change (<see cref="TryResize"/>) leaves as it was.</summary>
+        internal Hbb.Resolution Registered()
+        {
+            var mode = new DevMode { Size = (short)Marshal.SizeOf(typeof(DevMode)) };
+            return EnumDisplaySettings(Name, -2, ref mode) ? new Hbb.Resolution { Width = mode.PelsWidth, Height = mode.PelsHeight }
+                : new Hbb.Resolution { Width = Width, Height = Height };
+        }
+
+        /// <summary>Changes the monitor's size until the session restores it or Windows restarts; false when the driver refuses.</summary>
+        internal bool TryResize(int width, int height)
+        {
+            var mode = new DevMode { Size = (short)Marshal.SizeOf(typeof(DevMode)) };
+            if (!EnumDisplaySettings(Name, -1, ref mode)) return false;
+            mode.PelsWidth = width;
+            mode.PelsHeight = height;
+            mode.Fields = 0x80000 | 0x100000;
+            return ChangeDisplaySettingsEx(Name, ref mode, IntPtr.Zero, 0, IntPtr.Zero) == 0;
+        }
+
+        /// <summary>Returns every monitor to its registry size after <see cref="TryResize"/>.</summary>
+        internal static void RestoreSizes() => ChangeDisplaySettingsEx(null, IntPtr.Zero, IntPtr.Zero, 0, IntPtr.Zero);
+
         private delegate bool MonitorEnumProc(IntPtr monitor, IntPtr dc, IntPtr rect, IntPtr data);
+
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        private struct DevMode
+        {
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)] public string DeviceName;
+            public short SpecVersion, DriverVersion, Size, DriverExtra;
+            public int Fields, PositionX, PositionY, Orientation, FixedOutput;
+            public short Color, Duplex, YResolution, TTOption, Collate;
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)] public string FormName;
+            public short LogPixels;
+            public int BitsPerPel, PelsWidth, PelsHeight, DisplayFlags, DisplayFrequency, IcmMethod, IcmIntent, MediaType, DitherType,
+                Reserved1, Reserved2, PanningWidth, PanningHeight;
+        }
 
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
         private struct MonitorInfo
@@ -58,6 +104,11 @@ namespace DalraVio.Session
 
         [DllImport("user32.dll")] private static extern bool EnumDisplayMonitors(IntPtr dc, IntPtr clip, MonitorEnumProc callback, IntPtr data);
         [DllImport("user32.dll", CharSet = CharSet.Unicode)] private static extern bool GetMonitorInfo(IntPtr monitor, ref MonitorInfo info);
+        [DllImport("user32.dll", CharSet = CharSet.Unicode)] private static extern bool EnumDisplaySettings(string device, int mode, ref DevMode devMode);
+        [DllImport("user32.dll", CharSet = CharSet.Unicode)]
+        private static extern int ChangeDisplaySettingsEx(string device, ref DevMode devMode, IntPtr window, int flags, IntPtr parameter);
+        [DllImport("user32.dll", CharSet = CharSet.Unicode)]
+        private static extern int ChangeDisplaySettingsEx(string device, IntPtr devMode, IntPtr window, int flags, IntPtr parameter);
     }
 
     /// <summary>One GDI copy of a monitor as top-down BGRA rows without padding.</summary>

@@ -132,6 +132,26 @@ public class HostSessionTests : IClassFixture<HostRuntimeFixture>
     }
 
     [Fact]
+    public async Task A_display_the_host_lacks_is_answered_with_its_display_count_and_block_input_with_its_state()
+    {
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+        var (link, hash) = await host.ConnectAsync(timeout.Token);
+        using (link)
+        {
+            await HostRuntimeFixture.LoginAsync(link, hash, host.Runtime.TemporaryPassword, timeout.Token);
+            PeerInfo peer = (await HostRuntimeFixture.NextAsync(link, Login, timeout.Token)).LoginResponse.PeerInfo;
+            await link.Transport.Frames.SendAsync(new Message { Misc = new Misc { SwitchDisplay = new SwitchDisplay { Display = peer.Displays.Count + 1 } } }, timeout.Token);
+            SwitchDisplay shown = (await HostRuntimeFixture.NextAsync(link, m => m.Misc?.SwitchDisplay != null, timeout.Token)).Misc.SwitchDisplay;
+            Assert.Equal((peer.Displays.Count, -1, -1), (shown.Display, shown.Width, shown.Height));
+
+            // Without a Windows desktop the block fails and the viewer is told so.
+            await link.Transport.Frames.SendAsync(new Message { Misc = new Misc { Option = new OptionMessage { BlockInput = OptionMessage.Types.BoolOption.Yes } } }, timeout.Token);
+            BackNotification state = (await HostRuntimeFixture.NextAsync(link, m => m.Misc?.BackNotification != null, timeout.Token)).Misc.BackNotification;
+            Assert.Equal(BackNotification.Types.BlockInputState.BlkOnFailed, state.BlockInputState);
+        }
+    }
+
+    [Fact]
     public async Task A_login_without_password_waits_for_the_click_and_a_rejected_peer_is_closed()
     {
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
@@ -152,11 +172,20 @@ public class HostSessionTests : IClassFixture<HostRuntimeFixture>
             // Chat reaches the connection manager; a packet whose permission is switched off is refused.
             await approved.Transport.Frames.SendAsync(new Message { Misc = new Misc { ChatMessage = new ChatMessage { Text = "hello host" } } }, timeout.Token);
             await host.EventAsync("new-message", json => JsonValueReader.GetString(json, "text") == "hello host");
+            var upload = new FileTransferReceiveRequest { Id = 9, Path = Path.Combine(host.Folder, "refused") };
+            upload.Files.Add(new FileEntry { Name = "late.txt", Size = 4, EntryType = FileType.File });
+            await approved.Transport.Frames.SendAsync(new Message { FileAction = new FileAction { Receive = upload } }, timeout.Token);
+            await approved.Transport.Frames.SendAsync(new Message { FileResponse = new FileResponse { Digest = new FileTransferDigest { Id = 9, FileSize = 4 } } }, timeout.Token);
+            Assert.Equal(9, (await HostRuntimeFixture.NextAsync(approved, m => m.FileAction?.SendConfirm != null, timeout.Token)).FileAction.SendConfirm.Id);
             Assert.True(host.Runtime.ConnectionManager.SwitchPermission(id, "file", false));
             PermissionInfo shown = (await HostRuntimeFixture.NextAsync(approved, m => m.Misc?.PermissionInfo != null, timeout.Token)).Misc.PermissionInfo;
             Assert.Equal((PermissionInfo.Types.Permission.File, false), (shown.Permission, shown.Enabled));
             await approved.Transport.Frames.SendAsync(new Message { FileAction = new FileAction { ReadDir = new ReadDir { Path = host.Folder } } }, timeout.Token);
             Assert.NotNull((await HostRuntimeFixture.NextAsync(approved, m => m.FileResponse != null, timeout.Token)).FileResponse.Error);
+            // A transfer running when the permission went off gets its job's error, so the controller ends it.
+            await approved.Transport.Frames.SendAsync(new Message { FileResponse = new FileResponse { Block = new FileTransferBlock { Id = 9, Data = ByteString.CopyFromUtf8("late") } } }, timeout.Token);
+            FileTransferError ended = (await HostRuntimeFixture.NextAsync(approved, m => m.FileResponse != null, timeout.Token)).FileResponse.Error;
+            Assert.Equal((9, "No permission of file transfer"), (ended.Id, ended.Error));
         }
 
         var (rejected, second) = await host.ConnectAsync(timeout.Token);
