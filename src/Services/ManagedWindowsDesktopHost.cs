@@ -15,8 +15,8 @@ using Microsoft.Win32;
 namespace DalraVio.Client.Wpf.Services
 {
     /// <summary>
-    /// What this Windows desktop offers incoming sessions: H.264 video of the primary monitor (or the camera), cursor,
-    /// keyboard and mouse, clipboard text, files, terminal, the RDP tunnel, screenshots and the marker pen, each behind its permission.
+    /// What this Windows desktop offers incoming sessions: H.264 video of the monitor the viewer chose (or the camera), cursor,
+    /// keyboard and mouse, input blocking, clipboard text both ways, files, terminal, the RDP tunnel, screenshots and the marker pen, each behind its permission.
     /// </summary>
     internal sealed class ManagedWindowsDesktopHost
     {
