@@ -28,6 +28,38 @@ namespace DalraVio.Client.Wpf.Services
         [ComImport, Guid("7FEE9E9A-4A89-47A6-899C-B6A53A70FB67"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
         private interface IMFActivate : IMFAttributes
         {
+            // COM interop lays out only the members an interface declares, so the IMFAttributes
+            // members stand here again, in their vtable order, ahead of this interface's own.
+            [PreserveSig] new int GetItem(ref Guid key, IntPtr value);
+            [PreserveSig] new int GetItemType(ref Guid key, out int type);
+            [PreserveSig] new int CompareItem(ref Guid key, IntPtr value, out bool result);
+            [PreserveSig] new int Compare(IMFAttributes theirs, int matchType, out bool result);
+            [PreserveSig] new int GetUINT32(ref Guid key, out int value);
+            [PreserveSig] new int GetUINT64(ref Guid key, out long value);
+            [PreserveSig] new int GetDouble(ref Guid key, out double value);
+            [PreserveSig] new int GetGUID(ref Guid key, out Guid value);
+            [PreserveSig] new int GetStringLength(ref Guid key, out int length);
+            [PreserveSig] new int GetString(ref Guid key, IntPtr value, int size, out int length);
+            [PreserveSig] new int GetAllocatedString(ref Guid key, out IntPtr value, out int length);
+            [PreserveSig] new int GetBlobSize(ref Guid key, out int size);
+            [PreserveSig] new int GetBlob(ref Guid key, IntPtr buffer, int size, out int length);
+            [PreserveSig] new int GetAllocatedBlob(ref Guid key, out IntPtr buffer, out int size);
+            [PreserveSig] new int GetUnknown(ref Guid key, ref Guid iid, [MarshalAs(UnmanagedType.IUnknown)] out object value);
+            [PreserveSig] new int SetItem(ref Guid key, IntPtr value);
+            [PreserveSig] new int DeleteItem(ref Guid key);
+            [PreserveSig] new int DeleteAllItems();
+            [PreserveSig] new int SetUINT32(ref Guid key, int value);
+            [PreserveSig] new int SetUINT64(ref Guid key, long value);
+            [PreserveSig] new int SetDouble(ref Guid key, double value);
+            [PreserveSig] new int SetGUID(ref Guid key, ref Guid value);
+            [PreserveSig] new int SetString(ref Guid key, [MarshalAs(UnmanagedType.LPWStr)] string value);
+            [PreserveSig] new int SetBlob(ref Guid key, IntPtr buffer, int size);
+            [PreserveSig] new int SetUnknown(ref Guid key, [MarshalAs(UnmanagedType.IUnknown)] object value);
+            [PreserveSig] new int LockStore();
+            [PreserveSig] new int UnlockStore();
+            [PreserveSig] new int GetCount(out int count);
+            [PreserveSig] new int GetItemByIndex(int index, out Guid key, IntPtr value);
+            [PreserveSig] new int CopyAllItems(IMFAttributes destination);
             [PreserveSig] int ActivateObject(ref Guid iid, [MarshalAs(UnmanagedType.IUnknown)] out object value);
             [PreserveSig] int ShutdownObject();
             [PreserveSig] int DetachObject();
@@ -87,6 +119,38 @@ namespace DalraVio.Client.Wpf.Services
         [ComImport, Guid("C40A00F2-B93A-4D80-AE8C-5A1C634F58E4"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
         internal interface IMFSample : IMFAttributes
         {
+            // COM interop lays out only the members an interface declares, so the IMFAttributes
+            // members stand here again, in their vtable order, ahead of this interface's own.
+            [PreserveSig] new int GetItem(ref Guid key, IntPtr value);
+            [PreserveSig] new int GetItemType(ref Guid key, out int type);
+            [PreserveSig] new int CompareItem(ref Guid key, IntPtr value, out bool result);
+            [PreserveSig] new int Compare(IMFAttributes theirs, int matchType, out bool result);
+            [PreserveSig] new int GetUINT32(ref Guid key, out int value);
+            [PreserveSig] new int GetUINT64(ref Guid key, out long value);
+            [PreserveSig] new int GetDouble(ref Guid key, out double value);
+            [PreserveSig] new int GetGUID(ref Guid key, out Guid value);
+            [PreserveSig] new int GetStringLength(ref Guid key, out int length);
+            [PreserveSig] new int GetString(ref Guid key, IntPtr value, int size, out int length);
+            [PreserveSig] new int GetAllocatedString(ref Guid key, out IntPtr value, out int length);
+            [PreserveSig] new int GetBlobSize(ref Guid key, out int size);
+            [PreserveSig] new int GetBlob(ref Guid key, IntPtr buffer, int size, out int length);
+            [PreserveSig] new int GetAllocatedBlob(ref Guid key, out IntPtr buffer, out int size);
+            [PreserveSig] new int GetUnknown(ref Guid key, ref Guid iid, [MarshalAs(UnmanagedType.IUnknown)] out object value);
+            [PreserveSig] new int SetItem(ref Guid key, IntPtr value);
+            [PreserveSig] new int DeleteItem(ref Guid key);
+            [PreserveSig] new int DeleteAllItems();
+            [PreserveSig] new int SetUINT32(ref Guid key, int value);
+            [PreserveSig] new int SetUINT64(ref Guid key, long value);
+            [PreserveSig] new int SetDouble(ref Guid key, double value);
+            [PreserveSig] new int SetGUID(ref Guid key, ref Guid value);
+            [PreserveSig] new int SetString(ref Guid key, [MarshalAs(UnmanagedType.LPWStr)] string value);
+            [PreserveSig] new int SetBlob(ref Guid key, IntPtr buffer, int size);
+            [PreserveSig] new int SetUnknown(ref Guid key, [MarshalAs(UnmanagedType.IUnknown)] object value);
+            [PreserveSig] new int LockStore();
+            [PreserveSig] new int UnlockStore();
+            [PreserveSig] new int GetCount(out int count);
+            [PreserveSig] new int GetItemByIndex(int index, out Guid key, IntPtr value);
+            [PreserveSig] new int CopyAllItems(IMFAttributes destination);
             [PreserveSig] int GetSampleFlags(out int flags);
             [PreserveSig] int SetSampleFlags(int flags);
             [PreserveSig] int GetSampleTime(out long time);
