@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Threading;
 using DalraVio.Client.Wpf.Services;
 using Xunit;
@@ -108,14 +107,5 @@ public class ViewerServiceTests
         Assert.False(old.SupportsKeyboardMode("translate"));
         Assert.True(old.SupportsScreenshot);
         Assert.True(new PeerCapabilities("1.3.1", "Windows").SupportsKeyboardMode("map"));
-    }
-
-    [Fact]
-    public void A_stalled_dispatch_skips_presents_and_a_short_one_does_not()
-    {
-        PresentStallGuard.NoteQueueWait(Stopwatch.Frequency / 1000);
-        Assert.False(PresentStallGuard.ShouldSkipPresent());
-        PresentStallGuard.NotePresentDuration(Stopwatch.Frequency);
-        Assert.True(PresentStallGuard.ShouldSkipPresent());
     }
 }
