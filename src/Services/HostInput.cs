@@ -178,7 +178,7 @@ namespace DalraVio.Client.Wpf.Services
         [DllImport("user32.dll")] private static extern int SendInput(int count, Input[] inputs, int size);
         [DllImport("user32.dll")] private static extern bool SetCursorPos(int x, int y);
         [DllImport("user32.dll")] private static extern bool GetCursorPos(out Point point);
-        [DllImport("user32.dll")] private static extern short VkKeyScan(char c);
+        [DllImport("user32.dll", CharSet = CharSet.Unicode)] private static extern short VkKeyScan(char c);
         [DllImport("user32.dll")] private static extern bool LockWorkStation();
         [DllImport("user32.dll")] private static extern bool BlockInput(bool block);
         [DllImport("user32.dll")] private static extern uint GetClipboardSequenceNumber();
