@@ -88,7 +88,7 @@ namespace DalraVio.Client.Wpf.Services
         {
             var thread = new Thread(() =>
             {
-                try { System.Windows.Forms.Clipboard.SetText(text ?? ""); }
+                try { if (string.IsNullOrEmpty(text)) System.Windows.Forms.Clipboard.Clear(); else System.Windows.Forms.Clipboard.SetText(text); }
                 catch (ExternalException error) { WpfClientLog.Info("Incoming clipboard text not set: " + error.Message); }
             });
             thread.SetApartmentState(ApartmentState.STA);
