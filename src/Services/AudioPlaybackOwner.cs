@@ -178,6 +178,7 @@ namespace DalraVio.Client.Wpf.Services
                 var size = Marshal.SizeOf<WaveHeader>();
                 if (waveOutPrepareHeader(device, pointer, size) != 0 || waveOutWrite(device, pointer, size) != 0)
                 {
+                    waveOutReset(device); // marks the buffers still playing done, so freeing them is safe
                     Reclaim(true);
                     return 0;
                 }
