@@ -162,6 +162,10 @@ namespace DalraVio.Client.Wpf.Services
 
         private static void SendKey(ushort vk, ushort scan, int flags)
         {
+            // Right Ctrl/Alt, the navigation cluster and arrows, Print Screen, Break, Num Lock, numpad divide and the Windows and
+            // menu keys are extended keys: without the flag they read as their numpad or left-hand twins.
+            if (scan == 0 && (vk >= 0x21 && vk <= 0x28 || vk >= 0x2C && vk <= 0x2E || vk >= 0x5B && vk <= 0x5D
+                || vk == 0x03 || vk == 0x6F || vk == 0x90 || vk == 0xA3 || vk == 0xA5)) flags |= KeyExtended;
             var input = new Input { Type = InputKeyboard };
             input.Data.Keyboard.Vk = vk;
             input.Data.Keyboard.Scan = scan;
