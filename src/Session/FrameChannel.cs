@@ -23,6 +23,7 @@ namespace DalraVio.Session
         private const int MaximumFrame = 32 << 20;
         private readonly Stream stream;
         private readonly SemaphoreSlim sending = new SemaphoreSlim(1, 1);
+        private readonly TaskCompletionSource<bool> closed = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
         private byte[] sendKey, receiveKey;
         private ulong sent, received;
 
@@ -51,7 +52,7 @@ namespace DalraVio.Session
                 Buffer.BlockCopy(body, 0, frame, 4, body.Length);
                 using (token.Register(Dispose))
                 {
-                    await stream.WriteAsync(frame, 0, frame.Length, token).ConfigureAwait(false);
+                    await Unless(stream.WriteAsync(frame, 0, frame.Length, token)).ConfigureAwait(false);
                     await stream.FlushAsync(token).ConfigureAwait(false);
                 }
             }
@@ -89,7 +90,9 @@ namespace DalraVio.Session
         {
             for (int done = 0; done < buffer.Length;)
             {
-                int read = await stream.ReadAsync(buffer, done, buffer.Length - done).ConfigureAwait(false);
+                Task<int> reading = stream.ReadAsync(buffer, done, buffer.Length - done);
+                await Unless(reading).ConfigureAwait(false);
+                int read = reading.Result;
                 if (read == 0)
                 {
                     if (mayEnd && done == 0) return false;
@@ -112,7 +115,21 @@ namespace DalraVio.Session
             return output;
         }
 
-        public void Dispose() => stream.Dispose();
+        /// <summary>
+        /// Waits for <paramref name="work"/>, or throws <see cref="ObjectDisposedException"/> once the channel is closed: under Mono
+        /// a socket operation started while the socket closes may never complete, so closing alone does not end every wait.
+        /// </summary>
+        private async Task Unless(Task work)
+        {
+            if (await Task.WhenAny(work, closed.Task).ConfigureAwait(false) != work) throw new ObjectDisposedException(nameof(FrameChannel));
+            await work.ConfigureAwait(false);
+        }
+
+        public void Dispose()
+        {
+            closed.TrySetResult(true);
+            stream.Dispose();
+        }
     }
 
     /// <summary>Ephemeral X25519 keys, the shared secret of a link and its confirmation.</summary>
