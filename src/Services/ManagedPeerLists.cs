@@ -75,7 +75,9 @@ namespace DalraVio.Client.Wpf.Services
             });
         }
 
-        /// <summary>Adds the peer, or updates the entry of the same id.</summary>
+        /// <summary>
+        /// Adds the peer, or updates the entry of the same id; an empty value keeps the stored one.
+        /// </summary>
         internal bool AddAddressBook(PeerSessionModel peer)
         {
             var id = PeerSessionModel.CompactPeerId(peer?.Id);
@@ -84,9 +86,9 @@ namespace DalraVio.Client.Wpf.Services
             {
                 var entry = Find(list, id);
                 if (entry is null) list.Add(entry = new Entry { Id = id });
-                entry.Alias = peer!.Alias ?? entry.Alias;
-                entry.Note = peer.Note ?? entry.Note;
-                entry.Tags = peer.Tags ?? entry.Tags;
+                entry.Alias = string.IsNullOrEmpty(peer!.Alias) ? entry.Alias : peer.Alias;
+                entry.Note = string.IsNullOrEmpty(peer.Note) ? entry.Note : peer.Note;
+                entry.Tags = peer.Tags == null || peer.Tags.Length == 0 ? entry.Tags : peer.Tags;
                 entry.Username = string.IsNullOrEmpty(peer.Username) ? entry.Username : peer.Username;
                 entry.Hostname = string.IsNullOrEmpty(peer.Hostname) ? entry.Hostname : peer.Hostname;
                 entry.Platform = string.IsNullOrEmpty(peer.Platform) ? entry.Platform : peer.Platform;

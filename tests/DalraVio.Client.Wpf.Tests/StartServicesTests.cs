@@ -29,7 +29,9 @@ public class StartServicesTests
             peers.RecordRecent("1000000" + i.ToString("00"));
         peers.RecordRecent("100 000 005");
         Assert.True(peers.SetFavorite("100000005", true));
-        Assert.True(peers.AddAddressBook(new PeerSessionModel { Id = "777 888 999", Alias = "Office", Password = "s3cret", Tags = new[] { "work" } }));
+        Assert.True(peers.AddAddressBook(new PeerSessionModel { Id = "777 888 999", Alias = "Office", Password = "s3cret", Tags = new[] { "work" }, Note = "desk" }));
+        // Adding it again, as the view model does with empty fields, keeps what is stored.
+        Assert.True(peers.AddAddressBook(new PeerSessionModel { Id = "777888999", Alias = "", Password = "", Tags = new string[0], Note = "" }));
 
         var recent = Read(peers.RecentJson());
         Assert.Equal(30, recent.Length);
@@ -37,6 +39,8 @@ public class StartServicesTests
         Assert.Equal(true, recent[0]["is_favorite"]);
         var book = Read(peers.AddressBookJson());
         Assert.Equal("s3cret", book[0]["password"]);
+        Assert.Equal(new object[] { "work" }, book[0]["tags"]);
+        Assert.Equal("desk", book[0]["note"]);
         Assert.Equal("Office", peers.AddressBookAlias("777888999"));
         Assert.DoesNotContain("s3cret", settings.Local[ManagedPeerLists.AddressBookOptionKey]);
         Assert.True(peers.RemoveAddressBook("777888999"));
