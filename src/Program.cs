@@ -24,9 +24,10 @@ internal static class Program
                 MainInstanceCommandService.RequestShowMainWindow();
             return 0;
         }
-        var exitCode = new App().Run();
+        // App sets its exit code in Environment.ExitCode (--repair-firewall: 0 or 1); Run gives 0.
+        new App().Run();
         ReleaseMainInstance();
-        return exitCode;
+        return Environment.ExitCode;
     }
 
     /// <summary>Releases the main instance at exit, or early so that an elevated --take-host start waiting on it takes over.</summary>
