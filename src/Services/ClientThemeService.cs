@@ -82,6 +82,15 @@ namespace DalraVio.Client.Wpf.Services
             Set("AccentBrush", "#2F6FED");
             Set("AccentPressedBrush", "#1F4FB8");
             Set("OverlayFrostBrush", dark ? "#CC202124" : "#CCF7F8FA");
+            Set("TextPrimaryBrush", dark ? "#E8EAED" : "#1F2328");
+            Set("TextOnAccentBrush", "#FFFFFF");
+            Set("AccentSoftBrush", dark ? "#332F6FED" : "#1F2F6FED");
+            Set("StrokeTertiaryBrush", dark ? "#5F6368" : "#C4C9D2");
+            Set("SettingsNavPlateBrush", dark ? "#2D2F33" : "#ECEEF2");
+            Set("SettingsNavPlateStrokeBrush", dark ? "#3C4043" : "#D5D9E0");
+            Set("ToolbarIconHoverBrush", dark ? "#FFFFFF" : "#1F2328");
+            Set("ViewerTabSelectedBrush", dark ? "#3C4043" : "#DDE3EE");
+            Set("ViewerToolbarStrokeBrush", dark ? "#5F6368" : "#C4C9D2");
             if (changed)
                 Changed?.Invoke(null, EventArgs.Empty);
         }

@@ -71,7 +71,7 @@ namespace DalraVio.Client.Wpf.Views
             LoadSettings();
         }
 
-        private void LoadSettings()
+        internal void LoadSettings()
         {
             // Programmatic IsChecked changes below must not trigger saves. PersistSettings and the
             // password checkbox handler do nothing while this flag is false, and it is only set

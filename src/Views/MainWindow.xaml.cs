@@ -29,7 +29,7 @@ namespace DalraVio.Client.Wpf.Views
             DataContext = _viewModel;
             SettingsPanel.OpenPermanentPasswordEditor += (_, _) => PermanentPasswordButton_Click(this, new RoutedEventArgs());
             SettingsPanel.OpenWhitelistEditor += (_, _) => EditWhitelist();
-            SettingsPanel.IdRelaySettingsButton.Click += (_, _) => new IdRelaySettingsWindow { Owner = this }.ShowDialog();
+            SettingsPanel.IdRelaySettingsButton.Click += IdRelaySettingsButton_Click;
         }
 
         internal void ShowFromTray()
@@ -66,8 +66,25 @@ namespace DalraVio.Client.Wpf.Views
         private void PermanentPasswordButton_Click(object sender, RoutedEventArgs e)
         {
             var prompt = new PasswordPromptWindow { Owner = this };
-            if (prompt.ShowDialog() == true && !_viewModel.SetPermanentPassword(prompt.Password))
+            if (prompt.ShowDialog() != true)
+                return;
+            // The running host turns a permanent password on only when told; the panel does that.
+            if (_viewModel.SetPermanentPassword(prompt.Password))
+                SettingsPanel.EnablePermanentPasswordAfterSave();
+            else
                 MessageBox.Show(this, "Не удалось сохранить постоянный пароль.", "DalraVio", MessageBoxButton.OK, MessageBoxImage.Warning);
+        }
+
+        private void IdRelaySettingsButton_Click(object sender, RoutedEventArgs e) => new IdRelaySettingsWindow { Owner = this }.ShowDialog();
+
+        /// <summary>
+        /// The full settings dialog. The panel saves its whole form, hidden fields included, so it
+        /// reloads after the dialog saves, or its next save would write the old values back.
+        /// </summary>
+        private void AllSettingsButton_Click(object sender, RoutedEventArgs e)
+        {
+            if (new ClientSettingsWindow { Owner = this }.ShowDialog() == true)
+                SettingsPanel.LoadSettings();
         }
 
         private void EditWhitelist()

@@ -249,6 +249,21 @@ public class HostRuntimeServiceTests : IClassFixture<HostRuntimeFixture>
     }
 
     [Fact]
+    public async Task A_permanent_password_saved_and_turned_on_is_accepted_without_a_restart()
+    {
+        // As the main window does: the bridge saves the password, then the settings panel turns it on.
+        Assert.True(new ManagedMainWindowBridge(host.Runtime).SetPermanentPassword("Correct-Horse-7"));
+        Assert.True(host.Runtime.ClientSettings.SetPermanentPasswordEnabled(true));
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+        var (link, hash) = await host.ConnectAsync(timeout.Token);
+        using (link)
+        {
+            await HostRuntimeFixture.LoginAsync(link, hash, "Correct-Horse-7", timeout.Token);
+            Assert.NotNull((await HostRuntimeFixture.NextAsync(link, m => m.LoginResponse != null, timeout.Token)).LoginResponse.PeerInfo);
+        }
+    }
+
+    [Fact]
     public void Keep_awake_option_holds_the_display_lock_until_it_is_turned_off()
     {
         IClientSettingsFacade settings = host.Runtime.ClientSettings;
