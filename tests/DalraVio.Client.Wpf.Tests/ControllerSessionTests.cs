@@ -233,12 +233,21 @@ public class ControllerSessionTests : IClassFixture<HostRuntimeFixture>
     {
         ManagedDesktopWindowConfiguration configuration = await factory.CreateAsync(true, CancellationToken.None);
         var events = new Events();
+        ManagedDesktopControls? controls = null;
+        var peer = new TaskCompletionSource<bool>();
+        // As the window session's ReceiveOther hands the login's peer info to the controls.
+        configuration.Transport.ReceiveOther = (message, _) =>
+        {
+            if (message.LoginResponse?.PeerInfo != null) { controls!.SetPeerInfo(message.LoginResponse.PeerInfo); peer.TrySetResult(true); }
+            return Task.CompletedTask;
+        };
         var link = new ManagedDesktopSessionAdapter(configuration.Transport, events.Add);
-        var controls = new ManagedDesktopControls(link, new ManagedDesktopMediaOwner(link, events.Add), configuration.Preferences,
+        controls = new ManagedDesktopControls(link, new ManagedDesktopMediaOwner(link, events.Add), configuration.Preferences,
             configuration.Decoding, configuration.SaveDisplay, configuration.FileClipboardEnabled);
         _ = link.Completion.ContinueWith(_ => configuration.RuntimeLifetime.Dispose());
         link.Start();
         await events.WaitAsync("connected");
+        await Within(peer.Task);
         return (link, controls, events);
     }
 
@@ -249,6 +258,8 @@ public class ControllerSessionTests : IClassFixture<HostRuntimeFixture>
         var (link, controls, _) = await DesktopAsync(factory);
         using (link)
         {
+            // The program's own host reports a version that the map keyboard mode accepts.
+            Assert.True(controls.SaveKeyboardMode("map"));
             Assert.False(controls.SaveImageQuality("grainy"));
             Assert.True(controls.SaveImageQuality("low"));
             Assert.True(controls.Toggle("show-remote-cursor"));
