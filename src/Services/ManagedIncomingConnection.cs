@@ -61,22 +61,62 @@ namespace DalraVio.Client.Wpf.Services
         /// <summary>
         /// Starts this program elevated with --take-host so it takes the host role over; false when already elevated or
         /// the user declined the UAC prompt. <paramref name="silent"/> is kept for the callers (they pass false).
+        /// Once the elevated copy has started, this instance hands the host over to it (<see cref="HandOverToElevatedHostAsync"/>).
         /// </summary>
-        internal Task<bool> RequestLocalElevationAsync(bool silent, CancellationToken token) => Task.Run(() =>
+        internal async Task<bool> RequestLocalElevationAsync(bool silent, CancellationToken token)
         {
-            if (WindowsElevation.IsElevated()) return false;
+            bool started = await Task.Run(() =>
+            {
+                if (WindowsElevation.IsElevated()) return false;
+                try
+                {
+                    using (Process.Start(new ProcessStartInfo(Process.GetCurrentProcess().MainModule.FileName, "--take-host")
+                    { UseShellExecute = true, Verb = "runas" }))
+                        return true;
+                }
+                catch (Win32Exception error)
+                {
+                    WpfClientLog.Info("Elevated take-host start declined: " + error.Message);
+                    return false;
+                }
+            }, token).ConfigureAwait(false);
+            if (started) await HandOverToElevatedHostAsync().ConfigureAwait(false);
+            return started;
+        }
+
+        /// <summary>
+        /// The one hand-over for both starts (the viewer's request and the connection manager's accept with elevation).
+        /// The grant, saved as the window saves it on accept, lets the elevated copy accept this peer's reconnect; the
+        /// empty ElevationResponse sets the viewer waiting for that reconnect; then this instance releases the hub, the
+        /// settings and the main instance (which the --take-host start waits for) and ends. The release is queued: the
+        /// bridge's Execute holds the dispatcher while the request runs.
+        /// </summary>
+        private async Task HandOverToElevatedHostAsync()
+        {
+            Views.ConnectionManagerWindow.SaveReconnectGrant(Login?.MyId, true);
             try
             {
-                using (Process.Start(new ProcessStartInfo(Process.GetCurrentProcess().MainModule.FileName, "--take-host")
-                { UseShellExecute = true, Verb = "runas" }))
-                    return true;
+                await Host.SendAsync(new Message { Misc = new Misc { ElevationResponse = "" } }, HostPermission.None, Lifetime)
+                    .ConfigureAwait(false);
             }
-            catch (Win32Exception error)
+            catch (Exception error) when (error is OperationCanceledException || error is ObjectDisposedException || error is InvalidOperationException)
             {
-                WpfClientLog.Info("Elevated take-host start declined: " + error.Message);
-                return false;
+                WpfClientLog.Info("Elevation response not sent: " + error.Message);
             }
-        }, token);
+            finally
+            {
+                var app = (App)System.Windows.Application.Current;
+                app.Dispatcher.BeginInvoke(new Action(() =>
+                {
+                    app.ReleaseHostForElevatedTakeover();
+                    app.RequestExit();
+                }));
+            }
+        }
+
+        /// <summary>Asks the local user, on the UI thread, whether the viewer may elevate the host.</summary>
+        internal static Task<bool> AskLocalUserForElevationAsync()
+            => System.Windows.Application.Current.Dispatcher.InvokeAsync(Views.ElevationConsentWindow.Confirm).Task;
 
         internal Task SendChatAsync(string text)
             => Host.SendAsync(new Message { Misc = new Misc { ChatMessage = new ChatMessage { Text = text } } }, HostPermission.None, Lifetime);

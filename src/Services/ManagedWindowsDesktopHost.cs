@@ -154,7 +154,21 @@ namespace DalraVio.Client.Wpf.Services
                     else if (misc.AeroMarkerEvent != null && OnWindows) session.ApplyMarker(misc.AeroMarkerEvent);
                     else if (misc.RestartRemoteDevice && Allowed(packet, HostPermission.Restart) && OnWindows)
                         Process.Start(new ProcessStartInfo("shutdown.exe", "/r /t 0") { UseShellExecute = false, CreateNoWindow = true })?.Dispose();
-                    else if (misc.ElevationRequest != null) await connection.RequestLocalElevationAsync(false, token).ConfigureAwait(false);
+                    else if (misc.ElevationRequest != null)
+                    {
+                        // The local user is asked first. A started elevated copy answers the viewer as it takes the host over
+                        // (ManagedIncomingConnection.RequestLocalElevationAsync); any other outcome is answered here with its reason.
+                        bool consent = OnWindows && await ManagedIncomingConnection.AskLocalUserForElevationAsync().ConfigureAwait(false);
+                        if (!consent || !await connection.RequestLocalElevationAsync(false, token).ConfigureAwait(false))
+                            await connection.Host.SendAsync(new Message
+                            {
+                                Misc = new Misc
+                                {
+                                    ElevationResponse = consent ? "Повышение прав не запущено: UAC отклонён или права уже повышены."
+                                        : "Удалённый пользователь отклонил запрос."
+                                }
+                            }, HostPermission.None, token).ConfigureAwait(false);
+                    }
                     else if (misc.SwitchDisplay != null) await session.ShowDisplayAsync(misc.SwitchDisplay.Display, token).ConfigureAwait(false);
                     else if (misc.ChangeResolution != null || misc.ChangeDisplayResolution?.Resolution != null)
                     {

@@ -48,8 +48,9 @@ namespace DalraVio.Client.Wpf.Views
         return null;
       }
 
-      // A visible ConnectionManagerWindow is preferred as the owner. Otherwise MainWindow is used,
-      // which may be null.
+      // A visible ConnectionManagerWindow is preferred as the owner. Otherwise MainWindow is used
+      // while it is visible: one never shown (a tray start) has no handle, and WPF refuses it as an
+      // owner.
       foreach (Window window in app.Windows)
       {
         if (window != null && window.IsVisible && window is ConnectionManagerWindow)
@@ -58,7 +59,7 @@ namespace DalraVio.Client.Wpf.Views
         }
       }
 
-      return app.MainWindow;
+      return app.MainWindow?.IsVisible == true ? app.MainWindow : null;
     }
 
     private void AcceptButton_Click(object sender, RoutedEventArgs e)

@@ -132,7 +132,7 @@ public class HostSessionTests : IClassFixture<HostRuntimeFixture>
     }
 
     [Fact]
-    public async Task A_display_the_host_lacks_is_answered_with_its_display_count_and_block_input_with_its_state()
+    public async Task A_display_the_host_lacks_is_answered_with_its_display_count_block_input_with_its_state_and_elevation_with_a_reason()
     {
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
         var (link, hash) = await host.ConnectAsync(timeout.Token);
@@ -148,6 +148,11 @@ public class HostSessionTests : IClassFixture<HostRuntimeFixture>
             await link.Transport.Frames.SendAsync(new Message { Misc = new Misc { Option = new OptionMessage { BlockInput = OptionMessage.Types.BoolOption.Yes } } }, timeout.Token);
             BackNotification state = (await HostRuntimeFixture.NextAsync(link, m => m.Misc?.BackNotification != null, timeout.Token)).Misc.BackNotification;
             Assert.Equal(BackNotification.Types.BlockInputState.BlkOnFailed, state.BlockInputState);
+
+            // Nor is there a local user to consent to elevation: the request is answered with the reason.
+            await link.Transport.Frames.SendAsync(new Message { Misc = new Misc { ElevationRequest = new ElevationRequest { Direct = true } } }, timeout.Token);
+            Misc elevation = (await HostRuntimeFixture.NextAsync(link, m => m.Misc?.UnionCase == Misc.UnionOneofCase.ElevationResponse, timeout.Token)).Misc;
+            Assert.NotEmpty(elevation.ElevationResponse);
         }
     }
 
