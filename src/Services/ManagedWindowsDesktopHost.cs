@@ -86,6 +86,8 @@ namespace DalraVio.Client.Wpf.Services
             bool desktop = login.FileTransfer == null && login.PortForward == null && login.Terminal == null;
             if (OnWindows && desktop) session.Video = Task.Run(() => StreamAsync(connection, session, login.ViewCamera != null));
             if (OnWindows && desktop && login.ViewCamera == null) _ = Task.Run(() => ShareClipboardAsync(connection, session));
+            if (OnWindows && desktop && login.ViewCamera == null)
+                session.Audio = new HostAudioCapture(connection, login.Option?.DisableAudio == OptionMessage.Types.BoolOption.Yes);
             // The controller holds a permission on until told otherwise, so the ones off at admission are told now.
             foreach (HostPermission off in new[] { HostPermission.Keyboard, HostPermission.Clipboard, HostPermission.Audio, HostPermission.File, HostPermission.Recording, HostPermission.BlockInput })
                 if ((connection.Permissions & off) == 0) await connection.SetPermissionAsync(off, false).ConfigureAwait(false);
@@ -110,6 +112,9 @@ namespace DalraVio.Client.Wpf.Services
             if (!served.TryGetValue(connection, out Served session)) return;
             Message message = packet.Message;
             CancellationToken token = connection.Lifetime;
+            // The viewer's sound switch may come with other options (a closing viewer sends several).
+            OptionMessage.Types.BoolOption sound = message.Misc?.Option?.DisableAudio ?? OptionMessage.Types.BoolOption.NotSet;
+            if (sound != OptionMessage.Types.BoolOption.NotSet && session.Audio != null) session.Audio.Muted = sound == OptionMessage.Types.BoolOption.Yes;
             switch (message.UnionCase)
             {
                 case Message.UnionOneofCase.FileAction:
@@ -315,6 +320,7 @@ namespace DalraVio.Client.Wpf.Services
             internal void ApplyMarker(AeroMarkerEvent pen) => Pen.Apply(pen);
             internal void SetMarkerBounds(int x, int y, int width, int height) => Pen.SetCaptureBounds(x, y, width, height);
             internal Task Video { get; set; }
+            internal HostAudioCapture Audio { get; set; }
             internal volatile bool KeyFrameWanted;
             /// <summary>The index in <see cref="HostDisplay.Enumerate"/> of the monitor shown; 0 (primary) until the viewer switches.</summary>
             internal volatile int Display;

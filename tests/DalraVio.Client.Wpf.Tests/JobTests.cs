@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Web.Script.Serialization;
+using Concentus;
 using DalraVio.Client.Wpf.Services;
 using Google.Protobuf;
 using Hbb;
@@ -10,7 +12,7 @@ using Xunit;
 
 namespace DalraVio.Client.Wpf.Tests;
 
-/// <summary>Viewer jobs whose rules run without a peer: voice admission, the annotation pen, screenshots, copied files, the update route.</summary>
+/// <summary>Viewer jobs whose rules run without a peer: voice admission, the annotation pen, screenshots, copied files, the update route, the host's sound.</summary>
 public class JobTests
 {
     [Fact]
@@ -37,6 +39,40 @@ public class JobTests
         gate.Request(); // a new request ends the call in progress
         Assert.False(format.Current());
         Assert.Equal(0, gate.Admit(3, token, 0, 0, new byte[4], 4, out _));
+    }
+
+    /// <summary>
+    /// The host's sound as its session sends it (the loopback capture that feeds it needs Windows). ManagedDesktopMediaOwner.Receive
+    /// needs WPF, so its checks are made here, and each frame is decoded as AudioPlaybackOwner decodes it.
+    /// </summary>
+    [Fact]
+    public void Host_sound_goes_as_its_format_then_opus_frames_the_viewer_decodes_and_a_refused_send_stays_in_the_stream()
+    {
+        var sent = new List<Message>();
+        bool permitted = false;
+        using var stream = new HostAudioStream(message =>
+        {
+            if (!permitted) throw new UnauthorizedAccessException("Permission Audio is off.");
+            sent.Add(message);
+            return Task.CompletedTask;
+        });
+        // 50 ms reads of a 440 Hz tone in 48 kHz stereo, as the capture hands them over.
+        float[] read = new float[2400 * 2];
+        for (int i = 0; i < read.Length; i++) read[i] = 0.5f * (float)Math.Sin(2 * Math.PI * 440 * (i / 2) / 48000);
+        stream.Write(read, read.Length);
+        Assert.Empty(sent);
+        permitted = true;
+        for (int i = 0; i < 4; i++) stream.Write(read, read.Length);
+
+        AudioFormat format = sent[0].Misc.AudioFormat;
+        Assert.Contains(format.SampleRate, new uint[] { 8000, 12000, 16000, 24000, 48000 });
+        Assert.Contains(format.Channels, new uint[] { 1, 2 });
+        Assert.Equal(10, sent.Skip(1).Count(m => m.AudioFrame?.Data.Length is > 0 and <= 65536));
+        using IOpusDecoder decoder = OpusCodecFactory.CreateDecoder((int)format.SampleRate, (int)format.Channels);
+        float[] samples = new float[5760 * format.Channels];
+        foreach (Message frame in sent.Skip(1))
+            Assert.Equal(960, decoder.Decode(frame.AudioFrame.Data.ToByteArray(), samples, 5760, false));
+        Assert.InRange(samples.Take(960 * 2).Max(), 0.3f, 0.7f);
     }
 
     [Fact]
