@@ -22,7 +22,7 @@ namespace DalraVio.Client.Wpf.Services
             0x6C, 0x91, 0x90, 0x5C, 0x5D, 0x6A, 0x6B, 0x6D, 0x6E, 0x6F, 0xBB, 0x0D, 0xA1, 0xA3, 0xA5, 0xAD, 0xAF, 0xAE
         };
 
-        /// <summary>The mask's low 3 bits are the action (0 move, 1 down, 2 up, 3 wheel), the rest the button (1 left, 2 right, 4 middle, 8 back, 16 forward).</summary>
+        /// <summary>The mask's low 3 bits are the action (0 move, 1 down, 2 up, 3 wheel), the rest the button (1 left, 2 right, 4 middle, 8 back, 16 forward); only a move carries a position.</summary>
         internal static void Mouse(Hbb.MouseEvent mouse)
         {
             int type = mouse.Mask & 7, button = mouse.Mask >> 3;
@@ -32,7 +32,7 @@ namespace DalraVio.Client.Wpf.Services
                 if (mouse.X != 0) SendMouse(MouseHorizontalWheel, mouse.X * 120);
                 return;
             }
-            SetCursorPos(mouse.X, mouse.Y);
+            if (type == 0) SetCursorPos(mouse.X, mouse.Y);
             if (type != 1 && type != 2) return;
             bool up = type == 2;
             switch (button)
@@ -74,7 +74,7 @@ namespace DalraVio.Client.Wpf.Services
                 else vk = (ushort)(found & 0xFF);
             }
             if (vk == 0 && scan == 0) return;
-            bool press = key.Press || key.Modifiers.Count != 0 && !key.Down;
+            bool press = key.Press;
             if (press) foreach (Hbb.ControlKey modifier in key.Modifiers) SendKey(Modifier(modifier), 0, 0);
             if (press || key.Down) SendKey(vk, scan, flags);
             if (press || !key.Down) SendKey(vk, scan, flags | KeyUp);
