@@ -24,6 +24,7 @@ namespace DalraVio.Client.Wpf.Services
         private static Guid Rgb32 = new Guid("00000016-0000-0010-8000-00aa00389b71");
         private static Guid FrameSize = new Guid("1652c33d-d6b2-4012-b834-72030849a37d");
         private static Guid MediaSourceId = new Guid("279a808d-aec7-40c8-9c6b-a6b492c78a66");
+        private static Guid EnableVideoProcessing = new Guid("fb394f3d-ccf1-42ee-bbb3-f9b845d5681d");
 
         [ComImport, Guid("7FEE9E9A-4A89-47A6-899C-B6A53A70FB67"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
         private interface IMFActivate : IMFAttributes
@@ -238,7 +239,10 @@ namespace DalraVio.Client.Wpf.Services
                 Throw(activation.ActivateObject(ref MediaSourceId, out source), "camera activation");
                 try
                 {
-                    Throw(MFCreateSourceReaderFromMediaSource(source, null, out reader), "camera reader");
+                    // MF_SOURCE_READER_ENABLE_VIDEO_PROCESSING lets the reader convert the camera's YUV (or decoded MJPG) to
+                    // RGB32; the enumeration's attribute store, done with, carries it.
+                    Throw(root.SetUINT32(ref EnableVideoProcessing, 1), "camera video processing");
+                    Throw(MFCreateSourceReaderFromMediaSource(source, root, out reader), "camera reader");
                 }
                 finally { Release(source); }
 
