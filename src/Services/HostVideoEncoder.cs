@@ -23,7 +23,8 @@ namespace DalraVio.Client.Wpf.Services
         private readonly int framesPerSecond;
         private IMFTransform transform;
 
-        internal HostVideoEncoder(int width, int height, int framesPerSecond)
+        /// <summary>A <paramref name="bitrate"/> of 0 takes 2 bits a second a pixel.</summary>
+        internal HostVideoEncoder(int width, int height, int framesPerSecond, int bitrate = 0)
         {
             Width = width;
             Height = height;
@@ -32,7 +33,7 @@ namespace DalraVio.Client.Wpf.Services
             try
             {
                 transform = (IMFTransform)Activator.CreateInstance(System.Type.GetTypeFromCLSID(EncoderClass, true));
-                Throw(transform.SetOutputType(0, MediaType(H264, width * height * 2), 0), "H.264 output type");
+                Throw(transform.SetOutputType(0, MediaType(H264, bitrate != 0 ? bitrate : width * height * 2), 0), "H.264 output type");
                 Throw(transform.SetInputType(0, MediaType(Nv12, 0), 0), "NV12 input type");
                 Throw(transform.ProcessMessage(0x10000000, IntPtr.Zero), "begin streaming");
                 Throw(transform.ProcessMessage(0x10000003, IntPtr.Zero), "start of stream");

@@ -64,6 +64,8 @@ namespace DalraVio.Client.Wpf.Services
                 Username = Environment.UserName, Hostname = Environment.MachineName, Platform = "Windows",
                 Version = ClientProductInfo.Version, Encoding = new SupportedEncoding { H264 = true }
             };
+            byte[] wallpaper = HostDesktopWallpaper.TryEncodeJpeg();
+            if (wallpaper != null) info.PlatformAdditions = "{\"wallpaper_preview_jpeg\":\"" + Convert.ToBase64String(wallpaper) + "\"}";
             HostDisplay[] displays = HostDisplay.Enumerate();
             foreach (HostDisplay display in displays)
                 info.Displays.Add(new DisplayInfo
@@ -83,6 +85,7 @@ namespace DalraVio.Client.Wpf.Services
             if (!served.TryAdd(connection, session)) { session.Dispose(); return; }
             connection.Lifetime.Register(() => { if (served.TryRemove(connection, out Served ended)) ended.Dispose(); });
             WpfClientLog.Info("Incoming session " + connection.Id + " admitted; gpu " + HostGpuInfo.Current);
+            if (login.Option != null) session.Follow(login.Option);
             bool desktop = login.FileTransfer == null && login.PortForward == null && login.Terminal == null;
             if (OnWindows && desktop) session.Video = Task.Run(() => StreamAsync(connection, session, login.ViewCamera != null));
             if (OnWindows && desktop && login.ViewCamera == null) _ = Task.Run(() => ShareClipboardAsync(connection, session));
@@ -186,6 +189,7 @@ namespace DalraVio.Client.Wpf.Services
                             }
                         }, HostPermission.None, token).ConfigureAwait(false);
                     }
+                    else if (misc.Option != null) session.Follow(misc.Option);
                     break;
             }
         }
@@ -243,7 +247,7 @@ namespace DalraVio.Client.Wpf.Services
                 if (camera) source = ManagedWindowsCameraSource.OpenFirst();
                 while (true)
                 {
-                    await Task.Delay(1000 / FramesPerSecond, token).ConfigureAwait(false);
+                    await Task.Delay(1000 / session.Fps, token).ConfigureAwait(false);
                     if (connection.DesktopVideoDeferred) continue;
                     byte[] pixels;
                     int width, height;
@@ -266,7 +270,7 @@ namespace DalraVio.Client.Wpf.Services
                     {
                         session.KeyFrameWanted = false;
                         encoder?.Dispose();
-                        encoder = new HostVideoEncoder(width & ~1, height & ~1, FramesPerSecond);
+                        encoder = new HostVideoEncoder(width & ~1, height & ~1, session.Fps, session.Bitrate(width & ~1, height & ~1));
                     }
                     EncodedVideoFrames frames = encoder.Encode(pixels, width * 4, clock.ElapsedMilliseconds);
                     if (frames.Frames.Count != 0)
@@ -319,6 +323,9 @@ namespace DalraVio.Client.Wpf.Services
             /// <summary>The index in <see cref="HostDisplay.Enumerate"/> of the monitor shown; 0 (primary) until the viewer switches.</summary>
             internal volatile int Display;
             internal volatile bool InputBlocked, Resized;
+            /// <summary>The viewer's image quality, its custom bitrate in kbit/s (0 for none) and its frame rate.</summary>
+            internal volatile ImageQuality Quality;
+            internal volatile int CustomQuality, Fps = FramesPerSecond;
             /// <summary>The clipboard text last sent or applied, so neither side's text comes back to it.</summary>
             internal volatile string ClipboardText;
 
@@ -343,6 +350,23 @@ namespace DalraVio.Client.Wpf.Services
                 }
                 return connection.Host.SendAsync(new Message { Misc = new Misc { SwitchDisplay = shown } }, HostPermission.None, token);
             }
+
+            /// <summary>
+            /// Takes the quality and frame rate the viewer chose (a custom quality comes shifted left by 8 bits); the next frame
+            /// starts a new encoder with them.
+            /// </summary>
+            internal void Follow(OptionMessage option)
+            {
+                if (option.ImageQuality == ImageQuality.NotSet && option.CustomImageQuality <= 0 && option.CustomFps <= 0) return;
+                if (option.ImageQuality != ImageQuality.NotSet) { Quality = option.ImageQuality; CustomQuality = 0; }
+                if (option.CustomImageQuality > 0) CustomQuality = option.CustomImageQuality >> 8;
+                if (option.CustomFps > 0) Fps = option.CustomFps;
+                KeyFrameWanted = true;
+            }
+
+            /// <summary>Bits a second: the custom kbit/s the viewer's dialog names, else 2 a pixel, doubled for Best and halved for Low.</summary>
+            internal int Bitrate(int width, int height)
+                => CustomQuality != 0 ? CustomQuality * 1000 : width * height * (Quality == ImageQuality.Best ? 4 : Quality == ImageQuality.Low ? 1 : 2);
             private TcpClient tunnel;
 
             /// <summary>A port-forward session reaches this machine's RDP port on loopback; the link closes with the socket.</summary>
@@ -391,6 +415,8 @@ namespace DalraVio.Client.Wpf.Services
                         {
                             var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("ComSpec") ?? (OnWindows ? "cmd.exe" : "/bin/sh"))
                             {
+                                // Code page 65001 makes the console read and write UTF-8, which the viewer sends and decodes.
+                                Arguments = OnWindows ? "/K chcp 65001 >nul" : "",
                                 UseShellExecute = false, CreateNoWindow = true, RedirectStandardInput = true,
                                 RedirectStandardOutput = true, RedirectStandardError = true,
                                 WorkingDirectory = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile)

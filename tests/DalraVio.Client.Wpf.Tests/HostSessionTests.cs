@@ -101,13 +101,19 @@ public class HostSessionTests : IClassFixture<HostRuntimeFixture>
     public async Task The_right_password_gives_peer_info_after_a_wrong_one_is_refused_and_files_cross_both_ways()
     {
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+        // Mono takes ApplicationData from XDG_CONFIG_HOME, where the theme's transcoded wallpaper is looked for first.
+        string themes = Path.Combine(host.Folder, "config", "Microsoft", "Windows", "Themes");
+        Directory.CreateDirectory(themes);
+        using (var wallpaper = new System.Drawing.Bitmap(64, 36)) wallpaper.Save(Path.Combine(themes, "TranscodedWallpaper"), System.Drawing.Imaging.ImageFormat.Png);
         var (link, hash) = await host.ConnectAsync(timeout.Token);
         using (link)
         {
             await HostRuntimeFixture.LoginAsync(link, hash, "wrong", timeout.Token);
             Assert.Equal("Wrong Password", (await HostRuntimeFixture.NextAsync(link, Login, timeout.Token)).LoginResponse.Error);
             await HostRuntimeFixture.LoginAsync(link, hash, host.Runtime.TemporaryPassword, timeout.Token);
-            Assert.Equal("Windows", (await HostRuntimeFixture.NextAsync(link, Login, timeout.Token)).LoginResponse.PeerInfo.Platform);
+            PeerInfo peer = (await HostRuntimeFixture.NextAsync(link, Login, timeout.Token)).LoginResponse.PeerInfo;
+            Assert.Equal("Windows", peer.Platform);
+            Assert.True(HostDesktopWallpaper.ValidJpeg(Convert.FromBase64String(JsonValueReader.GetString(peer.PlatformAdditions, "wallpaper_preview_jpeg"))));
 
             string folder = Path.Combine(host.Folder, "shared");
             Directory.CreateDirectory(folder);
