@@ -20,8 +20,6 @@ namespace DalraVio.Client.Wpf.Infrastructure
             if (execute == null) throw new ArgumentNullException(nameof(execute));
         }
 
-        public RelayCommand(Action<object> execute) : this(execute, null) { }
-
         public RelayCommand(Action<object> execute, Func<object, bool>? canExecute)
         {
             _execute = execute ?? throw new ArgumentNullException(nameof(execute));

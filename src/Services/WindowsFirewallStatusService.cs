@@ -1,10 +1,10 @@
 using System;
 using System.ComponentModel;
 using System.Diagnostics;
-using System.Security.Principal;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
+using DalraVio.Session;
 
 namespace DalraVio.Client.Wpf.Services
 {
@@ -51,7 +51,7 @@ namespace DalraVio.Client.Wpf.Services
         {
             if (Refresh())
                 return true;
-            if (IsElevated())
+            if (WindowsElevation.IsElevated())
                 return AddRule();
             if (_elevationDeclined)
                 return false;
@@ -76,7 +76,7 @@ namespace DalraVio.Client.Wpf.Services
         /// <summary>The --repair-firewall route: true when the rule stands afterwards.</summary>
         internal static bool TryOpenCurrentProcessPortsIfElevated(bool showPrompt)
         {
-            var opened = Refresh() || IsElevated() && AddRule();
+            var opened = Refresh() || WindowsElevation.IsElevated() && AddRule();
             if (!opened && showPrompt)
                 MessageBox.Show("Не удалось открыть порты DalraVio в брандмауэре Windows. Запустите DalraVio от имени администратора.", "DalraVio", MessageBoxButton.OK, MessageBoxImage.Warning);
             return opened;
@@ -133,12 +133,6 @@ namespace DalraVio.Client.Wpf.Services
                 WpfClientLog.Info("netsh could not run: " + error.Message);
                 return -1;
             }
-        }
-
-        private static bool IsElevated()
-        {
-            using (var identity = WindowsIdentity.GetCurrent())
-                return new WindowsPrincipal(identity).IsInRole(WindowsBuiltInRole.Administrator);
         }
 
         private static string ExecutablePath()

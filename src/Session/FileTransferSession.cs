@@ -106,7 +106,7 @@ namespace DalraVio.Session
                 if (done.FileNumber < done.ManifestCount) return digest != null;
                 await send(new Message { FileResponse = new FileResponse { Done = new FileTransferDone { Id = id, FileNum = done.FileNumber } } }, token)
                     .ConfigureAwait(false);
-                End(id, TransferEventKind.Done, null);
+                End(id, TransferEventKind.Done);
                 return true;
             }
             catch (Exception error) when (!(error is OperationCanceledException))
@@ -180,7 +180,7 @@ namespace DalraVio.Session
                 else if (response.Done != null)
                 {
                     job.Disk?.Finish(false);
-                    End(id, TransferEventKind.Done, null);
+                    End(id, TransferEventKind.Done);
                 }
             }
             catch (Exception error) when (!(error is OperationCanceledException))
@@ -267,7 +267,7 @@ namespace DalraVio.Session
             lock (jobs) if (!jobs.TryGetValue(id, out job)) return;
             if (job.Running) await CancelRemoteAsync(id, token).ConfigureAwait(false);
             job.Disk?.Finish(!job.Info.Upload);
-            End(id, TransferEventKind.Cancelled, null);
+            End(id, TransferEventKind.Cancelled);
         }
 
         private async Task CancelRemoteAsync(int id, CancellationToken token)
@@ -307,12 +307,12 @@ namespace DalraVio.Session
             onEvent(new TransferEvent { Kind = TransferEventKind.Error, Id = id, FileNumber = job.Info.FileNumber, Upload = job.Info.Upload, Error = error });
         }
 
-        private void End(int id, TransferEventKind kind, string error)
+        private void End(int id, TransferEventKind kind)
         {
             Job job;
             lock (jobs) if (!jobs.TryGetValue(id, out job) || !jobs.Remove(id)) return;
             job.Disk?.Dispose();
-            onEvent(new TransferEvent { Kind = kind, Id = id, FileNumber = job.Info.FileNumber, Upload = job.Info.Upload, FinishedSize = job.Done, Error = error });
+            onEvent(new TransferEvent { Kind = kind, Id = id, FileNumber = job.Info.FileNumber, Upload = job.Info.Upload, FinishedSize = job.Done });
         }
 
         public void Dispose()

@@ -1,17 +1,3 @@
-// Host side of a peer session, over the FrameChannel that IncomingPeerConnector secured. Each frame is one Hbb.Message.
-//  1. Host -> controller: Hash { salt = the host's password salt, challenge = fresh random text,
-//     signature = Ed25519(identity secret key, SHA-256("dalravio-host" + FrameChannel.Binding + UTF-8 challenge)) }.
-//     The controller checks the signature with PeerConnection.PeerPublicKey (the key the hub vouches for) over its own
-//     Transport.Frames.Binding, and drops the link when it fails.
-//  2. Controller -> host: LoginRequest { my_id, my_name, version, option, file_transfer | port_forward, terminal,
-//     view_camera, hwid, password = SHA-256(LoginCredentials.SaltPassword(password, salt) + UTF-8 challenge), or empty
-//     to wait for a click on the host }.
-//  3. Host -> controller: LoginResponse { peer_info } when admitted, or LoginResponse { error } with "Wrong Password",
-//     "Password Required", "No Password Access", "2FA Required", "Wrong 2FA Code", "Too many wrong password attempts"
-//     or the host's own refusal; enable_trusted_devices tells whether Auth2FA.hwid is honoured. An empty-password login
-//     in click mode gets no answer until the host user approves (then peer_info) or closes the link.
-//     The controller may send another LoginRequest (same challenge) after an error, and Auth2FA { code, hwid } after "2FA Required".
-//  4. After peer_info both sides exchange application messages; the host drops those it does not permit.
 using System;
 using System.Security.Cryptography;
 using System.Text;
@@ -23,6 +9,27 @@ using Org.BouncyCastle.Math.EC.Rfc8032;
 
 namespace DalraVio.Session
 {
+    /// <summary>
+    /// Host side of a peer session, over the FrameChannel that IncomingPeerConnector secured. Each
+    /// frame is one Hbb.Message.
+    /// <list type="number">
+    /// <item>Host -> controller: Hash { salt = the host's password salt, challenge = fresh random
+    /// text, signature = Ed25519(identity secret key, SHA-256("dalravio-host" + FrameChannel.Binding
+    /// + UTF-8 challenge)) }. The controller checks the signature with PeerConnection.PeerPublicKey
+    /// (the key the hub vouches for) over its own Transport.Frames.Binding, and drops the link when
+    /// it fails.</item>
+    /// <item>Controller -> host: LoginRequest { my_id, my_name, version, option, file_transfer |
+    /// port_forward, terminal, view_camera, hwid, password = SHA-256(LoginCredentials.SaltPassword(
+    /// password, salt) + UTF-8 challenge), or empty to wait for a click on the host }.</item>
+    /// <item>Host -> controller: LoginResponse { peer_info } when admitted, or LoginResponse
+    /// { error } with "Wrong Password", "Password Required", "No Password Access", "Too many wrong
+    /// password attempts" or the host's own refusal. An empty-password login in click mode gets no
+    /// answer until the host user approves (then peer_info) or closes the link. The controller may
+    /// send another LoginRequest (same challenge) after an error.</item>
+    /// <item>After peer_info both sides exchange application messages; the host drops those it does
+    /// not permit.</item>
+    /// </list>
+    /// </summary>
     internal sealed class HostSession : IDisposable
     {
         private readonly FrameChannel frames;
@@ -30,7 +37,6 @@ namespace DalraVio.Session
         private readonly string challenge;
         private readonly Func<LoginRequest, CancellationToken, Task<string>> validateLogin;
         private readonly Func<LoginRequest, CancellationToken, Task<PeerInfo>> activate;
-        private readonly Func<HostTrustedDevice, CancellationToken, Task> saveTrustedDevice;
         private readonly SemaphoreSlim authGate = new SemaphoreSlim(1, 1);
         private readonly CancellationTokenSource closed = new CancellationTokenSource();
         private Func<HostAuthenticationResult, LoginRequest, Task> authenticationChanged;
@@ -40,8 +46,7 @@ namespace DalraVio.Session
         private bool disposed;
 
         private HostSession(FrameChannel frames, HostAuthentication authentication, string challenge, HostPermission permissions,
-            Func<LoginRequest, CancellationToken, Task<string>> validateLogin, Func<LoginRequest, CancellationToken, Task<PeerInfo>> activate,
-            Func<HostTrustedDevice, CancellationToken, Task> saveTrustedDevice)
+            Func<LoginRequest, CancellationToken, Task<string>> validateLogin, Func<LoginRequest, CancellationToken, Task<PeerInfo>> activate)
         {
             this.frames = frames;
             this.authentication = authentication;
@@ -49,10 +54,8 @@ namespace DalraVio.Session
             this.permissions = permissions;
             this.validateLogin = validateLogin;
             this.activate = activate;
-            this.saveTrustedDevice = saveTrustedDevice;
         }
 
-        internal HostAuthenticationState State => state;
         internal HostPermission Permissions { get { lock (closed) return permissions; } }
 
         /// <summary>Proves the host identity and sends the login challenge; the login itself is read by <see cref="RunAsync"/>.</summary>
@@ -69,7 +72,7 @@ namespace DalraVio.Session
             byte[] signature = new byte[Ed25519.SignatureSize];
             byte[] signed = SignedText(frames.Binding, challenge);
             Ed25519.Sign(secretKey, 0, signed, 0, signed.Length, signature, 0);
-            var session = new HostSession(frames, authentication, challenge, permissions, validateLogin, activate, saveTrustedDevice);
+            var session = new HostSession(frames, authentication, challenge, permissions, validateLogin, activate);
             await frames.SendAsync(new Message
             {
                 Hash = new Hash { Salt = authentication.Salt, Challenge = challenge, Signature = ByteString.CopyFrom(signature) }
@@ -94,10 +97,9 @@ namespace DalraVio.Session
                     {
                         Message message = await frames.ReceiveAsync(Message.Parser, linked.Token).ConfigureAwait(false);
                         if (message == null) return;
-                        if (state == HostAuthenticationState.Authorized && message.LoginRequest == null && message.Auth2Fa == null)
+                        if (state == HostAuthenticationState.Authorized && message.LoginRequest == null)
                             await receive(new HostApplicationPacket(this, message)).ConfigureAwait(false);
                         else if (message.LoginRequest != null) await LoginAsync(message.LoginRequest, linked.Token).ConfigureAwait(false);
-                        else if (message.Auth2Fa != null) await SecondFactorAsync(message.Auth2Fa, linked.Token).ConfigureAwait(false);
                     }
                 }
                 catch (OperationCanceledException) when (linked.IsCancellationRequested) { }
@@ -115,14 +117,6 @@ namespace DalraVio.Session
             await ApplyAsync(result, token).ConfigureAwait(false);
         });
 
-        private Task SecondFactorAsync(Auth2FA answer, CancellationToken token) => UnderGateAsync(async () =>
-        {
-            if (state != HostAuthenticationState.AwaitingSecondFactor) return;
-            HostAuthenticationResult result = authentication.CheckSecondFactor(answer, login.MyId, out HostTrustedDevice trusted);
-            if (trusted != null) await saveTrustedDevice(trusted, token).ConfigureAwait(false);
-            await ApplyAsync(result, token).ConfigureAwait(false);
-        });
-
         /// <summary>Admits a login that waits for the host user (click approval, or after a refusal).</summary>
         internal Task ApproveAsync(CancellationToken token) => UnderGateAsync(async () =>
         {
@@ -134,7 +128,7 @@ namespace DalraVio.Session
 
         private async Task ApplyAsync(HostAuthenticationResult result, CancellationToken token)
         {
-            var response = new LoginResponse { EnableTrustedDevices = authentication.EnableTrustedDevices };
+            var response = new LoginResponse();
             if (result.State == HostAuthenticationState.Authorized) response.PeerInfo = await activate(login, token).ConfigureAwait(false);
             else if (!string.IsNullOrEmpty(result.Error)) response.Error = result.Error;
             if (response.UnionCase != LoginResponse.UnionOneofCase.None)

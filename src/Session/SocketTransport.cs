@@ -26,10 +26,6 @@ namespace DalraVio.Session
 
         internal FrameChannel Frames { get; }
 
-        internal IPEndPoint RemoteEndPoint => (IPEndPoint)client.Client.RemoteEndPoint;
-
-        internal IPEndPoint LocalEndPoint => (IPEndPoint)client.Client.LocalEndPoint;
-
         /// <summary>Splits "host", "host:port", "[v6]:port" or a bare IPv6 address.</summary>
         internal static void ParseEndpoint(string hub, int defaultPort, out string host, out int port)
         {

@@ -1069,7 +1069,7 @@ namespace DalraVio.Client.Wpf.Views
         }
 
         /// <summary>
-        /// Sends one V key press and release to the remote, carrying the
+        /// Sends Ctrl+V, press and release, to the remote, carrying the
         /// local keyboard layout and scan code.
         /// </summary>
         private void InjectRemotePasteChord()
