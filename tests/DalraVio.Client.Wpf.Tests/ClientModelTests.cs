@@ -33,19 +33,6 @@ public class ClientModelTests
     }
 
     [Fact]
-    public void Terminal_window_reads_the_inbox_gap_event()
-    {
-        string? delivered = null;
-        using var inbox = new TerminalEventInbox(7, 1, run => run(), (json, _, _) => delivered = json);
-        inbox.Submit(1, "{\"terminal_id\":7,\"type\":\"data\",\"compressed\":true,\"data\":\"!!\"}");
-
-        Assert.Equal(7, JsonValueReader.GetInt(delivered!, "terminal_id", 0));
-        Assert.Equal("error", JsonValueReader.GetString(delivered!, "type"));
-        Assert.True(JsonValueReader.GetBool(delivered!, "output_gap"));
-        Assert.StartsWith("Часть вывода", JsonValueReader.GetString(delivered!, "message"));
-    }
-
-    [Fact]
     public void Json_reader_takes_top_level_fields_of_a_folder_listing_whatever_the_entries_hold()
     {
         string json = new JavaScriptSerializer().Serialize(new

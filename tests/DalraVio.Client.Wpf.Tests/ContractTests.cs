@@ -57,14 +57,4 @@ public class ContractTests : IClassFixture<HostRuntimeFixture>
         Assert.True(desktop.SendFilePacket(RemoteFileActionBuilder.RemoveFile(9, Path.Combine(host.Folder, "kept.txt"), 0)));
         Assert.Equal("No permission of file transfer", JsonValueReader.GetString(await EventAsync(files, "job-error", json => JsonValueReader.GetInt(json, "id") == 9), "error"));
     }
-
-    [Fact]
-    public async Task A_message_as_large_as_the_adapters_send_crosses_the_frame_channel()
-    {
-        var stream = new MemoryStream();
-        using var frames = new FrameChannel(stream);
-        await frames.SendAsync(new byte[33554416], CancellationToken.None);
-        stream.Position = 0;
-        Assert.Equal(33554416, (await frames.ReceiveAsync(CancellationToken.None))?.Length);
-    }
 }

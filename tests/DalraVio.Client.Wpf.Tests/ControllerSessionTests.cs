@@ -202,7 +202,9 @@ public class ControllerSessionTests : IClassFixture<HostRuntimeFixture>
         const string keyPath = @"SYSTEM\CurrentControlSet\Control\Terminal Server\WinStations\RDP-Tcp";
         var rdp = new TcpListener(IPAddress.Loopback, 0);
         rdp.Start();
-        bool existed = Registry.LocalMachine.OpenSubKey(keyPath) != null;
+        bool existed;
+        object? port;
+        using (RegistryKey? key = Registry.LocalMachine.OpenSubKey(keyPath)) (existed, port) = (key != null, key?.GetValue("PortNumber"));
         using (RegistryKey key = Registry.LocalMachine.CreateSubKey(keyPath)) key.SetValue("PortNumber", ((IPEndPoint)rdp.LocalEndpoint).Port, RegistryValueKind.DWord);
         var owner = new ManagedRdpTunnelOwner(host.Runtime.LocalId, host.Runtime.TemporaryPassword, true);
         try
@@ -220,8 +222,10 @@ public class ControllerSessionTests : IClassFixture<HostRuntimeFixture>
         {
             await owner.StopAsync();
             rdp.Stop();
-            if (existed) using (RegistryKey key = Registry.LocalMachine.CreateSubKey(keyPath)) key.DeleteValue("PortNumber", false);
-            else Registry.LocalMachine.DeleteSubKeyTree(keyPath, false);
+            if (!existed) Registry.LocalMachine.DeleteSubKeyTree(keyPath, false);
+            else using (RegistryKey key = Registry.LocalMachine.CreateSubKey(keyPath))
+                if (port != null) key.SetValue("PortNumber", port, RegistryValueKind.DWord);
+                else key.DeleteValue("PortNumber", false);
         }
     }
 

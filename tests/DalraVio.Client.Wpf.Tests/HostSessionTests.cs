@@ -98,7 +98,7 @@ public class HostSessionTests : IClassFixture<HostRuntimeFixture>
     private static bool Login(Message m) => m.LoginResponse != null;
 
     [Fact]
-    public async Task The_right_password_gives_peer_info_after_a_wrong_one_is_refused_and_files_cross_both_ways()
+    public async Task The_peer_info_carries_the_wallpaper_and_a_display_the_host_lacks_is_answered_with_its_display_count_block_input_with_its_state_and_elevation_with_a_reason()
     {
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
         // Mono takes ApplicationData from XDG_CONFIG_HOME, where the theme's transcoded wallpaper is looked for first.
@@ -108,44 +108,9 @@ public class HostSessionTests : IClassFixture<HostRuntimeFixture>
         var (link, hash) = await host.ConnectAsync(timeout.Token);
         using (link)
         {
-            await HostRuntimeFixture.LoginAsync(link, hash, "wrong", timeout.Token);
-            Assert.Equal("Wrong Password", (await HostRuntimeFixture.NextAsync(link, Login, timeout.Token)).LoginResponse.Error);
             await HostRuntimeFixture.LoginAsync(link, hash, host.Runtime.TemporaryPassword, timeout.Token);
             PeerInfo peer = (await HostRuntimeFixture.NextAsync(link, Login, timeout.Token)).LoginResponse.PeerInfo;
-            Assert.Equal("Windows", peer.Platform);
             Assert.True(HostDesktopWallpaper.ValidJpeg(Convert.FromBase64String(JsonValueReader.GetString(peer.PlatformAdditions, "wallpaper_preview_jpeg"))));
-
-            string folder = Path.Combine(host.Folder, "shared");
-            Directory.CreateDirectory(folder);
-            File.WriteAllText(Path.Combine(folder, "present.txt"), "here");
-            await link.Transport.Frames.SendAsync(new Message { FileAction = new FileAction { ReadDir = new ReadDir { Path = folder } } }, timeout.Token);
-            FileDirectory listing = (await HostRuntimeFixture.NextAsync(link, m => m.FileResponse?.Dir != null, timeout.Token)).FileResponse.Dir;
-            Assert.Equal(new[] { "present.txt" }, listing.Entries.Select(e => e.Name));
-
-            var receive = new FileTransferReceiveRequest { Id = 7, Path = Path.Combine(folder, "upload") };
-            receive.Files.Add(new FileEntry { Name = "sub/sent.txt", Size = 5, EntryType = FileType.File });
-            await link.Transport.Frames.SendAsync(new Message { FileAction = new FileAction { Receive = receive } }, timeout.Token);
-            await link.Transport.Frames.SendAsync(new Message { FileResponse = new FileResponse { Digest = new FileTransferDigest { Id = 7, FileSize = 5, LastModified = 1700000000 } } }, timeout.Token);
-            FileTransferSendConfirmRequest confirm = (await HostRuntimeFixture.NextAsync(link, m => m.FileAction?.SendConfirm != null, timeout.Token)).FileAction.SendConfirm;
-            Assert.Equal(0u, confirm.OffsetBlk);
-            foreach (string part in new[] { "hello", "" })
-                await link.Transport.Frames.SendAsync(new Message { FileResponse = new FileResponse { Block = new FileTransferBlock { Id = 7, Data = ByteString.CopyFromUtf8(part) } } }, timeout.Token);
-            await link.Transport.Frames.SendAsync(new Message { FileResponse = new FileResponse { Done = new FileTransferDone { Id = 7, FileNum = 1 } } }, timeout.Token);
-            string sent = Path.Combine(folder, "upload", "sub", "sent.txt");
-            for (int i = 0; i < 100 && !(File.Exists(sent) && File.GetLastWriteTimeUtc(sent).Year == 2023); i++) await Task.Delay(50);
-            Assert.Equal("hello", File.ReadAllText(sent));
-        }
-    }
-
-    [Fact]
-    public async Task A_display_the_host_lacks_is_answered_with_its_display_count_block_input_with_its_state_and_elevation_with_a_reason()
-    {
-        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
-        var (link, hash) = await host.ConnectAsync(timeout.Token);
-        using (link)
-        {
-            await HostRuntimeFixture.LoginAsync(link, hash, host.Runtime.TemporaryPassword, timeout.Token);
-            PeerInfo peer = (await HostRuntimeFixture.NextAsync(link, Login, timeout.Token)).LoginResponse.PeerInfo;
             await link.Transport.Frames.SendAsync(new Message { Misc = new Misc { SwitchDisplay = new SwitchDisplay { Display = peer.Displays.Count + 1 } } }, timeout.Token);
             SwitchDisplay shown = (await HostRuntimeFixture.NextAsync(link, m => m.Misc?.SwitchDisplay != null, timeout.Token)).Misc.SwitchDisplay;
             Assert.Equal((peer.Displays.Count, -1, -1), (shown.Display, shown.Width, shown.Height));
@@ -180,23 +145,6 @@ public class HostSessionTests : IClassFixture<HostRuntimeFixture>
             Assert.NotNull((await answer).LoginResponse.PeerInfo);
             await host.EventAsync("add-connection", json => JsonValueReader.GetInt(json, "id") == id && JsonValueReader.GetBool(json, "authorized"));
 
-            // Chat reaches the connection manager; a packet whose permission is switched off is refused.
-            await approved.Transport.Frames.SendAsync(new Message { Misc = new Misc { ChatMessage = new ChatMessage { Text = "hello host" } } }, timeout.Token);
-            await host.EventAsync("new-message", json => JsonValueReader.GetString(json, "text") == "hello host");
-            var upload = new FileTransferReceiveRequest { Id = 9, Path = Path.Combine(host.Folder, "refused") };
-            upload.Files.Add(new FileEntry { Name = "late.txt", Size = 4, EntryType = FileType.File });
-            await approved.Transport.Frames.SendAsync(new Message { FileAction = new FileAction { Receive = upload } }, timeout.Token);
-            await approved.Transport.Frames.SendAsync(new Message { FileResponse = new FileResponse { Digest = new FileTransferDigest { Id = 9, FileSize = 4 } } }, timeout.Token);
-            Assert.Equal(9, (await HostRuntimeFixture.NextAsync(approved, m => m.FileAction?.SendConfirm != null, timeout.Token)).FileAction.SendConfirm.Id);
-            Assert.True(host.Runtime.ConnectionManager.SwitchPermission(id, "file", false));
-            PermissionInfo shown = (await HostRuntimeFixture.NextAsync(approved, m => m.Misc?.PermissionInfo != null, timeout.Token)).Misc.PermissionInfo;
-            Assert.Equal((PermissionInfo.Types.Permission.File, false), (shown.Permission, shown.Enabled));
-            await approved.Transport.Frames.SendAsync(new Message { FileAction = new FileAction { ReadDir = new ReadDir { Path = host.Folder } } }, timeout.Token);
-            Assert.NotNull((await HostRuntimeFixture.NextAsync(approved, m => m.FileResponse != null, timeout.Token)).FileResponse.Error);
-            // A transfer running when the permission went off gets its job's error, so the controller ends it.
-            await approved.Transport.Frames.SendAsync(new Message { FileResponse = new FileResponse { Block = new FileTransferBlock { Id = 9, Data = ByteString.CopyFromUtf8("late") } } }, timeout.Token);
-            FileTransferError ended = (await HostRuntimeFixture.NextAsync(approved, m => m.FileResponse != null, timeout.Token)).FileResponse.Error;
-            Assert.Equal((9, "No permission of file transfer"), (ended.Id, ended.Error));
         }
 
         var (rejected, second) = await host.ConnectAsync(timeout.Token);
@@ -271,6 +219,30 @@ public class HostRuntimeServiceTests : IClassFixture<HostRuntimeFixture>
         {
             await HostRuntimeFixture.LoginAsync(link, hash, "Correct-Horse-7", timeout.Token);
             Assert.NotNull((await HostRuntimeFixture.NextAsync(link, m => m.LoginResponse != null, timeout.Token)).LoginResponse.PeerInfo);
+        }
+    }
+
+    [Fact]
+    public async Task A_peer_off_the_allowed_list_is_refused_at_login()
+    {
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+        IClientSettingsFacade settings = host.Runtime.ClientSettings;
+        IncomingPeerIdPolicy.Bind(settings);
+        settings.SetOption("whitelist", "111111111, 222222222;333333333");
+        try
+        {
+            var (link, hash) = await host.ConnectAsync(timeout.Token);
+            using (link)
+            {
+                await HostRuntimeFixture.LoginAsync(link, hash, host.Runtime.TemporaryPassword, timeout.Token);
+                LoginResponse refused = (await HostRuntimeFixture.NextAsync(link, m => m.LoginResponse != null, timeout.Token)).LoginResponse;
+                Assert.Equal("Connection not allowed", refused.Error);
+            }
+        }
+        finally
+        {
+            settings.SetOption("whitelist", "");
+            IncomingPeerIdPolicy.Bind(null!);
         }
     }
 

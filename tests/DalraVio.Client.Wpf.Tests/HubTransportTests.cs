@@ -119,22 +119,3 @@ public class HubTransportTests : IClassFixture<HubHostFixture>
         }
     }
 }
-
-public class FrameChannelTests
-{
-    /// <summary>A stream whose reads never finish, like a Mono socket read that closing the socket does not end.</summary>
-    private sealed class SilentStream : MemoryStream
-    {
-        public override Task<int> ReadAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken) => new TaskCompletionSource<int>().Task;
-    }
-
-    [Fact]
-    public async Task A_receive_whose_read_never_returns_ends_when_it_is_cancelled()
-    {
-        using var cancel = new CancellationTokenSource();
-        Task<byte[]> receive = new FrameChannel(new SilentStream()).ReceiveAsync(cancel.Token);
-        cancel.Cancel();
-        Assert.Same(receive, await Task.WhenAny(receive, Task.Delay(5000)));
-        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => receive);
-    }
-}

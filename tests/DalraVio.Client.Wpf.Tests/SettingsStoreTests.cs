@@ -33,7 +33,7 @@ public class SettingsStoreTests : IDisposable
         if (Directory.Exists(UserDataReset.DefaultRoot)) Directory.Delete(UserDataReset.DefaultRoot, true);
     }
 
-    public void Dispose() => Directory.Delete(Path.Combine(Home, "data"), true);
+    public void Dispose() => Directory.Delete(Home, true);
 
     private static string StoreFile(string name) => Path.Combine(UserDataReset.DefaultRoot, "settings", name);
 
@@ -139,27 +139,6 @@ public class SettingsStoreTests : IDisposable
     }
 
     [Fact]
-    public async Task Allowed_peer_list_admits_listed_ids_and_refuses_others()
-    {
-        ManagedRuntimeProfile profile = await ManagedRuntimeProfile.OpenAsync();
-        try
-        {
-            var settings = new ProfileSettings(profile);
-            IncomingPeerIdPolicy.Bind(settings);
-            Assert.True(IncomingPeerIdPolicy.Allows("123456789"));
-            settings.SetOption("whitelist", "111111111, 222222222;333333333");
-            Assert.True(IncomingPeerIdPolicy.Allows("222222222"));
-            Assert.False(IncomingPeerIdPolicy.Allows("123456789"));
-            Assert.False(IncomingPeerIdPolicy.Allows(""));
-        }
-        finally
-        {
-            IncomingPeerIdPolicy.Bind(null!);
-            await profile.StopAsync();
-        }
-    }
-
-    [Fact]
     public async Task Saved_peer_password_is_kept_protected_and_unreadable_for_another_identity()
     {
         ManagedRuntimeProfile profile = await ManagedRuntimeProfile.OpenAsync();
@@ -213,26 +192,5 @@ public class SettingsStoreTests : IDisposable
         Assert.NotEqual(id, profile.LocalId);
         Assert.Single(Directory.GetDirectories(Path.GetDirectoryName(UserDataReset.DefaultRoot)!, "DalraVio.reset-*"));
         await profile.StopAsync();
-    }
-
-    /// <summary>Reads and writes connection options the way ManagedClientSettingsFacade does.</summary>
-    private sealed class ProfileSettings : IClientSettingsFacade
-    {
-        private readonly ManagedRuntimeProfile profile;
-
-        internal ProfileSettings(ManagedRuntimeProfile profile) => this.profile = profile;
-
-        public string GetOption(string key) => profile.GetOption(SettingsSchema.Connection, key);
-        public void SetOption(string key, string value) => profile.SetOptionAsync(SettingsSchema.Connection, key, value ?? "").GetAwaiter().GetResult();
-        public void Initialize() => throw new NotSupportedException();
-        public string GetLocalOption(string key) => throw new NotSupportedException();
-        public void SetLocalOption(string key, string value) => throw new NotSupportedException();
-        public string GetUserDefaultOption(string key) => throw new NotSupportedException();
-        public void SetUserDefaultOption(string key, string value) => throw new NotSupportedException();
-        public string GetVideoSaveDirectory() => throw new NotSupportedException();
-        public void UpdateTemporaryPassword() => throw new NotSupportedException();
-        public bool HasPermanentPassword() => throw new NotSupportedException();
-        public bool IsPermanentPasswordEnabled() => throw new NotSupportedException();
-        public bool SetPermanentPasswordEnabled(bool enabled) => throw new NotSupportedException();
     }
 }
