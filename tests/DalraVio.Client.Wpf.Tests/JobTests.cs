@@ -84,14 +84,14 @@ public class JobTests
         Assert.Null(SessionMessageBuilder.Marker(7, 0, 0, 0, 1, 4));
     }
 
-    /// <summary>The "screenshot-packet" event as ManagedDesktopMediaOwner.Receive emits it (that method needs WPF, so it cannot run here).</summary>
+    /// <summary>A screenshot answer in the keys ScreenshotOwner reads: sid, message, and the PNG as base64 data.</summary>
     private static string Event(ScreenshotResponse response) => new JavaScriptSerializer().Serialize(new
     {
         sid = response.Sid, message = response.Msg, data = response.Msg.Length == 0 ? Convert.ToBase64String(response.Data.ToByteArray()) : ""
     });
 
     [Fact]
-    public void A_screenshot_the_host_refuses_shows_its_reason_and_a_returned_png_is_saved()
+    public void Screenshot_owner_gives_the_hosts_refusal_as_its_reason_saves_a_returned_png_and_refuses_a_stale_or_broken_one()
     {
         using var owner = new ScreenshotOwner(1);
         // The request as the session sends it; this host has no Windows desktop, so it refuses.

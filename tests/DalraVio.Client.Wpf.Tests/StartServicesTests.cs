@@ -6,8 +6,12 @@ using Xunit;
 
 namespace DalraVio.Client.Wpf.Tests;
 
-public class StartServicesTests
+public class StartServicesTests : IClassFixture<HostRuntimeFixture>
 {
+    private readonly HostRuntimeFixture host;
+
+    public StartServicesTests(HostRuntimeFixture host) => this.host = host;
+
     [Fact]
     public void Autostart_runs_the_main_instance_in_the_tray_while_helper_starts_run_beside_it()
     {
@@ -23,46 +27,29 @@ public class StartServicesTests
     [Fact]
     public void Peer_lists_keep_the_latest_recent_first_and_give_back_a_saved_contact_password()
     {
-        var settings = new MemorySettings();
-        var peers = new ManagedPeerLists(settings);
+        // The main window's bridge over the running host's settings, as App joins them.
+        var peers = new ManagedMainWindowBridge(host.Runtime);
         for (int i = 0; i < 32; i++)
-            peers.RecordRecent("1000000" + i.ToString("00"));
-        peers.RecordRecent("100 000 005");
-        Assert.True(peers.SetFavorite("100000005", true));
-        Assert.True(peers.AddAddressBook(new PeerSessionModel { Id = "777 888 999", Alias = "Office", Password = "s3cret", Tags = new[] { "work" }, Note = "desk" }));
+            peers.RecordRecentPeer("1000000" + i.ToString("00"));
+        peers.RecordRecentPeer("100 000 005");
+        Assert.True(peers.SetPeerFavorite("100000005", true));
+        Assert.True(peers.AddAddressBookPeer(new PeerSessionModel { Id = "777 888 999", Alias = "Office", Password = "s3cret", Tags = new[] { "work" }, Note = "desk" }));
         // Adding it again, as the view model does with empty fields, keeps what is stored.
-        Assert.True(peers.AddAddressBook(new PeerSessionModel { Id = "777888999", Alias = "", Password = "", Tags = new string[0], Note = "" }));
+        Assert.True(peers.AddAddressBookPeer(new PeerSessionModel { Id = "777888999", Alias = "", Password = "", Tags = new string[0], Note = "" }));
 
-        var recent = Read(peers.RecentJson());
+        var recent = Read(peers.GetRecentSessionsJson());
         Assert.Equal(30, recent.Length);
         Assert.Equal("100000005", recent[0]["id"]);
         Assert.Equal(true, recent[0]["is_favorite"]);
-        var book = Read(peers.AddressBookJson());
+        var book = Read(peers.GetAddressBookSessionsJson());
         Assert.Equal("s3cret", book[0]["password"]);
         Assert.Equal(new object[] { "work" }, book[0]["tags"]);
         Assert.Equal("desk", book[0]["note"]);
-        Assert.Equal("Office", peers.AddressBookAlias("777888999"));
-        Assert.DoesNotContain("s3cret", settings.Local[ManagedPeerLists.AddressBookOptionKey]);
-        Assert.True(peers.RemoveAddressBook("777888999"));
-        Assert.Empty(Read(peers.AddressBookJson()));
+        Assert.Equal("Office", peers.GetAddressBookAlias("777888999"));
+        Assert.DoesNotContain("s3cret", host.Runtime.ClientSettings.GetLocalOption(ManagedPeerLists.AddressBookOptionKey));
+        Assert.True(peers.RemoveAddressBookPeer("777888999"));
+        Assert.Empty(Read(peers.GetAddressBookSessionsJson()));
     }
 
     private static Dictionary<string, object>[] Read(string json) => new JavaScriptSerializer().Deserialize<Dictionary<string, object>[]>(json);
-
-    private sealed class MemorySettings : IClientSettingsFacade
-    {
-        internal readonly Dictionary<string, string> Local = new Dictionary<string, string>();
-        public void Initialize() { }
-        public string GetOption(string key) => "";
-        public void SetOption(string key, string value) { }
-        public string GetLocalOption(string key) => Local.TryGetValue(key, out var value) ? value : "";
-        public void SetLocalOption(string key, string value) => Local[key] = value;
-        public string GetUserDefaultOption(string key) => "";
-        public void SetUserDefaultOption(string key, string value) { }
-        public string GetVideoSaveDirectory() => "";
-        public void UpdateTemporaryPassword() { }
-        public bool HasPermanentPassword() => false;
-        public bool IsPermanentPasswordEnabled() => false;
-        public bool SetPermanentPasswordEnabled(bool enabled) => false;
-    }
 }
