@@ -59,9 +59,10 @@ namespace DalraVio.Client.Wpf.Services
         internal void ResumeDeferredDesktopVideo() => videoDeferred = false;
 
         /// <summary>
-        /// Starts this program elevated with --take-host so it takes the host role over; false when already elevated or
-        /// the user declined the UAC prompt. <paramref name="silent"/> is kept for the callers (they pass false).
-        /// Once the elevated copy has started, this instance hands the host over to it (<see cref="HandOverToElevatedHostAsync"/>).
+        /// Starts this program elevated with --take-host so it takes the host role over; false when
+        /// already elevated or the user declined the UAC prompt. <paramref name="silent"/> is not
+        /// read: the UAC prompt always shows. Once the elevated copy has started, this instance
+        /// hands the host over to it (<see cref="HandOverToElevatedHostAsync"/>).
         /// </summary>
         internal async Task<bool> RequestLocalElevationAsync(bool silent, CancellationToken token)
         {

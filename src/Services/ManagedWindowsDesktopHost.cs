@@ -87,7 +87,7 @@ namespace DalraVio.Client.Wpf.Services
             WpfClientLog.Info("Incoming session " + connection.Id + " admitted; gpu " + HostGpuInfo.Current);
             if (login.Option != null) session.Follow(login.Option);
             bool desktop = login.FileTransfer == null && login.PortForward == null && login.Terminal == null;
-            if (OnWindows && desktop) session.Video = Task.Run(() => StreamAsync(connection, session, login.ViewCamera != null));
+            if (OnWindows && desktop) _ = Task.Run(() => StreamAsync(connection, session, login.ViewCamera != null));
             if (OnWindows && desktop && login.ViewCamera == null) _ = Task.Run(() => ShareClipboardAsync(connection, session));
             if (OnWindows && desktop && login.ViewCamera == null)
                 session.Audio = new HostAudioCapture(connection, login.Option?.DisableAudio == OptionMessage.Types.BoolOption.Yes);
@@ -245,8 +245,8 @@ namespace DalraVio.Client.Wpf.Services
                     // The viewer's own text, just applied here, is not sent back.
                     if (text == null || text == session.ClipboardText) continue;
                     session.ClipboardText = text;
-                    var clipboards = new MultiClipboards();
-                    clipboards.Clipboards.Add(new Clipboard { Format = ClipboardFormat.Text, Content = ByteString.CopyFromUtf8(text) });
+                    MultiClipboards clipboards = ManagedClipboardReader.FromUnicodeText(text);
+                    if (clipboards == null) continue;
                     try { await connection.Host.SendAsync(new Message { MultiClipboards = clipboards }, HostPermission.Clipboard, connection.Lifetime).ConfigureAwait(false); }
                     catch (UnauthorizedAccessException) { }
                 }
@@ -332,12 +332,11 @@ namespace DalraVio.Client.Wpf.Services
 
             internal HostIncomingFileOwner Files { get; }
             internal HostCursorPublisher Cursor { get; }
-            /// <summary>Typed object so that sessions without a desktop (and tests without WPF) never load the overlay type.</summary>
+            /// <summary>Typed object so that sessions without a desktop never load the overlay type.</summary>
             private object marker;
             private HostMarkerOverlay Pen => (HostMarkerOverlay)(marker ?? (marker = new HostMarkerOverlay()));
             internal void ApplyMarker(AeroMarkerEvent pen) => Pen.Apply(pen);
             internal void SetMarkerBounds(int x, int y, int width, int height) => Pen.SetCaptureBounds(x, y, width, height);
-            internal Task Video { get; set; }
             internal HostAudioCapture Audio { get; set; }
             internal volatile bool KeyFrameWanted;
             /// <summary>The index in <see cref="HostDisplay.Enumerate"/> of the monitor shown; 0 (primary) until the viewer switches.</summary>

@@ -131,12 +131,14 @@ public class HostSessionTests : IClassFixture<HostRuntimeFixture>
     public async Task A_login_without_password_waits_for_the_click_and_a_rejected_peer_is_closed()
     {
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+        // Connections of the tests before this one are older.
+        int id = host.Events.Where(e => e.Key == "add-connection").Select(e => JsonValueReader.GetInt(e.Value, "id")).DefaultIfEmpty(0).Max();
         var (approved, hash) = await host.ConnectAsync(timeout.Token);
-        int id;
         using (approved)
         {
             await HostRuntimeFixture.LoginAsync(approved, hash, null, timeout.Token);
-            string pending = await host.EventAsync("add-connection", json => !JsonValueReader.GetBool(json, "authorized"));
+            int older = id;
+            string pending = await host.EventAsync("add-connection", json => JsonValueReader.GetInt(json, "id") > older && !JsonValueReader.GetBool(json, "authorized"));
             Task<Message> answer = HostRuntimeFixture.NextAsync(approved, Login, timeout.Token);
             await Task.Delay(300);
             Assert.False(answer.IsCompleted);
