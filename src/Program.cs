@@ -30,7 +30,10 @@ internal static class Program
         return Environment.ExitCode;
     }
 
-    /// <summary>Releases the main instance at exit, or early so that an elevated --take-host start waiting on it takes over.</summary>
+    /// <summary>
+    /// Releases the main instance at exit, or early so that an elevated --take-host start waiting
+    /// on it takes over.
+    /// </summary>
     internal static void ReleaseMainInstance()
     {
         var mutex = Interlocked.Exchange(ref _mainInstance, null);
@@ -42,7 +45,8 @@ internal static class Program
         }
         catch (ApplicationException)
         {
-            // Not owned by this thread; disposing the handle below still lets the waiter in once the process ends.
+            // Not owned by this thread; disposing the handle below still lets the waiter in once
+            // the process ends.
         }
         mutex.Dispose();
     }

@@ -3,7 +3,10 @@ using System.Linq;
 
 namespace DalraVio.Authentication
 {
-    /// <summary>The "whitelist" option: peer IDs separated by commas, semicolons or white space. Empty admits every peer.</summary>
+    /// <summary>
+    /// The "whitelist" option: peer IDs separated by commas, semicolons or white space. Empty
+    /// admits every peer.
+    /// </summary>
     internal static class TrustedPeerIds
     {
         private static readonly char[] Separators = { ',', ';', ' ', '\t', '\r', '\n' };

@@ -46,7 +46,8 @@ namespace DalraVio.Client.Wpf.Infrastructure
         }
 
         /// <summary>
-        /// Yields the JSON text of each object element of an array text; other elements are passed over.
+        /// Yields the JSON text of each object element of an array text; other elements are passed
+        /// over.
         /// </summary>
         public static IEnumerable<string> EnumerateObjects(string arrayJson)
         {

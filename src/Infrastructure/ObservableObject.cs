@@ -9,7 +9,8 @@ namespace DalraVio.Client.Wpf.Infrastructure
         public event PropertyChangedEventHandler? PropertyChanged;
 
         /// <summary>
-        /// Stores the value and raises PropertyChanged; returns false, raising nothing, when the value is unchanged.
+        /// Stores the value and raises PropertyChanged; returns false, raising nothing, when the
+        /// value is unchanged.
         /// </summary>
         protected bool SetProperty<T>(ref T field, T value, [CallerMemberName] string? name = null)
         {

@@ -13,7 +13,10 @@ namespace DalraVio.InstallPolicy
         internal static string DefaultPerUserInstallFolder =>
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "DalraVio");
 
-        /// <summary>The folder a silent MSI install goes to: the given one as a full path, else the per-user default.</summary>
+        /// <summary>
+        /// The folder a silent MSI install goes to: the given one as a full path, else the per-user
+        /// default.
+        /// </summary>
         internal static string ResolveSilentInstallFolder(string targetDirectory)
         {
             if (string.IsNullOrWhiteSpace(targetDirectory)) return DefaultPerUserInstallFolder;
@@ -30,7 +33,10 @@ namespace DalraVio.InstallPolicy
     {
         private const string ExecutableName = "DalraVio.exe";
 
-        /// <summary>Points the existing desktop, Start menu and startup shortcuts at the executable in installFolder.</summary>
+        /// <summary>
+        /// Points the existing desktop, Start menu and startup shortcuts at the executable in
+        /// installFolder.
+        /// </summary>
         internal static void RewriteProductShortcuts(string installFolder)
         {
             string target = Path.Combine(installFolder, ExecutableName);
@@ -53,7 +59,10 @@ namespace DalraVio.InstallPolicy
             }
         }
 
-        /// <summary>Kills the given process and every other process running from installFolder, except this one.</summary>
+        /// <summary>
+        /// Kills the given process and every other process running from installFolder, except this
+        /// one.
+        /// </summary>
         internal static void ForceStopInstalledProduct(string installFolder, int pid)
         {
             string folder = InstallCutover.ResolveSilentInstallFolder(installFolder) + Path.DirectorySeparatorChar;
@@ -79,7 +88,10 @@ namespace DalraVio.InstallPolicy
             }
         }
 
-        /// <summary>Uninstalls, with msiexec, the other installed DalraVio products that live in installFolder.</summary>
+        /// <summary>
+        /// Uninstalls, with msiexec, the other installed DalraVio products that live in
+        /// installFolder.
+        /// </summary>
         internal static void TryUninstallRelatedProducts(string installFolder, string keepProductCode)
         {
             string folder = InstallCutover.ResolveSilentInstallFolder(installFolder);
@@ -109,7 +121,10 @@ namespace DalraVio.InstallPolicy
         internal static string DefaultRoot =>
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DalraVio");
 
-        /// <summary>Moves the data folder aside so the next start begins afresh; false when there was none or it could not be moved.</summary>
+        /// <summary>
+        /// Moves the data folder aside so the next start begins afresh; false when there was none
+        /// or it could not be moved.
+        /// </summary>
         internal static bool Reset(string root)
         {
             try

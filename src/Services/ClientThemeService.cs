@@ -9,8 +9,9 @@ namespace DalraVio.Client.Wpf.Services
 {
     /// <summary>
     /// Light or dark palette shared by every window: one resource dictionary, merged into each
-    /// attached window, whose brushes are swapped in place so DynamicResource users follow a change.
-    /// The choice is the local option "wpf-appearance" ("dark" or "light"); anything else follows Windows.
+    /// attached window, whose brushes are swapped in place so DynamicResource users follow a
+    /// change. The choice is the local option "wpf-appearance" ("dark" or "light"); anything else
+    /// follows Windows.
     /// </summary>
     internal static class ClientThemeService
     {
@@ -50,9 +51,9 @@ namespace DalraVio.Client.Wpf.Services
         }
 
         /// <summary>
-        /// Rounds a borderless window: Windows 11 rounds it through DWM; older Windows, which refuses
-        /// that attribute, gets a rounded window region fitted to the current size (so callers apply
-        /// it again when the size changes).
+        /// Rounds a borderless window: Windows 11 rounds it through DWM; older Windows, which
+        /// refuses that attribute, gets a rounded window region fitted to the current size (so
+        /// callers apply it again when the size changes).
         /// </summary>
         internal static void ApplyRoundedFrame(Window window)
         {

@@ -11,7 +11,9 @@ namespace DalraVio.Client.Wpf.Services
     /// </summary>
     internal sealed class ClipboardInbox
     {
-        /// <summary>64 MiB plus 64 KiB of packet after base64 growth, plus the round prefix.</summary>
+        /// <summary>
+        /// 64 MiB plus 64 KiB of packet after base64 growth, plus the round prefix.
+        /// </summary>
         internal const int MaximumPayloadChars = (64 * 1024 * 1024 + 64 * 1024) / 3 * 4 + 4 + 16;
         internal static readonly ClipboardInbox Shared = new ClipboardInbox();
 

@@ -34,7 +34,9 @@ namespace DalraVio.Client.Wpf.Services
             return false;
         }
 
-        /// <summary>Stores value under key; the entry it replaces is disposed unless it is the same object.</summary>
+        /// <summary>
+        /// Stores value under key; the entry it replaces is disposed unless it is the same object.
+        /// </summary>
         internal void Replace(string key, T value)
         {
             if (key == null) throw new ArgumentNullException(nameof(key));

@@ -154,7 +154,9 @@ namespace DalraVio.Client.Wpf.Services
             }
         }
 
-        /// <summary>False when the session refused the message (permission off) or has ended.</summary>
+        /// <summary>
+        /// False when the session refused the message (permission off) or has ended.
+        /// </summary>
         private bool Send(Message message)
         {
             try

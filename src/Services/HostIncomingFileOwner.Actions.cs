@@ -9,8 +9,9 @@ namespace DalraVio.Client.Wpf.Services
     internal sealed partial class HostIncomingFileOwner
     {
         /// <summary>
-        /// The peer's file-manager requests. Changes to the disk answer Done, listings answer Dir or EmptyDirs;
-        /// a failed request answers Error under the request's id (0 for a plain directory read).
+        /// The peer's file-manager requests. Changes to the disk answer Done, listings answer Dir
+        /// or EmptyDirs; a failed request answers Error under the request's id (0 for a plain
+        /// directory read).
         /// </summary>
         private async Task HandleActionAsync(Hbb.FileAction action, CancellationToken token)
         {

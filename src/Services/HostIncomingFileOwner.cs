@@ -171,8 +171,9 @@ namespace DalraVio.Client.Wpf.Services
             };
             // A controlled host is the file sender: it owns the selected tree.
             job.Disk.Collect(request.IncludeHidden);
-            // Collect must finish, and the manifest reach the peer, before the job is added: the pump
-            // would otherwise read a tree still being listed or send a digest ahead of the manifest.
+            // Collect must finish, and the manifest reach the peer, before the job is added: the
+            // pump would otherwise read a tree still being listed or send a digest ahead of the
+            // manifest.
             job.ManifestReceived = true;
             var directory = new Hbb.FileDirectory { Id = request.Id, Path = path };
             foreach (var entry in job.Disk.Entries) directory.Entries.Add(entry.Clone());

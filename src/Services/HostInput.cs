@@ -6,7 +6,10 @@ using System.Threading.Tasks;
 
 namespace DalraVio.Client.Wpf.Services
 {
-    /// <summary>Replays the viewer's mouse and keyboard with SendInput, blocks local input, and sets and reads the clipboard text.</summary>
+    /// <summary>
+    /// Replays the viewer's mouse and keyboard with SendInput, blocks local input, and sets and
+    /// reads the clipboard text.
+    /// </summary>
     internal static class HostInput
     {
         private const int InputMouse = 0, InputKeyboard = 1;
@@ -22,7 +25,10 @@ namespace DalraVio.Client.Wpf.Services
             0x6C, 0x91, 0x90, 0x5C, 0x5D, 0x6A, 0x6B, 0x6D, 0x6E, 0x6F, 0xBB, 0x0D, 0xA1, 0xA3, 0xA5, 0xAD, 0xAF, 0xAE
         };
 
-        /// <summary>The mask's low 3 bits are the action (0 move, 1 down, 2 up, 3 wheel), the rest the button (1 left, 2 right, 4 middle, 8 back, 16 forward); only a move carries a position.</summary>
+        /// <summary>
+        /// The mask's low 3 bits are the action (0 move, 1 down, 2 up, 3 wheel), the rest the
+        /// button (1 left, 2 right, 4 middle, 8 back, 16 forward); only a move carries a position.
+        /// </summary>
         internal static void Mouse(Hbb.MouseEvent mouse)
         {
             int type = mouse.Mask & 7, button = mouse.Mask >> 3;
@@ -45,7 +51,10 @@ namespace DalraVio.Client.Wpf.Services
             }
         }
 
-        /// <summary>Text is typed as Unicode; control keys by their virtual key; Map mode carries a scan code, Translate a virtual key in the upper 16 bits.</summary>
+        /// <summary>
+        /// Text is typed as Unicode; control keys by their virtual key; Map mode carries a scan
+        /// code, Translate a virtual key in the upper 16 bits.
+        /// </summary>
         internal static void Key(Hbb.KeyEvent key)
         {
             if (key.UnionCase == Hbb.KeyEvent.UnionOneofCase.Seq)
@@ -115,8 +124,8 @@ namespace DalraVio.Client.Wpf.Services
         internal static uint ClipboardSequence() => GetClipboardSequenceNumber();
 
         /// <summary>
-        /// Runs <paramref name="input"/> on the one input thread: BlockInput holds for the thread that called it, and while it holds
-        /// only that thread's SendInput reaches applications.
+        /// Runs <paramref name="input"/> on the one input thread: BlockInput holds for the thread
+        /// that called it, and while it holds only that thread's SendInput reaches applications.
         /// </summary>
         internal static void Post(Action input)
         {
@@ -134,7 +143,10 @@ namespace DalraVio.Client.Wpf.Services
             Queue.Add(input);
         }
 
-        /// <summary>Blocks or unblocks the local keyboard and mouse; false when Windows refuses (it needs elevation).</summary>
+        /// <summary>
+        /// Blocks or unblocks the local keyboard and mouse; false when Windows refuses (it needs
+        /// elevation).
+        /// </summary>
         internal static Task<bool> BlockAsync(bool on)
         {
             var done = new TaskCompletionSource<bool>();
@@ -162,8 +174,9 @@ namespace DalraVio.Client.Wpf.Services
 
         private static void SendKey(ushort vk, ushort scan, int flags)
         {
-            // Right Ctrl/Alt, the navigation cluster and arrows, Print Screen, Break, Num Lock, numpad divide and the Windows and
-            // menu keys are extended keys: without the flag they read as their numpad or left-hand twins.
+            // Right Ctrl/Alt, the navigation cluster and arrows, Print Screen, Break, Num Lock,
+            // numpad divide and the Windows and menu keys are extended keys: without the flag they
+            // read as their numpad or left-hand twins.
             if (scan == 0 && (vk >= 0x21 && vk <= 0x28 || vk >= 0x2C && vk <= 0x2E || vk >= 0x5B && vk <= 0x5D
                 || vk == 0x03 || vk == 0x6F || vk == 0x90 || vk == 0xA3 || vk == 0xA5)) flags |= KeyExtended;
             var input = new Input { Type = InputKeyboard };

@@ -7,8 +7,8 @@ using static DalraVio.Client.Wpf.Services.ManagedWindowsCameraSource;
 namespace DalraVio.Client.Wpf.Services
 {
     /// <summary>
-    /// Encodes BGRA frames to H.264 with the Media Foundation H.264 encoder MFT (synchronous, NV12 in).
-    /// A new encoder starts with a key frame, so a key frame is asked for by making a new one.
+    /// Encodes BGRA frames to H.264 with the Media Foundation H.264 encoder MFT (synchronous, NV12
+    /// in). A new encoder starts with a key frame, so a key frame is asked for by making a new one.
     /// </summary>
     internal sealed class HostVideoEncoder : IDisposable
     {
@@ -57,7 +57,10 @@ namespace DalraVio.Client.Wpf.Services
             return type;
         }
 
-        /// <summary>Encodes one frame (<paramref name="stride"/> bytes a row, at least Width x Height); gives the packets ready so far.</summary>
+        /// <summary>
+        /// Encodes one frame (<paramref name="stride"/> bytes a row, at least Width x Height);
+        /// gives the packets ready so far.
+        /// </summary>
         internal EncodedVideoFrames Encode(byte[] bgra, int stride, long milliseconds)
         {
             byte[] nv12 = ToNv12(bgra, stride, Width, Height);
@@ -127,7 +130,10 @@ namespace DalraVio.Client.Wpf.Services
             }
         }
 
-        /// <summary>BT.601 limited-range NV12; each chroma sample comes from the top-left pixel of its 2x2 block.</summary>
+        /// <summary>
+        /// BT.601 limited-range NV12; each chroma sample comes from the top-left pixel of its 2x2
+        /// block.
+        /// </summary>
         private static byte[] ToNv12(byte[] bgra, int stride, int width, int height)
         {
             byte[] nv12 = new byte[width * height * 3 / 2];

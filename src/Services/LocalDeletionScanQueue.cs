@@ -13,8 +13,8 @@ namespace DalraVio.Client.Wpf.Services;
 internal sealed class LocalDeletionScanQueue : LocalJobQueue
 {
     /// <summary>
-    /// completion gets (listing, null) or (null, error) on a worker thread, and nothing once the job
-    /// was cancelled.
+    /// completion gets (listing, null) or (null, error) on a worker thread, and nothing once the
+    /// job was cancelled.
     /// </summary>
     internal bool Start(int jobId, string path, Action<string?, string?> completion)
     {

@@ -7,9 +7,10 @@ namespace DalraVio.Client.Wpf.Services;
 
 /// <summary>
 /// A local folder as a folder-files listing: {"id","path","is_local":true,"only_count":false,
-/// "num_entries","entries":[{"name","entry_type","is_hidden","size","modified_time"}]}, the keys the
-/// file manager reads for remote listings. Entry types are the protocol's: 0 folder, 2 folder link,
-/// 3 drive, 4 file, 5 file link; modified_time is in Unix seconds. A failure gives {"error":text}.
+/// "num_entries","entries":[{"name","entry_type","is_hidden","size","modified_time"}]}, the keys
+/// the file manager reads for remote listings. Entry types are the protocol's: 0 folder, 2 folder
+/// link, 3 drive, 4 file, 5 file link; modified_time is in Unix seconds. A failure gives
+/// {"error":text}.
 /// </summary>
 internal static class LocalDirectoryReader
 {

@@ -2,7 +2,9 @@ using System;
 
 namespace DalraVio.Client.Wpf.Services;
 
-/// <summary>Local create, rename and delete steps of the file manager, run off the UI thread.</summary>
+/// <summary>
+/// Local create, rename and delete steps of the file manager, run off the UI thread.
+/// </summary>
 internal sealed class LocalFileOperationQueue : LocalJobQueue
 {
     /// <summary>

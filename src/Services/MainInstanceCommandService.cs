@@ -38,7 +38,9 @@ namespace DalraVio.Client.Wpf.Services
             }
         }
 
-        /// <summary>Starts listening; the commands run on the dispatcher of the calling thread.</summary>
+        /// <summary>
+        /// Starts listening; the commands run on the dispatcher of the calling thread.
+        /// </summary>
         internal void Start()
         {
             _dispatcher = Dispatcher.CurrentDispatcher;
@@ -75,7 +77,10 @@ namespace DalraVio.Client.Wpf.Services
 
         internal static void RequestShowMainWindow() => Request(ShowCommand);
 
-        /// <summary>Runs the command here when this process holds the channel, else sends it to the main instance.</summary>
+        /// <summary>
+        /// Runs the command here when this process holds the channel, else sends it to the main
+        /// instance.
+        /// </summary>
         private static void Request(string command)
         {
             var running = _running;

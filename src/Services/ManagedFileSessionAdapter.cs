@@ -154,7 +154,8 @@ namespace DalraVio.Client.Wpf.Services
                     Emit("connected", new { type = 1 });
                     TransferResumeInfo[] restored;
                     // Copied under the lock so StartTransfer can remove entries while these events
-                    // go out. count starts at 1 in list order; fileNum is the file the job resumes at.
+                    // go out. count starts at 1 in list order; fileNum is the file the job resumes
+                    // at.
                     lock (restoreLock)
                         restored = pendingRestores
                             .Select(job => job.Clone())

@@ -8,7 +8,9 @@ using Hbb;
 
 namespace DalraVio.Client.Wpf.Services
 {
-    /// <summary>One incoming session as the connection manager and the desktop host see it.</summary>
+    /// <summary>
+    /// One incoming session as the connection manager and the desktop host see it.
+    /// </summary>
     internal sealed class ManagedIncomingConnection : IDisposable
     {
         private readonly CancellationTokenSource linked;
@@ -86,11 +88,12 @@ namespace DalraVio.Client.Wpf.Services
         }
 
         /// <summary>
-        /// The one hand-over for both starts (the viewer's request and the connection manager's accept with elevation).
-        /// The grant, saved as the window saves it on accept, lets the elevated copy accept this peer's reconnect; the
-        /// empty ElevationResponse sets the viewer waiting for that reconnect; then this instance releases the hub, the
-        /// settings and the main instance (which the --take-host start waits for) and ends. The release is queued: the
-        /// bridge's Execute holds the dispatcher while the request runs.
+        /// The one hand-over for both starts (the viewer's request and the connection manager's
+        /// accept with elevation). The grant, saved as the window saves it on accept, lets the
+        /// elevated copy accept this peer's reconnect; the empty ElevationResponse sets the viewer
+        /// waiting for that reconnect; then this instance releases the hub, the settings and the
+        /// main instance (which the --take-host start waits for) and ends. The release is queued:
+        /// the bridge's Execute holds the dispatcher while the request runs.
         /// </summary>
         private async Task HandOverToElevatedHostAsync()
         {
@@ -115,7 +118,9 @@ namespace DalraVio.Client.Wpf.Services
             }
         }
 
-        /// <summary>Asks the local user, on the UI thread, whether the viewer may elevate the host.</summary>
+        /// <summary>
+        /// Asks the local user, on the UI thread, whether the viewer may elevate the host.
+        /// </summary>
         internal static Task<bool> AskLocalUserForElevationAsync()
             => System.Windows.Application.Current.Dispatcher.InvokeAsync(Views.ElevationConsentWindow.Confirm).Task;
 

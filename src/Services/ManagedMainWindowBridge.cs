@@ -70,7 +70,9 @@ namespace DalraVio.Client.Wpf.Services
             }
         }
 
-        /// <summary>status_num: 1 registered with the hub, 0 connecting, -1 failed or stopped.</summary>
+        /// <summary>
+        /// status_num: 1 registered with the hub, 0 connecting, -1 failed or stopped.
+        /// </summary>
         public string GetConnectStatusJson()
         {
             var state = _runtime.NetworkState;
@@ -90,10 +92,14 @@ namespace DalraVio.Client.Wpf.Services
         public bool SetPeerAlias(string id, string alias) => _peers.SetAlias(id, alias);
         public void RecordRecentPeer(string id) => _peers.RecordRecent(id);
 
-        /// <summary>The connection manager shows an incoming peer by its address-book alias when it has one.</summary>
+        /// <summary>
+        /// The connection manager shows an incoming peer by its address-book alias when it has one.
+        /// </summary>
         internal string ResolveIncomingOperatorName(string peerId, string name) => _peers.AddressBookAlias(peerId);
 
-        /// <summary>Called every second; asks the hub at most every 30 s, in the background.</summary>
+        /// <summary>
+        /// Called every second; asks the hub at most every 30 s, in the background.
+        /// </summary>
         public void RefreshPeerOnline()
         {
             if (DateTime.UtcNow - _lastOnlineQueryUtc < OnlineQueryInterval || Interlocked.Exchange(ref _onlineQueryRunning, 1) == 1)
@@ -119,7 +125,10 @@ namespace DalraVio.Client.Wpf.Services
             });
         }
 
-        /// <summary>Broadcasts one discovery ping and collects the replies for three seconds in the background.</summary>
+        /// <summary>
+        /// Broadcasts one discovery ping and collects the replies for three seconds in the
+        /// background.
+        /// </summary>
         public bool DiscoverLanPeers()
         {
             var localId = _runtime.LocalId;
@@ -160,7 +169,8 @@ namespace DalraVio.Client.Wpf.Services
                     }
                     catch (Exception error) when (error is InvalidProtocolBufferException || error is SocketException)
                     {
-                        // A malformed reply, or a reset reported for an unreachable address: keep listening.
+                        // A malformed reply, or a reset reported for an unreachable address: keep
+                        // listening.
                     }
                 }
             }

@@ -46,7 +46,9 @@ namespace DalraVio.Client.Wpf.Services
                 .OrderBy(peer => peer.Id, StringComparer.OrdinalIgnoreCase).ToList(), includePassword: false);
         }
 
-        /// <summary>Moves the peer to the front of the recent list, which keeps the 30 latest.</summary>
+        /// <summary>
+        /// Moves the peer to the front of the recent list, which keeps the 30 latest.
+        /// </summary>
         internal void RecordRecent(string id)
         {
             id = PeerSessionModel.CompactPeerId(id);
@@ -101,7 +103,9 @@ namespace DalraVio.Client.Wpf.Services
         internal bool RemoveRecent(string id) => Remove(RecentOptionKey, id);
         internal bool RemoveDiscovered(string id) => _discovered.TryRemove(PeerSessionModel.CompactPeerId(id), out _);
 
-        /// <summary>Sets the alias on every stored list that holds the peer; false when none does.</summary>
+        /// <summary>
+        /// Sets the alias on every stored list that holds the peer; false when none does.
+        /// </summary>
         internal bool SetAlias(string id, string alias)
         {
             id = PeerSessionModel.CompactPeerId(id);
@@ -113,7 +117,10 @@ namespace DalraVio.Client.Wpf.Services
 
         internal string AddressBookAlias(string id) => Find(Load(AddressBookOptionKey), PeerSessionModel.CompactPeerId(id))?.Alias ?? string.Empty;
 
-        /// <summary>Keeps the user, computer and platform a connected peer reported, on every list that holds it.</summary>
+        /// <summary>
+        /// Keeps the user, computer and platform a connected peer reported, on every list that
+        /// holds it.
+        /// </summary>
         internal void RememberPeerInformation(string id, string username, string hostname, string platform)
         {
             id = PeerSessionModel.CompactPeerId(id);
@@ -184,7 +191,10 @@ namespace DalraVio.Client.Wpf.Services
             }
         }
 
-        /// <summary>Reads, changes and writes one list under the gate; nothing is written when change returns false.</summary>
+        /// <summary>
+        /// Reads, changes and writes one list under the gate; nothing is written when change
+        /// returns false.
+        /// </summary>
         private bool Change(string key, Func<List<Entry>, bool> change)
         {
             lock (_gate)
@@ -224,7 +234,9 @@ namespace DalraVio.Client.Wpf.Services
             }
         }
 
-        /// <summary>One stored peer; public fields so the serializer reads and writes them.</summary>
+        /// <summary>
+        /// One stored peer; public fields so the serializer reads and writes them.
+        /// </summary>
         public sealed class Entry
         {
             public string Id = string.Empty;

@@ -101,7 +101,10 @@ namespace DalraVio.Client.Wpf.Services
             [PreserveSig] int CopyAllItems(IMFAttributes destination);
         }
 
-        /// <summary>Only the IMFAttributes members are called; its own methods follow CopyAllItems in the vtable.</summary>
+        /// <summary>
+        /// Only the IMFAttributes members are called; its own methods follow CopyAllItems in the
+        /// vtable.
+        /// </summary>
         [ComImport, Guid("44AE0FA8-EA31-4109-8D2E-4CAE4997C555"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
         internal interface IMFMediaType : IMFAttributes
         {
@@ -239,8 +242,9 @@ namespace DalraVio.Client.Wpf.Services
                 Throw(activation.ActivateObject(ref MediaSourceId, out source), "camera activation");
                 try
                 {
-                    // MF_SOURCE_READER_ENABLE_VIDEO_PROCESSING lets the reader convert the camera's YUV (or decoded MJPG) to
-                    // RGB32; the enumeration's attribute store, done with, carries it.
+                    // MF_SOURCE_READER_ENABLE_VIDEO_PROCESSING lets the reader convert the camera's
+                    // YUV (or decoded MJPG) to RGB32; the enumeration's attribute store, done with,
+                    // carries it.
                     Throw(root.SetUINT32(ref EnableVideoProcessing, 1), "camera video processing");
                     Throw(MFCreateSourceReaderFromMediaSource(source, root, out reader), "camera reader");
                 }

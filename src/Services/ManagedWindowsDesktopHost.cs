@@ -15,8 +15,9 @@ using Microsoft.Win32;
 namespace DalraVio.Client.Wpf.Services
 {
     /// <summary>
-    /// What this Windows desktop offers incoming sessions: H.264 video of the monitor the viewer chose (or the camera), cursor,
-    /// keyboard and mouse, input blocking, clipboard text both ways, files, terminal, the RDP tunnel, screenshots and the marker pen, each behind its permission.
+    /// What this Windows desktop offers incoming sessions: H.264 video of the monitor the viewer
+    /// chose (or the camera), cursor, keyboard and mouse, input blocking, clipboard text both ways,
+    /// files, terminal, the RDP tunnel, screenshots and the marker pen, each behind its permission.
     /// </summary>
     internal sealed class ManagedWindowsDesktopHost
     {
@@ -35,7 +36,10 @@ namespace DalraVio.Client.Wpf.Services
             this.failure = failure ?? throw new ArgumentNullException(nameof(failure));
         }
 
-        /// <summary>Loads the H.264 encoder in the background so the session taken over after elevation starts its video sooner.</summary>
+        /// <summary>
+        /// Loads the H.264 encoder in the background so the session taken over after elevation
+        /// starts its video sooner.
+        /// </summary>
         internal static void PrewarmEncoderFromReconnectGrant()
         {
             if (!OnWindows) return;
@@ -73,7 +77,8 @@ namespace DalraVio.Client.Wpf.Services
                     X = display.X, Y = display.Y, Width = display.Width, Height = display.Height, Name = display.Name, Online = true,
                     OriginalResolution = display.Registered(), Scale = 1
                 });
-            // Sessions start on the primary monitor (display 0); its sizes are the ones the viewer offers first.
+            // Sessions start on the primary monitor (display 0); its sizes are the ones the viewer
+            // offers first.
             if (displays.Length != 0) info.Resolutions = new SupportedResolutions { Resolutions = { displays[0].Modes() } };
             return info;
         }
@@ -91,13 +96,17 @@ namespace DalraVio.Client.Wpf.Services
             if (OnWindows && desktop && login.ViewCamera == null) _ = Task.Run(() => ShareClipboardAsync(connection, session));
             if (OnWindows && desktop && login.ViewCamera == null)
                 session.Audio = new HostAudioCapture(connection, login.Option?.DisableAudio == OptionMessage.Types.BoolOption.Yes);
-            // The controller holds a permission on until told otherwise, so the ones off at admission are told now.
+            // The controller holds a permission on until told otherwise, so the ones off at
+            // admission are told now.
             foreach (HostPermission off in new[] { HostPermission.Keyboard, HostPermission.Clipboard, HostPermission.Audio, HostPermission.File, HostPermission.Recording, HostPermission.BlockInput })
                 if ((connection.Permissions & off) == 0) await connection.SetPermissionAsync(off, false).ConfigureAwait(false);
             if (login.PortForward != null) await session.OpenTunnelAsync(login.PortForward).ConfigureAwait(false);
         }
 
-        /// <summary>The port this machine's Remote Desktop listens on, as Windows keeps it (3389 unless changed there).</summary>
+        /// <summary>
+        /// The port this machine's Remote Desktop listens on, as Windows keeps it (3389 unless
+        /// changed there).
+        /// </summary>
         internal static int RdpPort()
         {
             using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\Terminal Server\WinStations\RDP-Tcp"))
@@ -115,7 +124,8 @@ namespace DalraVio.Client.Wpf.Services
             if (!served.TryGetValue(connection, out Served session)) return;
             Message message = packet.Message;
             CancellationToken token = connection.Lifetime;
-            // The viewer's sound switch may come with other options (a closing viewer sends several).
+            // The viewer's sound switch may come with other options (a closing viewer sends
+            // several).
             OptionMessage.Types.BoolOption sound = message.Misc?.Option?.DisableAudio ?? OptionMessage.Types.BoolOption.NotSet;
             if (sound != OptionMessage.Types.BoolOption.NotSet && session.Audio != null) session.Audio.Muted = sound == OptionMessage.Types.BoolOption.Yes;
             switch (message.UnionCase)
@@ -125,7 +135,8 @@ namespace DalraVio.Client.Wpf.Services
                     if (Allowed(packet, HostPermission.File)) await session.Files.HandleAsync(message, token).ConfigureAwait(false);
                     else
                     {
-                        // The refusal carries the packet's job id, so the controller ends that job; the host's side of it ends too.
+                        // The refusal carries the packet's job id, so the controller ends that job;
+                        // the host's side of it ends too.
                         int id = FileJobId(message);
                         await RefuseFileAsync(connection, id, token).ConfigureAwait(false);
                         await session.Files.HandleAsync(new Message { FileAction = new FileAction { Cancel = new FileTransferCancel { Id = id } } }, token)
@@ -157,15 +168,18 @@ namespace DalraVio.Client.Wpf.Services
                     break;
                 case Message.UnionOneofCase.Misc:
                     Misc misc = message.Misc;
-                    // The viewer asks with RefreshVideoDisplay whenever the peer has more than one display, and on decoder errors.
+                    // The viewer asks with RefreshVideoDisplay whenever the peer has more than one
+                    // display, and on decoder errors.
                     if (misc.RefreshVideo || misc.UnionCase == Misc.UnionOneofCase.RefreshVideoDisplay) session.KeyFrameWanted = true;
                     else if (misc.AeroMarkerEvent != null && OnWindows) session.ApplyMarker(misc.AeroMarkerEvent);
                     else if (misc.RestartRemoteDevice && Allowed(packet, HostPermission.Restart) && OnWindows)
                         Process.Start(new ProcessStartInfo("shutdown.exe", "/r /t 0") { UseShellExecute = false, CreateNoWindow = true })?.Dispose();
                     else if (misc.ElevationRequest != null)
                     {
-                        // The local user is asked first. A started elevated copy answers the viewer as it takes the host over
-                        // (ManagedIncomingConnection.RequestLocalElevationAsync); any other outcome is answered here with its reason.
+                        // The local user is asked first. A started elevated copy answers the viewer
+                        // as it takes the host over
+                        // (ManagedIncomingConnection.RequestLocalElevationAsync); any other outcome
+                        // is answered here with its reason.
                         bool consent = OnWindows && await ManagedIncomingConnection.AskLocalUserForElevationAsync().ConfigureAwait(false);
                         if (!consent || !await connection.RequestLocalElevationAsync(false, token).ConfigureAwait(false))
                             await connection.Host.SendAsync(new Message
@@ -229,7 +243,10 @@ namespace DalraVio.Client.Wpf.Services
                 FileResponse = new FileResponse { Error = new FileTransferError { Id = id, Error = "No permission of file transfer" } }
             }, HostPermission.None, token);
 
-        /// <summary>Sends the host's clipboard text whenever another program changes it, while the Clipboard permission is on.</summary>
+        /// <summary>
+        /// Sends the host's clipboard text whenever another program changes it, while the Clipboard
+        /// permission is on.
+        /// </summary>
         private static async Task ShareClipboardAsync(ManagedIncomingConnection connection, Served session)
         {
             uint seen = HostInput.ClipboardSequence();
@@ -254,7 +271,10 @@ namespace DalraVio.Client.Wpf.Services
             catch (Exception error) when (error is OperationCanceledException || error is ObjectDisposedException || error is InvalidOperationException) { }
         }
 
-        /// <summary>Captures, encodes and sends frames until the session ends; a deferred session sends none.</summary>
+        /// <summary>
+        /// Captures, encodes and sends frames until the session ends; a deferred session sends
+        /// none.
+        /// </summary>
         private static async Task StreamAsync(ManagedIncomingConnection connection, Served session, bool camera)
         {
             CancellationToken token = connection.Lifetime;
@@ -306,7 +326,9 @@ namespace DalraVio.Client.Wpf.Services
             }
         }
 
-        /// <summary>The helpers one admitted session uses; disposed when the session ends.</summary>
+        /// <summary>
+        /// The helpers one admitted session uses; disposed when the session ends.
+        /// </summary>
         private sealed class Served : IDisposable
         {
             private readonly ManagedIncomingConnection connection;
@@ -318,7 +340,8 @@ namespace DalraVio.Client.Wpf.Services
                 this.connection = connection;
                 Files = new HostIncomingFileOwner(async (message, token) =>
                 {
-                    // A send refused mid-job tells the controller which job ends; the file owner then drops it.
+                    // A send refused mid-job tells the controller which job ends; the file owner
+                    // then drops it.
                     try { await connection.Host.SendAsync(message, HostPermission.File, token).ConfigureAwait(false); }
                     catch (UnauthorizedAccessException)
                     {
@@ -332,25 +355,36 @@ namespace DalraVio.Client.Wpf.Services
 
             internal HostIncomingFileOwner Files { get; }
             internal HostCursorPublisher Cursor { get; }
-            /// <summary>Typed object so that sessions without a desktop never load the overlay type.</summary>
+            /// <summary>
+            /// Typed object so that sessions without a desktop never load the overlay type.
+            /// </summary>
             private object marker;
             private HostMarkerOverlay Pen => (HostMarkerOverlay)(marker ?? (marker = new HostMarkerOverlay()));
             internal void ApplyMarker(AeroMarkerEvent pen) => Pen.Apply(pen);
             internal void SetMarkerBounds(int x, int y, int width, int height) => Pen.SetCaptureBounds(x, y, width, height);
             internal HostAudioCapture Audio { get; set; }
             internal volatile bool KeyFrameWanted;
-            /// <summary>The index in <see cref="HostDisplay.Enumerate"/> of the monitor shown; 0 (primary) until the viewer switches.</summary>
+            /// <summary>
+            /// The index in <see cref="HostDisplay.Enumerate"/> of the monitor shown; 0 (primary)
+            /// until the viewer switches.
+            /// </summary>
             internal volatile int Display;
             internal volatile bool InputBlocked, Resized;
-            /// <summary>The viewer's image quality, its custom bitrate in kbit/s (0 for none) and its frame rate.</summary>
+            /// <summary>
+            /// The viewer's image quality, its custom bitrate in kbit/s (0 for none) and its frame
+            /// rate.
+            /// </summary>
             internal volatile ImageQuality Quality;
             internal volatile int CustomQuality, Fps = FramesPerSecond;
-            /// <summary>The clipboard text last sent or applied, so neither side's text comes back to it.</summary>
+            /// <summary>
+            /// The clipboard text last sent or applied, so neither side's text comes back to it.
+            /// </summary>
             internal volatile string ClipboardText;
 
             /// <summary>
-            /// Shows the requested monitor and tells the viewer its geometry; a monitor the host lacks is answered with the number it
-            /// has and sizes of -1, which the viewer reads as its catalog's length.
+            /// Shows the requested monitor and tells the viewer its geometry; a monitor the host
+            /// lacks is answered with the number it has and sizes of -1, which the viewer reads as
+            /// its catalog's length.
             /// </summary>
             internal Task ShowDisplayAsync(int requested, CancellationToken token)
             {
@@ -371,8 +405,8 @@ namespace DalraVio.Client.Wpf.Services
             }
 
             /// <summary>
-            /// Takes the quality and frame rate the viewer chose (a custom quality comes shifted left by 8 bits); the next frame
-            /// starts a new encoder with them.
+            /// Takes the quality and frame rate the viewer chose (a custom quality comes shifted
+            /// left by 8 bits); the next frame starts a new encoder with them.
             /// </summary>
             internal void Follow(OptionMessage option)
             {
@@ -383,12 +417,18 @@ namespace DalraVio.Client.Wpf.Services
                 KeyFrameWanted = true;
             }
 
-            /// <summary>Bits a second: the custom kbit/s the viewer's dialog names, else 2 a pixel, doubled for Best and halved for Low.</summary>
+            /// <summary>
+            /// Bits a second: the custom kbit/s the viewer's dialog names, else 2 a pixel, doubled
+            /// for Best and halved for Low.
+            /// </summary>
             internal int Bitrate(int width, int height)
                 => CustomQuality != 0 ? CustomQuality * 1000 : width * height * (Quality == ImageQuality.Best ? 4 : Quality == ImageQuality.Low ? 1 : 2);
             private TcpClient tunnel;
 
-            /// <summary>A port-forward session reaches this machine's RDP port on loopback; the link closes with the socket.</summary>
+            /// <summary>
+            /// A port-forward session reaches this machine's RDP port on loopback; the link closes
+            /// with the socket.
+            /// </summary>
             internal async Task OpenTunnelAsync(PortForward forward)
             {
                 try
@@ -422,7 +462,9 @@ namespace DalraVio.Client.Wpf.Services
             internal Task WriteTunnelAsync(ByteString data, CancellationToken token)
                 => tunnel?.Connected == true ? tunnel.GetStream().WriteAsync(data.ToByteArray(), 0, data.Length, token) : Task.CompletedTask;
 
-            /// <summary>A terminal is the platform's command interpreter with redirected streams.</summary>
+            /// <summary>
+            /// A terminal is the platform's command interpreter with redirected streams.
+            /// </summary>
             internal async Task TerminalAsync(TerminalAction action)
             {
                 switch (action.UnionCase)
@@ -434,7 +476,8 @@ namespace DalraVio.Client.Wpf.Services
                         {
                             var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("ComSpec") ?? (OnWindows ? "cmd.exe" : "/bin/sh"))
                             {
-                                // Code page 65001 makes the console read and write UTF-8, which the viewer sends and decodes.
+                                // Code page 65001 makes the console read and write UTF-8, which the
+                                // viewer sends and decodes.
                                 Arguments = OnWindows ? "/K chcp 65001 >nul" : "",
                                 UseShellExecute = false, CreateNoWindow = true, RedirectStandardInput = true,
                                 RedirectStandardOutput = true, RedirectStandardError = true,

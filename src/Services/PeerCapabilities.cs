@@ -21,7 +21,9 @@ namespace DalraVio.Client.Wpf.Services
             this.platform = (platform ?? string.Empty).Trim();
         }
 
-        /// <summary>Screenshots need a peer that reported its version and is not a mobile device.</summary>
+        /// <summary>
+        /// Screenshots need a peer that reported its version and is not a mobile device.
+        /// </summary>
         internal bool SupportsScreenshot => version != null && !IsAndroid;
 
         /// <summary>

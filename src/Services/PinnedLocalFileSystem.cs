@@ -16,7 +16,8 @@ internal static class PinnedLocalFileSystem
 
     /// <summary>
     /// Runs one operation; a refusal or failure throws (see IsFileError). Rename takes the new bare
-    /// name in newName; RemoveEmptyTree removes a folder whose subtree holds only empty real folders.
+    /// name in newName; RemoveEmptyTree removes a folder whose subtree holds only empty real
+    /// folders.
     /// </summary>
     internal static void Apply(Operation operation, string path, string? newName)
     {
@@ -43,7 +44,8 @@ internal static class PinnedLocalFileSystem
                 bool caseOnly = string.Equals(full, target, StringComparison.OrdinalIgnoreCase);
                 if (!caseOnly && (File.Exists(target) || Directory.Exists(target))) throw new IOException("Уже существует: " + target);
                 if ((File.GetAttributes(full) & FileAttributes.Directory) == 0) { File.Move(full, target); break; }
-                // Directory.Move refuses a change of letter case only, so that goes through a temporary name.
+                // Directory.Move refuses a change of letter case only, so that goes through a
+                // temporary name.
                 if (caseOnly) { string temporary = target + "." + Guid.NewGuid().ToString("N"); Directory.Move(full, temporary); full = temporary; }
                 Directory.Move(full, target);
                 break;
@@ -68,7 +70,9 @@ internal static class PinnedLocalFileSystem
         return full;
     }
 
-    /// <summary>The exceptions a file-system call gives for a bad path, a refusal or a failed change.</summary>
+    /// <summary>
+    /// The exceptions a file-system call gives for a bad path, a refusal or a failed change.
+    /// </summary>
     internal static bool IsFileError(Exception exception)
     {
         return exception is IOException || exception is UnauthorizedAccessException || exception is ArgumentException ||

@@ -7,7 +7,10 @@ using DalraVio.Client.Wpf.Views;
 
 namespace DalraVio.Client.Wpf.Services
 {
-    /// <summary>The notification-area icon: opens the main window, refreshes the one-time password and exits.</summary>
+    /// <summary>
+    /// The notification-area icon: opens the main window, refreshes the one-time password and
+    /// exits.
+    /// </summary>
     internal sealed class TrayIconService : IDisposable
     {
         private readonly NotifyIcon _icon;

@@ -4,7 +4,9 @@ using System.Runtime.InteropServices;
 
 namespace DalraVio.Client.Wpf.Services
 {
-    /// <summary>CPU-time readings for timing logs, in 100-nanosecond ticks; -1 when unavailable.</summary>
+    /// <summary>
+    /// CPU-time readings for timing logs, in 100-nanosecond ticks; -1 when unavailable.
+    /// </summary>
     internal sealed partial class UiDispatcherDiagnostics
     {
         internal static long CurrentProcessCpu()

@@ -37,7 +37,9 @@ namespace DalraVio.Client.Wpf.Services
             return diagnostics;
         }
 
-        /// <summary>Records the wait of a video frame queued at the given Stopwatch timestamp.</summary>
+        /// <summary>
+        /// Records the wait of a video frame queued at the given Stopwatch timestamp.
+        /// </summary>
         internal void VideoQueueWait(long queuedAt)
         {
             var wait = Stopwatch.GetTimestamp() - queuedAt;

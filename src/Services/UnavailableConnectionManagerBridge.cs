@@ -2,7 +2,10 @@ using System;
 
 namespace DalraVio.Client.Wpf.Services
 {
-    /// <summary>The bridge of a connection-manager window without a host runtime: nothing starts and every action fails.</summary>
+    /// <summary>
+    /// The bridge of a connection-manager window without a host runtime: nothing starts and every
+    /// action fails.
+    /// </summary>
     internal sealed class UnavailableConnectionManagerBridge : IConnectionManagerBridge
     {
         public bool Start(Action<string, string> onEvent) => false;

@@ -10,8 +10,8 @@ namespace DalraVio.Client.Wpf.Services
 {
     /// <summary>
     /// The inbound Windows Firewall rule that lets peers reach this program directly (P2P): one
-    /// allow rule for this executable, any protocol and port, read and written with netsh advfirewall.
-    /// The state is cached because the main window asks for it every second.
+    /// allow rule for this executable, any protocol and port, read and written with netsh
+    /// advfirewall. The state is cached because the main window asks for it every second.
     /// </summary>
     internal static class WindowsFirewallStatusService
     {
@@ -37,12 +37,13 @@ namespace DalraVio.Client.Wpf.Services
         }
 
         /// <summary>
-        /// Adds the rule when this process is elevated; otherwise asks once per run, through UAC, for
-        /// an elevated copy of the program started with --repair-firewall.
+        /// Adds the rule when this process is elevated; otherwise asks once per run, through UAC,
+        /// for an elevated copy of the program started with --repair-firewall.
         /// </summary>
         internal static bool TryEnsureCurrentProcessPortsOpen()
         {
-            // One repair at a time, so the startup preflight and a session's repair never prompt twice.
+            // One repair at a time, so the startup preflight and a session's repair never prompt
+            // twice.
             lock (RepairGate)
                 return EnsureOpen();
         }

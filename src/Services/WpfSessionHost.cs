@@ -8,9 +8,10 @@ using DalraVio.Client.Wpf.Views;
 namespace DalraVio.Client.Wpf.Services
 {
     /// <summary>
-    /// Opens outgoing sessions (desktop, camera, terminal, files, RDP) in their windows, each over the managed
-    /// DalraVio.Session path with the profile the running host runtime holds (ManagedRuntimeLease). Remembers for a
-    /// while which peers needed the relay, so the next connect to them opens on the relay.
+    /// Opens outgoing sessions (desktop, camera, terminal, files, RDP) in their windows, each over
+    /// the managed DalraVio.Session path with the profile the running host runtime holds
+    /// (ManagedRuntimeLease). Remembers for a while which peers needed the relay, so the next
+    /// connect to them opens on the relay.
     /// </summary>
     internal sealed class WpfSessionHost
     {
@@ -33,7 +34,9 @@ namespace DalraVio.Client.Wpf.Services
 
         private static string Key(string peerId, string sessionMode) => peerId.Trim() + "\n" + (sessionMode ?? "connect").Trim();
 
-        /// <summary>The relay flag and the reason the viewer logs and checks (see IsManualForceRelayRoute).</summary>
+        /// <summary>
+        /// The relay flag and the reason the viewer logs and checks (see IsManualForceRelayRoute).
+        /// </summary>
         private static bool Relay(string peerId, string sessionMode, bool forceRelay, out string reason)
         {
             reason = forceRelay ? "requested" : "";
@@ -47,7 +50,10 @@ namespace DalraVio.Client.Wpf.Services
 
         internal void StartViewCamera(string id, string password, bool forceRelay) => StartDesktop(id, "view-camera", password, forceRelay);
 
-        /// <summary>The login carries no elevation request, so an admin terminal opens as the host user's terminal.</summary>
+        /// <summary>
+        /// The login carries no elevation request, so an admin terminal opens as the host user's
+        /// terminal.
+        /// </summary>
         internal void StartTerminal(string id, bool admin, string password, bool forceRelay) => StartDesktop(id, "terminal", password, forceRelay);
 
         private static void StartDesktop(string id, string mode, string password, bool forceRelay)
@@ -61,7 +67,10 @@ namespace DalraVio.Client.Wpf.Services
             ViewerShellWindow.Open(session);
         }
 
-        /// <summary><paramref name="holdRemoteInputForFileTransfer"/> comes from a viewer without a live session; the separate file session needs nothing more.</summary>
+        /// <summary>
+        /// <paramref name="holdRemoteInputForFileTransfer"/> comes from a viewer without a live
+        /// session; the separate file session needs nothing more.
+        /// </summary>
         internal void StartFileTransfer(string id, string password, bool forceRelay, bool holdRemoteInputForFileTransfer = false)
             => _ = OpenFileTransferAsync(id, password, Relay(id, "file-transfer", forceRelay, out _));
 
@@ -79,7 +88,10 @@ namespace DalraVio.Client.Wpf.Services
             }
         }
 
-        /// <summary>Files over the live desktop session <paramref name="sessionId"/>, which the peer already admitted.</summary>
+        /// <summary>
+        /// Files over the live desktop session <paramref name="sessionId"/>, which the peer already
+        /// admitted.
+        /// </summary>
         internal void StartFileTransferOnDesktop(ulong sessionId, string peerId)
         {
             var window = new FileTransferWindow(peerId, "", false, null, true);

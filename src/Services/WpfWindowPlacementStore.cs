@@ -6,7 +6,8 @@ namespace DalraVio.Client.Wpf.Services
 {
     /// <summary>
     /// Saves the viewer toolbar position for this user as one line "left;top;centered" in
-    /// %LocalAppData%\DalraVio\viewer-toolbar.txt. A missing or malformed file reads as no placement.
+    /// %LocalAppData%\DalraVio\viewer-toolbar.txt. A missing or malformed file reads as no
+    /// placement.
     /// </summary>
     internal static class WpfWindowPlacementStore
     {

@@ -6,8 +6,9 @@ using Hbb;
 namespace DalraVio.Session
 {
     /// <summary>
-    /// A file-manager session: a <see cref="ClientSession"/> whose file traffic goes to a <see cref="FileTransferSession"/>.
-    /// When the link ends, the commands are stopped and the unfinished jobs handed to <c>saveJobs</c> for a later resume.
+    /// A file-manager session: a <see cref="ClientSession"/> whose file traffic goes to a
+    /// <see cref="FileTransferSession"/>. When the link ends, the commands are stopped and the
+    /// unfinished jobs handed to <c>saveJobs</c> for a later resume.
     /// </summary>
     internal sealed class ClientFileSession : IDisposable
     {

@@ -7,7 +7,10 @@ namespace DalraVio.Session
         internal const string DefaultHost = "hub.example";
         private const int DefaultPort = 1314;
 
-        /// <summary>Trims the hub host, and writes the built-in hub (with or without its default port) as the bare default host.</summary>
+        /// <summary>
+        /// Trims the hub host, and writes the built-in hub (with or without its default port) as
+        /// the bare default host.
+        /// </summary>
         internal static string Normalize(string hubHost)
         {
             string host = (hubHost ?? string.Empty).Trim().TrimEnd('/');

@@ -12,15 +12,18 @@ namespace DalraVio.Session
 {
     internal enum ClientSessionState { AwaitingLogin, LoginSent, AwaitingSecondFactor, Authorized }
 
-    /// <summary>Input sent for an input epoch the session has left (a new login, or the caller's own check).</summary>
+    /// <summary>
+    /// Input sent for an input epoch the session has left (a new login, or the caller's own check).
+    /// </summary>
     internal sealed class StaleSessionAuthorityException : InvalidOperationException
     {
         internal StaleSessionAuthorityException() : base("The session authority changed.") { }
     }
 
     /// <summary>
-    /// The controller side of a peer session over a <see cref="PeerConnection"/>; speaks the handshake described in
-    /// <see cref="HostSession"/>: checks the host's signed challenge, logs in, then carries application messages.
+    /// The controller side of a peer session over a <see cref="PeerConnection"/>; speaks the
+    /// handshake described in <see cref="HostSession"/>: checks the host's signed challenge, logs
+    /// in, then carries application messages.
     /// </summary>
     internal sealed class ClientSession : IDisposable
     {
@@ -45,11 +48,16 @@ namespace DalraVio.Session
         /// <summary>Changes with every admission; 0 while the session is not admitted.</summary>
         internal ulong InputEpoch => state == ClientSessionState.Authorized ? (ulong)Interlocked.Read(ref epoch) : 0;
 
-        /// <summary>What the peer last said about <paramref name="permission"/>; on until it says otherwise.</summary>
+        /// <summary>
+        /// What the peer last said about <paramref name="permission"/>; on until it says otherwise.
+        /// </summary>
         internal bool IsPermissionEnabled(PermissionInfo.Types.Permission permission)
             => !permissions.TryGetValue(permission, out bool enabled) || enabled;
 
-        /// <summary>Reads messages until the peer closes the link; login traffic updates the state before <paramref name="receive"/> sees it.</summary>
+        /// <summary>
+        /// Reads messages until the peer closes the link; login traffic updates the state before
+        /// <paramref name="receive"/> sees it.
+        /// </summary>
         internal async Task RunAsync(Func<Message, Task> receive, CancellationToken token)
         {
             using (var linked = CancellationTokenSource.CreateLinkedTokenSource(token, closed.Token))
@@ -63,7 +71,9 @@ namespace DalraVio.Session
             }
         }
 
-        /// <summary>Runs the login of a port-forward session; returns once the host admits it.</summary>
+        /// <summary>
+        /// Runs the login of a port-forward session; returns once the host admits it.
+        /// </summary>
         internal async Task AuthenticateTunnelAsync(Func<Message, Task> onAuthMessage, CancellationToken token)
         {
             while (state != ClientSessionState.Authorized)
@@ -105,7 +115,8 @@ namespace DalraVio.Session
         }
 
         /// <summary>
-        /// Answers the challenge with the typed password, else the saved 32-byte digest, else nothing (wait for the host user).
+        /// Answers the challenge with the typed password, else the saved 32-byte digest, else
+        /// nothing (wait for the host user).
         /// </summary>
         internal Task LoginAsync(string password, byte[] savedPasswordDigest, OSLogin osLogin, CancellationToken token)
         {
@@ -131,7 +142,10 @@ namespace DalraVio.Session
         internal Task SendAtEpochAsync(Message message, ulong expectedEpoch, CancellationToken token)
             => SendAtEpochAsync(message, expectedEpoch, null, token);
 
-        /// <summary>Sends only while the session is admitted under <paramref name="expectedEpoch"/> and <paramref name="stillCurrent"/> agrees.</summary>
+        /// <summary>
+        /// Sends only while the session is admitted under <paramref name="expectedEpoch"/> and
+        /// <paramref name="stillCurrent"/> agrees.
+        /// </summary>
         internal Task SendAtEpochAsync(Message message, ulong expectedEpoch, Func<bool> stillCurrent, CancellationToken token)
         {
             if (state != ClientSessionState.Authorized) throw new UnauthorizedAccessException("The session is not admitted.");

@@ -24,7 +24,9 @@ namespace DalraVio.Session
         internal string Error;
     }
 
-    /// <summary>What a job needs to start again in a later session: it resumes at <see cref="FileNumber"/>.</summary>
+    /// <summary>
+    /// What a job needs to start again in a later session: it resumes at <see cref="FileNumber"/>.
+    /// </summary>
     internal sealed class TransferResumeInfo
     {
         internal string LocalPath { get; set; }
@@ -36,10 +38,11 @@ namespace DalraVio.Session
     }
 
     /// <summary>
-    /// The controller's file jobs over a peer link (the host side is HostIncomingFileOwner): an upload sends
-    /// FileAction.Receive with its manifest, then per file a digest, waits for the host's confirmation, sends blocks and
-    /// an empty block, and Done at the end; a download sends FileAction.Send and answers the host's digests the same way.
-    /// A local file that already exists is offered to the user (<see cref="TransferEventKind.Confirmation"/>) first.
+    /// The controller's file jobs over a peer link (the host side is HostIncomingFileOwner): an
+    /// upload sends FileAction.Receive with its manifest, then per file a digest, waits for the
+    /// host's confirmation, sends blocks and an empty block, and Done at the end; a download sends
+    /// FileAction.Send and answers the host's digests the same way. A local file that already
+    /// exists is offered to the user (<see cref="TransferEventKind.Confirmation"/>) first.
     /// </summary>
     internal sealed class FileTransferSession : IDisposable
     {
@@ -68,7 +71,9 @@ namespace DalraVio.Session
             internal ulong Modified;
         }
 
-        /// <summary>Drives the uploads (digests and blocks) until <paramref name="token"/> ends.</summary>
+        /// <summary>
+        /// Drives the uploads (digests and blocks) until <paramref name="token"/> ends.
+        /// </summary>
         internal async Task RunAsync(CancellationToken token)
         {
             try
@@ -127,7 +132,10 @@ namespace DalraVio.Session
             });
         }
 
-        /// <summary>Takes the peer's file traffic for live jobs; false for everything else (listings, other actions).</summary>
+        /// <summary>
+        /// Takes the peer's file traffic for live jobs; false for everything else (listings, other
+        /// actions).
+        /// </summary>
         internal async Task<bool> ReceiveAsync(Message message, CancellationToken token)
         {
             FileResponse response = message?.FileResponse;
@@ -276,7 +284,10 @@ namespace DalraVio.Session
             catch (Exception error) when (error is IOException || error is ObjectDisposedException) { }
         }
 
-        /// <summary>The user's answer to a <see cref="TransferEventKind.Confirmation"/>; <paramref name="remember"/> keeps it for the job's later files.</summary>
+        /// <summary>
+        /// The user's answer to a <see cref="TransferEventKind.Confirmation"/>;
+        /// <paramref name="remember"/> keeps it for the job's later files.
+        /// </summary>
         internal async Task ConfirmAsync(int id, int fileNumber, bool overwrite, bool remember, CancellationToken token)
         {
             Job job;

@@ -14,12 +14,15 @@ using Org.BouncyCastle.Security;
 namespace DalraVio.Session
 {
     /// <summary>
-    /// Frames with a 4-byte big-endian length over a stream. After <see cref="Secure"/> every frame is
-    /// sealed with ChaCha20-Poly1305, one key per direction and a counter nonce.
+    /// Frames with a 4-byte big-endian length over a stream. After <see cref="Secure"/> every frame
+    /// is sealed with ChaCha20-Poly1305, one key per direction and a counter nonce.
     /// </summary>
     internal sealed class FrameChannel : IDisposable
     {
-        /// <summary>32 MiB: the largest message the session adapters send (33554416 bytes) plus the 16-byte tag.</summary>
+        /// <summary>
+        /// 32 MiB: the largest message the session adapters send (33554416 bytes) plus the 16-byte
+        /// tag.
+        /// </summary>
         private const int MaximumFrame = 32 << 20;
         private readonly Stream stream;
         private readonly SemaphoreSlim sending = new SemaphoreSlim(1, 1);
@@ -29,7 +32,9 @@ namespace DalraVio.Session
 
         internal FrameChannel(Stream stream) { this.stream = stream; }
 
-        /// <summary>A value both ends of a secured link share and no one else knows (what the host signs).</summary>
+        /// <summary>
+        /// A value both ends of a secured link share and no one else knows (what the host signs).
+        /// </summary>
         internal byte[] Binding { get; private set; }
 
         internal void Secure(byte[] secret, bool initiator)
@@ -66,7 +71,9 @@ namespace DalraVio.Session
             catch (InvalidProtocolBufferException error) { throw new InvalidDataException("Malformed message.", error); }
         }
 
-        /// <summary>Next frame, or null when the other side closed the stream between frames.</summary>
+        /// <summary>
+        /// Next frame, or null when the other side closed the stream between frames.
+        /// </summary>
         internal async Task<byte[]> ReceiveAsync(CancellationToken token)
         {
             // Stream reads on .NET Framework ignore the token, so cancelling closes the stream.
@@ -116,8 +123,9 @@ namespace DalraVio.Session
         }
 
         /// <summary>
-        /// Waits for <paramref name="work"/>, or throws <see cref="ObjectDisposedException"/> once the channel is closed: under Mono
-        /// a socket operation started while the socket closes may never complete, so closing alone does not end every wait.
+        /// Waits for <paramref name="work"/>, or throws <see cref="ObjectDisposedException"/> once
+        /// the channel is closed: under Mono a socket operation started while the socket closes may
+        /// never complete, so closing alone does not end every wait.
         /// </summary>
         private async Task Unless(Task work)
         {
@@ -151,7 +159,9 @@ namespace DalraVio.Session
             return key;
         }
 
-        /// <summary>The secret of a link between an initiator and a responder, bound to both public keys.</summary>
+        /// <summary>
+        /// The secret of a link between an initiator and a responder, bound to both public keys.
+        /// </summary>
         internal static byte[] Secret(byte[] own, byte[] peer, bool initiator)
         {
             if (peer == null || peer.Length != X25519.PointSize) throw new InvalidDataException("Bad peer key.");
@@ -166,7 +176,9 @@ namespace DalraVio.Session
             using (var sha = SHA256.Create()) return sha.ComputeHash(parts.SelectMany(part => part).ToArray());
         }
 
-        /// <summary>Secures a peer link and checks that the other side holds the same keys for the session.</summary>
+        /// <summary>
+        /// Secures a peer link and checks that the other side holds the same keys for the session.
+        /// </summary>
         internal static async Task ConfirmAsync(FrameChannel frames, byte[] own, byte[] peer, bool controller,
             string session, CancellationToken token)
         {

@@ -8,7 +8,10 @@ namespace DalraVio.Session
 {
     internal enum HostAuthenticationState { AwaitingLogin, AwaitingApproval, Refused, Authorized }
 
-    /// <summary>The outcome of one login step; <see cref="Error"/> is the LoginResponse error text sent to the controller.</summary>
+    /// <summary>
+    /// The outcome of one login step; <see cref="Error"/> is the LoginResponse error text sent to
+    /// the controller.
+    /// </summary>
     internal sealed class HostAuthenticationResult
     {
         internal HostAuthenticationResult(HostAuthenticationState state, string error, bool byPassword)
@@ -23,12 +26,17 @@ namespace DalraVio.Session
         internal bool ByPassword { get; }
     }
 
-    /// <summary>A controller that passed the second factor and asked to skip it next time.</summary>
+    /// <summary>
+    /// A controller that passed the second factor and asked to skip it next time.
+    /// </summary>
     internal sealed class HostTrustedDevice
     {
     }
 
-    /// <summary>Counts failed logins per address, across sessions; five failures block the address for a minute.</summary>
+    /// <summary>
+    /// Counts failed logins per address, across sessions; five failures block the address for a
+    /// minute.
+    /// </summary>
     internal sealed class HostAttemptLimiter
     {
         private const int Limit = 5;

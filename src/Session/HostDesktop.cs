@@ -7,7 +7,9 @@ using System.Security.Principal;
 
 namespace DalraVio.Session
 {
-    /// <summary>Video codecs by their VideoFrame field number (the codec id the viewer's decoder receives).</summary>
+    /// <summary>
+    /// Video codecs by their VideoFrame field number (the codec id the viewer's decoder receives).
+    /// </summary>
     internal enum SessionVideoCodec : uint { Vp9 = 6, H264 = 10, H265 = 11, Vp8 = 12, Av1 = 13 }
 
     /// <summary>What one desktop capture saw besides the pixels.</summary>
@@ -47,7 +49,9 @@ namespace DalraVio.Session
             return found.ToArray();
         }
 
-        /// <summary>The sizes the monitor's driver offers, distinct, in the driver's order.</summary>
+        /// <summary>
+        /// The sizes the monitor's driver offers, distinct, in the driver's order.
+        /// </summary>
         internal List<Hbb.Resolution> Modes()
         {
             var modes = new List<Hbb.Resolution>();
@@ -58,7 +62,10 @@ namespace DalraVio.Session
             return modes;
         }
 
-        /// <summary>The size kept in the registry, which a dynamic change (<see cref="TryResize"/>) leaves as it was.</summary>
+        /// <summary>
+        /// The size kept in the registry, which a dynamic change (<see cref="TryResize"/>) leaves
+        /// as it was.
+        /// </summary>
         internal Hbb.Resolution Registered()
         {
             var mode = new DevMode { Size = (short)Marshal.SizeOf(typeof(DevMode)) };
@@ -66,7 +73,10 @@ namespace DalraVio.Session
                 : new Hbb.Resolution { Width = Width, Height = Height };
         }
 
-        /// <summary>Changes the monitor's size until the session restores it or Windows restarts; false when the driver refuses.</summary>
+        /// <summary>
+        /// Changes the monitor's size until the session restores it or Windows restarts; false when
+        /// the driver refuses.
+        /// </summary>
         internal bool TryResize(int width, int height)
         {
             var mode = new DevMode { Size = (short)Marshal.SizeOf(typeof(DevMode)) };
@@ -77,7 +87,9 @@ namespace DalraVio.Session
             return ChangeDisplaySettingsEx(Name, ref mode, IntPtr.Zero, 0, IntPtr.Zero) == 0;
         }
 
-        /// <summary>Returns every monitor to its registry size after <see cref="TryResize"/>.</summary>
+        /// <summary>
+        /// Returns every monitor to its registry size after <see cref="TryResize"/>.
+        /// </summary>
         internal static void RestoreSizes() => ChangeDisplaySettingsEx(null, IntPtr.Zero, IntPtr.Zero, 0, IntPtr.Zero);
 
         private delegate bool MonitorEnumProc(IntPtr monitor, IntPtr dc, IntPtr rect, IntPtr data);

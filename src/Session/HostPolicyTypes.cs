@@ -19,10 +19,14 @@ namespace DalraVio.Session
         Tunnel = 512
     }
 
-    /// <summary>How an incoming session is admitted: by password, by a click on the host, or either.</summary>
+    /// <summary>
+    /// How an incoming session is admitted: by password, by a click on the host, or either.
+    /// </summary>
     internal enum HostApprovalMode { Password, Click, Both }
 
-    /// <summary>The host's password material: salt, permanent digest and the rotating temporary password.</summary>
+    /// <summary>
+    /// The host's password material: salt, permanent digest and the rotating temporary password.
+    /// </summary>
     internal sealed class HostCredentials : IDisposable
     {
         private const string Letters = "abcdefghijkmnpqrstuvwxyz23456789";
@@ -55,7 +59,8 @@ namespace DalraVio.Session
             using (var generator = RandomNumberGenerator.Create())
                 for (int i = 0; i < password.Length; i++)
                 {
-                    // Bytes past the last whole multiple of the alphabet are drawn again, so no character is favoured.
+                    // Bytes past the last whole multiple of the alphabet are drawn again, so no
+                    // character is favoured.
                     do generator.GetBytes(random); while (random[0] >= 256 - 256 % alphabet.Length);
                     password[i] = alphabet[random[0] % alphabet.Length];
                 }
@@ -81,8 +86,8 @@ namespace DalraVio.Session
         internal void SetPermanentEnabled(bool enabled) { lock (this) usePermanent = enabled; }
 
         /// <summary>
-        /// True when <paramref name="answer"/> is SHA-256(SaltPassword(password, salt) + challenge) for the
-        /// temporary or the enabled permanent password.
+        /// True when <paramref name="answer"/> is SHA-256(SaltPassword(password, salt) + challenge)
+        /// for the temporary or the enabled permanent password.
         /// </summary>
         internal bool Matches(byte[] answer, string challenge)
         {

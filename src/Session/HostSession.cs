@@ -14,10 +14,10 @@ namespace DalraVio.Session
     /// frame is one Hbb.Message.
     /// <list type="number">
     /// <item>Host -> controller: Hash { salt = the host's password salt, challenge = fresh random
-    /// text, signature = Ed25519(identity secret key, SHA-256("dalravio-host" + FrameChannel.Binding
-    /// + UTF-8 challenge)) }. The controller checks the signature with PeerConnection.PeerPublicKey
-    /// (the key the hub vouches for) over its own Transport.Frames.Binding, and drops the link when
-    /// it fails.</item>
+    /// text, signature = Ed25519(identity secret key, SHA-256("dalravio-host"
+    /// + FrameChannel.Binding + UTF-8 challenge)) }. The controller checks the signature with
+    /// PeerConnection.PeerPublicKey (the key the hub vouches for) over its own
+    /// Transport.Frames.Binding, and drops the link when it fails.</item>
     /// <item>Controller -> host: LoginRequest { my_id, my_name, version, option, file_transfer |
     /// port_forward, terminal, view_camera, hwid, password = SHA-256(LoginCredentials.SaltPassword(
     /// password, salt) + UTF-8 challenge), or empty to wait for a click on the host }.</item>
@@ -58,7 +58,10 @@ namespace DalraVio.Session
 
         internal HostPermission Permissions { get { lock (closed) return permissions; } }
 
-        /// <summary>Proves the host identity and sends the login challenge; the login itself is read by <see cref="RunAsync"/>.</summary>
+        /// <summary>
+        /// Proves the host identity and sends the login challenge; the login itself is read by
+        /// <see cref="RunAsync"/>.
+        /// </summary>
         internal static async Task<HostSession> AcceptAsync(FrameChannel frames, string localId, byte[] secretKey, byte[] publicKey,
             HostAuthentication authentication, HostPermission permissions, Func<LoginRequest, CancellationToken, Task<string>> validateLogin,
             Func<LoginRequest, CancellationToken, Task<PeerInfo>> activate, Func<HostTrustedDevice, CancellationToken, Task> saveTrustedDevice,
@@ -80,11 +83,16 @@ namespace DalraVio.Session
             return session;
         }
 
-        /// <summary>What the host signs: binds the identity proof to this link and challenge.</summary>
+        /// <summary>
+        /// What the host signs: binds the identity proof to this link and challenge.
+        /// </summary>
         internal static byte[] SignedText(byte[] binding, string challenge)
             => LinkKeys.Hash(Encoding.UTF8.GetBytes("dalravio-host"), binding, Encoding.UTF8.GetBytes(challenge));
 
-        /// <summary>Reads the login and then the application messages until the controller closes the link or the token ends it.</summary>
+        /// <summary>
+        /// Reads the login and then the application messages until the controller closes the link
+        /// or the token ends it.
+        /// </summary>
         internal async Task RunAsync(Func<HostApplicationPacket, Task> receive, Func<HostAuthenticationResult, LoginRequest, Task> authenticationChanged,
             CancellationToken token)
         {
@@ -117,7 +125,9 @@ namespace DalraVio.Session
             await ApplyAsync(result, token).ConfigureAwait(false);
         });
 
-        /// <summary>Admits a login that waits for the host user (click approval, or after a refusal).</summary>
+        /// <summary>
+        /// Admits a login that waits for the host user (click approval, or after a refusal).
+        /// </summary>
         internal Task ApproveAsync(CancellationToken token) => UnderGateAsync(async () =>
         {
             if (disposed) throw new ObjectDisposedException(nameof(HostSession));
@@ -150,7 +160,9 @@ namespace DalraVio.Session
             lock (closed) permissions = enabled ? permissions | permission : permissions & ~permission;
         }
 
-        /// <summary>Throws unless the session is open, admitted and holds <paramref name="required"/>.</summary>
+        /// <summary>
+        /// Throws unless the session is open, admitted and holds <paramref name="required"/>.
+        /// </summary>
         internal void Demand(HostPermission required)
         {
             if (disposed) throw new ObjectDisposedException(nameof(HostSession));
@@ -186,7 +198,10 @@ namespace DalraVio.Session
 
         internal Message Message { get; }
 
-        /// <summary>Throws when the session is no longer admitted or lacks <paramref name="permission"/> now.</summary>
+        /// <summary>
+        /// Throws when the session is no longer admitted or lacks <paramref name="permission"/>
+        /// now.
+        /// </summary>
         internal void DemandCurrent(HostPermission permission) => session.Demand(permission);
     }
 }

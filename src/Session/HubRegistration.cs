@@ -6,7 +6,10 @@ using Hbb;
 
 namespace DalraVio.Session
 {
-    /// <summary>The host's registration with the hub: registers the ID and key, sends heartbeats, and receives incoming requests.</summary>
+    /// <summary>
+    /// The host's registration with the hub: registers the ID and key, sends heartbeats, and
+    /// receives incoming requests.
+    /// </summary>
     internal sealed class HubRegistration : IDisposable
     {
         private readonly SocketTransport hub;
@@ -27,8 +30,10 @@ namespace DalraVio.Session
         /// <summary>The proxy the host also uses to reach relays.</summary>
         internal ProxySettings Proxy { get; }
 
-        /// <summary>Connects, sends <paramref name="request"/> and waits for the hub's answer.</summary>
-        /// <exception cref="HubRegistrationRejectedException">The hub refused the registration (e.g. the ID is taken).</exception>
+        /// <summary>Connects, sends <paramref name="request"/> and waits for the hub's
+        /// answer.</summary>
+        /// <exception cref="HubRegistrationRejectedException">The hub refused the registration
+        /// (e.g. the ID is taken).</exception>
         internal static async Task<HubRegistration> ConnectAsync(PeerConnectOptions route, RegisterPk request, CancellationToken token)
         {
             SocketTransport hub = await SocketTransport.ConnectHubAsync(route, token).ConfigureAwait(false);
@@ -57,7 +62,10 @@ namespace DalraVio.Session
 
         internal Task SendAsync(RendezvousMessage message, CancellationToken token) => hub.Frames.SendAsync(message, token);
 
-        /// <summary>The next incoming connection request; hub notices on the way are applied. Null when the hub closed.</summary>
+        /// <summary>
+        /// The next incoming connection request; hub notices on the way are applied. Null when the
+        /// hub closed.
+        /// </summary>
         internal async Task<HubIncomingRequest> ReceiveIncomingAsync(CancellationToken token)
         {
             while (true)
@@ -88,7 +96,10 @@ namespace DalraVio.Session
         public void Dispose() => hub.Dispose();
     }
 
-    /// <summary>The hub refused the registration. An I/O failure, so the hub owner retries it like one once it stops replacing the ID.</summary>
+    /// <summary>
+    /// The hub refused the registration. An I/O failure, so the hub owner retries it like one once
+    /// it stops replacing the ID.
+    /// </summary>
     internal sealed class HubRegistrationRejectedException : IOException
     {
         internal HubRegistrationRejectedException(RegisterPkResponse.Types.Result result)

@@ -8,8 +8,8 @@ using Hbb;
 namespace DalraVio.Session
 {
     /// <summary>
-    /// The host side of a link: answers the hub with this side's key, then connects to the controller
-    /// directly or meets it at the relay the hub named.
+    /// The host side of a link: answers the hub with this side's key, then connects to the
+    /// controller directly or meets it at the relay the hub named.
     /// </summary>
     internal static class IncomingPeerConnector
     {

@@ -5,7 +5,10 @@ namespace DalraVio.Session
 {
     internal static class LoginCredentials
     {
-        /// <summary>The 32-byte digest a host keeps for a password under its salt (kept as the "saved password").</summary>
+        /// <summary>
+        /// The 32-byte digest a host keeps for a password under its salt (kept as the "saved
+        /// password").
+        /// </summary>
         internal static byte[] SaltPassword(string password, string salt) => PermanentPasswordStorage.Digest(password ?? "", salt ?? "");
     }
 

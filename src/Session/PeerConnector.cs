@@ -9,7 +9,9 @@ using Hbb;
 
 namespace DalraVio.Session
 {
-    /// <summary>Where and how to reach a peer (also the host's hub route for <see cref="HubRegistration"/>).</summary>
+    /// <summary>
+    /// Where and how to reach a peer (also the host's hub route for <see cref="HubRegistration"/>).
+    /// </summary>
     internal sealed class PeerConnectOptions
     {
         internal string Hub { get; set; }
@@ -20,13 +22,17 @@ namespace DalraVio.Session
         internal string Version { get; set; }
         internal bool ForceRelay { get; set; }
         internal ConnType ConnectionType { get; set; }
-        /// <summary>How long to wait for the direct link before falling back to the relay.</summary>
+        /// <summary>
+        /// How long to wait for the direct link before falling back to the relay.
+        /// </summary>
         internal TimeSpan? PunchTimeout { get; set; }
         internal ProxySettings Proxy { get; set; }
         internal Action<string> StageTrace { get; set; }
     }
 
-    /// <summary>An HTTP or SOCKS5 proxy ("host:port", "http://host:port" or "socks5://host:port").</summary>
+    /// <summary>
+    /// An HTTP or SOCKS5 proxy ("host:port", "http://host:port" or "socks5://host:port").
+    /// </summary>
     internal sealed class ProxySettings
     {
         internal string Endpoint { get; set; }
@@ -51,7 +57,9 @@ namespace DalraVio.Session
         internal string Route { get; }
         internal string RelayAddress { get; }
         internal string RelayName { get; }
-        /// <summary>The identity key the peer registered with the hub, as the hub vouches for it.</summary>
+        /// <summary>
+        /// The identity key the peer registered with the hub, as the hub vouches for it.
+        /// </summary>
         internal byte[] PeerPublicKey { get; }
 
         public void Dispose() => Transport.Dispose();
@@ -59,7 +67,8 @@ namespace DalraVio.Session
 
     /// <summary>
     /// The controller side of a link: asks the hub to reach the peer, waits for the peer's direct
-    /// connection for the punch timeout, and otherwise (or when forced, or behind a proxy) meets it at the relay.
+    /// connection for the punch timeout, and otherwise (or when forced, or behind a proxy) meets it
+    /// at the relay.
     /// </summary>
     internal static class PeerConnector
     {
@@ -130,7 +139,10 @@ namespace DalraVio.Session
             }
         }
 
-        /// <summary>The first connection that proves the session keys within <paramref name="wait"/>; null when none came.</summary>
+        /// <summary>
+        /// The first connection that proves the session keys within <paramref name="wait"/>; null
+        /// when none came.
+        /// </summary>
         private static async Task<SocketTransport> AcceptAsync(TcpListener listener, byte[] own, byte[] peer, string session,
             TimeSpan wait, CancellationToken token)
         {

@@ -3,7 +3,9 @@ using System.Diagnostics;
 
 namespace DalraVio.Session
 {
-    /// <summary>Writes the stages of one connection step, with their durations, to a log sink.</summary>
+    /// <summary>
+    /// Writes the stages of one connection step, with their durations, to a log sink.
+    /// </summary>
     internal sealed class SessionStageTrace
     {
         private readonly string name;

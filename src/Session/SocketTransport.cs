@@ -51,7 +51,10 @@ namespace DalraVio.Session
             if (host.Length == 0) throw new FormatException("Bad endpoint: " + hub);
         }
 
-        /// <summary>Runs <paramref name="work"/> with a deadline; running out of time is a <see cref="TimeoutException"/>.</summary>
+        /// <summary>
+        /// Runs <paramref name="work"/> with a deadline; running out of time is a
+        /// <see cref="TimeoutException"/>.
+        /// </summary>
         internal static async Task<T> Within<T>(TimeSpan limit, CancellationToken token, Func<CancellationToken, Task<T>> work)
         {
             using (var window = CancellationTokenSource.CreateLinkedTokenSource(token))
@@ -153,7 +156,10 @@ namespace DalraVio.Session
             return buffer;
         }
 
-        /// <summary>Connects to the hub and secures the link; the hub must sign its key with the pinned hub key.</summary>
+        /// <summary>
+        /// Connects to the hub and secures the link; the hub must sign its key with the pinned hub
+        /// key.
+        /// </summary>
         internal static Task<SocketTransport> ConnectHubAsync(PeerConnectOptions route, CancellationToken token)
         {
             byte[] hubKey;

@@ -9,9 +9,10 @@ using Hbb;
 namespace DalraVio.Session
 {
     /// <summary>
-    /// Disk side of one file job under a root path. Manifest entries are files named relative to the root with '/'
-    /// (one entry with an empty name when the root is a file). A sender opens each file with a digest, waits for the
-    /// receiver's confirmation (skip or block offset), sends its blocks and ends the file with an empty block.
+    /// Disk side of one file job under a root path. Manifest entries are files named relative to
+    /// the root with '/' (one entry with an empty name when the root is a file). A sender opens
+    /// each file with a digest, waits for the receiver's confirmation (skip or block offset), sends
+    /// its blocks and ends the file with an empty block.
     /// </summary>
     internal sealed class TransferDiskJob : IDisposable
     {
@@ -41,7 +42,8 @@ namespace DalraVio.Session
         private ulong modified;
 
         /// <param name="receiving">True when this side writes the files.</param>
-        /// <param name="overwrite">Existing files are rewritten even when they look identical.</param>
+        /// <param name="overwrite">Existing files are rewritten even when they look
+        /// identical.</param>
         internal TransferDiskJob(string path, bool receiving, int fileNumber, bool overwrite)
         {
             root = path;
@@ -82,7 +84,9 @@ namespace DalraVio.Session
 
         internal void SetManifest(RepeatedField<FileEntry> files) { lock (gate) manifest = files.Select(file => file.Clone()).ToList(); }
 
-        /// <summary>Where file <paramref name="number"/> of the manifest lives on this side.</summary>
+        /// <summary>
+        /// Where file <paramref name="number"/> of the manifest lives on this side.
+        /// </summary>
         internal string Target(int number)
         {
             if (number < 0 || number >= manifest.Count) throw new InvalidDataException("No such file in the job.");
@@ -94,7 +98,9 @@ namespace DalraVio.Session
             return full;
         }
 
-        /// <summary>Receiver: what to do with file <paramref name="number"/> the sender announced.</summary>
+        /// <summary>
+        /// Receiver: what to do with file <paramref name="number"/> the sender announced.
+        /// </summary>
         internal Inspection Inspect(int number, ulong fileSize, ulong lastModified)
         {
             lock (gate)
@@ -110,7 +116,10 @@ namespace DalraVio.Session
             }
         }
 
-        /// <summary>Both sides: the receiver's answer for file <paramref name="number"/>; blocks resume at <paramref name="offsetBlk"/>.</summary>
+        /// <summary>
+        /// Both sides: the receiver's answer for file <paramref name="number"/>; blocks resume at
+        /// <paramref name="offsetBlk"/>.
+        /// </summary>
         internal void Confirm(int number, bool skip, uint offsetBlk)
         {
             lock (gate)
@@ -139,7 +148,10 @@ namespace DalraVio.Session
             }
         }
 
-        /// <summary>Closes the open file; an aborted receive deletes it, a finished one takes the sender's time.</summary>
+        /// <summary>
+        /// Closes the open file; an aborted receive deletes it, a finished one takes the sender's
+        /// time.
+        /// </summary>
         internal void Finish(bool abort)
         {
             lock (gate)
@@ -153,7 +165,10 @@ namespace DalraVio.Session
             }
         }
 
-        /// <summary>Sender: opens the next file and gives its digest; null while a file is open or none is left.</summary>
+        /// <summary>
+        /// Sender: opens the next file and gives its digest; null while a file is open or none is
+        /// left.
+        /// </summary>
         internal FileTransferDigest OpenDigest(int id)
         {
             lock (gate)
@@ -166,7 +181,10 @@ namespace DalraVio.Session
             }
         }
 
-        /// <summary>Sender: the next block of the confirmed file, an empty block at its end, or null when there is nothing to send.</summary>
+        /// <summary>
+        /// Sender: the next block of the confirmed file, an empty block at its end, or null when
+        /// there is nothing to send.
+        /// </summary>
         internal FileTransferBlock Read(int id)
         {
             lock (gate)

@@ -38,7 +38,9 @@ namespace DalraVio.Settings
 
         internal PasswordMigrationStatus Status { get; }
 
-        /// <summary>The identity with its password in canonical form (unchanged when it already is).</summary>
+        /// <summary>
+        /// The identity with its password in canonical form (unchanged when it already is).
+        /// </summary>
         internal SettingsDocument ReadProposedDocument() => proposed ?? throw new InvalidOperationException("The stored password needs " + Status + ".");
     }
 
@@ -58,9 +60,10 @@ namespace DalraVio.Settings
     }
 
     /// <summary>
-    /// Protects small secrets (saved peer passwords, OS credentials) for one Windows account, identity
-    /// key pair and machine: Windows data protection for the current user, with entropy from all three.
-    /// Protected values are the prefix "00" and base64; anything else is legacy clear text.
+    /// Protects small secrets (saved peer passwords, OS credentials) for one Windows account,
+    /// identity key pair and machine: Windows data protection for the current user, with entropy
+    /// from all three. Protected values are the prefix "00" and base64; anything else is legacy
+    /// clear text.
     /// </summary>
     internal sealed class AccountKeyContext : IDisposable
     {

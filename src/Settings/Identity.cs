@@ -19,7 +19,8 @@ namespace DalraVio.Settings
         {
             var privateKey = new Ed25519PrivateKeyParameters(new Org.BouncyCastle.Security.SecureRandom());
             byte[] publicKey = privateKey.GeneratePublicKey().GetEncoded();
-            // The secret key is the 64-byte seed-and-public-key form the hub registration signs with.
+            // The secret key is the 64-byte seed-and-public-key form the hub registration signs
+            // with.
             byte[] secretKey = privateKey.GetEncoded().Concat(publicKey).ToArray();
             byte[] protectedKey = ProtectedData.Protect(secretKey, SecretKeyEntropy, DataProtectionScope.CurrentUser);
             Array.Clear(secretKey, 0, secretKey.Length);
@@ -147,7 +148,10 @@ namespace DalraVio.Settings
 
     internal static class WindowsMachineIdentity
     {
-        /// <summary>The machine GUID Windows keeps in the registry (/etc/machine-id under Mono on Unix), as UTF-8.</summary>
+        /// <summary>
+        /// The machine GUID Windows keeps in the registry (/etc/machine-id under Mono on Unix), as
+        /// UTF-8.
+        /// </summary>
         internal static byte[] ReadLegacyMachineUid()
         {
             string uid;
@@ -166,7 +170,9 @@ namespace DalraVio.Settings
         }
     }
 
-    /// <summary>A stored document is pinned to another Windows account than the one reading it.</summary>
+    /// <summary>
+    /// A stored document is pinned to another Windows account than the one reading it.
+    /// </summary>
     [Serializable]
     internal sealed class PinnedConfigProfileRejectedException : Exception
     {

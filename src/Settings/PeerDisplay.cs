@@ -4,7 +4,9 @@ using System.Linq;
 
 namespace DalraVio.Settings
 {
-    /// <summary>Layered options: the first non-empty value of primary, fallback and third wins.</summary>
+    /// <summary>
+    /// Layered options: the first non-empty value of primary, fallback and third wins.
+    /// </summary>
     internal sealed class OptionPolicy
     {
         private readonly IDictionary<string, string>[] layers;
@@ -64,8 +66,9 @@ namespace DalraVio.Settings
     }
 
     /// <summary>
-    /// A peer's display preferences: the peer's own value, else the user default, else the built-in one.
-    /// Flags are stored as "Y"/"N"; strings are view_style and image_quality; options the other display options.
+    /// A peer's display preferences: the peer's own value, else the user default, else the built-in
+    /// one. Flags are stored as "Y"/"N"; strings are view_style and image_quality; options the
+    /// other display options.
     /// </summary>
     internal sealed class EffectivePeerDisplay
     {

@@ -31,7 +31,10 @@ namespace DalraVio.Settings
             return new JavaScriptSerializer { MaxJsonLength = 4 * 1024 * 1024, RecursionLimit = 16 };
         }
 
-        /// <summary>Empty bytes give a blank document; anything that is not a document of this schema throws InvalidDataException.</summary>
+        /// <summary>
+        /// Empty bytes give a blank document; anything that is not a document of this schema throws
+        /// InvalidDataException.
+        /// </summary>
         internal static SettingsDocument Parse(byte[] bytes, SettingsSchema schema)
         {
             if (bytes == null) throw new ArgumentNullException(nameof(bytes));
@@ -41,7 +44,8 @@ namespace DalraVio.Settings
             try
             {
                 string text = new UTF8Encoding(false, true).GetString(bytes).Trim();
-                // The serializer accepts an object cut off before its closing brace, so a truncated file is refused here.
+                // The serializer accepts an object cut off before its closing brace, so a truncated
+                // file is refused here.
                 if (!text.EndsWith("}", StringComparison.Ordinal)) throw new ArgumentException("the document is truncated");
                 parsed = Json().DeserializeObject(text);
             }
@@ -90,7 +94,9 @@ namespace DalraVio.Settings
             return Options().TryGetValue(key, out object value) ? (string)value : string.Empty;
         }
 
-        /// <summary>An empty value removes the option; reading it back gives the same empty string.</summary>
+        /// <summary>
+        /// An empty value removes the option; reading it back gives the same empty string.
+        /// </summary>
         internal SettingsDocument WithOption(string key, string value)
         {
             if (key == null) throw new ArgumentNullException(nameof(key));
@@ -127,7 +133,10 @@ namespace DalraVio.Settings
             return With((fields, options) => fields["id"] = id);
         }
 
-        /// <summary>Stores the salted digest of the password; a fresh salt replaces none, null keeps the stored one.</summary>
+        /// <summary>
+        /// Stores the salted digest of the password; a fresh salt replaces none, null keeps the
+        /// stored one.
+        /// </summary>
         internal SettingsDocument WithPermanentPassword(string password, string freshSalt)
         {
             DemandSchema(SettingsSchema.Identity);
@@ -155,7 +164,9 @@ namespace DalraVio.Settings
             return new PeerProfile(Text("password"));
         }
 
-        /// <summary>Each entry is one saved transfer record (JSON text) of the chosen direction.</summary>
+        /// <summary>
+        /// Each entry is one saved transfer record (JSON text) of the chosen direction.
+        /// </summary>
         internal string[] ReadTransferJobs(bool upload)
         {
             DemandSchema(SettingsSchema.Peer);
@@ -209,7 +220,10 @@ namespace DalraVio.Settings
             if (Schema != expected) throw new InvalidOperationException("This is a " + Schema + " document, not " + expected + ".");
         }
 
-        /// <summary>The identity fields; the secret key is kept protected for the Windows account until copied.</summary>
+        /// <summary>
+        /// The identity fields; the secret key is kept protected for the Windows account until
+        /// copied.
+        /// </summary>
         internal sealed class StoredIdentity
         {
             private readonly string publicKey;
@@ -230,7 +244,9 @@ namespace DalraVio.Settings
 
             internal byte[] CopyPublicKey() => Base64(publicKey, "public key");
 
-            /// <summary>Throws CryptographicException when another account or machine protected the key.</summary>
+            /// <summary>
+            /// Throws CryptographicException when another account or machine protected the key.
+            /// </summary>
             internal byte[] CopySecretKey()
             {
                 byte[] stored = Base64(protectedSecretKey, "secret key");
@@ -254,7 +270,10 @@ namespace DalraVio.Settings
                 this.password = password;
             }
 
-            /// <summary>The saved password exactly as stored (protected form or legacy text); empty when none.</summary>
+            /// <summary>
+            /// The saved password exactly as stored (protected form or legacy text); empty when
+            /// none.
+            /// </summary>
             internal byte[] CopyOpaquePassword() => Encoding.UTF8.GetBytes(password);
         }
     }

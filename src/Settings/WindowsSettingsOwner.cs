@@ -11,8 +11,8 @@ namespace DalraVio.Settings
 {
     /// <summary>
     /// The settings store of the current Windows account: one JSON file per document under the
-    /// account's LocalAppData, each pinned to the account that wrote it. A read takes the document's
-    /// lock until the snapshot is saved or released.
+    /// account's LocalAppData, each pinned to the account that wrote it. A read takes the
+    /// document's lock until the snapshot is saved or released.
     /// </summary>
     internal sealed class WindowsSettingsOwner
     {
@@ -70,8 +70,9 @@ namespace DalraVio.Settings
         }
 
         /// <summary>
-        /// A missing document is created from recreateWith; a damaged one is moved aside ("quarantined ...")
-        /// and recreated, or, when it cannot be moved, stood in for by recreateWith in memory only.
+        /// A missing document is created from recreateWith; a damaged one is moved aside
+        /// ("quarantined ...") and recreated, or, when it cannot be moved, stood in for by
+        /// recreateWith in memory only.
         /// </summary>
         internal Task<OwnerSnapshot> ReadOptionalAsync(SettingsSchema schema, SettingsDocument recreateWith)
         {
@@ -100,7 +101,9 @@ namespace DalraVio.Settings
             });
         }
 
-        /// <summary>Writes the replacement in place of the snapshot's document and releases the snapshot.</summary>
+        /// <summary>
+        /// Writes the replacement in place of the snapshot's document and releases the snapshot.
+        /// </summary>
         internal async Task SaveAsync(OwnerSnapshot snapshot, SettingsDocument replacement)
         {
             try

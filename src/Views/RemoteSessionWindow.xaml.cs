@@ -36,17 +36,23 @@ namespace DalraVio.Client.Wpf.Views
 
         private static readonly string[] ViewStyleCycle = { "shrink", "stretch" };
 
-        /// <summary>Common Windows display modes offered when the peer lists none (width, height).</summary>
+        /// <summary>
+        /// Common Windows display modes offered when the peer lists none (width, height).
+        /// </summary>
         private static readonly int[,] WindowsResolutionFallbacks =
         {
             { 1024, 768 }, { 1280, 720 }, { 1280, 800 }, { 1280, 1024 }, { 1366, 768 }, { 1440, 900 },
             { 1600, 900 }, { 1680, 1050 }, { 1920, 1080 }, { 1920, 1200 }, { 2560, 1440 }, { 3840, 2160 },
         };
 
-        /// <summary>Capture refreshes after a UAC prompt, all inside its 3 s recovery window.</summary>
+        /// <summary>
+        /// Capture refreshes after a UAC prompt, all inside its 3 s recovery window.
+        /// </summary>
         private static readonly int[] UacElevationCaptureRefreshDelaysMilliseconds = { 300, 1000, 2500 };
 
-        /// <summary>A failed Direct route under the portable service is retried automatically.</summary>
+        /// <summary>
+        /// A failed Direct route under the portable service is retried automatically.
+        /// </summary>
         private const bool PortableServiceAutomaticDirectRetryEnabled = true;
 
         /// <summary>
@@ -466,7 +472,9 @@ namespace DalraVio.Client.Wpf.Views
 
         private bool _suppressResolutionSliderChange;
 
-        /// <summary>Queues work from any thread at the priority DispatcherTimer ticks use.</summary>
+        /// <summary>
+        /// Queues work from any thread at the priority DispatcherTimer ticks use.
+        /// </summary>
         private void RunInTimerPriority(Action action)
         {
             if (Dispatcher.HasShutdownStarted)

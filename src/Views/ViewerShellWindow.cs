@@ -54,7 +54,9 @@ namespace DalraVio.Client.Wpf.Views
         /// <summary>True while a tab menu of the shell covers the session.</summary>
         internal bool OverlaysOpen => _tabs.Children.OfType<Button>().Any(tab => tab.ContextMenu?.IsOpen == true);
 
-        /// <summary>Adds the session as a new tab of the open shell (a new shell if none) and selects it.</summary>
+        /// <summary>
+        /// Adds the session as a new tab of the open shell (a new shell if none) and selects it.
+        /// </summary>
         internal static ViewerShellWindow Open(RemoteSessionWindow session)
         {
             if (session == null) throw new ArgumentNullException(nameof(session));
@@ -84,7 +86,9 @@ namespace DalraVio.Client.Wpf.Views
             _chrome.Visibility = visible ? Visibility.Visible : Visibility.Collapsed;
         }
 
-        /// <summary>While the session toolbar is hidden as too small, the tab strip offers its disconnect.</summary>
+        /// <summary>
+        /// While the session toolbar is hidden as too small, the tab strip offers its disconnect.
+        /// </summary>
         internal void SetToolbarTooSmall(bool tooSmall)
         {
             _disconnect.Visibility = tooSmall ? Visibility.Visible : Visibility.Collapsed;

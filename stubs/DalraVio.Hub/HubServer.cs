@@ -146,7 +146,9 @@ namespace DalraVio.Hub
             }
         }
 
-        /// <summary>Hands the controller's request to the registered host, or answers why it can't.</summary>
+        /// <summary>
+        /// Hands the controller's request to the registered host, or answers why it can't.
+        /// </summary>
         private async Task ForwardAsync(Peer controller, PunchHoleRequest request)
         {
             Peer host;
@@ -179,7 +181,9 @@ namespace DalraVio.Hub
 
         private bool IsOnline(string id) => online.TryGetValue(id, out Peer peer) && DateTime.UtcNow - peer.Seen < OnlineWindow;
 
-        /// <summary>Pairs the two connections of a session and copies bytes both ways until one closes.</summary>
+        /// <summary>
+        /// Pairs the two connections of a session and copies bytes both ways until one closes.
+        /// </summary>
         private async Task RelayAsync(string session, TcpClient client)
         {
             TaskCompletionSource<TcpClient>[] pair;

@@ -8,7 +8,10 @@ namespace DalraVio.Hub
 {
     internal static class Program
     {
-        /// <summary>Usage: DalraVio.Hub [port (1314)] [key file: the hub's signing seed, base64; made when missing]</summary>
+        /// <summary>
+        /// Usage: DalraVio.Hub [port (1314)] [key file: the hub's signing seed, base64; made when
+        /// missing]
+        /// </summary>
         private static int Main(string[] args)
         {
             int port = args.Length > 0 ? int.Parse(args[0]) : 1314;
