@@ -93,9 +93,11 @@ namespace DalraVio.Client.Wpf.Services
             if (login.Option != null) session.Follow(login.Option);
             bool desktop = login.FileTransfer == null && login.PortForward == null && login.Terminal == null;
             if (OnWindows && desktop) _ = Task.Run(() => StreamAsync(connection, session, login.ViewCamera != null));
-            if (OnWindows && desktop && login.ViewCamera == null) _ = Task.Run(() => ShareClipboardAsync(connection, session));
             if (OnWindows && desktop && login.ViewCamera == null)
+            {
+                _ = Task.Run(() => ShareClipboardAsync(connection, session));
                 session.Audio = new HostAudioCapture(connection, login.Option?.DisableAudio == OptionMessage.Types.BoolOption.Yes);
+            }
             // The controller holds a permission on until told otherwise, so the ones off at
             // admission are told now.
             foreach (HostPermission off in new[] { HostPermission.Keyboard, HostPermission.Clipboard, HostPermission.Audio, HostPermission.File, HostPermission.Recording, HostPermission.BlockInput })
