@@ -92,6 +92,12 @@ namespace DalraVio.Client.Wpf.Services
             Set("ToolbarIconHoverBrush", dark ? "#FFFFFF" : "#1F2328");
             Set("ViewerTabSelectedBrush", dark ? "#3C4043" : "#DDE3EE");
             Set("ViewerToolbarStrokeBrush", dark ? "#5F6368" : "#C4C9D2");
+            // The remote session's dialog card and toolbar are dark in both themes, so these are too.
+            Set("IncomingDialogBrush", "#80000000");
+            Set("TextSecondaryBrush", "#D3D3D3");
+            Set("TextTertiaryBrush", "#9AA0A6");
+            Set("ViewerMenuTickOnFillBrush", "#8AB4F8");
+            Set("ToolbarGripBrush", "#BDC1C6");
             if (changed)
                 Changed?.Invoke(null, EventArgs.Empty);
         }

@@ -29,6 +29,7 @@ namespace DalraVio.Client.Wpf.Views
             Title = "DalraVio";
             Width = 1280;
             Height = 800;
+            Services.ClientThemeService.Attach(this);
             _disconnect.Click += (_, _) => _selected?.CloseSession();
             var strip = new DockPanel();
             DockPanel.SetDock(_disconnect, Dock.Right);
