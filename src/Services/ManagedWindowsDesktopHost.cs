@@ -126,10 +126,9 @@ namespace DalraVio.Client.Wpf.Services
             if (!served.TryGetValue(connection, out Served session)) return;
             Message message = packet.Message;
             CancellationToken token = connection.Lifetime;
-            // The viewer's sound switch may come with other options (a closing viewer sends
-            // several).
-            OptionMessage.Types.BoolOption sound = message.Misc?.Option?.DisableAudio ?? OptionMessage.Types.BoolOption.NotSet;
-            if (sound != OptionMessage.Types.BoolOption.NotSet && session.Audio != null) session.Audio.Muted = sound == OptionMessage.Types.BoolOption.Yes;
+            // An option may come with others (a closing viewer sends several), so each is followed
+            // here, whatever else the message asks below.
+            if (message.Misc?.Option != null) session.Follow(message.Misc.Option);
             switch (message.UnionCase)
             {
                 case Message.UnionOneofCase.FileAction:
@@ -224,7 +223,6 @@ namespace DalraVio.Client.Wpf.Services
                             }
                         }, HostPermission.None, token).ConfigureAwait(false);
                     }
-                    else if (misc.Option != null) session.Follow(misc.Option);
                     break;
             }
         }
@@ -407,11 +405,13 @@ namespace DalraVio.Client.Wpf.Services
             }
 
             /// <summary>
-            /// Takes the quality and frame rate the viewer chose (a custom quality comes shifted
-            /// left by 8 bits); the next frame starts a new encoder with them.
+            /// Takes the viewer's sound switch, and the quality and frame rate it chose (a custom
+            /// quality comes shifted left by 8 bits); the next frame starts a new encoder with them.
             /// </summary>
             internal void Follow(OptionMessage option)
             {
+                if (option.DisableAudio != OptionMessage.Types.BoolOption.NotSet && Audio != null)
+                    Audio.Muted = option.DisableAudio == OptionMessage.Types.BoolOption.Yes;
                 if (option.ImageQuality == ImageQuality.NotSet && option.CustomImageQuality <= 0 && option.CustomFps <= 0) return;
                 if (option.ImageQuality != ImageQuality.NotSet) { Quality = option.ImageQuality; CustomQuality = 0; }
                 if (option.CustomImageQuality > 0) CustomQuality = option.CustomImageQuality >> 8;
