@@ -120,6 +120,10 @@ namespace DalraVio.Client.Wpf.Controls
                 return;
             }
 
+            // A negative right margin lets the label be arranged at its full width, so only the
+            // control's own clip hides the text outside it.
+            _label.Margin = new Thickness(0, 0, -overflow, 0);
+
             // Scrolls at about 36 pixels per second with a 1.6 s floor: 72 px overflow takes 2 s
             // each way, 36 px takes 1.6 s.
             double seconds = Math.Max(1.6, overflow / 36.0);
@@ -159,6 +163,7 @@ namespace DalraVio.Client.Wpf.Controls
             }
             // Resets the offset so the text does not stay displaced after stopping.
             _shift.X = 0;
+            _label.Margin = new Thickness(0);
             _label.TextTrimming = TextTrimming.CharacterEllipsis;
             _label.TextAlignment = TextAlignment.Right;
         }
