@@ -163,6 +163,14 @@ namespace DalraVio.Client.Wpf.Services
                     width += 2;
                     height += 2;
                 }
+                // The viewer reads RGBA, so the first and third bytes of each BGRA pixel are
+                // swapped once here, whichever path captured it.
+                for (var i = 0; i < pixels.Length; i += 4)
+                {
+                    var blue = pixels[i];
+                    pixels[i] = pixels[i + 2];
+                    pixels[i + 2] = blue;
+                }
                 byte[] compressed;
                 // Compression level 3. The viewer receives width * height * 4 raw bytes once it
                 // decompresses the payload.
@@ -414,13 +422,7 @@ namespace DalraVio.Client.Wpf.Services
                     {
                         alpha = 0;
                     }
-                    var blue = colors[cursor];
-                    var green = colors[cursor + 1];
-                    var red = colors[cursor + 2];
-                    // The first and third bytes of each pixel are swapped here.
-                    colors[cursor] = red;
-                    colors[cursor + 1] = green;
-                    colors[cursor + 2] = blue;
+                    // The colour bytes keep their BGRA order, as on every other path.
                     colors[cursor + 3] = alpha;
                     cursor += 4;
                 }
