@@ -284,11 +284,25 @@ namespace DalraVio.Client.Wpf.Services
                         }
                     }
                     catch (OperationCanceledException) { break; }
-                    catch (Exception)
+                    catch (Exception error)
                     {
-                        // A failed upload is dropped without notice to the peer, unlike the
-                        // download path.
+                        // A failed upload is dropped and its message is reported to the peer,
+                        // like the download path.
                         lock (gate) { jobs.Remove(job.Id); job.Dispose(); }
+                        try
+                        {
+                            await send(
+                                new Hbb.Message
+                                {
+                                    FileResponse = new Hbb.FileResponse
+                                    {
+                                        Error = new Hbb.FileTransferError { Id = job.Id, Error = error.Message ?? "File transfer failed." }
+                                    }
+                                },
+                                token).ConfigureAwait(false);
+                        }
+                        catch (OperationCanceledException) { break; }
+                        catch (Exception) { }
                     }
                 }
                 // A 1 ms pause each pass keeps an idle loop from spinning a core; cancellation
