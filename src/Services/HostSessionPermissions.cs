@@ -14,13 +14,17 @@ namespace DalraVio.Client.Wpf.Services
             if (profile == null)
                 throw new ArgumentNullException(nameof(profile));
 
-            // These five rights are granted whatever the profile says; only the ones below depend
-            // on options.
-            var permissions = HostPermission.Restart
-                | HostPermission.BlockInput
-                | HostPermission.Camera
-                | HostPermission.Terminal
-                | HostPermission.Tunnel;
+            // Tunnel is granted whatever the profile says, as the program rewrites enable-tunnel
+            // to N on every start; every right below depends on a connection option.
+            var permissions = HostPermission.Tunnel;
+            if (Enabled(profile, "enable-restart"))
+                permissions |= HostPermission.Restart;
+            if (Enabled(profile, "enable-block-input"))
+                permissions |= HostPermission.BlockInput;
+            if (Enabled(profile, "enable-camera"))
+                permissions |= HostPermission.Camera;
+            if (Enabled(profile, "enable-terminal"))
+                permissions |= HostPermission.Terminal;
             if (Enabled(profile, "enable-keyboard"))
                 permissions |= HostPermission.Keyboard;
             if (Enabled(profile, "enable-clipboard"))

@@ -73,6 +73,9 @@ public class SettingsStoreTests : IDisposable
     {
         ManagedRuntimeProfile profile = await ManagedRuntimeProfile.OpenAsync();
         await profile.SetOptionAsync(SettingsSchema.Connection, "enable-keyboard", "N");
+        await profile.SetOptionAsync(SettingsSchema.Connection, "enable-terminal", "N");
+        // As the main window writes it on every start.
+        await profile.SetOptionAsync(SettingsSchema.Connection, "enable-tunnel", "N");
         await profile.SetOptionAsync(SettingsSchema.Connection, "custom-rendezvous-server", " HUB.example:1314 ");
         await profile.SetOptionAsync(SettingsSchema.UserDefault, "view_style", "stretch");
         await profile.StopAsync();
@@ -81,6 +84,7 @@ public class SettingsStoreTests : IDisposable
         HostPermission permissions = HostSessionPermissions.FromProfile(profile);
         Assert.False(permissions.HasFlag(HostPermission.Keyboard));
         Assert.True(permissions.HasFlag(HostPermission.Clipboard));
+        Assert.Equal((false, true), (permissions.HasFlag(HostPermission.Terminal), permissions.HasFlag(HostPermission.Tunnel)));
         Assert.Equal("hub.example", profile.GetOption(SettingsSchema.Connection, "custom-rendezvous-server"));
         Assert.Equal("stretch", profile.GetOption(SettingsSchema.UserDefault, "view_style"));
         await profile.StopAsync();
