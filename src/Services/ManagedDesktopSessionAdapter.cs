@@ -367,7 +367,7 @@ namespace DalraVio.Client.Wpf.Services
             lock (gate)
             {
                 fileSink = sink;
-                if (desktopFiles == null && session != null)
+                if (!stopped && desktopFiles == null && session != null)
                 {
                     // The send delegate captures this session instead of the field, which Run sets
                     // to null during teardown.
@@ -680,7 +680,7 @@ namespace DalraVio.Client.Wpf.Services
                 // Dispose even when the session already stopped itself. Run reads the flag when it
                 // decides whether the failure is reported.
                 if (stopped) return; stopped = true;
-                lifetime.Cancel(); desktopFiles?.Dispose(); session?.Dispose();
+                lifetime.Cancel(); desktopFiles?.Dispose(); desktopFiles = null; session?.Dispose();
                 // A session that was never started has no Run to clear the secrets, dispose the
                 // signal and complete the task, so Stop does it here. Once started, Run's finally
                 // does this work.

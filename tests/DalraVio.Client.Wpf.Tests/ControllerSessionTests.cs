@@ -302,6 +302,10 @@ public class ControllerSessionTests : IClassFixture<HostRuntimeFixture>
             Assert.True(link.StartDesktopTransfer(id, local, Path.Combine(remote, "up.txt"), true, false, 0, false));
             await files.WaitAsync("job-done", json => JsonValueReader.GetInt(json, "id") == id);
             Assert.Equal("up", await ReadWhenClosedAsync(Path.Combine(remote, "up.txt")));
+
+            // The file window stays attached after the session ends: a start is then refused.
+            await link.StopAsync();
+            Assert.False(link.StartDesktopTransfer(link.NextFileJobId(), local, remote, true, false, 0, false));
         }
     }
 
