@@ -419,6 +419,7 @@ namespace DalraVio.Client.Wpf.Services
                 // file with the same name.
                 string folderName = UniqueRelative(relative + "/", names, true);
                 if (string.IsNullOrEmpty(folderName)) return;
+                relative = folderName.TrimEnd('/');
                 // The directory entry is added before its contents, so a listing always names a
                 // folder before anything inside it.
                 files.Add(new StreamEntry { Path = path, Name = folderName, Size = 0, Directory = true });
