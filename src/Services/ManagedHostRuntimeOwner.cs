@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Runtime.ExceptionServices;
 using System.Threading.Tasks;
 using DalraVio.Session;
 using DalraVio.Settings;
@@ -418,19 +419,41 @@ namespace DalraVio.Client.Wpf.Services
                 monitor = null;
             }
 
+            Exception stopFailure = null;
             if (currentHub != null)
             {
                 // Shutdown order is hub, discovery, incoming sessions, then manager and policy, so
                 // no new sessions arrive while existing ones are being closed.
-                await currentHub.StopAsync().ConfigureAwait(false);
+                try
+                {
+                    await currentHub.StopAsync().ConfigureAwait(false);
+                }
+                catch (Exception ex)
+                {
+                    stopFailure = stopFailure ?? ex;
+                }
             }
             if (currentLanDiscovery != null)
             {
-                await currentLanDiscovery.StopAsync().ConfigureAwait(false);
+                try
+                {
+                    await currentLanDiscovery.StopAsync().ConfigureAwait(false);
+                }
+                catch (Exception ex)
+                {
+                    stopFailure = stopFailure ?? ex;
+                }
             }
             if (currentIncoming != null)
             {
-                await currentIncoming.StopAsync().ConfigureAwait(false);
+                try
+                {
+                    await currentIncoming.StopAsync().ConfigureAwait(false);
+                }
+                catch (Exception ex)
+                {
+                    stopFailure = stopFailure ?? ex;
+                }
             }
             currentManager?.Dispose();
             currentPolicy?.Dispose();
@@ -456,6 +479,10 @@ namespace DalraVio.Client.Wpf.Services
             currentHub?.Dispose();
             currentLanDiscovery?.Dispose();
             currentIncoming?.Dispose();
+            if (stopFailure != null)
+            {
+                ExceptionDispatchInfo.Capture(stopFailure).Throw();
+            }
         }
 
         /// <summary>
