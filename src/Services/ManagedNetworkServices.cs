@@ -292,6 +292,11 @@ namespace DalraVio.Client.Wpf.Services
                 {
                     break;
                 }
+                // A reset reported by an earlier pong to a closed port ends only that receive.
+                catch (SocketException error) when (error.SocketErrorCode == SocketError.ConnectionReset)
+                {
+                    continue;
+                }
                 // Empty datagrams and anything over 64 KiB are dropped before parsing.
                 if (result.Buffer == null || result.Buffer.Length == 0
                     || result.Buffer.Length > 64 * 1024)
@@ -345,6 +350,9 @@ namespace DalraVio.Client.Wpf.Services
                     await worker.ConfigureAwait(false);
                 }
                 catch (OperationCanceledException)
+                {
+                }
+                catch (SocketException)
                 {
                 }
             }
