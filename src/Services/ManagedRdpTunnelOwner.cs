@@ -444,6 +444,8 @@ namespace DalraVio.Client.Wpf.Services
             catch (OperationCanceledException) { }
             catch (ObjectDisposedException) { }
             catch (System.IO.IOException) { }
+            // Other connection faults were already reported by ObserveConnectionAsync.
+            catch (Exception) { }
             // The lease is released last, after every connection using its profile has finished.
             if (currentLease != null)
             {
