@@ -93,14 +93,10 @@ namespace DalraVio.Client.Wpf.Services
             {
                 // This also covers a profile that was reset by ReleaseSharedForElevatedTakeover.
                 // Stale leases then return quietly instead of decrementing.
-                if (shared == null || references <= 0)
+                if (shared == null || references <= 0
+                    || !object.ReferenceEquals(value, shared))
                 {
                     return;
-                }
-                if (!object.ReferenceEquals(value, shared))
-                {
-                    throw new InvalidOperationException(
-                        "Managed runtime lease ownership is invalid.");
                 }
                 references--;
                 if (references == 0)
