@@ -768,12 +768,14 @@ namespace DalraVio.Client.Wpf.Services
                     _x = Math.Max(0, Math.Min(_cols - 1,
                         Read(parts, 1, 1) - 1));
                     break;
-                case 'A': _y = Math.Max(0, _y - Read(parts, 0, 1)); break;
-                case 'B': _y = Math.Min(_rows - 1,
-                    _y + Read(parts, 0, 1)); break;
-                case 'C': _x = Math.Min(_cols - 1,
-                    _x + Read(parts, 0, 1)); break;
-                case 'D': _x = Math.Max(0, _x - Read(parts, 0, 1)); break;
+                case 'A': _y = (int)Math.Max(0L, Math.Min(_rows - 1L,
+                    (long)_y - Read(parts, 0, 1))); break;
+                case 'B': _y = (int)Math.Max(0L, Math.Min(_rows - 1L,
+                    (long)_y + Read(parts, 0, 1))); break;
+                case 'C': _x = (int)Math.Max(0L, Math.Min(_cols - 1L,
+                    (long)_x + Read(parts, 0, 1))); break;
+                case 'D': _x = (int)Math.Max(0L, Math.Min(_cols - 1L,
+                    (long)_x - Read(parts, 0, 1))); break;
                 case 'G': _x = Math.Max(0, Math.Min(_cols - 1,
                     Read(parts, 0, 1) - 1)); break;
                 case 'J':

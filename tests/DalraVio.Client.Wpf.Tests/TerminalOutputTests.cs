@@ -50,4 +50,13 @@ public class TerminalOutputTests
         Assert.Contains("\"output_gap\":true", delivered[0]);
         Assert.Equal("{\"terminal_id\":7,\"type\":\"inbox-fault\"}", delivered[1]);
     }
+
+    [Fact]
+    public void A_cursor_move_by_a_negative_count_stays_on_the_screen()
+    {
+        var screen = new VtScreen();
+        screen.Resize(5, 20);
+        screen.Write("\x1b[-9Aa");
+        Assert.Equal("\n\n\n\na", screen.Render(false));
+    }
 }
