@@ -118,6 +118,7 @@ namespace DalraVio.Client.Wpf.Services
             {
                 try { File.Delete(path); break; }
                 catch (IOException) { if (attempt < 2) Thread.Sleep(50); }
+                catch (UnauthorizedAccessException) { if (attempt < 2) Thread.Sleep(50); }
             }
         }
 
