@@ -510,7 +510,7 @@ namespace DalraVio.Client.Wpf.ViewModels
                 return false;
             }
 
-            string path = CombinePath(isRemote ? RemotePath : LocalPath, normalizedName);
+            string path = isRemote ? CombineChildPath(RemotePath, normalizedName) : CombinePath(LocalPath, normalizedName);
             int id = _bridge.GetNextFileJobId(_session.Id);
             // The job row is added before the command is sent, so a refused command still leaves a
             // visible row marked as failed.
@@ -939,7 +939,7 @@ namespace DalraVio.Client.Wpf.ViewModels
                 return;
             }
 
-            string remoteTarget = CombinePath(RemotePath, SelectedLocalEntry.Name);
+            string remoteTarget = CombineChildPath(RemotePath, SelectedLocalEntry.Name);
             int id = _bridge.GetNextFileJobId(_session.Id);
             // The job is added only after the bridge accepts the send. A zero or negative ID, or
             // an ID already in Jobs, is refused so that two rows never share an ID.
