@@ -1610,7 +1610,7 @@ namespace DalraVio.Client.Wpf.ViewModels
                 _favoriteSessions.Add(peer);
             }
             NotifyPeerFilterLabels();
-            if (_peerListMode == PeerListMode.Favorites) ApplyPeerFilter();
+            if (_peerListMode == PeerListMode.Favorites || _peerListMode == PeerListMode.Recent) ApplyPeerFilter();
         }
 
         private void RefreshDiscoveredSessions()
@@ -1625,7 +1625,7 @@ namespace DalraVio.Client.Wpf.ViewModels
                 _discoveredSessions.Add(peer);
             }
             NotifyPeerFilterLabels();
-            if (_peerListMode == PeerListMode.Discovered) ApplyPeerFilter();
+            if (_peerListMode == PeerListMode.Discovered || _peerListMode == PeerListMode.Recent) ApplyPeerFilter();
         }
 
         /// <summary>
@@ -1644,7 +1644,7 @@ namespace DalraVio.Client.Wpf.ViewModels
                 peer.IsAddressBookEntry = true;
                 _addressBookSessions.Add(peer);
             }
-            if (_peerListMode == PeerListMode.AddressBook) ApplyPeerFilter();
+            if (_peerListMode == PeerListMode.AddressBook || _peerListMode == PeerListMode.Recent) ApplyPeerFilter();
         }
 
         /// <summary>
@@ -1742,8 +1742,7 @@ namespace DalraVio.Client.Wpf.ViewModels
             switch (_peerListMode)
             {
                 case PeerListMode.Recent:
-                    RefreshPeerLists();
-                    ApplyPeerFilter();
+                    RefreshRecentSessions();
                     break;
                 case PeerListMode.Favorites:
                     RefreshFavoriteSessions();
