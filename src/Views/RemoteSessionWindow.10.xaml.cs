@@ -91,7 +91,8 @@ namespace DalraVio.Client.Wpf.Views
             var normalized = value.Trim().ToLowerInvariant()
                 .Replace("(beta)", string.Empty)
                 .Replace("-", string.Empty)
-                .Replace(".", string.Empty);
+                .Replace(".", string.Empty)
+                .Trim();
             if (normalized == "vp8" || normalized == "vp9" || normalized == "av1" || normalized == "h264" || normalized == "h265")
             {
                 return normalized;
