@@ -93,9 +93,9 @@ namespace DalraVio.Client.Wpf.Views
 
             // During signal loss, a password prompt from the host is answered with the password
             // kept in memory, so the user is not asked again for every dropped connection.
+            // A re-input prompt means that password was rejected, so it gets the normal card.
             if (_signalLossOverlayVisible &&
-                (string.Equals(message.Type, "input-password", StringComparison.OrdinalIgnoreCase) ||
-                 string.Equals(message.Type, "re-input-password", StringComparison.OrdinalIgnoreCase)))
+                string.Equals(message.Type, "input-password", StringComparison.OrdinalIgnoreCase))
             {
                 string autoReconnectPassword = GetSignalLossReconnectPassword();
                 // With no stored password or no session, this returns false so the normal password
@@ -781,7 +781,8 @@ namespace DalraVio.Client.Wpf.Views
             }
 
             if (_currentDialogType == "wait-uac" || (_currentDialogType != null &&
-                (_currentDialogType.Contains("custom") || _currentDialogType.Contains("nocancel"))))
+                ((_currentDialogType.Contains("custom") && _currentDialogType != "custom-os-password") ||
+                 _currentDialogType.Contains("nocancel"))))
             {
                 HideDialog();
                 FocusRemoteImageIfActive();
