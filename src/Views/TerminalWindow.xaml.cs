@@ -291,9 +291,10 @@ namespace DalraVio.Client.Wpf.Views
                 case Key.PageUp: sequence = "\x1B[5~"; break;
                 case Key.PageDown: sequence = "\x1B[6~"; break;
             }
-            // The escape sequence is built but not sent; only focus moves to the input box and the
-            // key is marked handled.
+            // The escape sequence is sent, then focus moves to the input box and the key is marked
+            // handled.
             if (sequence == null) return;
+            SendTerminalData(sequence);
             TerminalInputTextBox.Focus();
             e.Handled = true;
         }
