@@ -42,7 +42,7 @@ namespace DalraVio.Client.Wpf.Views
                 // errors at 0.0 s and 1.2 s produce one reconnect, while a third at 1.6 s starts
                 // another.
                 if (_lastRetryableSignalLossMessageUtc != DateTime.MinValue &&
-                    (now - _lastRetryableSignalLossMessageUtc).TotalSeconds < 1.5)
+                    (now - _lastRetryableSignalLossMessageUtc).TotalSeconds < RetryableSignalLossMessageDebounceSeconds)
                 {
                     WpfClientLog.Info("WPF ignored duplicate retryable connection error during signal-loss recovery.");
                     return true;

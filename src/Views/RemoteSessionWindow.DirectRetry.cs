@@ -118,7 +118,7 @@ namespace DalraVio.Client.Wpf.Views
             // route is not known to be direct.
             if (_portableServiceRunning && !wasRunning && _session != null && !IsKnownDirectTransport())
             {
-                SuppressAutomaticBlockInput("portable-service-started", 2);
+                SuppressAutomaticBlockInput("portable-service-started", PortableServiceAutoBlockSuppressSeconds);
                 DisableAutoRemoteInputBlockForRecoveredSession("portable-service-started");
                 EnsureLocalFirewallForP2P("portable-service-started", true);
                 TryDrainPendingDirectRetry("portable-service-started");
@@ -205,7 +205,7 @@ namespace DalraVio.Client.Wpf.Views
                 RequestDirectRetryWhenSessionReady(reason);
                 return;
             }
-            if (_portableServiceDirectRetryAttempts >= 2)
+            if (_portableServiceDirectRetryAttempts >= PortableServiceDirectRetryLimit)
             {
                 WpfClientLog.Info("WPF portable-service direct retry not scheduled: retry limit reached. reason=" +
                     (reason ?? string.Empty) + ", attempts=" +
@@ -278,7 +278,7 @@ namespace DalraVio.Client.Wpf.Views
             // Example: a request 30 s after the last one is dropped, while a request at 61 s
             // proceeds. The pending retry flag set above is still kept.
             if (_lastLocalFirewallRepairRequestUtc != DateTime.MinValue &&
-                (now - _lastLocalFirewallRepairRequestUtc).TotalSeconds < 60.0)
+                (now - _lastLocalFirewallRepairRequestUtc).TotalSeconds < LocalFirewallRepairThrottleSeconds)
             {
                 WpfClientLog.Info("WPF local firewall repair throttled. reason=" + sessionReason +
                     ", scheduleDirectRetry=" + scheduleDirectRetry.ToString());
@@ -469,9 +469,9 @@ namespace DalraVio.Client.Wpf.Views
                     // The deferral only applies while the time since the first schedule is below
                     // this limit, and the elapsed time is never negative. At zero, the deferral
                     // branch is not taken and the retry goes ahead.
-                    const double maxDeferredSeconds = 0.0;
-                    const double idleSecondsRequired = 0.0;
-                    bool localInputRecent = WasLocalViewerInputRecent(0.0);
+                    const double maxDeferredSeconds = PortableServiceDirectRetryMaxInputDeferSeconds;
+                    const double idleSecondsRequired = PortableServiceDirectRetryRequiredIdleSeconds;
+                    bool localInputRecent = WasLocalViewerInputRecent(idleSecondsRequired);
                     DateTime now = DateTime.UtcNow;
                     DateTime firstScheduled = _portableServiceDirectRetryFirstScheduledUtc == DateTime.MinValue
                         ? now
@@ -558,7 +558,7 @@ namespace DalraVio.Client.Wpf.Views
             DateTime now = DateTime.UtcNow;
             // At most two attempts per session. The counter increases even when the reconnect is
             // refused.
-            if (_portableServiceDirectRetryAttempts >= 2)
+            if (_portableServiceDirectRetryAttempts >= PortableServiceDirectRetryLimit)
             {
                 WpfClientLog.Info("WPF portable-service direct retry skipped: retry limit reached. reason=" +
                     (reason ?? string.Empty) + ", attempts=" + _portableServiceDirectRetryAttempts.ToString());
@@ -567,7 +567,7 @@ namespace DalraVio.Client.Wpf.Views
             if (_lastPortableServiceDirectRetryUtc != DateTime.MinValue)
             {
                 // Attempts less than 3 s apart are dropped silently, without logging.
-                if ((now - _lastPortableServiceDirectRetryUtc).TotalSeconds < 3.0)
+                if ((now - _lastPortableServiceDirectRetryUtc).TotalSeconds < PortableServiceDirectRetryThrottleSeconds)
                 {
                     return false;
                 }
@@ -639,7 +639,7 @@ namespace DalraVio.Client.Wpf.Views
                 skipReason = "automatic reconnect is disabled";
                 return false;
             }
-            const double maxSessionAgeSeconds = 20.0;
+            const double maxSessionAgeSeconds = PortableServiceDirectRetryEarlySessionWindowSeconds;
             DateTime now = DateTime.UtcNow;
             // An unknown start time counts as age 0, so the 20 s window does not block the retry.
             // Example: at 25 s the retry is refused.

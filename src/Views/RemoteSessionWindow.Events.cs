@@ -28,7 +28,7 @@ namespace DalraVio.Client.Wpf.Views
                     _forceRemoteInputUnblockUntilUtc.ToString("O", CultureInfo.InvariantCulture));
                 // Returning here leaves _isRemoteInputBlocked and the pending and queued flags
                 // untouched. The menu header therefore keeps its previous state.
-                BeginForcedRemoteInputUnblock("stale-block-input-on", 8.0);
+                BeginForcedRemoteInputUnblock("stale-block-input-on", ForcedRemoteInputUnblockWindowSeconds);
                 return;
             }
 
@@ -386,13 +386,13 @@ namespace DalraVio.Client.Wpf.Views
         private bool HasFreshQualityStatus(DateTime now)
         {
             return _lastQualityStatusUtc != DateTime.MinValue &&
-                   (now - _lastQualityStatusUtc).TotalSeconds <= 6.0;
+                   (now - _lastQualityStatusUtc).TotalSeconds <= SignalLossFreshQualityStatusSeconds;
         }
 
         private bool HasFreshZeroQualityStatus(DateTime now)
         {
             return _lastZeroQualityStatusUtc != DateTime.MinValue &&
-                   (now - _lastZeroQualityStatusUtc).TotalSeconds <= 6.0;
+                   (now - _lastZeroQualityStatusUtc).TotalSeconds <= SignalLossFreshQualityStatusSeconds;
         }
 
         /// <summary>
@@ -445,7 +445,7 @@ namespace DalraVio.Client.Wpf.Views
                 return reportedFps;
             }
             if (_lastFrameReceivedUtc != DateTime.MinValue &&
-                (now - _lastFrameReceivedUtc).TotalSeconds <= 10.0 &&
+                (now - _lastFrameReceivedUtc).TotalSeconds <= QualityStatusRenderedFpsHoldSeconds &&
                 _lastMeasuredRenderedFps > 0)
             {
                 _lastDisplayedFps = _lastMeasuredRenderedFps;

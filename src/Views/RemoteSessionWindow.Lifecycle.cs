@@ -49,7 +49,7 @@ public partial class RemoteSessionWindow : UserControl
     private DateTime _hostElevationCloseSuccessUtc = DateTime.MinValue;
     private DateTime _lastHostElevationReconnectUtc = DateTime.MinValue;
     private bool _hostElevationReconnectNotReady = true;
-    private double _hostElevationPunchTimeoutSeconds = 2d;
+    private double _hostElevationPunchTimeoutSeconds = HostElevationPunchTimeoutSeconds;
     private DateTime _lastPortableServiceDirectRetryUtc = DateTime.MinValue;
     private DateTime _portableServiceDirectRetryFirstScheduledUtc = DateTime.MinValue;
     private DateTime _lastLocalFirewallRepairRequestUtc = DateTime.MinValue;
@@ -155,12 +155,12 @@ public partial class RemoteSessionWindow : UserControl
         _framePollTimer.Tick += FramePollTimer_Tick;
         _localInputIdleTimer.Interval = TimeSpan.FromMilliseconds(200);
         _localInputIdleTimer.Tick += LocalInputIdleTimer_Tick;
-        _mouseMoveFlushTimer.Interval = TimeSpan.FromMilliseconds(16);
+        _mouseMoveFlushTimer.Interval = TimeSpan.FromMilliseconds(MouseMoveCoalesceIntervalMilliseconds);
         _mouseMoveFlushTimer.Tick += MouseMoveFlushTimer_Tick;
         RemoteImage.LostMouseCapture += RemoteImage_LostMouseCapture;
-        _markerClearTimer.Interval = TimeSpan.FromSeconds(2);
+        _markerClearTimer.Interval = TimeSpan.FromMilliseconds(MarkerClearDelayMilliseconds);
         _markerClearTimer.Tick += MarkerClearTimer_Tick;
-        _initialRelayFallbackTimer.Interval = TimeSpan.FromSeconds(4);
+        _initialRelayFallbackTimer.Interval = TimeSpan.FromMilliseconds(InitialRelayFallbackDelayMilliseconds);
         _initialRelayFallbackTimer.Tick += InitialRelayFallbackTimer_Tick;
         _hostElevationReconnectWatchdog.Interval = TimeSpan.FromSeconds(1);
         _hostElevationReconnectWatchdog.Tick += HostElevationReconnectWatchdog_Tick;

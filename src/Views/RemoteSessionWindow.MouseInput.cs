@@ -100,12 +100,12 @@ namespace DalraVio.Client.Wpf.Views
         {
             if (!_portableServiceRunning)
             {
-                return 16;
+                return MouseMoveCoalesceIntervalMilliseconds;
             }
 
             if (buttons != 0)
             {
-                return 16;
+                return PortableMouseDragCoalesceIntervalMilliseconds;
             }
 
             return PortableMouseMoveCoalesceIntervalMilliseconds;

@@ -305,8 +305,8 @@ namespace DalraVio.Client.Wpf.Views {
                         QueueDelayedViewerControlRestore("portable-service-direct-retry-fell-back-to-relay-reconnect", 1200, false, false);
                         QueueDelayedViewerControlRestore("portable-service-direct-retry-fell-back-to-relay-reconnect", 6000, false, false);
                         WpfClientLog.Info("WPF portable-service direct retry fell back to relay. attempts=" +
-                            _portableServiceDirectRetryAttempts + ", limit=" + 2);
-                        if (_portableServiceDirectRetryAttempts < 2) {
+                            _portableServiceDirectRetryAttempts + ", limit=" + PortableServiceDirectRetryLimit);
+                        if (_portableServiceDirectRetryAttempts < PortableServiceDirectRetryLimit) {
                             RequestDirectRetryWhenSessionReady("portable-service-direct-retry-fallback-retry");
                         }
                     }

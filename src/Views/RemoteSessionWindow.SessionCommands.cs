@@ -146,12 +146,12 @@ namespace DalraVio.Client.Wpf.Views
                 // within 3 s of a successful close, and 2 s otherwise.
                 _hostElevationPunchTimeoutSeconds =
                     !_hostElevationReconnectNotReady
-                        ? 2.0
+                        ? HostElevationPunchTimeoutSeconds
                         : _hostElevationReconnectAttempts == 0
-                            ? 1.0
+                            ? HostElevationNotReadyPunchTimeoutSeconds
                             : IsHostElevationFastRetryWindow()
                                 ? HostElevationNotReadyRetryPunchTimeoutSeconds
-                                : 2.0;
+                                : HostElevationPunchTimeoutSeconds;
                 _hostElevationReconnectAttempts++;
                 stageJournal?.Begin(
                     "reconnect-attempt-" +
@@ -245,7 +245,7 @@ namespace DalraVio.Client.Wpf.Views
             {
                 return false;
             }
-            return (DateTime.UtcNow - _hostElevationCloseSuccessUtc).TotalSeconds < 3.0;
+            return (DateTime.UtcNow - _hostElevationCloseSuccessUtc).TotalSeconds < HostElevationNotReadyFastSeconds;
         }
 
         /// <summary>
@@ -267,18 +267,18 @@ namespace DalraVio.Client.Wpf.Views
             if (_hostElevationReconnectNotReady)
             {
                 return _hostElevationReconnectAttempts == 0
-                    ? 0.5
+                    ? HostElevationReconnectNotReadyThrottleSeconds
                     : (IsHostElevationFastRetryWindow() ? HostElevationReconnectNotReadyRetryThrottleSeconds : HostElevationReconnectNotReadySlowRetryThrottleSeconds);
             }
 
             if (_lastHostElevationReconnectUtc == DateTime.MinValue)
             {
-                return 1.0;
+                return HostElevationReconnectFirstThrottleSeconds;
             }
 
             return Math.Min(
-                3.0,
-                1.0 * Math.Max(1, _hostElevationReconnectAttempts));
+                HostElevationReconnectMaxThrottleSeconds,
+                HostElevationReconnectRetryThrottleSeconds * Math.Max(1, _hostElevationReconnectAttempts));
         }
 
         /// <summary>
@@ -327,7 +327,7 @@ namespace DalraVio.Client.Wpf.Views
             DateTime now = DateTime.UtcNow;
             if (_hostElevationReconnectDeadlineUtc == DateTime.MinValue)
             {
-                _hostElevationReconnectDeadlineUtc = now.AddSeconds(60.0);
+                _hostElevationReconnectDeadlineUtc = now.AddSeconds(HostElevationReconnectTimeoutSeconds);
             }
             return now < _hostElevationReconnectDeadlineUtc;
         }

@@ -139,7 +139,7 @@ namespace DalraVio.Client.Wpf.Views {
             // still has input blocked, but the remote input can remain stuck even while the video
             // image continues updating. Sending unblock-input here lets the host restore
             // keyboard/mouse; the flags below are reset locally.
-            SuppressAutoBlockInputError(5d);
+            SuppressAutoBlockInputError(AutoBlockInputErrorSuppressSeconds);
             bool sent = _bridge.ToggleOption(_session.Id, "unblock-input");
             // The flags are cleared whether or not the request was sent.
             _isRemoteInputBlocked = false;
@@ -153,7 +153,7 @@ namespace DalraVio.Client.Wpf.Views {
             // Only reconnect-style reasons (see IsReconnectControlRestoreReason) escalate to the
             // forced unblock, with an 8-second window.
             if (reconnectCandidate) {
-                BeginForcedRemoteInputUnblock(reasonText + "-forced", 8d);
+                BeginForcedRemoteInputUnblock(reasonText + "-forced", ForcedRemoteInputUnblockWindowSeconds);
             }
         }
 
@@ -290,7 +290,7 @@ namespace DalraVio.Client.Wpf.Views {
         private void TryRecoverSignalLoss(DateTime now, double secondsSinceFrame) {
             if (_lastSignalLossRecoveryUtc != DateTime.MinValue) {
                 double throttleAge = (now - _lastSignalLossRecoveryUtc).TotalSeconds;
-                if (throttleAge < 5.0) {
+                if (throttleAge < SignalLossRecoveryRefreshIntervalSeconds) {
                     return;
                 }
             }
@@ -305,7 +305,7 @@ namespace DalraVio.Client.Wpf.Views {
             // then only on the first attempt and every fifth after it (1, 5, 10, 15...). Together
             // with the 5-second throttle above, that is roughly one decoder rebuild every 25
             // seconds of continuous loss, not one per pass.
-            if (secondsSinceFrame >= 10.0 && (attempt == 1 || (attempt % 5) == 0)) {
+            if (secondsSinceFrame >= SignalLossRecoveryDecoderResetSeconds && (attempt == 1 || (attempt % 5) == 0)) {
                 resetDecoder = _bridge.ResetDecoder(_session.Id, _viewModel.CurrentDisplayIndex);
             }
 
@@ -327,11 +327,11 @@ namespace DalraVio.Client.Wpf.Views {
             // Ask the running host for a new connection, but keep the existing visible
             // session alive. If that also stops producing frames, schedule an in-place
             // bridge restart below instead of closing the window.
-            if (secondsSinceFrame >= 2.0) {
+            if (secondsSinceFrame >= SignalLossReconnectAfterSeconds) {
                 // If connection progress was seen but is now 20 or more seconds old, a hard
                 // restart is tried before another reconnect. A successful restart ends this pass,
                 // so no reconnect request is issued against the bridge being rebuilt.
-                if (GetSignalLossConnectionProgressAgeSeconds(now) >= 20.0 &&
+                if (GetSignalLossConnectionProgressAgeSeconds(now) >= SignalLossProgressStaleHardRestartSeconds &&
                     TryHardRestartSignalLossSession(now, secondsSinceFrame, "signal-loss-progress-stale-no-frame")) {
                     return;
                 }
@@ -361,7 +361,7 @@ namespace DalraVio.Client.Wpf.Views {
                 return false;
             }
             if (_lastSignalLossReconnectUtc != DateTime.MinValue) {
-                if ((now - _lastSignalLossReconnectUtc).TotalSeconds < 5.0) {
+                if ((now - _lastSignalLossReconnectUtc).TotalSeconds < SignalLossReconnectThrottleSeconds) {
                     return false;
                 }
             }
@@ -373,7 +373,7 @@ namespace DalraVio.Client.Wpf.Views {
             // A hard restart rebuilds the bridge. A reconnect within 6 seconds of it would run
             // against a session that is still starting.
             if (_lastSignalLossHardSessionRestartUtc != DateTime.MinValue &&
-                (now - _lastSignalLossHardSessionRestartUtc).TotalSeconds < 6.0) {
+                (now - _lastSignalLossHardSessionRestartUtc).TotalSeconds < SignalLossPostHardRestartReconnectGraceSeconds) {
                 WpfClientLog.Info("WPF signal loss reconnect request postponed after hard restart. reason=" + (reason ?? string.Empty) + ", age=" + (now - _lastSignalLossHardSessionRestartUtc).TotalSeconds.ToString("0.0", CultureInfo.InvariantCulture));
                 return false;
             }
@@ -384,7 +384,7 @@ namespace DalraVio.Client.Wpf.Views {
             double progressAge = GetSignalLossConnectionProgressAgeSeconds(now);
             // A negative age means no progress has ever been recorded. That case does not block
             // the reconnect; only progress seen less than 20 seconds ago does.
-            if (progressAge >= 0 && progressAge < 20) {
+            if (progressAge >= 0 && progressAge < SignalLossProgressStaleHardRestartSeconds) {
                 WpfClientLog.Info("WPF signal loss reconnect request postponed while new connection is progressing. reason=" + (reason ?? string.Empty) + ", progressAge=" + progressAge.ToString("0.0", CultureInfo.InvariantCulture));
                 return false;
             }
@@ -399,7 +399,7 @@ namespace DalraVio.Client.Wpf.Views {
             _lastSignalLossReconnectUtc = now;
             // The 3-second wait window is in addition to the 5-second spacing from
             // _lastSignalLossReconnectUtc. Both must have expired before the next request.
-            _signalLossReconnectWaitUntilUtc = now.AddSeconds(3.0);
+            _signalLossReconnectWaitUntilUtc = now.AddSeconds(SignalLossReconnectInFlightSeconds);
             _signalLossReconnectAttempts += 1;
 
             // Reconnect replaces the host-side connection object. Re-arm the
@@ -437,7 +437,7 @@ namespace DalraVio.Client.Wpf.Views {
                 return false;
             }
             // At most 3 hard restarts are made. This method never resets the counter.
-            if (_signalLossHardSessionRestartAttempts >= 3) {
+            if (_signalLossHardSessionRestartAttempts >= SignalLossHardSessionRestartLimit) {
                 return false;
             }
 
@@ -446,7 +446,7 @@ namespace DalraVio.Client.Wpf.Views {
             double overlayAge = _signalLossOverlayShownUtc == DateTime.MinValue ? secondsSinceFrame : (now - _signalLossOverlayShownUtc).TotalSeconds;
             // The fast path restarts after 8 seconds of overlay. Otherwise the class-level
             // threshold applies.
-            double restartAfter = _signalLossFastHardRestartAllowed ? 8.0 : SignalLossHardSessionRestartAfterSeconds;
+            double restartAfter = _signalLossFastHardRestartAllowed ? SignalLossFastHardSessionRestartAfterSeconds : SignalLossHardSessionRestartAfterSeconds;
             if (overlayAge < restartAfter) {
                 return false;
             }
@@ -455,12 +455,12 @@ namespace DalraVio.Client.Wpf.Views {
             // Tear down the whole bridge only after the overlay has been visible for a while
             // and the active connection has gone stale.
             double progressAge = GetSignalLossConnectionProgressAgeSeconds(now);
-            if (progressAge >= 0 && progressAge < 20) {
+            if (progressAge >= 0 && progressAge < SignalLossProgressStaleHardRestartSeconds) {
                 return false;
             }
 
             if (_lastSignalLossHardSessionRestartUtc != DateTime.MinValue &&
-                (now - _lastSignalLossHardSessionRestartUtc).TotalSeconds < 20.0) {
+                (now - _lastSignalLossHardSessionRestartUtc).TotalSeconds < SignalLossHardSessionRestartThrottleSeconds) {
                 return false;
             }
 
@@ -675,7 +675,7 @@ namespace DalraVio.Client.Wpf.Views {
                 if (_portableServiceRunning && !IsKnownDirectTransport()) {
                     // Do not block remote mouse/keyboard again right after the elevated path
                     // has taken over.
-                    SuppressAutomaticBlockInput("portable-service-elevation-success", 2.0);
+                    SuppressAutomaticBlockInput("portable-service-elevation-success", PortableServiceAutoBlockSuppressSeconds);
                     // Re-assert local route permission after the transport has become ready again.
                     EnsureLocalFirewallForP2P("portable-service-elevation-success", true);
                 }

@@ -49,9 +49,9 @@ namespace DalraVio.Client.Wpf.Views
             {
                 WpfClientLog.Info("WPF marker event was not sent. action=" + action);
             }
-            else if (action == 0 ||
-                     action == 2 ||
-                     action == 3)
+            else if (action == MarkerActionBegin ||
+                     action == MarkerActionEnd ||
+                     action == MarkerActionClear)
             {
                 WpfClientLog.Info(
                     "WPF marker event sent. action=" +
@@ -71,7 +71,7 @@ namespace DalraVio.Client.Wpf.Views
         {
             // Sends action 3 under the fixed stroke id 1, because SendRemoteMarker drops any call
             // whose stroke id is 0; the coordinates are ignored placeholders for a clear.
-            SendRemoteMarker(1, 0f, 0f, 3);
+            SendRemoteMarker(1, 0f, 0f, MarkerActionClear);
         }
 
         private void PrewarmRemoteMarkerOverlay()
@@ -84,7 +84,7 @@ namespace DalraVio.Client.Wpf.Views
             // Sends the same clear as SendRemoteMarkerClear, so the remote overlay gets an event
             // before the first real stroke; the session check above only adds a log line on top of
             // it.
-            SendRemoteMarker(1, 0f, 0f, 3);
+            SendRemoteMarker(1, 0f, 0f, MarkerActionClear);
             WpfClientLog.Info(
                 "WPF marker remote overlay prewarm requested.");
         }
@@ -137,7 +137,7 @@ namespace DalraVio.Client.Wpf.Views
             // the clear back until input pauses for 2 s.
             _markerClearTimer.Stop();
             _markerClearTimer.Interval =
-                TimeSpan.FromMilliseconds(2000d);
+                TimeSpan.FromMilliseconds(MarkerClearDelayMilliseconds);
             _markerClearTimer.Start();
         }
 
@@ -462,7 +462,7 @@ namespace DalraVio.Client.Wpf.Views
             // remote side is not left with a half-drawn stroke.
             if (_markerDrawing && _currentMarkerStrokeId != 0)
             {
-                SendRemoteMarker(_currentMarkerStrokeId, 0f, 0f, 2);
+                SendRemoteMarker(_currentMarkerStrokeId, 0f, 0f, MarkerActionEnd);
             }
 
             _markerDrawing = false;
@@ -1261,7 +1261,7 @@ namespace DalraVio.Client.Wpf.Views
             }
 
             // Integer division rounds toward zero, so 170 gives 1 and the extra 50 is dropped.
-            var wheelDelta = delta / 120;
+            var wheelDelta = delta / MouseWheelDeltaPerNotch;
             if (wheelDelta != 0)
             {
                 return wheelDelta;

@@ -91,7 +91,7 @@ public partial class RemoteSessionWindow : UserControl
     /// </summary>
     private async void ScheduleElevationRequestTimeout(ulong sessionId)
     {
-        await Task.Delay(TimeSpan.FromSeconds(30));
+        await Task.Delay(TimeSpan.FromSeconds(ElevationRequestTimeoutSeconds));
         // Once the dispatcher is shutting down, BeginInvoke would queue work that never runs, so
         // the method stops here.
         if (Dispatcher.HasShutdownStarted || Dispatcher.HasShutdownFinished)

@@ -342,7 +342,7 @@ namespace DalraVio.Client.Wpf.Views
                 _lastSignalLossReconnectUtc = now;
                 // Signal-loss reconnects wait at least 3 seconds for the relay route to make
                 // progress.
-                _signalLossReconnectWaitUntilUtc = now.AddSeconds(3);
+                _signalLossReconnectWaitUntilUtc = now.AddSeconds(SignalLossReconnectInFlightSeconds);
                 _restoreInputAfterReconnectProgress = true;
                 _lastTransportDirect = false;
                 UpdateTransportModeBadge(false);
@@ -373,8 +373,8 @@ namespace DalraVio.Client.Wpf.Views
                 _forceRelayReason,
                 "recent-relay-fallback-hint",
                 StringComparison.OrdinalIgnoreCase)
-                ? 4000
-                : 4000;
+                ? RecentRelayFallbackHintDelayMilliseconds
+                : InitialRelayFallbackDelayMilliseconds;
         }
 
         private void FramePollTimer_Tick(object sender, EventArgs e)
@@ -687,7 +687,7 @@ namespace DalraVio.Client.Wpf.Views
                 if (shouldRestoreInputAfterSignalLoss)
                     RestoreInputAfterSignalLossFrame();
                 else if (firstVisibleFrame)
-                    SuppressAutomaticBlockInput("initial-frame", 2.0);
+                    SuppressAutomaticBlockInput("initial-frame", InitialAutoBlockInputSuppressSeconds);
             }
 
             PlaceholderPanel.Visibility = Visibility.Collapsed;
@@ -793,8 +793,8 @@ namespace DalraVio.Client.Wpf.Views
             }
 
             var stallPhase = "initial";
-            var refreshThresholdSeconds = 6.0;
-            var refreshMinimumIntervalSeconds = 6.0;
+            var refreshThresholdSeconds = InitialVideoStallSeconds;
+            var refreshMinimumIntervalSeconds = InitialVideoRefreshThrottleSeconds;
             var secureAttentionRecoveryActive = IsSecureAttentionVideoRecoveryActive(now);
             var uacRecoveryActive = IsUacElevationVideoRecoveryActive(now);
             var secondsSinceStart = _sessionStartedUtc == DateTime.MinValue
@@ -815,9 +815,9 @@ namespace DalraVio.Client.Wpf.Views
                 && string.Equals(_sessionMode, "connect", StringComparison.OrdinalIgnoreCase);
             // A zero quality report needs 3 seconds without a frame, but the overlay still needs
             // at least 4 seconds below.
-            var zeroQualityStall = HasFreshZeroQualityStatus(now) && secondsSinceFrame >= 3.0;
+            var zeroQualityStall = HasFreshZeroQualityStatus(now) && secondsSinceFrame >= SignalLossZeroQualityOverlaySeconds;
             var missingQualityStall = !HasFreshQualityStatus(now) && secondsSinceFrame >= SignalLossNoQualityOverlaySeconds;
-            if (liveConnectSession && (zeroQualityStall || missingQualityStall) && secondsSinceFrame >= 4.0)
+            if (liveConnectSession && (zeroQualityStall || missingQualityStall) && secondsSinceFrame >= SignalLossOverlaySeconds)
             {
                 ShowSignalLossOverlay(now, secondsSinceFrame);
                 UpdateSignalLossOverlayText(now);
@@ -829,26 +829,26 @@ namespace DalraVio.Client.Wpf.Views
             if (secureAttentionRecoveryActive)
             {
                 stallPhase = "secure-attention";
-                refreshThresholdSeconds = 8.0;
-                refreshMinimumIntervalSeconds = 8.0;
+                refreshThresholdSeconds = SecureAttentionVideoStallSeconds;
+                refreshMinimumIntervalSeconds = SecureAttentionVideoRefreshThrottleSeconds;
             }
             else if (_hasRenderedFrame && _portableServiceRunning)
             {
                 stallPhase = "portable-service";
-                refreshThresholdSeconds = 8.0;
-                refreshMinimumIntervalSeconds = 8.0;
+                refreshThresholdSeconds = PortableServiceVideoStallSeconds;
+                refreshMinimumIntervalSeconds = PortableServiceVideoRefreshThrottleSeconds;
             }
             else if (earlyLiveRecoveryAvailable)
             {
                 stallPhase = "early-live";
-                refreshThresholdSeconds = 2.0;
-                refreshMinimumIntervalSeconds = 2.0;
+                refreshThresholdSeconds = EarlyLiveVideoStallSeconds;
+                refreshMinimumIntervalSeconds = EarlyLiveVideoRefreshThrottleSeconds;
             }
             else if (_hasRenderedFrame)
             {
                 stallPhase = "active";
-                refreshThresholdSeconds = 6.0;
-                refreshMinimumIntervalSeconds = 6.0;
+                refreshThresholdSeconds = ActiveVideoStallSeconds;
+                refreshMinimumIntervalSeconds = ActiveVideoRefreshThrottleSeconds;
             }
 
             // A live session with fresh non-zero quality reports is given up to 30 seconds before
@@ -860,7 +860,7 @@ namespace DalraVio.Client.Wpf.Views
                 && !earlyLiveRecoveryAvailable
                 && HasFreshQualityStatus(now)
                 && !HasFreshZeroQualityStatus(now)
-                && secondsSinceFrame < 30.0)
+                && secondsSinceFrame < LiveQualityVideoRefreshDeferSeconds)
             {
                 return;
             }
@@ -879,7 +879,7 @@ namespace DalraVio.Client.Wpf.Views
             var decoderReset = false;
             // With the portable service running, a decoder reset is added once 12 seconds pass
             // without a frame.
-            if (!secureAttentionRecoveryActive && _portableServiceRunning && secondsSinceFrame >= 12.0)
+            if (!secureAttentionRecoveryActive && _portableServiceRunning && secondsSinceFrame >= PortableServiceDecoderResetSeconds)
                 decoderReset = _bridge.ResetDecoder(_session.Id, _viewModel.CurrentDisplayIndex);
 
             var refreshed = _bridge.RefreshVideo(
@@ -941,7 +941,7 @@ namespace DalraVio.Client.Wpf.Views
             // The forced unblock lasts 8 seconds and only applies when an automatic block may
             // still hold the remote input.
             if (hadOutgoingAutoInputGate)
-                BeginForcedRemoteInputUnblock("signal-loss-overlay", 8.0);
+                BeginForcedRemoteInputUnblock("signal-loss-overlay", ForcedRemoteInputUnblockWindowSeconds);
 
             SignalLossOverlay.Visibility = Visibility.Visible;
             PlaceholderPanel.Visibility = Visibility.Collapsed;
@@ -1015,7 +1015,7 @@ namespace DalraVio.Client.Wpf.Views
             {
                 _signalLossConnectionProgressGeneration = _sessionEventGeneration;
                 _lastSignalLossConnectionProgressUtc = now;
-                _signalLossReconnectWaitUntilUtc = now.AddSeconds(2);
+                _signalLossReconnectWaitUntilUtc = now.AddSeconds(SignalLossReconnectEstablishedHoldSeconds);
                 // Transport progress means the current generation is usable for one
                 // frame wait window; do not chain reconnects while it remains open.
                 _lastSignalLossReconnectUtc = DateTime.MinValue;
@@ -1031,7 +1031,7 @@ namespace DalraVio.Client.Wpf.Views
 
             WpfClientLog.Info(
                 "WPF signal-loss reconnect progress received. event=" + (eventName ?? string.Empty)
-                + ", holdSeconds=" + 2.ToString()
+                + ", holdSeconds=" + SignalLossReconnectEstablishedHoldSeconds.ToString()
                 + ", duplicateWithoutFrame=" + duplicateProgressWithoutFrame.ToString()
                 + ", refresh=" + refreshed.ToString());
         }

@@ -112,7 +112,7 @@ public partial class RemoteSessionWindow : UserControl
 		}
 		// Cursor refresh and block queuing are throttled to once per 250 ms while input keeps
 		// arriving, but always run on the first input of a new active period.
-		if (num || _lastLocalViewerInputMaintenanceUtc == DateTime.MinValue || (utcNow - _lastLocalViewerInputMaintenanceUtc).TotalMilliseconds >= 250.0)
+		if (num || _lastLocalViewerInputMaintenanceUtc == DateTime.MinValue || (utcNow - _lastLocalViewerInputMaintenanceUtc).TotalMilliseconds >= LocalViewerInputMaintenanceIntervalMilliseconds)
 		{
 			_lastLocalViewerInputMaintenanceUtc = utcNow;
 			_autoRemoteInputBlockQueued = true;
@@ -253,7 +253,7 @@ public partial class RemoteSessionWindow : UserControl
 	{
 		if (_hasRenderedFrame && _lastFrameReceivedUtc != DateTime.MinValue)
 		{
-			return (now - _lastFrameReceivedUtc).TotalSeconds <= 1.5;
+			return (now - _lastFrameReceivedUtc).TotalSeconds <= AutoBlockInputFreshFrameSeconds;
 		}
 		return false;
 	}
@@ -285,7 +285,7 @@ public partial class RemoteSessionWindow : UserControl
 	private void RetryForcedRemoteInputUnblock(DateTime now)
 	{
 		// Retries go out at most once per second and only until the force window ends.
-		if (_session != null && !(_forceRemoteInputUnblockUntilUtc == DateTime.MinValue) && !(now > _forceRemoteInputUnblockUntilUtc) && (_lastForceRemoteInputUnblockUtc == DateTime.MinValue || (now - _lastForceRemoteInputUnblockUtc).TotalSeconds >= 1.0))
+		if (_session != null && !(_forceRemoteInputUnblockUntilUtc == DateTime.MinValue) && !(now > _forceRemoteInputUnblockUntilUtc) && (_lastForceRemoteInputUnblockUtc == DateTime.MinValue || (now - _lastForceRemoteInputUnblockUtc).TotalSeconds >= ForcedRemoteInputUnblockRetrySeconds))
 		{
 			RequestForcedRemoteInputUnblock("retry");
 		}
@@ -300,7 +300,7 @@ public partial class RemoteSessionWindow : UserControl
 			_forceRemoteInputUnblockAttempts++;
 			// The 5 s error suppression is set before sending, so a failure report caused by this
 			// unblock does not show.
-			_suppressAutoBlockInputErrorUntilUtc = utcNow.AddSeconds(5.0);
+			_suppressAutoBlockInputErrorUntilUtc = utcNow.AddSeconds(AutoBlockInputErrorSuppressSeconds);
 			bool num = _bridge.ToggleOption(_session.Id, "unblock-input");
 			// Local state is cleared whether or not the send succeeded; the retry timer covers a
 			// lost request.
@@ -327,7 +327,7 @@ public partial class RemoteSessionWindow : UserControl
 				double autoBlockInputReleaseIdleSeconds = GetAutoBlockInputReleaseIdleSeconds();
 				// After a denial, requests wait 20 s; in every case they go out at most once per
 				// second.
-				if (!(autoBlockInputReleaseIdleSeconds <= 0.0) && (!_autoRemoteInputBlockDenied || !(_lastAutoBlockInputRequestUtc != DateTime.MinValue) || (!((utcNow - _lastAutoBlockInputRequestUtc).TotalSeconds < 20.0)))
+				if (!(autoBlockInputReleaseIdleSeconds <= 0.0) && (!_autoRemoteInputBlockDenied || !(_lastAutoBlockInputRequestUtc != DateTime.MinValue) || (!((utcNow - _lastAutoBlockInputRequestUtc).TotalSeconds < AutoBlockInputRetrySeconds)))
 					&& (_lastAutoBlockInputRequestUtc == DateTime.MinValue || !((utcNow - _lastAutoBlockInputRequestUtc).TotalSeconds < 1.0)))
 				{
 					// The timestamp is set before sending so a failed send is still throttled.
@@ -360,7 +360,7 @@ public partial class RemoteSessionWindow : UserControl
 
 	private double GetAutoBlockInputReleaseIdleSeconds()
 	{
-		return 5.0;
+		return DefaultAutoBlockInputReleaseIdleSeconds;
 	}
 
 	private void ReleaseAutoRemoteInputBlock()
@@ -376,7 +376,7 @@ public partial class RemoteSessionWindow : UserControl
 		{
 			_autoRemoteInputBlockRequested = false;
 			_autoRemoteInputBlockQueued = false;
-			SuppressAutoBlockInputError(5.0);
+			SuppressAutoBlockInputError(AutoBlockInputErrorSuppressSeconds);
 			if (_bridge.ToggleOption(_session.Id, "unblock-input"))
 			{
 				_autoRemoteInputBlockPending = true;
@@ -409,7 +409,7 @@ public partial class RemoteSessionWindow : UserControl
 		_autoRemoteInputBlockActive = false;
 		_autoRemoteInputBlockPending = true;
 		_autoRemoteInputBlockQueued = false;
-		SuppressAutoBlockInputError(5.0);
+		SuppressAutoBlockInputError(AutoBlockInputErrorSuppressSeconds);
 		bool sent = _bridge.ToggleOption(_session.Id, "unblock-input");
 		WpfClientLog.Info("WPF automatic unblock-input requested before session close. sent=" + sent);
 		UpdateBlockInputMenu();
@@ -503,7 +503,7 @@ public partial class RemoteSessionWindow : UserControl
 		_lastSecureAttentionExitRefreshUtc = utcNow;
 		_secureAttentionRecoveryUntilUtc = utcNow.AddSeconds(5.0);
 		// Automatic blocking is held off for the same 5 s as video recovery.
-		_suppressAutoBlockInputUntilUtc = utcNow.AddSeconds(5.0);
+		_suppressAutoBlockInputUntilUtc = utcNow.AddSeconds(SecureAttentionAutoBlockPostExitPauseSeconds);
 		WpfClientLog.Info("WPF secure-attention exit video recovery started. reason=" + reason);
 		if (_session != null)
 		{
@@ -562,9 +562,9 @@ public partial class RemoteSessionWindow : UserControl
 		DateTime utcNow = DateTime.UtcNow;
 		// This 3 s window also bounds the scheduled refreshes; refreshes that fire after it ends
 		// do nothing.
-		_uacElevationRecoveryUntilUtc = utcNow.AddSeconds(3.0);
-		SuppressAutomaticBlockInput("uac-elevation-video-recovery", 3.0);
-		WpfClientLog.Info("WPF UAC elevation video recovery started. session=" + sessionId + ", seconds=" + 3.0.ToString("0.###", CultureInfo.InvariantCulture));
+		_uacElevationRecoveryUntilUtc = utcNow.AddSeconds(UacElevationRecoverySeconds);
+		SuppressAutomaticBlockInput("uac-elevation-video-recovery", UacElevationRecoverySeconds);
+		WpfClientLog.Info("WPF UAC elevation video recovery started. session=" + sessionId + ", seconds=" + UacElevationRecoverySeconds.ToString("0.###", CultureInfo.InvariantCulture));
 		int[] uacElevationCaptureRefreshDelaysMilliseconds = UacElevationCaptureRefreshDelaysMilliseconds;
 		foreach (int num in uacElevationCaptureRefreshDelaysMilliseconds)
 		{
@@ -777,7 +777,7 @@ public partial class RemoteSessionWindow : UserControl
 			// cleared.
 			if (_currentMarkerStrokeId != 0)
 			{
-				SendRemoteMarker(_currentMarkerStrokeId, 0f, 0f, 2);
+				SendRemoteMarker(_currentMarkerStrokeId, 0f, 0f, MarkerActionEnd);
 			}
 			_currentMarkerStrokeId = 0uL;
 			_currentMarkerStroke = null;
@@ -817,7 +817,7 @@ public partial class RemoteSessionWindow : UserControl
 		_currentMarkerStroke = new Polyline
 		{
 			Stroke = new SolidColorBrush(Color.FromRgb(240, 38, 55)),
-			StrokeThickness = 4.0,
+			StrokeThickness = MarkerStrokeThickness,
 			StrokeStartLineCap = PenLineCap.Round,
 			StrokeEndLineCap = PenLineCap.Round,
 			StrokeLineJoin = PenLineJoin.Round,
@@ -827,7 +827,7 @@ public partial class RemoteSessionWindow : UserControl
 		MarkerOverlay.Children.Add(_currentMarkerStroke);
 		UpdateMarkerOverlayClip();
 		// Phase 0 begins a stroke, 1 adds a point and 2 ends it, in remote desktop coordinates.
-		SendRemoteMarker(_currentMarkerStrokeId, remoteX, remoteY, 0);
+		SendRemoteMarker(_currentMarkerStrokeId, remoteX, remoteY, MarkerActionBegin);
 		if (!RemoteImage.IsMouseCaptured)
 		{
 			RemoteImage.CaptureMouse();
@@ -854,7 +854,7 @@ public partial class RemoteSessionWindow : UserControl
 			points.Add(overlay);
 			if (_currentMarkerStrokeId != 0 && TryGetMarkerRemotePoint(e, out var remoteX, out var remoteY))
 			{
-				SendRemoteMarker(_currentMarkerStrokeId, remoteX, remoteY, 1);
+				SendRemoteMarker(_currentMarkerStrokeId, remoteX, remoteY, MarkerActionPoint);
 			}
 		}
 		return true;
@@ -873,13 +873,13 @@ public partial class RemoteSessionWindow : UserControl
 			{
 				if (TryGetMarkerRemotePoint(e, out var remoteX, out var remoteY))
 				{
-					SendRemoteMarker(_currentMarkerStrokeId, remoteX, remoteY, 2);
+					SendRemoteMarker(_currentMarkerStrokeId, remoteX, remoteY, MarkerActionEnd);
 				}
 				else
 				{
 					// If the release point is outside the video, the stroke is still ended with
 					// (0,0) so the remote side never keeps it open.
-					SendRemoteMarker(_currentMarkerStrokeId, 0f, 0f, 2);
+					SendRemoteMarker(_currentMarkerStrokeId, 0f, 0f, MarkerActionEnd);
 				}
 			}
 			_markerDrawing = false;
