@@ -541,7 +541,7 @@ namespace DalraVio.Client.Wpf.Services
             {
                 // A negative height asks for a top-down DIB, so row 0 is the top of the cursor.
                 var header = Header(width, -height);
-                var dib = CreateDIBSection(screen, ref header, 0, out var bits, IntPtr.Zero, 0);
+                var dib = CreateDIBSection(screen, ref header, DibRgbColors, out var bits, IntPtr.Zero, 0);
                 if (dib == IntPtr.Zero || bits == IntPtr.Zero)
                 {
                     return false;

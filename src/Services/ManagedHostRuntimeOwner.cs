@@ -99,7 +99,7 @@ namespace DalraVio.Client.Wpf.Services
                 // With neither a custom server nor a profile server, the fixed default is returned
                 // without normalization.
                 return stock.Length == 0
-                    ? "hub.example"
+                    ? ClientHubDefaults.DefaultHost
                     : ClientHubDefaults.Normalize(stock);
             }
         }

@@ -21,7 +21,7 @@ internal static class ManagedOutgoingRoute
         // the built-in default host.
         var hub = Option(options, "custom-rendezvous-server");
         if (hub.Length == 0) hub = connection.RendezvousServer.Trim();
-        hub = hub.Length == 0 ? "hub.example" : ClientHubDefaults.Normalize(hub);
+        hub = hub.Length == 0 ? ClientHubDefaults.DefaultHost : ClientHubDefaults.Normalize(hub);
         var hubKey = Option(options, "key");
         // A built-in key is supplied only for a default hub; a custom hub without a "key" option
         // fails below.

@@ -22,8 +22,8 @@ internal static class ManagedPeerOnlineQuery
         token.ThrowIfCancellationRequested();
         if (string.IsNullOrWhiteSpace(hub) || peers is null || peers.Count == 0)
             return result;
-        // 1314 is used as the port when the hub string gives none.
-        SocketTransport.ParseEndpoint(hub.Trim(), 1314, out var host, out var port);
+        // The hub port is used when the hub string gives none.
+        SocketTransport.ParseEndpoint(hub.Trim(), SocketTransport.HubPort, out var host, out var port);
         IPAddress? address = null;
         // Only IPv4 is tried, matching the InterNetwork socket below; a host with only IPv6
         // addresses yields an empty result.

@@ -939,7 +939,7 @@ namespace DalraVio.Client.Wpf.Services
         private static SettingsDocument InitialConnection()
         {
             SettingsDocument empty = SettingsDocument.Parse(new byte[0], SettingsSchema.Connection);
-            return empty.WithOption("custom-rendezvous-server", "hub.example")
+            return empty.WithOption("custom-rendezvous-server", ClientHubDefaults.DefaultHost)
                 .WithOption("key", "HUB_PUBLIC_KEY_PLACEHOLDER");
         }
 

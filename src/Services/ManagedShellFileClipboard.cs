@@ -232,8 +232,8 @@ internal static class ManagedShellFileClipboard
                     return false;
                 }
             }
-            // Only MsgFlags 1 counts as success; any other value makes the waiting read fail.
-            waiter.Ok = response.MsgFlags == 1;
+            // Only ContentsOk counts as success; any other value makes the waiting read fail.
+            waiter.Ok = response.MsgFlags == ManagedFileClipboard.ContentsOk;
             waiter.Payload = response.RequestedData?.ToByteArray() ?? Array.Empty<byte>();
             waiter.Ready.Set();
             return true;
@@ -263,7 +263,7 @@ internal static class ManagedShellFileClipboard
                     {
                         StreamId = streamId,
                         ListIndex = index,
-                        DwFlags = 2,
+                        DwFlags = ManagedFileClipboard.FileContentsRange,
                         NPositionLow = unchecked((int)position),
                         NPositionHigh = unchecked((int)(position >> 32)),
                         CbRequested = count

@@ -5,7 +5,7 @@ namespace DalraVio.Session
     internal static class ClientHubDefaults
     {
         internal const string DefaultHost = "hub.example";
-        private const int DefaultPort = 1314;
+        private const int DefaultPort = SocketTransport.HubPort;
 
         /// <summary>
         /// Trims the hub host, and writes the built-in hub (with or without its default port) as

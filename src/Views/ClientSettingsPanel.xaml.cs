@@ -270,8 +270,8 @@ namespace DalraVio.Client.Wpf.Views
             _bridge.SetOption("proxy-username", ProxyUsernameTextBox.Text.Trim());
             _bridge.SetOption("proxy-password", ProxyPasswordBox.Password);
             _bridge.SetOption("auto-disconnect-timeout", AutoDisconnectTimeoutTextBox.Text.Trim());
-            // The idle value is always written as "5", whatever is stored.
-            _bridge.SetOption(AutoBlockInputIdleOptionKey, "5");
+            // The idle value is always written as the default, whatever is stored.
+            _bridge.SetOption(AutoBlockInputIdleOptionKey, DefaultAutoBlockInputIdleSeconds);
             _bridge.SetOption(VideoSaveDirectoryOptionKey, RecordingFolderTextBox.Text.Trim());
             SaveExplicitApproval();
             _bridge.SetOption("verification-method", GetSelectedTag(VerificationMethodCombo));
