@@ -110,7 +110,7 @@ namespace DalraVio.Client.Wpf.Services;
                 if (json == null || json.Length > MaximumJsonCharacters || !ValidJsonUnicode(json))
                     throw new ArgumentException();
                 var deserializer = new JavaScriptSerializer { MaxJsonLength = MaximumJsonCharacters,
-                    RecursionLimit = MaximumJobs };
+                    RecursionLimit = 16 };
                 // The reply must echo this job's id, path and local flag, must be a full listing
                 // and not a count, and num_entries must match the array length.
                 if (!(deserializer.DeserializeObject(json) is Dictionary<string, object> message) ||

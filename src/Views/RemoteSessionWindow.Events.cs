@@ -130,15 +130,15 @@ namespace DalraVio.Client.Wpf.Views
             }
 
             // Only a transition from denied to granted, during a session, restores viewer control.
-            // A repeated "true" does nothing. The restore runs once now, then again after the
-            // short retry delay and at 1800 ms, so control recovers even if the first attempts
+            // A repeated "true" does nothing. The restore runs once now, then again at 500 ms
+            // and at 1800 ms, so control recovers even if the first attempts
             // come too early.
             if (string.Equals(name, "keyboard", StringComparison.OrdinalIgnoreCase) && previous == false && value && _session != null)
             {
                 RestoreViewerControlState("keyboard-permission-restored", true, true);
                 QueueDelayedViewerControlRestore(
                     "keyboard-permission-restored",
-                    PortableServiceDirectRetryDelayMilliseconds,
+                    500,
                     false,
                     true);
                 QueueDelayedViewerControlRestore(

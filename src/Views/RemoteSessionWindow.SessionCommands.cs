@@ -890,7 +890,7 @@ namespace DalraVio.Client.Wpf.Views
             // A second Ctrl+V within the coalesce window is forwarded without pushing the
             // clipboard again.
             if (_lastClipboardPasteUtc != DateTime.MinValue &&
-                (now - _lastClipboardPasteUtc).TotalMilliseconds < DisplaySwitchCoalesceMilliseconds)
+                (now - _lastClipboardPasteUtc).TotalMilliseconds < 400.0)
             {
                 return true;
             }

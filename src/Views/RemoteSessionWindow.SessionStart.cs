@@ -832,10 +832,10 @@ namespace DalraVio.Client.Wpf.Views
                 return false;
             }
             byte[] savedPassword = configuration.Transport.SavedPassword;
-            // Stored credentials count only when the saved buffer has exactly MaxRemoteCursorSize
-            // bytes and at least one of them is nonzero. An all-zero or wrongly sized buffer falls
-            // through to the plain Password check.
-            if (savedPassword != null && savedPassword.Length == MaxRemoteCursorSize)
+            // Stored credentials count only when the saved buffer has exactly 32 bytes, the length
+            // of a saved password, and at least one of them is nonzero. An all-zero or wrongly sized
+            // buffer falls through to the plain Password check.
+            if (savedPassword != null && savedPassword.Length == 32)
             {
                 for (int i = 0; i < savedPassword.Length; i++)
                 {

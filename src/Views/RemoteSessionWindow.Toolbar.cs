@@ -681,9 +681,7 @@ public partial class RemoteSessionWindow
 
         TransportModeTextBlock.Text = "…";
         TransportModeTextBlock.Foreground = new SolidColorBrush(Color.FromRgb(138, 148, 166));
-        // The remote cursor size constant is cast to a byte and used as the background alpha, so
-        // its value sets how opaque this badge is.
-        TransportModeBorder.Background = new SolidColorBrush(Color.FromArgb((byte)MaxRemoteCursorSize, 138, 148, 166));
+        TransportModeBorder.Background = new SolidColorBrush(Color.FromArgb(0x20, 138, 148, 166));
         TransportModeBorder.BorderBrush = Brushes.Transparent;
         TransportModeBorder.ToolTip = "Тип соединения определяется";
     }

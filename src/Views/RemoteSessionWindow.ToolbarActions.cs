@@ -871,8 +871,7 @@ namespace DalraVio.Client.Wpf.Views
             StopScreenshotWait();
             var timer = new DispatcherTimer
             {
-                Interval = TimeSpan.FromSeconds(
-                    EarlyLiveVideoRecoveryWindowSeconds)
+                Interval = TimeSpan.FromSeconds(15.0)
             };
             timer.Tick += ScreenshotWaitTimedOut;
             _screenshotWait = timer;

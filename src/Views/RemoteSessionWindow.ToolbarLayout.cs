@@ -72,11 +72,11 @@ public partial class RemoteSessionWindow : UserControl
         _elevationRequestStartedUtc = DateTime.UtcNow;
         HideDialog();
         BeginUacElevationVideoRecovery(sessionId);
-        // Viewer control is restored immediately, then twice more after a delay (the retry delay
-        // and 1800 ms). The later passes can take effect after the elevation prompt has had time
+        // Viewer control is restored immediately, then twice more after a delay (500 ms and 1800
+        // ms). The later passes can take effect after the elevation prompt has had time
         // to change the remote desktop.
         RestoreViewerControlState("uac-elevation-request-sent", true, true);
-        QueueDelayedViewerControlRestore("uac-elevation-request-sent", PortableServiceDirectRetryDelayMilliseconds, false, true);
+        QueueDelayedViewerControlRestore("uac-elevation-request-sent", 500, false, true);
         QueueDelayedViewerControlRestore("uac-elevation-request-sent", 1800, false, true);
         UpdateElevationButton();
         RefreshSessionOptionControls();
@@ -168,7 +168,7 @@ public partial class RemoteSessionWindow : UserControl
             // A null reason gives "uac-elevation-completed".
             var restoreReason = "uac-elevation-" + (reason ?? "completed");
             RestoreViewerControlState(restoreReason, suppressAutoBlockInput, true);
-            QueueDelayedViewerControlRestore(restoreReason, PortableServiceDirectRetryDelayMilliseconds, false, suppressAutoBlockInput);
+            QueueDelayedViewerControlRestore(restoreReason, 500, false, suppressAutoBlockInput);
             QueueDelayedViewerControlRestore(restoreReason, 1800, false, suppressAutoBlockInput);
         }
 

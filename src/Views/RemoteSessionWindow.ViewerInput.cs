@@ -73,9 +73,9 @@ public partial class RemoteSessionWindow : UserControl
 
 	private void SuppressRemoteMouseInput(string reason, double seconds)
 	{
-		// The window is at least HostElevationReconnectNotReadyRetryThrottleSeconds long, and it
-		// only ever extends, so a shorter later call never cuts an earlier window short.
-		DateTime dateTime = DateTime.UtcNow.AddSeconds(Math.Max(HostElevationReconnectNotReadyRetryThrottleSeconds, seconds));
+		// The window is at least 0.1 s long, and it only ever extends, so a shorter later call never
+		// cuts an earlier window short.
+		DateTime dateTime = DateTime.UtcNow.AddSeconds(Math.Max(0.1, seconds));
 		if (dateTime > _suppressRemoteMouseInputUntilUtc)
 		{
 			_suppressRemoteMouseInputUntilUtc = dateTime;
