@@ -99,8 +99,7 @@ namespace DalraVio.Client.Wpf.Services
             // GetIconInfo hands over new copies of the mask and colour bitmaps. The finally block
             // deletes both on every path, including failures.
             data = null;
-            var icon = new IconInfo();
-            if (!GetIconInfo(cursor, out icon))
+            if (!GetIconInfo(cursor, out var icon))
             {
                 return false;
             }
@@ -300,15 +299,14 @@ namespace DalraVio.Client.Wpf.Services
         // an outline; anything else is transparent.
         private static int HandleMask(byte[] colors, byte[] mask, int width, int height, int widthBytes, int maskHeight)
         {
-            // The XOR plane starts halfHeight bytes into the mask. For example, with 32 rows of 4
+            // The XOR plane starts xorOffset bytes into the mask. For example, with 32 rows of 4
             // bytes it starts at byte 128.
             var bitmapLength = checked(widthBytes * maskHeight);
-            var halfHeight = checked(height * widthBytes);
+            var xorOffset = checked(height * widthBytes);
             // Bounds the AND-bit index so the XOR lookup stays inside the mask.
-            var xorLimit = bitmapLength - halfHeight;
-            var it = 0;
+            var xorLimit = bitmapLength - xorOffset;
             var pt = 0;
-            var exceptions = 0;
+            var needsOutline = 0;
             for (var y = 0; y < height; y++)
             {
                 for (var x = 0; x < width; x++)
@@ -320,7 +318,7 @@ namespace DalraVio.Client.Wpf.Services
                     if (idx < bitmapLength && (mask[idx] & mask8) == 0)
                     {
                         colors[pt + 3] = 255;
-                        if (idx < mask.Length && halfHeight + idx < mask.Length && (mask[halfHeight + idx] & mask8) != 0)
+                        if (idx < mask.Length && xorOffset + idx < mask.Length && (mask[xorOffset + idx] & mask8) != 0)
                         {
                             colors[pt] = colors[pt + 1] = colors[pt + 2] = 255;
                         }
@@ -329,11 +327,11 @@ namespace DalraVio.Client.Wpf.Services
                             colors[pt] = colors[pt + 1] = colors[pt + 2] = 0;
                         }
                     }
-                    else if (idx < xorLimit && halfHeight + idx < mask.Length && (mask[halfHeight + idx] & mask8) != 0)
+                    else if (idx < xorLimit && xorOffset + idx < mask.Length && (mask[xorOffset + idx] & mask8) != 0)
                     {
                         colors[pt] = colors[pt + 1] = colors[pt + 2] = 0;
                         colors[pt + 3] = 255;
-                        exceptions = 1;
+                        needsOutline = 1;
                     }
                     else
                     {
@@ -342,7 +340,7 @@ namespace DalraVio.Client.Wpf.Services
                     pt += 4;
                 }
             }
-            return exceptions;
+            return needsOutline;
         }
 
         /// <summary>
@@ -361,7 +359,7 @@ namespace DalraVio.Client.Wpf.Services
             // The mask rows are repacked from the padded stride into tight rows. For example,
             // width 20 gives 3 bytes per row, where the padded source stride might be 4.
             var clippedWidthBytes = (width + 7) >> 3;
-            var ptrLength = mask.Length;
+            var maskLength = mask.Length;
             for (var y = 0; y < height; y++)
             {
                 // The repacking runs in place. The target index never exceeds the source index,
@@ -371,7 +369,7 @@ namespace DalraVio.Client.Wpf.Services
                 {
                     var target = y * clippedWidthBytes + x;
                     var source = y * widthBytes + x;
-                    if (target < ptrLength && source < ptrLength)
+                    if (target < maskLength && source < maskLength)
                     {
                         mask[target] = (byte)~mask[source];
                     }
@@ -386,7 +384,7 @@ namespace DalraVio.Client.Wpf.Services
                     var pt = (y * width + x) * 4;
                     // Where the inverted mask bit is clear but the pixel holds colour, the bit is
                     // flipped and the remaining bytes are zeroed.
-                    if (idx < ptrLength && (mask[idx] & bitmask) == 0)
+                    if (idx < maskLength && (mask[idx] & bitmask) == 0)
                     {
                         for (var i = 0; i < 4; i++)
                         {
@@ -410,7 +408,7 @@ namespace DalraVio.Client.Wpf.Services
                     }
                 }
             }
-            var cursor = 0;
+            var offset = 0;
             for (var y = 0; y < height; y++)
             {
                 for (var x = 0; x < width; x++)
@@ -418,13 +416,13 @@ namespace DalraVio.Client.Wpf.Services
                     var idx = y * clippedWidthBytes + (x >> 3);
                     byte alpha = 255;
                     // A set mask bit gives alpha 255; a clear bit gives 0.
-                    if (idx < ptrLength && (mask[idx] << (x & 7) & 0x80) == 0)
+                    if (idx < maskLength && (mask[idx] << (x & 7) & 0x80) == 0)
                     {
                         alpha = 0;
                     }
                     // The colour bytes keep their BGRA order, as on every other path.
-                    colors[cursor + 3] = alpha;
-                    cursor += 4;
+                    colors[offset + 3] = alpha;
+                    offset += 4;
                 }
             }
             return true;

@@ -25,7 +25,7 @@ internal sealed class ManagedDesktopWindowConfiguration
 
 /// <summary>
 /// Owns one viewer window's remote-desktop session. Every state flag is read and written under
-/// videoGate, so frame delivery, message handling and teardown see one consistent view.
+/// stateGate, so frame delivery, message handling and teardown see one consistent view.
 /// </summary>
 internal sealed class ManagedDesktopWindowSession : IDisposable
 {
@@ -33,7 +33,7 @@ internal sealed class ManagedDesktopWindowSession : IDisposable
     internal readonly ManagedDesktopMediaOwner Media;
     internal readonly ManagedDesktopControls Controls;
     internal readonly ManagedDesktopWindowConfiguration Configuration;
-    readonly object videoGate = new object();
+    readonly object stateGate = new object();
     Action<string, string> emit;
     DalraVioVideoBridge video;
     ManagedClipboardWatcher clipboard;
@@ -122,7 +122,7 @@ internal sealed class ManagedDesktopWindowSession : IDisposable
     /// </summary>
     internal void StartTransport()
     {
-        lock (videoGate)
+        lock (stateGate)
         {
             if (closed || transportStarted)
                 throw new InvalidOperationException("Window session already started or closed.");
@@ -135,7 +135,7 @@ internal sealed class ManagedDesktopWindowSession : IDisposable
     internal void AttachVideo(DalraVioVideoBridge decoder)
     {
         if (decoder == null) throw new ArgumentNullException(nameof(decoder));
-        lock (videoGate)
+        lock (stateGate)
         {
             if (closed) throw new ObjectDisposedException(nameof(ManagedDesktopWindowSession));
             if (video != null) throw new InvalidOperationException("Video already attached.");
@@ -154,7 +154,7 @@ internal sealed class ManagedDesktopWindowSession : IDisposable
         {
             if (closed || viewerDetached || clipboard != null) return;
             clipboard = new ManagedClipboardWatcher(
-                () => { lock (videoGate) return !closed && !viewerDetached && !Controls.ToggleValue("disable-clipboard") &&
+                () => { lock (stateGate) return !closed && !viewerDetached && !Controls.ToggleValue("disable-clipboard") &&
                     !Controls.ToggleValue("view-only") && Transport.IsPermissionEnabled(PermissionInfo.Types.Permission.Clipboard); },
                 packet =>
                 {
@@ -180,7 +180,7 @@ internal sealed class ManagedDesktopWindowSession : IDisposable
     /// </summary>
     Task<bool> ReceiveVideo(VideoFrame frame, bool recording, CancellationToken token)
     {
-        lock (videoGate)
+        lock (stateGate)
         {
             token.ThrowIfCancellationRequested();
             if (closed) throw new OperationCanceledException();
@@ -192,7 +192,7 @@ internal sealed class ManagedDesktopWindowSession : IDisposable
     async Task ReceiveOther(Message message, CancellationToken token)
     {
         bool handled;
-        lock (videoGate)
+        lock (stateGate)
         {
             // Once the viewer has detached, nothing more reaches the media, controls or platform
             // handlers, even while a file transfer keeps the transport alive.
@@ -209,7 +209,7 @@ internal sealed class ManagedDesktopWindowSession : IDisposable
     internal void AttachFileUi(Action<string, string> sink)
     {
         if (sink == null) throw new ArgumentNullException(nameof(sink));
-        lock (videoGate)
+        lock (stateGate)
         {
             if (closed || viewerDetached) throw new ObjectDisposedException(nameof(ManagedDesktopWindowSession));
             if (fileUiAttached) throw new InvalidOperationException("The file manager is already attached.");
@@ -220,7 +220,7 @@ internal sealed class ManagedDesktopWindowSession : IDisposable
 
     internal bool DetachFileUi()
     {
-        lock (videoGate)
+        lock (stateGate)
         {
             if (!fileUiAttached) return false;
             fileUiAttached = false;
@@ -234,7 +234,7 @@ internal sealed class ManagedDesktopWindowSession : IDisposable
     internal bool DetachViewer()
     {
         bool restored;
-        lock (videoGate)
+        lock (stateGate)
         {
             // A repeated detach performs no work. It reports again whether a file transfer still
             // holds the session open.
@@ -272,7 +272,7 @@ internal sealed class ManagedDesktopWindowSession : IDisposable
 
     internal bool ResetVideo(int display)
     {
-        lock (videoGate)
+        lock (stateGate)
         {
             if (closed || video == null) return false;
             video.ResetManagedDisplay(display);
@@ -313,7 +313,7 @@ internal sealed class ManagedDesktopWindowSession : IDisposable
         var epoch = Transport.InputEpoch;
         return ManagedClipboardWriter.ApplyNormalized(encoded, false, () =>
         {
-            lock (videoGate) return !closed && epoch != 0 && Transport.InputEpoch == epoch;
+            lock (stateGate) return !closed && epoch != 0 && Transport.InputEpoch == epoch;
         }) == 1;
     }
 
@@ -331,7 +331,7 @@ internal sealed class ManagedDesktopWindowSession : IDisposable
     {
         // The closed flag makes Dispose idempotent. video is cleared under the lock so that
         // in-flight frames see the closed state first.
-        lock (videoGate)
+        lock (stateGate)
         {
             if (closed) return;
             closed = true;

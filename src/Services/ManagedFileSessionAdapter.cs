@@ -180,10 +180,10 @@ namespace DalraVio.Client.Wpf.Services
                     string err = message.LoginResponse.Error;
                     // Maps login errors to the prompt the UI shows; any unknown error becomes a
                     // plain error box with no link.
-                    string t = err == "2FA Required" || err == "Wrong 2FA Code" ? "input-2fa"
+                    string promptType = err == "2FA Required" || err == "Wrong 2FA Code" ? "input-2fa"
                         : err == "Wrong Password" ? "re-input-password"
                         : err == "Password Required" ? "input-password" : "error";
-                    Emit("msgbox", new { type = t, title = "Вход", text = err, link = t != "error" });
+                    Emit("msgbox", new { type = promptType, title = "Вход", text = err, link = promptType != "error" });
                 }
             }
             else if (message.FileResponse != null)

@@ -8,7 +8,6 @@ using System.Windows;
 using System.Windows.Threading;
 using Google.Protobuf;
 using Hbb;
-using COMPointer = global::System.IntPtr;
 using IDataObject = System.Runtime.InteropServices.ComTypes.IDataObject;
 
 namespace DalraVio.Client.Wpf.Services;
@@ -173,14 +172,14 @@ internal static class ManagedShellFileClipboard
         return name.Length < FileNameChars ? name : name.Substring(0, FileNameChars - 1);
     }
 
-    private static COMPointer AllocUint(int value)
+    private static IntPtr AllocUint(int value)
     {
         var pointer = Marshal.AllocHGlobal(sizeof(int));
         Marshal.WriteInt32(pointer, value);
         return pointer;
     }
 
-    private static COMPointer AllocBytes(byte[] bytes)
+    private static IntPtr AllocBytes(byte[] bytes)
     {
         var pointer = Marshal.AllocHGlobal(bytes.Length);
         Marshal.Copy(bytes, 0, pointer, bytes.Length);
@@ -313,7 +312,7 @@ internal static class ManagedShellFileClipboard
             return new FORMATETC
             {
                 cfFormat = (short)clipboardFormat,
-                ptd = COMPointer.Zero,
+                ptd = IntPtr.Zero,
                 dwAspect = DVASPECT.DVASPECT_CONTENT,
                 lindex = lindex,
                 tymed = tymed
@@ -463,7 +462,7 @@ internal static class ManagedShellFileClipboard
             this.size = size < 0 ? 0 : size;
         }
 
-        public void Read(byte[]? pv, int cb, COMPointer pcbRead)
+        public void Read(byte[]? pv, int cb, IntPtr pcbRead)
         {
             var read = 0;
             try
@@ -500,13 +499,13 @@ internal static class ManagedShellFileClipboard
             }
         }
 
-        public void Write(byte[]? pv, int cb, COMPointer pcbWritten)
+        public void Write(byte[]? pv, int cb, IntPtr pcbWritten)
         {
             // STG_E_INVALIDFUNCTION: the Windows clipboard view is read-only.
             Marshal.ThrowExceptionForHR(unchecked((int)0x80030001));
         }
 
-        public void Seek(long dlibMove, int dwOrigin, COMPointer plibNewPosition)
+        public void Seek(long dlibMove, int dwOrigin, IntPtr plibNewPosition)
         {
             long target;
             switch (dwOrigin)
@@ -536,7 +535,7 @@ internal static class ManagedShellFileClipboard
                 target = size;
             }
             position = target;
-            if (plibNewPosition != COMPointer.Zero)
+            if (plibNewPosition != IntPtr.Zero)
             {
                 Marshal.WriteInt64(plibNewPosition, position);
             }
@@ -547,8 +546,8 @@ internal static class ManagedShellFileClipboard
             Marshal.ThrowExceptionForHR(unchecked((int)0x80030001));
         }
 
-        public void CopyTo(IStream pstm, long cb, COMPointer pcbRead,
-            COMPointer pcbWritten)
+        public void CopyTo(IStream pstm, long cb, IntPtr pcbRead,
+            IntPtr pcbWritten)
         {
             Marshal.ThrowExceptionForHR(unchecked((int)0x80030001));
         }
@@ -589,9 +588,9 @@ internal static class ManagedShellFileClipboard
             ppstm = new FileContentStream(owner, index, size) { position = position };
         }
 
-        private static void WriteRead(COMPointer pcbRead, int read)
+        private static void WriteRead(IntPtr pcbRead, int read)
         {
-            if (pcbRead != COMPointer.Zero)
+            if (pcbRead != IntPtr.Zero)
             {
                 Marshal.WriteInt32(pcbRead, read);
             }

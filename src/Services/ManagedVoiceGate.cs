@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using Hbb;
-using VoiceChatMessage = Hbb.Message;
 
 namespace DalraVio.Client.Wpf.Services
 {
@@ -97,8 +96,8 @@ namespace DalraVio.Client.Wpf.Services
                 // A zero length marks a format packet. It must come first and only once per
                 // activation, with one of the listed rates and 1 or 2 channels. Audio frames need
                 // a committed format and must pass rate and channels as 0.
-                bool reset = length == 0;
-                bool bad = reset
+                bool formatPacket = length == 0;
+                bool bad = formatPacket
                     ? formatted || (rate != 8000 && rate != 12000 && rate != 16000 && rate != 24000 && rate != 48000) ||
                         channels < 1 || channels > 2
                     : !formatted || rate != 0 || channels != 0;
@@ -106,23 +105,23 @@ namespace DalraVio.Client.Wpf.Services
                 // pending, so the caller should back off and retry.
                 if (bad || pending >= 20) return bad ? -2 : -1;
 
-                VoiceChatMessage message;
-                if (reset)
+                Hbb.Message message;
+                if (formatPacket)
                 {
-                    message = new VoiceChatMessage { Misc = new Misc {
+                    message = new Hbb.Message { Misc = new Misc {
                         AudioFormat = new AudioFormat { SampleRate = (uint)rate, Channels = (uint)channels } } };
                 }
                 else
                 {
-                    message = new VoiceChatMessage { AudioFrame = new AudioFrame {
+                    message = new Hbb.Message { AudioFrame = new AudioFrame {
                         Data = Google.Protobuf.ByteString.CopyFrom(bytes, 0, length) } };
                 }
                 // The packet records the round, token and creation time so Current can later
                 // recheck them against the gate.
-                packet = new Packet(this, expectedRound, expectedToken, milliseconds(), reset, message);
+                packet = new Packet(this, expectedRound, expectedToken, milliseconds(), formatPacket, message);
                 // The format is committed only after the packet is created. Rejected can undo it
                 // if the send fails.
-                if (reset) formatted = true;
+                if (formatPacket) formatted = true;
                 // Each admitted packet must be disposed exactly once, or pending never drops back
                 // below 20.
                 pending++;
@@ -138,9 +137,9 @@ namespace DalraVio.Client.Wpf.Services
             private readonly long at;
             private readonly bool format;
             private bool disposed;
-            internal VoiceChatMessage Message { get; }
+            internal Hbb.Message Message { get; }
 
-            internal Packet(ManagedVoiceGate owner, uint round, ulong token, long at, bool format, VoiceChatMessage message)
+            internal Packet(ManagedVoiceGate owner, uint round, ulong token, long at, bool format, Hbb.Message message)
             { this.owner = owner; this.round = round; this.token = token; this.at = at; this.format = format; Message = message; }
 
             internal bool Current()

@@ -83,17 +83,17 @@ namespace DalraVio.Client.Wpf.Services;
             // reply routes to exactly one job.
             if (closed || pendingResets != 0 || id == 0 || jobs.Count >= MaximumJobs || jobs.ContainsKey(id) ||
                 cleanup.ContainsKey(id) || !SafeRoot(path) || isLocal && !IsWindows(path)) return false;
-            int file = nextId(); if (file == 0 || file == id || jobs.ContainsKey(file) || cleanup.ContainsKey(file))
+            int cleanupId = nextId(); if (cleanupId == 0 || cleanupId == id || jobs.ContainsKey(cleanupId) || cleanup.ContainsKey(cleanupId))
                 return false;
             // The lease starts when the delete is accepted, before the listing
             // result. The bounded root preflight cannot stall behind listing.
-            var job = new Job { Id = id, CleanupId = file, Path = path,
+            var job = new Job { Id = id, CleanupId = cleanupId, Path = path,
                 Deadline = clock() + ReplyTimeoutMilliseconds };
             // For example "C:\\Data\\" becomes prefix "C:\\Data\\" and "/srv/x" becomes "/srv/x/";
             // each listed name is appended to the prefix.
             job.Prefix = path.TrimEnd('/', '\\') + (IsWindows(path) ? "\\" : "/");
             job.PrefixBytes = RemoteFileActionBuilder.PathBytes(job.Prefix);
-            jobs.Add(id, job); cleanup.Add(file, job);
+            jobs.Add(id, job); cleanup.Add(cleanupId, job);
             Send(job, () => list(id, path)); return true;
         }
 

@@ -41,16 +41,16 @@ namespace DalraVio.Client.Wpf.Services
             lock(gate)
             {
                 if(disposed||!pending||generation!=this.generation||json==null||json.Length>MaximumJsonChars)return false;
-                Dictionary<string,object> m;
-                try{m=new JavaScriptSerializer{MaxJsonLength=MaximumJsonChars,RecursionLimit=4}.Deserialize<Dictionary<string,object>>(json);}
+                Dictionary<string,object> reply;
+                try{reply=new JavaScriptSerializer{MaxJsonLength=MaximumJsonChars,RecursionLimit=4}.Deserialize<Dictionary<string,object>>(json);}
                 catch(ArgumentException){return false;}catch(InvalidOperationException){return false;}
                 object value;
-                if(m==null||!m.TryGetValue("sid",out value)||!(value is string)||(string)value!=sid)return false;
+                if(reply==null||!reply.TryGetValue("sid",out value)||!(value is string)||(string)value!=sid)return false;
                 requestId=sid;pending=false;
                 // A non-empty message means the remote side failed; messages over 4096 chars are
                 // replaced by a fixed text.
-                if(m.TryGetValue("message",out value)&&value is string&&((string)value).Length>0){error=((string)value).Length<=4096?(string)value:"Ошибка создания скриншота.";return true;}
-                if(!m.TryGetValue("data",out value)||!(value is string))error="Скриншот не содержит PNG.";
+                if(reply.TryGetValue("message",out value)&&value is string&&((string)value).Length>0){error=((string)value).Length<=4096?(string)value:"Ошибка создания скриншота.";return true;}
+                if(!reply.TryGetValue("data",out value)||!(value is string))error="Скриншот не содержит PNG.";
                 else{byte[] bytes=null;try{bytes=Convert.FromBase64String((string)value);}catch(FormatException){}if(bytes==null||!ScreenshotPng.Valid(bytes))error="Повреждённый или слишком большой PNG скриншота.";else png=bytes;}
                 return true;
             }

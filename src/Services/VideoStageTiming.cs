@@ -98,11 +98,11 @@ namespace DalraVio.Client.Wpf.Services
                 return !retired && key > 0 && key < Capacity && held[key] != null;
         }
 
-        internal bool MatchesRoute(ulong id, int generation, ulong cookie)
+        internal bool MatchesRoute(ulong id, int generation, ulong inputEpoch)
         {
             lock (gate)
                 return !retired && id == session && generation == Generation &&
-                    cookie != 0 && cookie == epoch;
+                    inputEpoch != 0 && inputEpoch == epoch;
         }
 
         internal bool Send(int key, bool down, Encoding candidate,
@@ -265,11 +265,11 @@ namespace DalraVio.Client.Wpf.Services
             this.send = send ?? throw new ArgumentNullException(nameof(send));
         }
 
-        internal bool MatchesRoute(ulong id, int generation, ulong cookie)
+        internal bool MatchesRoute(ulong id, int generation, ulong inputEpoch)
         {
             lock (gate)
                 return !retired && id == session && generation == Generation &&
-                    cookie != 0 && cookie == epoch;
+                    inputEpoch != 0 && inputEpoch == epoch;
         }
 
         internal bool Send(int mask, int x, int y, bool alt, bool ctrl,

@@ -29,7 +29,7 @@ namespace DalraVio.Session
     /// </summary>
     internal sealed class HostCredentials : IDisposable
     {
-        private const string Letters = "abcdefghijkmnpqrstuvwxyz23456789";
+        private const string PasswordAlphabet = "abcdefghijkmnpqrstuvwxyz23456789";
         private readonly string salt;
         private readonly bool useTemporary;
         private bool usePermanent;
@@ -53,7 +53,7 @@ namespace DalraVio.Session
 
         internal void RotateTemporaryPassword()
         {
-            string alphabet = numeric ? "0123456789" : Letters;
+            string alphabet = numeric ? "0123456789" : PasswordAlphabet;
             char[] password = new char[temporaryLength];
             byte[] random = new byte[1];
             using (var generator = RandomNumberGenerator.Create())

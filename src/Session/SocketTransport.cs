@@ -27,9 +27,9 @@ namespace DalraVio.Session
         internal FrameChannel Frames { get; }
 
         /// <summary>Splits "host", "host:port", "[v6]:port" or a bare IPv6 address.</summary>
-        internal static void ParseEndpoint(string hub, int defaultPort, out string host, out int port)
+        internal static void ParseEndpoint(string endpoint, int defaultPort, out string host, out int port)
         {
-            string text = (hub ?? string.Empty).Trim();
+            string text = (endpoint ?? string.Empty).Trim();
             int scheme = text.IndexOf("://", StringComparison.Ordinal);
             if (scheme >= 0) text = text.Substring(scheme + 3).TrimEnd('/');
             host = text;
@@ -38,17 +38,17 @@ namespace DalraVio.Session
             if (text.StartsWith("[", StringComparison.Ordinal))
             {
                 int close = text.IndexOf(']');
-                if (close < 0) throw new FormatException("Bad endpoint: " + hub);
+                if (close < 0) throw new FormatException("Bad endpoint: " + endpoint);
                 host = text.Substring(1, close - 1);
-                if (close + 1 < text.Length && text[close + 1] != ':') throw new FormatException("Bad endpoint: " + hub);
+                if (close + 1 < text.Length && text[close + 1] != ':') throw new FormatException("Bad endpoint: " + endpoint);
                 colon = close + 1 < text.Length ? close + 1 : -1;
             }
             else if (colon >= 0 && text.IndexOf(':') == colon) host = text.Substring(0, colon);
             else colon = -1;
             if (colon >= 0 && (!int.TryParse(text.Substring(colon + 1), NumberStyles.None, CultureInfo.InvariantCulture, out port)
                 || port < 1 || port > 65535))
-                throw new FormatException("Bad endpoint port: " + hub);
-            if (host.Length == 0) throw new FormatException("Bad endpoint: " + hub);
+                throw new FormatException("Bad endpoint port: " + endpoint);
+            if (host.Length == 0) throw new FormatException("Bad endpoint: " + endpoint);
         }
 
         /// <summary>

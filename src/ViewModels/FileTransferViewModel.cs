@@ -1097,26 +1097,26 @@ namespace DalraVio.Client.Wpf.ViewModels
                 return;
             }
 
-            int fileNum = JsonValueReader.GetInt(json, "count", 0);
+            int restoreIndex = JsonValueReader.GetInt(json, "count", 0);
             string path = JsonValueReader.GetString(json, "path");
             string to = JsonValueReader.GetString(json, "to");
-            int number = JsonValueReader.GetInt(json, "fileNum", 0);
+            int fileNum = JsonValueReader.GetInt(json, "fileNum", 0);
             bool showHidden = JsonValueReader.GetBool(json, "showHidden");
             bool isRemote = JsonValueReader.GetBool(json, "isRemote");
             bool autoStart = JsonValueReader.GetBool(json, "autoStart");
-            if (fileNum <= 0 || string.IsNullOrWhiteSpace(path) || string.IsNullOrWhiteSpace(to) || _restoredFileJobs.Contains(fileNum))
+            if (restoreIndex <= 0 || string.IsNullOrWhiteSpace(path) || string.IsNullOrWhiteSpace(to) || _restoredFileJobs.Contains(restoreIndex))
             {
                 return;
             }
 
             int id = _bridge.GetNextFileJobId(_session.Id);
-            if (id == 0 || FindJob(id) != null || !_bridge.AddFileJob(_session.Id, id, 0, path, to, number, showHidden, isRemote))
+            if (id == 0 || FindJob(id) != null || !_bridge.AddFileJob(_session.Id, id, 0, path, to, fileNum, showHidden, isRemote))
             {
                 Status = "Не удалось восстановить задание передачи файлов.";
                 return;
             }
 
-            _restoredFileJobs.Add(fileNum);
+            _restoredFileJobs.Add(restoreIndex);
             FileTransferJobModel job = AddJob(id, GetFileName(path), isRemote ? "На этот ПК" : "На удалённый", path, to, 0, isRemote, autoStart);
             // A job that does not auto-start waits as resumable. A job that does auto-start is
             // resumed at once and cannot be resumed a second time.

@@ -129,7 +129,7 @@ namespace DalraVio.Client.Wpf.ViewModels
             // Defaults and option normalisation are written through the bridge before anything
             // reads options, so the first Refresh already sees them.
             EnsureClientDefaults();
-            DisableRemovedTcpOptions();
+            DisableRemovedClientOptions();
             _wpfSessionHost = new WpfSessionHost();
 
             RefreshCommand = new RelayCommand(Refresh);
@@ -644,7 +644,7 @@ namespace DalraVio.Client.Wpf.ViewModels
         /// Runs on every start and overwrites these options unconditionally, so a user value for
         /// them never survives a restart.
         /// </summary>
-        private void DisableRemovedTcpOptions()
+        private void DisableRemovedClientOptions()
         {
             try
             {
@@ -1155,16 +1155,16 @@ namespace DalraVio.Client.Wpf.ViewModels
             PermanentPasswordDisplay = hasPassword ? "••••••••" : "Не задан";
             PermanentPasswordBrush = hasPassword ? StatusBrush(20, 20, 20) : StatusBrush(154, 161, 173);
             UnattendedAccessText = unattended ? "Включен" : "Выключен";
-            Brush unattendedFill, unattendedFillBg, unattendedFillBorder;
-            AssignChip(unattended, out unattendedFill, out unattendedFillBg, out unattendedFillBorder);
-            UnattendedAccessBrush = unattendedFill;
-            UnattendedChipBackground = unattendedFillBg;
-            UnattendedChipBorder = unattendedFillBorder;
-            Brush routeFill, routeBg, routeBorder;
-            AssignChip(IsServerReady && IsHubReady, out routeFill, out routeBg, out routeBorder);
+            Brush unattendedText, unattendedBackground, unattendedBorder;
+            AssignChip(unattended, out unattendedText, out unattendedBackground, out unattendedBorder);
+            UnattendedAccessBrush = unattendedText;
+            UnattendedChipBackground = unattendedBackground;
+            UnattendedChipBorder = unattendedBorder;
+            Brush routeText, routeBackground, routeBorder;
+            AssignChip(IsServerReady && IsHubReady, out routeText, out routeBackground, out routeBorder);
             NetworkRouteText = route;
-            NetworkRouteBrush = routeFill;
-            NetworkRouteChipBackground = routeBg;
+            NetworkRouteBrush = routeText;
+            NetworkRouteChipBackground = routeBackground;
             NetworkRouteChipBorder = routeBorder;
             OnPropertyChanged("FooterRelayText");
         }

@@ -119,7 +119,7 @@ namespace DalraVio.Client.Wpf.Views
             if (_portableServiceRunning && !wasRunning && _session != null && !IsKnownDirectTransport())
             {
                 SuppressAutomaticBlockInput("portable-service-started", PortableServiceAutoBlockSuppressSeconds);
-                DisableAutoRemoteInputBlockForRecoveredSession("portable-service-started");
+                LogAutoRemoteInputBlockKeptForRecoveredSession("portable-service-started");
                 EnsureLocalFirewallForP2P("portable-service-started", true);
                 TryDrainPendingDirectRetry("portable-service-started");
             }
@@ -128,7 +128,7 @@ namespace DalraVio.Client.Wpf.Views
             if (_portableServiceRunning && !wasRunning && _session != null && !directRetryScheduled)
             {
                 HideDialog();
-                DisableAutoRemoteInputBlockForRecoveredSession("portable-service-running");
+                LogAutoRemoteInputBlockKeptForRecoveredSession("portable-service-running");
                 SuppressAutomaticBlockInput("portable-service-running", 3);
                 RestoreViewerControlState("portable-service-running", suppressAutoBlockInput: true, releaseRemoteInput: true);
                 QueueDelayedViewerControlRestore("portable-service-running", 900, true, true);

@@ -718,13 +718,13 @@ namespace DalraVio.Client.Wpf.Views
             bool nativeLocalAv1 = ExtractJsonBool(alternativesJson, "local_av1");
             bool nativeLocalH264 = ExtractJsonBool(alternativesJson, "local_h264");
             bool nativeLocalH265 = ExtractJsonBool(alternativesJson, "local_h265");
-            // Keys with a "remote_" prefix fill the runtimeLocal flags. These are passed to
+            // Keys with a "remote_" prefix fill the remoteEncoder flags. These are passed to
             // SetCodecAvailability as its remoteAvailable argument.
-            bool runtimeLocalVp8 = ExtractJsonBool(alternativesJson, "remote_vp8");
-            bool runtimeLocalVp9 = ExtractJsonBool(alternativesJson, "remote_vp9");
-            bool runtimeLocalAv1 = ExtractJsonBool(alternativesJson, "remote_av1");
-            bool runtimeLocalH264 = ExtractJsonBool(alternativesJson, "remote_h264");
-            bool runtimeLocalH265 = ExtractJsonBool(alternativesJson, "remote_h265");
+            bool remoteEncoderVp8 = ExtractJsonBool(alternativesJson, "remote_vp8");
+            bool remoteEncoderVp9 = ExtractJsonBool(alternativesJson, "remote_vp9");
+            bool remoteEncoderAv1 = ExtractJsonBool(alternativesJson, "remote_av1");
+            bool remoteEncoderH264 = ExtractJsonBool(alternativesJson, "remote_h264");
+            bool remoteEncoderH265 = ExtractJsonBool(alternativesJson, "remote_h265");
             bool nativeVp8Available = _videoBridge != null && _videoBridge.SupportsCodec(12);
             bool nativeVp9Available = _videoBridge != null && _videoBridge.SupportsCodec(6);
             bool nativeAv1Available = _videoBridge != null && _videoBridge.SupportsCodec(13);
@@ -748,11 +748,11 @@ namespace DalraVio.Client.Wpf.Views
             CodecPreferenceMenuItem.ToolTip = available
                 ? "Активный кодек показывается в индикаторе."
                 : "Нет кодека, одновременно доступного на этом и удалённом компьютере.";
-            SetCodecAvailability(CodecVp8MenuItem, "VP8", vp8Available, localVp8Available, runtimeLocalVp8, NativeCodecUnavailableReason("VP8", nativeVp8Available));
-            SetCodecAvailability(CodecVp9MenuItem, "VP9", vp9Available, localVp9Available, runtimeLocalVp9, NativeCodecUnavailableReason("VP9", nativeVp9Available));
-            SetCodecAvailability(CodecAv1MenuItem, "AV1", av1Available, localAv1Available, runtimeLocalAv1, NativeCodecUnavailableReason("AV1", nativeAv1Available));
-            SetCodecAvailability(CodecH264MenuItem, "H264", h264Available, localH264Available, runtimeLocalH264, NativeCodecUnavailableReason("H264", nativeH264Available));
-            SetCodecAvailability(CodecH265MenuItem, "H265", h265Available, localH265Available, runtimeLocalH265, NativeCodecUnavailableReason("H265", nativeH265Available));
+            SetCodecAvailability(CodecVp8MenuItem, "VP8", vp8Available, localVp8Available, remoteEncoderVp8, NativeCodecUnavailableReason("VP8", nativeVp8Available));
+            SetCodecAvailability(CodecVp9MenuItem, "VP9", vp9Available, localVp9Available, remoteEncoderVp9, NativeCodecUnavailableReason("VP9", nativeVp9Available));
+            SetCodecAvailability(CodecAv1MenuItem, "AV1", av1Available, localAv1Available, remoteEncoderAv1, NativeCodecUnavailableReason("AV1", nativeAv1Available));
+            SetCodecAvailability(CodecH264MenuItem, "H264", h264Available, localH264Available, remoteEncoderH264, NativeCodecUnavailableReason("H264", nativeH264Available));
+            SetCodecAvailability(CodecH265MenuItem, "H265", h265Available, localH265Available, remoteEncoderH265, NativeCodecUnavailableReason("H265", nativeH265Available));
             // The bridge's stored preference overrides _codecPreference on every refresh.
             string preference = NormalizeCodecPreference(_bridge.GetCodecPreference(_session.Id));
             _codecPreference = preference;
@@ -1018,18 +1018,18 @@ namespace DalraVio.Client.Wpf.Views
         }
         private void RefreshCodecWheelIcons()
         {
-            string activeCodec = GetWheelCodecPreference();
+            string wheelCodec = GetWheelCodecPreference();
             if (CodecCenterIcon != null)
             {
-                CodecCenterIcon.Content = CreateCodecMark(activeCodec, 24);
+                CodecCenterIcon.Content = CreateCodecMark(wheelCodec, 24);
             }
             if (CodecPrevIcon != null)
             {
-                CodecPrevIcon.Content = CreateCodecMark(GetPreviousAvailableCodec(activeCodec), 16);
+                CodecPrevIcon.Content = CreateCodecMark(GetPreviousAvailableCodec(wheelCodec), 16);
             }
             if (CodecNextIcon != null)
             {
-                CodecNextIcon.Content = CreateCodecMark(GetNextAvailableCodec(activeCodec), 16);
+                CodecNextIcon.Content = CreateCodecMark(GetNextAvailableCodec(wheelCodec), 16);
             }
         }
     }

@@ -299,7 +299,7 @@ namespace DalraVio.Client.Wpf.Views
             var localLayoutId = GetLocalKeyboardLayoutId();
             // Modifier keys are flagged so the receiver may keep the local meaning of the key
             // instead of remapping it through the layout.
-            var preferLocal = key == Key.LeftAlt || key == Key.RightAlt
+            var isModifier = key == Key.LeftAlt || key == Key.RightAlt
                 || key == Key.LeftCtrl || key == Key.RightCtrl
                 || key == Key.LeftShift || key == Key.RightShift
                 || key == Key.LWin || key == Key.RWin;
@@ -314,7 +314,7 @@ namespace DalraVio.Client.Wpf.Views
                     sent = viewerKeys.Send(
                         keyCode,
                         true,
-                        new ViewerKeyReceipts.Encoding(1, scanCode, null, localLayoutId, preferLocal),
+                        new ViewerKeyReceipts.Encoding(1, scanCode, null, localLayoutId, isModifier),
                         modifiers);
                 }
                 var virtualKey = KeyInterop.VirtualKeyFromKey(key);
@@ -323,7 +323,7 @@ namespace DalraVio.Client.Wpf.Views
                     sent = viewerKeys.Send(
                         keyCode,
                         true,
-                        new ViewerKeyReceipts.Encoding(0, (uint)virtualKey, null, localLayoutId, preferLocal),
+                        new ViewerKeyReceipts.Encoding(0, (uint)virtualKey, null, localLayoutId, isModifier),
                         modifiers);
                 }
             }
@@ -335,7 +335,7 @@ namespace DalraVio.Client.Wpf.Views
                     sent = viewerKeys.Send(
                         keyCode,
                         true,
-                        new ViewerKeyReceipts.Encoding(2, 0, keyName, localLayoutId, preferLocal),
+                        new ViewerKeyReceipts.Encoding(2, 0, keyName, localLayoutId, isModifier),
                         modifiers);
                 }
             }

@@ -13,10 +13,9 @@ using System.Windows.Input;
 using System.Windows.Interop;
 using DalraVio.Client.Wpf.Services;
 using DalraVio.Client.Wpf.ViewModels;
-using ManagedApplication = System.Windows.Application;
+using WpfApplication = System.Windows.Application;
 using WpfMessageBox = System.Windows.MessageBox;
 using WpfPoint = System.Windows.Point;
-using WpfScreen = System.Windows.Forms.Screen;
 
 namespace DalraVio.Client.Wpf.Views {
     public partial class RemoteSessionWindow : UserControl {
@@ -27,7 +26,7 @@ namespace DalraVio.Client.Wpf.Views {
                    value.IndexOf("connection-type", StringComparison.OrdinalIgnoreCase) >= 0;
         }
 
-        private void DisableAutoRemoteInputBlockForRecoveredSession(string reason) {
+        private void LogAutoRemoteInputBlockKeptForRecoveredSession(string reason) {
             // Keep automatic remote-input blocking after reconnect/tunnel recovery;
             // the ordinary automatic block/unblock logic remains responsible for
             // toggling it when the viewer has focused remote control again.
@@ -735,7 +734,7 @@ namespace DalraVio.Client.Wpf.Views {
             // from tray so that the notice has an owner.
             RequestHostClose();
             Window owner = null;
-            ManagedApplication application = ManagedApplication.Current;
+            WpfApplication application = WpfApplication.Current;
             if (application != null) {
                 foreach (Window window in application.Windows) {
                     MainWindow mainWindow = window as MainWindow;

@@ -1058,8 +1058,8 @@ namespace DalraVio.Client.Wpf.Views
             _restoreInputAfterReconnectProgress = false;
             _lastReconnectControlRestoreUtc = now;
 
-            var canSendClipboardProbe = true;
-            RestoreViewerControlState(reason, suppressAutoBlockInput: canSendClipboardProbe, releaseRemoteInput: true);
+            var suppressAutoBlockInput = true;
+            RestoreViewerControlState(reason, suppressAutoBlockInput: suppressAutoBlockInput, releaseRemoteInput: true);
 
             // A second restore runs 900 ms later to catch state that the remote applies after
             // reconnect.
@@ -1067,7 +1067,7 @@ namespace DalraVio.Client.Wpf.Views
                 reason,
                 900,
                 true,
-                canSendClipboardProbe);
+                suppressAutoBlockInput);
             WpfClientLog.Info(
                 "WPF reconnect input state restored after active connection progress. reason=" + (reason ?? string.Empty));
         }
@@ -1104,7 +1104,7 @@ namespace DalraVio.Client.Wpf.Views
             }
 
             if (IsReconnectControlRestoreReason(reason))
-                DisableAutoRemoteInputBlockForRecoveredSession(reason);
+                LogAutoRemoteInputBlockKeptForRecoveredSession(reason);
 
             RefreshSessionOptionControls();
             FocusRemoteImageIfActive();

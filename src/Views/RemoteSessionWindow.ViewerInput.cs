@@ -75,10 +75,10 @@ public partial class RemoteSessionWindow : UserControl
 	{
 		// The window is at least 0.1 s long, and it only ever extends, so a shorter later call never
 		// cuts an earlier window short.
-		DateTime dateTime = DateTime.UtcNow.AddSeconds(Math.Max(0.1, seconds));
-		if (dateTime > _suppressRemoteMouseInputUntilUtc)
+		DateTime until = DateTime.UtcNow.AddSeconds(Math.Max(0.1, seconds));
+		if (until > _suppressRemoteMouseInputUntilUtc)
 		{
-			_suppressRemoteMouseInputUntilUtc = dateTime;
+			_suppressRemoteMouseInputUntilUtc = until;
 		}
 		// A queued move or a held capture would still reach the remote side after the window
 		// starts, so both are dropped here.
@@ -104,7 +104,7 @@ public partial class RemoteSessionWindow : UserControl
 		DateTime utcNow = DateTime.UtcNow;
 		// Taken before the timestamp is updated; true means this input starts a new active period
 		// after at least the idle interval of quiet.
-		bool num = !IsLocalViewerInputActiveAt(utcNow);
+		bool startsNewActivePeriod = !IsLocalViewerInputActiveAt(utcNow);
 		_lastLocalViewerInputUtc = utcNow;
 		if (!_localInputIdleTimer.IsEnabled)
 		{
@@ -112,7 +112,7 @@ public partial class RemoteSessionWindow : UserControl
 		}
 		// Cursor refresh and block queuing are throttled to once per 250 ms while input keeps
 		// arriving, but always run on the first input of a new active period.
-		if (num || _lastLocalViewerInputMaintenanceUtc == DateTime.MinValue || (utcNow - _lastLocalViewerInputMaintenanceUtc).TotalMilliseconds >= LocalViewerInputMaintenanceIntervalMilliseconds)
+		if (startsNewActivePeriod || _lastLocalViewerInputMaintenanceUtc == DateTime.MinValue || (utcNow - _lastLocalViewerInputMaintenanceUtc).TotalMilliseconds >= LocalViewerInputMaintenanceIntervalMilliseconds)
 		{
 			_lastLocalViewerInputMaintenanceUtc = utcNow;
 			_autoRemoteInputBlockQueued = true;
@@ -125,14 +125,14 @@ public partial class RemoteSessionWindow : UserControl
 	{
 		// The local blocked flag is cleared only if automatic blocking had some part in it, so a
 		// block the user set by hand survives this reset.
-		bool flag = _autoRemoteInputBlockActive || _autoRemoteInputBlockRequested || _autoRemoteInputBlockPending || _autoRemoteInputBlockDenied;
+		bool autoBlockInvolved = _autoRemoteInputBlockActive || _autoRemoteInputBlockRequested || _autoRemoteInputBlockPending || _autoRemoteInputBlockDenied;
 		_autoRemoteInputBlockActive = false;
 		_autoRemoteInputBlockRequested = false;
 		_autoRemoteInputBlockPending = false;
 		_autoRemoteInputBlockDenied = false;
 		_autoRemoteInputBlockQueued = false;
 		_autoRemoteInputBlockSinceUtc = DateTime.MinValue;
-		if (flag)
+		if (autoBlockInvolved)
 		{
 			_isRemoteInputBlocked = false;
 		}
@@ -144,7 +144,7 @@ public partial class RemoteSessionWindow : UserControl
 			// send block-input again at once.
 			_suppressAutoBlockInputUntilUtc = DateTime.UtcNow.AddSeconds(12.0);
 		}
-		if (flag || suppressRetry)
+		if (autoBlockInvolved || suppressRetry)
 		{
 			WpfClientLog.Info("WPF reset automatic block-input tracking. reason=" + (reason ?? string.Empty) + ", suppressRetry=" + suppressRetry);
 		}
@@ -157,10 +157,10 @@ public partial class RemoteSessionWindow : UserControl
 		// already set.
 		if (!(seconds <= 0.0))
 		{
-			DateTime dateTime = DateTime.UtcNow.AddSeconds(seconds);
-			if (!(dateTime <= _suppressAutoBlockInputUntilUtc))
+			DateTime until = DateTime.UtcNow.AddSeconds(seconds);
+			if (!(until <= _suppressAutoBlockInputUntilUtc))
 			{
-				_suppressAutoBlockInputUntilUtc = dateTime;
+				_suppressAutoBlockInputUntilUtc = until;
 				WpfClientLog.Info("WPF suppressed automatic block-input. reason=" + (reason ?? string.Empty) + ", seconds=" + ((int)seconds).ToString());
 			}
 		}
@@ -228,10 +228,10 @@ public partial class RemoteSessionWindow : UserControl
 		{
 			return false;
 		}
-		DateTime dateTime = ((_autoRemoteInputBlockSinceUtc != DateTime.MinValue) ? _autoRemoteInputBlockSinceUtc : _lastAutoBlockInputRequestUtc);
-		if (dateTime != DateTime.MinValue)
+		DateTime blockSince = ((_autoRemoteInputBlockSinceUtc != DateTime.MinValue) ? _autoRemoteInputBlockSinceUtc : _lastAutoBlockInputRequestUtc);
+		if (blockSince != DateTime.MinValue)
 		{
-			return (now - dateTime).TotalSeconds >= 5.0;
+			return (now - blockSince).TotalSeconds >= 5.0;
 		}
 		return false;
 	}
@@ -267,14 +267,14 @@ public partial class RemoteSessionWindow : UserControl
 		if (_session != null && _blockInputPermission)
 		{
 			DateTime utcNow = DateTime.UtcNow;
-			DateTime dateTime = utcNow.AddSeconds(Math.Max(1.0, seconds));
-			if (dateTime > _forceRemoteInputUnblockUntilUtc)
+			DateTime until = utcNow.AddSeconds(Math.Max(1.0, seconds));
+			if (until > _forceRemoteInputUnblockUntilUtc)
 			{
-				_forceRemoteInputUnblockUntilUtc = dateTime;
+				_forceRemoteInputUnblockUntilUtc = until;
 			}
-			if (dateTime > _ignoreStaleBlockInputOnUntilUtc)
+			if (until > _ignoreStaleBlockInputOnUntilUtc)
 			{
-				_ignoreStaleBlockInputOnUntilUtc = dateTime;
+				_ignoreStaleBlockInputOnUntilUtc = until;
 			}
 			_lastForceRemoteInputUnblockUtc = DateTime.MinValue;
 			_forceRemoteInputUnblockAttempts = 0;
@@ -301,7 +301,7 @@ public partial class RemoteSessionWindow : UserControl
 			// The 5 s error suppression is set before sending, so a failure report caused by this
 			// unblock does not show.
 			_suppressAutoBlockInputErrorUntilUtc = utcNow.AddSeconds(AutoBlockInputErrorSuppressSeconds);
-			bool num = _bridge.ToggleOption(_session.Id, "unblock-input");
+			bool sent = _bridge.ToggleOption(_session.Id, "unblock-input");
 			// Local state is cleared whether or not the send succeeded; the retry timer covers a
 			// lost request.
 			_isRemoteInputBlocked = false;
@@ -310,7 +310,7 @@ public partial class RemoteSessionWindow : UserControl
 			_autoRemoteInputBlockPending = false;
 			_autoRemoteInputBlockDenied = false;
 			UpdateBlockInputMenu();
-			WpfClientLog.Info("WPF forced remote input unblock requested. reason=" + (reason ?? string.Empty) + ", sent=" + num + ", attempt=" + _forceRemoteInputUnblockAttempts);
+			WpfClientLog.Info("WPF forced remote input unblock requested. reason=" + (reason ?? string.Empty) + ", sent=" + sent + ", attempt=" + _forceRemoteInputUnblockAttempts);
 		}
 	}
 
@@ -488,12 +488,12 @@ public partial class RemoteSessionWindow : UserControl
 
 	private void HandleCancelMsgBox(string payloadJson)
 	{
-		string text = ExtractJsonString(payloadJson ?? string.Empty, "tag");
+		string tag = ExtractJsonString(payloadJson ?? string.Empty, "tag");
 		// Only cancel messages whose tag contains "elevated-foreground" start recovery; the match
 		// ignores case.
-		if (!string.IsNullOrWhiteSpace(text) && text.IndexOf("elevated-foreground", StringComparison.OrdinalIgnoreCase) >= 0)
+		if (!string.IsNullOrWhiteSpace(tag) && tag.IndexOf("elevated-foreground", StringComparison.OrdinalIgnoreCase) >= 0)
 		{
-			BeginSecureAttentionExitVideoRecovery("cancel-msgbox:" + text);
+			BeginSecureAttentionExitVideoRecovery("cancel-msgbox:" + tag);
 		}
 	}
 
@@ -565,10 +565,9 @@ public partial class RemoteSessionWindow : UserControl
 		_uacElevationRecoveryUntilUtc = utcNow.AddSeconds(UacElevationRecoverySeconds);
 		SuppressAutomaticBlockInput("uac-elevation-video-recovery", UacElevationRecoverySeconds);
 		WpfClientLog.Info("WPF UAC elevation video recovery started. session=" + sessionId + ", seconds=" + UacElevationRecoverySeconds.ToString("0.###", CultureInfo.InvariantCulture));
-		int[] uacElevationCaptureRefreshDelaysMilliseconds = UacElevationCaptureRefreshDelaysMilliseconds;
-		foreach (int num in uacElevationCaptureRefreshDelaysMilliseconds)
+		foreach (int delayMilliseconds in UacElevationCaptureRefreshDelaysMilliseconds)
 		{
-			ScheduleUacElevationVideoRecovery(sessionId, num, "uac-elevation-refresh");
+			ScheduleUacElevationVideoRecovery(sessionId, delayMilliseconds, "uac-elevation-refresh");
 		}
 	}
 
@@ -594,24 +593,24 @@ public partial class RemoteSessionWindow : UserControl
 			if (IsUacElevationVideoRecoveryActive(utcNow))
 			{
 				int currentDisplayIndex = _viewModel.CurrentDisplayIndex;
-				bool flag = _bridge.RefreshVideo(_session.Id, currentDisplayIndex);
+				bool refreshed = _bridge.RefreshVideo(_session.Id, currentDisplayIndex);
 				// The refresh time is updated only when the request was sent.
-				_lastVideoRefreshRequestUtc = (flag ? utcNow : _lastVideoRefreshRequestUtc);
-				WpfClientLog.Info("WPF UAC elevation video recovery requested. reason=" + (reason ?? string.Empty) + ", display=" + currentDisplayIndex + ", refresh=" + flag);
+				_lastVideoRefreshRequestUtc = (refreshed ? utcNow : _lastVideoRefreshRequestUtc);
+				WpfClientLog.Info("WPF UAC elevation video recovery requested. reason=" + (reason ?? string.Empty) + ", display=" + currentDisplayIndex + ", refresh=" + refreshed);
 			}
 		}
 	}
 
 	private void HoldSecureAttentionRecoveryFps(ulong sessionId, int holdMilliseconds, string reason)
 	{
-		bool num = _bridge.SetTemporaryCustomFps(sessionId, SecureAttentionRecoveryFps, holdMilliseconds);
-		bool flag = false;
+		bool temporaryHeld = _bridge.SetTemporaryCustomFps(sessionId, SecureAttentionRecoveryFps, holdMilliseconds);
+		bool fallbackSet = false;
 		// If a temporary FPS hold is not accepted, a lasting custom FPS is set instead.
-		if (!num)
+		if (!temporaryHeld)
 		{
-			flag = _bridge.SetCustomFps(sessionId, SecureAttentionRecoveryFps, false);
+			fallbackSet = _bridge.SetCustomFps(sessionId, SecureAttentionRecoveryFps, false);
 		}
-		WpfClientLog.Info("WPF secure-attention FPS hold requested. reason=" + reason + ", fps=" + SecureAttentionRecoveryFps + ", durationMs=" + holdMilliseconds + ", temporary=" + num + ", fallback=" + flag);
+		WpfClientLog.Info("WPF secure-attention FPS hold requested. reason=" + reason + ", fps=" + SecureAttentionRecoveryFps + ", durationMs=" + holdMilliseconds + ", temporary=" + temporaryHeld + ", fallback=" + fallbackSet);
 	}
 
 	private void RequestSecureAttentionExitVideoRefresh(string reason, bool resetDecoder, bool resetSurface)
@@ -636,10 +635,10 @@ public partial class RemoteSessionWindow : UserControl
 				{
 					// The decoder is reset only when asked; short-circuiting keeps the call from
 					// being made otherwise.
-					bool num = resetDecoder && _bridge.ResetDecoder(_session.Id, currentDisplayIndex);
-					bool flag = _bridge.RefreshVideo(_session.Id, currentDisplayIndex);
-					_lastVideoRefreshRequestUtc = (flag ? utcNow : _lastVideoRefreshRequestUtc);
-					WpfClientLog.Info("WPF secure-attention exit video refresh requested. reason=" + reason + ", display=" + currentDisplayIndex + ", resetDecoder=" + num + ", resetSurface=" + resetSurface + ", refresh=" + flag);
+					bool decoderReset = resetDecoder && _bridge.ResetDecoder(_session.Id, currentDisplayIndex);
+					bool refreshed = _bridge.RefreshVideo(_session.Id, currentDisplayIndex);
+					_lastVideoRefreshRequestUtc = (refreshed ? utcNow : _lastVideoRefreshRequestUtc);
+					WpfClientLog.Info("WPF secure-attention exit video refresh requested. reason=" + reason + ", display=" + currentDisplayIndex + ", resetDecoder=" + decoderReset + ", resetSurface=" + resetSurface + ", refresh=" + refreshed);
 				}
 			}
 		}

@@ -42,7 +42,7 @@ namespace DalraVio.Client.Wpf.Views
         private bool _outputFaulted;
         private bool _followOutput = true;
         private int _historyIndex;
-        private int _scrollRestore;
+        private int _renderGeneration;
         private bool _outputScrollHooked;
         private bool _applyingFollow;
 
@@ -384,7 +384,7 @@ namespace DalraVio.Client.Wpf.Views
             bool follow = _followOutput;
             // Each render bumps the generation so deferred scroll callbacks from earlier renders
             // do nothing.
-            int generation = ++_scrollRestore;
+            int generation = ++_renderGeneration;
             _applyingFollow = true;
             try
             {
@@ -406,7 +406,7 @@ namespace DalraVio.Client.Wpf.Views
             Dispatcher.BeginInvoke(priority, new Action(() =>
             {
                 // Only the latest render's callback applies; older ones return.
-                if (generation != _scrollRestore) return;
+                if (generation != _renderGeneration) return;
                 ScrollViewer scroll = OutputScroll();
                 if (scroll == null) return;
                 _applyingFollow = true;

@@ -123,9 +123,9 @@ namespace DalraVio.Hub
                     if (!taken) await peer.Frames.SendAsync(new RendezvousMessage { ConfigUpdate = new ConfigUpdate { HubDisplayName = Name } }, stop.Token).ConfigureAwait(false);
                     break;
                 case RendezvousMessage.UnionOneofCase.RegisterPeer:
-                    bool known2;
-                    lock (gate) if (known2 = peer.Id == message.RegisterPeer.Id) peer.Seen = DateTime.UtcNow;
-                    if (!known2) await peer.Frames.SendAsync(new RendezvousMessage { RegisterPeerResponse = new RegisterPeerResponse { RequestPk = true } }, stop.Token).ConfigureAwait(false);
+                    bool registered;
+                    lock (gate) if (registered = peer.Id == message.RegisterPeer.Id) peer.Seen = DateTime.UtcNow;
+                    if (!registered) await peer.Frames.SendAsync(new RendezvousMessage { RegisterPeerResponse = new RegisterPeerResponse { RequestPk = true } }, stop.Token).ConfigureAwait(false);
                     break;
                 case RendezvousMessage.UnionOneofCase.PunchHoleRequest:
                     await ForwardAsync(peer, message.PunchHoleRequest).ConfigureAwait(false);
