@@ -435,9 +435,8 @@ namespace DalraVio.Client.Wpf.Services
             Directory.CreateDirectory(helperDirectory);
             string helper = Path.Combine(helperDirectory, "DalraVio.UpdateHelper.exe");
             File.Copy(currentExe, helper, true);
-            string targetDirectory = currentDirectory;
             string recoveryDirectory = Path.Combine(helperDirectory, RecoveryDirectoryName);
-            CreateUpdateRecoverySnapshot(targetDirectory, recoveryDirectory);
+            CreateUpdateRecoverySnapshot(currentDirectory, recoveryDirectory);
 
             string arguments = ApplyUpdateArgument + " " + Quote(msiPath) + " " + Quote(currentExe) + " " + Process.GetCurrentProcess().Id.ToString(CultureInfo.InvariantCulture) + " " + Quote(recoveryDirectory);
             ProcessStartInfo info = new ProcessStartInfo();

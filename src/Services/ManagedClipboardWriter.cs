@@ -42,7 +42,7 @@ namespace DalraVio.Client.Wpf.Services
             if (dispatcher == null || dispatcher.HasShutdownStarted) return 0;
             return dispatcher.CheckAccess()
                 ? Write(text, png, stillCurrent)
-                : (int)dispatcher.Invoke(new Func<int>(() => Write(text, png, stillCurrent)), DispatcherPriority.Send);
+                : dispatcher.Invoke(new Func<int>(() => Write(text, png, stillCurrent)), DispatcherPriority.Send);
         }
 
         private static int Write(string? text, byte[]? png, Func<bool>? stillCurrent)

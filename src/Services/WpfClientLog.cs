@@ -176,8 +176,7 @@ namespace DalraVio.Client.Wpf.Services
                 {
                     // Uses local time, so the age can be off across a clock or daylight-saving
                     // change. The result is -1 when process information is unavailable.
-                    var diagnosticAge = DateTime.Now - process.StartTime;
-                    return (long)diagnosticAge.TotalMilliseconds;
+                    return (long)(DateTime.Now - process.StartTime).TotalMilliseconds;
                 }
             }
             catch (Exception)

@@ -334,25 +334,24 @@ namespace DalraVio.Client.Wpf.Views
                 type == "session-login-password";
             bool noCancel = type != null && type.Contains("nocancel");
 
-            bool isScreenshotNotice = screenshotNotice;
             // The Cancel button is hidden for notices, nocancel types, the UAC wait, and errors
             // that cannot be retried. For those, OK is the only way out.
-            bool hideCancelButton = isScreenshotNotice || noCancel ||
+            bool hideCancelButton = screenshotNotice || noCancel ||
                 type == "wait-uac" || (isError && !retry);
 
             DialogCancelButton.Visibility = hideCancelButton ? Visibility.Collapsed : Visibility.Visible;
             // Progress cards show no OK button, so they close only through Cancel or a later
             // dialog.
-            DialogOkButton.Visibility = isScreenshotNotice || isProgress ? Visibility.Collapsed : Visibility.Visible;
+            DialogOkButton.Visibility = screenshotNotice || isProgress ? Visibility.Collapsed : Visibility.Visible;
             DialogOkButton.Content = retry ? "Повторить" : "ОК";
             DialogOkButton.Style = (Style)FindResource(retry ? "SessionDangerButton" : "SessionPrimaryButton");
 
             DialogInlineError.Visibility = Visibility.Collapsed;
-            ApplyScreenshotNoticeChrome(isScreenshotNotice);
+            ApplyScreenshotNoticeChrome(screenshotNotice);
             // These are the flags after the rewrites above, so a converted error is drawn as a
             // wait card.
             PresentFrostedDialog(type, title, text, isProgress, isError, isSuccess, isCredential);
-            if (isScreenshotNotice)
+            if (screenshotNotice)
             {
                 StartScreenshotNotice();
             }

@@ -827,7 +827,7 @@ namespace DalraVio.Client.Wpf.Views
             MarkerButton.IsEnabled = _session != null && IsInteractiveSession;
             if (_markerModeEnabled)
             {
-                MarkerButton.Background = (Brush)new SolidColorBrush(System.Windows.Media.Color.FromRgb(255, 231, 231));
+                MarkerButton.Background = new SolidColorBrush(System.Windows.Media.Color.FromRgb(255, 231, 231));
             }
             else
             {

@@ -38,8 +38,7 @@ namespace DalraVio.Client.Wpf.Views
                 // visible password card is replaced by the elevation wait dialog.
                 if (IsHostElevationTakeoverActive())
                 {
-                    bool passwordCardVisible = SessionPasswordCard.Visibility == Visibility.Visible;
-                    if (passwordCardVisible)
+                    if (SessionPasswordCard.Visibility == Visibility.Visible)
                     {
                         ShowHostElevationWaitDialog();
                     }
@@ -579,8 +578,7 @@ namespace DalraVio.Client.Wpf.Views
                     journal.Complete();
                     // A one-shot relay override queued for this start wins over _forceRelay. It is
                     // consumed here, so it applies to only one factory call.
-                    bool? queuedForceRelay = _managedForceRelay;
-                    factoryForceRelay = queuedForceRelay ?? _forceRelay;
+                    factoryForceRelay = _managedForceRelay ?? _forceRelay;
                     _managedForceRelay = null;
                     sessionForceRelay = factoryForceRelay;
                     factoryPunchTimeout = null;
@@ -1032,8 +1030,7 @@ namespace DalraVio.Client.Wpf.Views
                 // dialog, and no success dialog is shown.
                 if (IsHostElevationTakeoverActive() || _elevationReconnectPasswordUiSuppressed)
                 {
-                    bool passwordCardVisible = SessionPasswordCard.Visibility == Visibility.Visible;
-                    if (passwordCardVisible)
+                    if (SessionPasswordCard.Visibility == Visibility.Visible)
                     {
                         ShowHostElevationWaitDialog();
                     }

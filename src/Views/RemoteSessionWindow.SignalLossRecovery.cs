@@ -504,8 +504,7 @@ namespace DalraVio.Client.Wpf.Views {
                 return;
             }
 
-            bool forceRelay = false;
-            if (!ReconnectViewer(forceRelay)) {
+            if (!ReconnectViewer(forceRelay: false)) {
                 return;
             }
             ResetAutoRemoteInputBlockTracking("video-stall-reconnect", true);

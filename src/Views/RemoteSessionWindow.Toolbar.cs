@@ -738,8 +738,7 @@ public partial class RemoteSessionWindow
             return serverRelayName;
         }
 
-        var endpointName = CompactRelayName(NormalizeRelayEndpoint(relayServer));
-        return endpointName;
+        return CompactRelayName(NormalizeRelayEndpoint(relayServer));
     }
 
     private static string BuildRelayTooltip(string relayServer, string relayName)
