@@ -140,18 +140,13 @@ namespace DalraVio.Client.Wpf.Services
                 // Any failure drops the job and reports its message back to the peer under the
                 // same id, so the viewer can end its side.
                 lock (gate) { jobs.Remove(id); job.Dispose(); }
-                return send(
-                    new Hbb.Message
-                    {
-                        FileResponse = new Hbb.FileResponse
-                        {
-                            Error = new Hbb.FileTransferError { Id = id, Error = error.Message ?? "File transfer failed." }
-                        }
-                    },
-                    token);
+                return ReportFailureAsync(id, error, token);
             }
             return Task.CompletedTask;
         }
+
+        private Task ReportFailureAsync(int id, Exception error, CancellationToken token) =>
+            Reply(new Hbb.FileResponse { Error = new Hbb.FileTransferError { Id = id, Error = error.Message ?? "File transfer failed." } }, token);
 
         /// <summary>
         /// The host reads the tree here; registering the job hands it to PumpAsync, which then
@@ -289,18 +284,7 @@ namespace DalraVio.Client.Wpf.Services
                         // A failed upload is dropped and its message is reported to the peer,
                         // like the download path.
                         lock (gate) { jobs.Remove(job.Id); job.Dispose(); }
-                        try
-                        {
-                            await send(
-                                new Hbb.Message
-                                {
-                                    FileResponse = new Hbb.FileResponse
-                                    {
-                                        Error = new Hbb.FileTransferError { Id = job.Id, Error = error.Message ?? "File transfer failed." }
-                                    }
-                                },
-                                token).ConfigureAwait(false);
-                        }
+                        try { await ReportFailureAsync(job.Id, error, token).ConfigureAwait(false); }
                         catch (OperationCanceledException) { break; }
                         catch (Exception) { }
                     }
