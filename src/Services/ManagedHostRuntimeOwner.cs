@@ -419,41 +419,33 @@ namespace DalraVio.Client.Wpf.Services
                 monitor = null;
             }
 
+            // A failed stop is kept, so the owners after it are still released; the first failure
+            // is rethrown at the end.
             Exception stopFailure = null;
+            async Task StopOwnerAsync(Func<Task> stop)
+            {
+                try
+                {
+                    await stop().ConfigureAwait(false);
+                }
+                catch (Exception ex)
+                {
+                    stopFailure = stopFailure ?? ex;
+                }
+            }
             if (currentHub != null)
             {
                 // Shutdown order is hub, discovery, incoming sessions, then manager and policy, so
                 // no new sessions arrive while existing ones are being closed.
-                try
-                {
-                    await currentHub.StopAsync().ConfigureAwait(false);
-                }
-                catch (Exception ex)
-                {
-                    stopFailure = stopFailure ?? ex;
-                }
+                await StopOwnerAsync(currentHub.StopAsync).ConfigureAwait(false);
             }
             if (currentLanDiscovery != null)
             {
-                try
-                {
-                    await currentLanDiscovery.StopAsync().ConfigureAwait(false);
-                }
-                catch (Exception ex)
-                {
-                    stopFailure = stopFailure ?? ex;
-                }
+                await StopOwnerAsync(currentLanDiscovery.StopAsync).ConfigureAwait(false);
             }
             if (currentIncoming != null)
             {
-                try
-                {
-                    await currentIncoming.StopAsync().ConfigureAwait(false);
-                }
-                catch (Exception ex)
-                {
-                    stopFailure = stopFailure ?? ex;
-                }
+                await StopOwnerAsync(currentIncoming.StopAsync).ConfigureAwait(false);
             }
             currentManager?.Dispose();
             currentPolicy?.Dispose();
