@@ -469,21 +469,19 @@ namespace DalraVio.Client.Wpf.Views
                     // The deferral only applies while the time since the first schedule is below
                     // this limit, and the elapsed time is never negative. At zero, the deferral
                     // branch is not taken and the retry goes ahead.
-                    const double maxDeferredSeconds = PortableServiceDirectRetryMaxInputDeferSeconds;
-                    const double idleSecondsRequired = PortableServiceDirectRetryRequiredIdleSeconds;
-                    bool localInputRecent = WasLocalViewerInputRecent(idleSecondsRequired);
+                    bool localInputRecent = WasLocalViewerInputRecent(PortableServiceDirectRetryRequiredIdleSeconds);
                     DateTime now = DateTime.UtcNow;
                     DateTime firstScheduled = _portableServiceDirectRetryFirstScheduledUtc == DateTime.MinValue
                         ? now
                         : _portableServiceDirectRetryFirstScheduledUtc;
                     double deferredSeconds = (now - firstScheduled).TotalSeconds;
-                    if (localInputRecent && deferredSeconds < maxDeferredSeconds)
+                    if (localInputRecent && deferredSeconds < PortableServiceDirectRetryMaxInputDeferSeconds)
                     {
                         _portableServiceDirectRetryScheduled = false;
                         WpfClientLog.Info("WPF portable-service direct retry deferred: viewer input is active. reason=" +
                             (reason ?? string.Empty) +
                             ", idleSecondsRequired=" +
-                            idleSecondsRequired.ToString("0.###", CultureInfo.InvariantCulture) +
+                            PortableServiceDirectRetryRequiredIdleSeconds.ToString("0.###", CultureInfo.InvariantCulture) +
                             ", deferredSeconds=" +
                             deferredSeconds.ToString("0.###", CultureInfo.InvariantCulture) +
                             ", keeping active relay session stable");
@@ -497,11 +495,11 @@ namespace DalraVio.Client.Wpf.Views
                         WpfClientLog.Info("WPF portable-service direct retry proceeds despite active viewer input after max defer window. reason=" +
                             (reason ?? string.Empty) +
                             ", idleSecondsRequired=" +
-                            idleSecondsRequired.ToString("0.###", CultureInfo.InvariantCulture) +
+                            PortableServiceDirectRetryRequiredIdleSeconds.ToString("0.###", CultureInfo.InvariantCulture) +
                             ", deferredSeconds=" +
                             deferredSeconds.ToString("0.###", CultureInfo.InvariantCulture) +
                             ", maxDeferredSeconds=" +
-                            maxDeferredSeconds.ToString("0.###", CultureInfo.InvariantCulture));
+                            PortableServiceDirectRetryMaxInputDeferSeconds.ToString("0.###", CultureInfo.InvariantCulture));
                     }
                     TryRequestPortableServiceDirectRetry(reason);
                 });
@@ -639,19 +637,18 @@ namespace DalraVio.Client.Wpf.Views
                 skipReason = "automatic reconnect is disabled";
                 return false;
             }
-            const double maxSessionAgeSeconds = PortableServiceDirectRetryEarlySessionWindowSeconds;
             DateTime now = DateTime.UtcNow;
             // An unknown start time counts as age 0, so the 20 s window does not block the retry.
             // Example: at 25 s the retry is refused.
             double sessionAgeSeconds = _sessionStartedUtc == DateTime.MinValue
                 ? 0.0
                 : (now - _sessionStartedUtc).TotalSeconds;
-            if (sessionAgeSeconds > maxSessionAgeSeconds)
+            if (sessionAgeSeconds > PortableServiceDirectRetryEarlySessionWindowSeconds)
             {
                 skipReason = "active relay session is past the early P2P retry window, sessionAgeSeconds=" +
                     sessionAgeSeconds.ToString("0.###", CultureInfo.InvariantCulture) +
                     ", maxSeconds=" +
-                    maxSessionAgeSeconds.ToString("0.###", CultureInfo.InvariantCulture);
+                    PortableServiceDirectRetryEarlySessionWindowSeconds.ToString("0.###", CultureInfo.InvariantCulture);
                 return false;
             }
             // Viewer input given since session start blocks the retry unless SAS is enabled or the
