@@ -15,7 +15,7 @@ namespace DalraVio.Client.Wpf.Services
 {
     internal static class DalraVioUpdateService
     {
-        private static readonly string UpdateEndpoint = "http://updates.example:1347/api/v1/dalravio/latest";
+        private static readonly string UpdateEndpoint = "https://updates.example:1347/api/v1/dalravio/latest";
         private const string UpdatePackageHost = "packages.example";
         private const string ApplyUpdateArgument = "--apply-update";
         private const string PendingShowMainWindowFileName = "show-main-window-after-update.flag";
