@@ -90,9 +90,9 @@ namespace DalraVio.Client.Wpf.Views
       }
 
       int value;
-      // Text that does not parse, such as empty or partial input, is ignored and leaves Bitrate
-      // unchanged.
-      if (int.TryParse(BitrateTextBox.Text, NumberStyles.Integer, CultureInfo.InvariantCulture, out value))
+      // Text that does not parse or is out of range, such as empty or partial input, is ignored and
+      // leaves Bitrate unchanged, so a clamped value is not written back while the user types.
+      if (int.TryParse(BitrateTextBox.Text, NumberStyles.Integer, CultureInfo.InvariantCulture, out value) && value >= 10 && value <= BitrateSlider.Maximum)
       {
         SetBitrate(value);
       }
